@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Landedex.Core;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using System.Net.Http;
+
+namespace BeltaTor.Controls;
+
+/// <summary>Export-as-file downloads for reports (transactions, receipt).</summary>
+public static class ReportFiles
+{
+    /// <summary>Downloads a report and saves it under a name the user chooses.</summary>
+    public static async Task<bool> SaveAsync(string name, bool pdf, Func<Task<byte[]>> fetch) =>
+        await FilePreview.SaveAsAsync(name, pdf, await fetch.Invoke());
+
+    /// <summary>Downloads a report and opens it in a preview window.</summary>
+    public static async Task PreviewAsync(XamlRoot root, string name, bool pdf, Func<Task<byte[]>> fetch) =>
+        await FilePreview.ShowAsync(root, name, pdf, await fetch.Invoke());
+
+    /// <summary>Filter dialog for transaction exports: the range to include, plus
+    /// the account's accrual and reversed rows.</summary>
+    public static async Task ExportTransactionsAsync(XamlRoot root, string report, string idParam,
+        long accountId, string accountNo)
+    {
+        // The default range runs from one month before now to now, in local time.
+        var from = new CalendarDatePicker { Header = "From Date", Date = DateTimeOffset.Now.AddMonths(-1), HorizontalAlignment = HorizontalAlignment.Stretch };
+        var to = new CalendarDatePicker { Header = "To Date", Date = DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var format = new ComboBox { Header = "Format", ItemsSource = new[] { "PDF", "Excel" }, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var accruals = new CheckBox { Content = "Show Accruals" };
+        var reversed = new CheckBox { Content = "Show Reversed" };
+        // A cancelled dialog exports nothing and shows no message.
+        if (!await Dialogs.FormAsync(root, "Export Transactions", from, to, format, accruals, reversed))
+        {
+            return;
+        }
+        // A cleared picker has no Date, so a missing date is rejected along with a reversed range;
+        // equal dates pass and export a single day.
+        if (from.Date is not { } f || to.Date is not { } t || f > t)
+        {
+            await Dialogs.DoneAsync(root, "Not Exported", "Choose a From Date on or before the To Date.");
+            return;
+        }
+        // Dates go out as yyyy-MM-dd with the offset dropped, and the checkboxes as lowercase
+        // "true"/"false"; an indeterminate checkbox counts as false.
+        var values = new Dictionary<string, string>
+        {
+            [idParam] = accountId.ToString(),
+            ["R_startDate"] = f.ToString("yyyy-MM-dd"),
+            ["R_endDate"] = t.ToString("yyyy-MM-dd"),
+            ["R_showAccruals"] = accruals.IsChecked == true ? "true" : "false",
+            ["R_showReversed"] = reversed.IsChecked == true ? "true" : "false",
+        };
+        // Index 0 is "PDF"; any other selection, including none, requests the spreadsheet.
+        var pdf = format.SelectedIndex == 0;
+        await PreviewAsync(root, $"{accountNo} Transactions {f:yyyy-MM-dd} to {t:yyyy-MM-dd}", pdf,
+            () => ReportsApi.ExportReportAsync(App.Api, report, values, pdf));
+    }
+
+    /// <summary>Offer a receipt for a completed transfer.</summary>
+    public static Button ReceiptButton(string report, long transactionId)
+    {
+        var button = new Button
+        {
+            Content = "Download Receipt",
+            Margin = new Thickness(0, 12, 0, 0),
+        };
+        // Automation tools find the button by this id.
+        AutomationProperties.SetAutomationId(button, "TransactionReceipt");
+        // The handler catches only API, HTTP, cancellation and IO failures; any other exception
+        // escapes the async void handler. After a failure the button keeps its error text and
+        // still responds to clicks.
+        button.Click += async (_, _) =>
+        {
+            try
+            {
+                await PreviewAsync(button.XamlRoot, $"Receipt {transactionId}", pdf: true,
+                    () => ReportsApi.ExportReportAsync(App.Api, report,
+                        new Dictionary<string, string> { ["R_transactionId"] = transactionId.ToString() },
+                        pdf: true));
+            }
+            catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException or IOException)
+            {
+                // Report the failure on the button itself.
+                button.Content = "Receipt could not be created";
+            }
+        };
+        return button;
+    }
+}

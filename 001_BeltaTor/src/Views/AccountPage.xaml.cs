@@ -1,0 +1,6 @@
+namespace BeltaTor.Views;
+
+/// <summary>
+/// Reference to an account: its id and its type.
+/// </summary>
+public sealed record TransferRef(long AccountId, int AccountType);
