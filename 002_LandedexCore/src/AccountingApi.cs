@@ -135,11 +135,11 @@ public static class AccountingApi
         // The guard is date-only: a transaction dated today is accepted at any hour.
         if (j.Date.Date > today.Date) e.Add("Transaction Date cannot be in the future.");
         if (j.Debits.Count == 0 || j.Credits.Count == 0) e.Add("Add at least one debit and one credit.");
-        if (j.Debits.Concat(j.Credits).Any(l => l.accountId is null)) e.Add("Choose an account on every line.");
+        if (j.Debits.Concat(j.Credits).Any(l => l.GlAccountId is null)) e.Add("Choose an account on every line.");
         // A null or non-positive amount fails here, and the balance check is then skipped so it
         // never runs on incomplete sums.
-        if (j.Debits.Concat(j.Credits).Any(l => l.amount is not > 0)) e.Add("Every amount must be more than zero.");
-        else if (j.Debits.Sum(l => l.amount ?? 0) != j.Credits.Sum(l => l.amount ?? 0))
+        if (j.Debits.Concat(j.Credits).Any(l => l.Amount is not > 0)) e.Add("Every amount must be more than zero.");
+        else if (j.Debits.Sum(l => l.Amount ?? 0) != j.Credits.Sum(l => l.Amount ?? 0))
             e.Add("Total debits must equal total credits.");
         return e;
     }
@@ -148,8 +148,8 @@ public static class AccountingApi
     public static Dictionary<string, object> Payload(NewJournalEntry j)
     {
         // Assumes Validate passed: a null account or amount throws at the .Value read.
-        static object[] Lines(List<(long? accountId, decimal? amount)> l) =>
-            [.. l.Select(x => new { glAccountId = x.accountId!.Value, amount = x.amount!.Value })];
+        static object[] Lines(List<(long? GlAccountId, decimal? Amount)> l) =>
+            [.. l.Select(x => new { glAccountId = x.GlAccountId!.Value, amount = x.Amount!.Value })];
         // OfficeId must be set; a null office throws here rather than posting.
         var body = new Dictionary<string, object>
         {

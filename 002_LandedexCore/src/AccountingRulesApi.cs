@@ -3,41 +3,6 @@ using System.Text.Json;
 
 namespace Landedex.Core;
 
-/// <summary>An accounting rule from /accountingrules.
-/// The selectors are shaped differently per rule, so both shapes are kept and
-/// only one populates `debit`/`credit`.</summary>
-public sealed record AccountingRule(
-    long Id, string Name, long? OfficeId, string Office, string? Description,
-    IReadOnlyList<Option> DebitAccounts, IReadOnlyList<Option> CreditAccounts,
-    IReadOnlyList<Option> DebitTags, IReadOnlyList<Option> CreditTags,
-    bool MultipleDebits, bool MultipleCredits);
-
-/// <summary>One side and whether it uses tags or a single account.</summary>
-public sealed class RuleSide
-{
-    /// <summary>
-    /// When true the side is sent as tags and AccountId is ignored; when false only AccountId is
-    /// sent.
-    /// </summary>
-    public bool UseTags { get; set; }
-    public long? AccountId { get; set; }
-    public List<long> TagIds { get; } = new();
-    public bool Multiple { get; set; }
-}
-
-public sealed record RuleTemplate(
-    IReadOnlyList<Option> Offices, IReadOnlyList<Option> Accounts,
-    IReadOnlyList<Option> TagsForDebit, IReadOnlyList<Option> TagsForCredit);
-
-public sealed class RuleForm
-{
-    public string Name { get; set; } = "";
-    public long? OfficeId { get; set; }
-    public string Description { get; set; } = "";
-    public RuleSide Debit { get; set; } = new();
-    public RuleSide Credit { get; set; } = new();
-}
-
 /// <summary>Accounting rules: a rule automatically posts a journal entry when a
 /// transaction matches it. Mirrors /api/accountingrules.</summary>
 public static class AccountingRulesApi

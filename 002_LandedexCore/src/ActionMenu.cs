@@ -1,15 +1,5 @@
 namespace Landedex.Core;
 
-/// <summary>How one column of a report table is read.</summary>
-public enum ReportColumnKind
-{
-    /// <summary>Words, shown as they are.</summary>
-    Text,
-
-    /// <summary>A figure.</summary>
-    Number,
-}
-
 /// <summary>One column of a report table.</summary>
 public sealed record ReportColumn(string Name, string Heading, ReportColumnKind Kind);
 

@@ -4,6 +4,17 @@ using System.Text.Json;
 namespace Landedex.Core;
 
 /// <summary>
+/// One import the server offers: its name, the entity type its runs are listed under, the path
+/// its template is downloaded from and uploaded to, and how many of the office, staff and legal
+/// form pickers its template takes (1 to 3).
+/// </summary>
+public sealed record BulkImport(string Name, string EntityType, string UrlSuffix, int FormFields);
+
+/// <summary>One past run of an import and how many of its rows went in.</summary>
+public sealed record ImportRun(long ImportId, string Name, string Started, string Ended, bool Completed,
+    long Total, long Succeeded, long Failed);
+
+/// <summary>
 /// Bulk import through the Excel template. Each import is one request; the result arrives as a
 /// downloaded workbook (the template with per-row status columns appended).
 /// </summary>

@@ -221,6 +221,32 @@ public static partial class ChargesApi
 
     // ---- Loading and saving --------------------------------------------------
 
+    /// <summary>
+    /// The form filled from a <c>GET charges/{id}</c> record: every field the edit screen shows.
+    /// The fee day comes as [month, day]; a frequency present ticks the overdue frequency box.
+    /// </summary>
+    internal static ChargeForm FormFrom(System.Text.Json.JsonElement c) => new()
+    {
+        Name = S(c, "name"),
+        AppliesTo = Id(c, "chargeAppliesTo"),
+        Currency = c.TryGetProperty("currency", out var cur) && S(cur, "code") is { Length: > 0 } code ? code : "UGX",
+        TimeType = Id(c, "chargeTimeType"),
+        Calculation = Id(c, "chargeCalculationType"),
+        PaymentMode = Id(c, "chargePaymentMode"),
+        Amount = Dec(c, "amount"),
+        Active = c.TryGetProperty("active", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.True,
+        Penalty = c.TryGetProperty("penalty", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.True,
+        TaxGroupId = Id(c, "taxGroup"),
+        MinCap = Dec(c, "minCap"),
+        MaxCap = Dec(c, "maxCap"),
+        FeeOnMonthDay = c.TryGetProperty("feeOnMonthDay", out var md) && md.ValueKind == System.Text.Json.JsonValueKind.Array
+            && md.GetArrayLength() == 2 ? (md[0].GetInt32(), md[1].GetInt32()) : null,
+        FeeInterval = Dec(c, "feeInterval") is { } every ? (int)every : null,
+        FeeFrequency = Id(c, "feeFrequency"),
+        AddFeeFrequency = Id(c, "feeFrequency") is not null,
+        IncomeAccountId = Id(c, "incomeOrLiabilityAccount"),
+    };
+
     public static async Task<ChargeForm> ChargeForEditAsync(this LedgerApi api, long id) =>
         FormFrom(await api.GetAsync($"charges/{id}"));
 

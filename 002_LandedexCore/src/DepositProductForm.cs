@@ -1,7 +1,5 @@
 namespace Landedex.Core;
 
-using Landedex.Core.Net;
-
 // Fixed / recurring deposit products. The two products share every field;
 // the recurring product adds isMandatoryDeposit /
 // adjustAdvanceTowardsFuturePayments / allowWithdrawal to its settings.
@@ -14,8 +12,8 @@ public static class DepositProductForms
 
     private static FieldSpec Account(string key, string label, string type,
         string read, Func<FormValues, bool>? when = null) =>
-        new("Accounting", key, label, FieldKind.Account, required: true,
-            optionsKey: type, when: when ?? CashOrAccrual, readKey: "accountingMappings." + read);
+        new("Accounting", key, label, FieldKind.Account, Required: true,
+            Options: type, When: when ?? CashOrAccrual, Read: "accountingMappings." + read);
 
     /// <summary>
     /// Builds the field list for either deposit product. The method is lazy, so each FormSpec below
@@ -36,16 +34,16 @@ public static class DepositProductForms
         // Only the default amount is required. The minimum and maximum may stay empty, and nothing
         // in this list checks that they bracket the default.
         yield return new("Terms", "depositAmount", "Default Deposit Amount",
-            FieldKind.Money, required: true);
+            FieldKind.Money, Required: true);
         yield return new("Terms", "maxDepositAmount", "Maximum Deposit Amount", FieldKind.Money);
         yield return new("Terms", "interestCompoundingPeriodType", "Interest Compounding Period",
-            FieldKind.Choice, required: true, optionsKey: "interestCompoundingPeriodTypeOptions");
+            FieldKind.Choice, Required: true, Options: "interestCompoundingPeriodTypeOptions");
         yield return new("Terms", "interestPostingPeriodType", "Interest Posting Period",
-            FieldKind.Choice, required: true, optionsKey: "interestPostingPeriodTypeOptions");
+            FieldKind.Choice, Required: true, Options: "interestPostingPeriodTypeOptions");
         yield return new("Terms", "interestCalculationType", "Interest Calculated Using",
-            FieldKind.Choice, required: true, optionsKey: "interestCalculationTypeOptions");
+            FieldKind.Choice, Required: true, Options: "interestCalculationTypeOptions");
         yield return new("Terms", "interestCalculationDaysInYearType", "Days In Year",
-            FieldKind.Choice, required: true, optionsKey: "interestCalculationDaysInYearTypeOptions");
+            FieldKind.Choice, Required: true, Options: "interestCalculationDaysInYearTypeOptions");
 
         // ---- input_settings_base
         if (recurring)
@@ -62,24 +60,24 @@ public static class DepositProductForms
         yield return new("Settings", "lockinPeriodFrequency", "Lock-in Period",
             FieldKind.Integer);
         yield return new("Settings", "lockinPeriodFrequencyType", "Lock-in Period Unit",
-            FieldKind.Choice, optionsKey: "lockinPeriodFrequencyTypeOptions");
+            FieldKind.Choice, Options: "lockinPeriodFrequencyTypeOptions");
         yield return new("Settings", "minDepositTerm", "Minimum Deposit Term",
-            FieldKind.Integer, required: true);
+            FieldKind.Integer, Required: true);
         // The form posts the unit under an Id key, but an existing product is read back from the
         // plain type key given as readKey. The same pattern applies to the other term units and to
         // the penal-interest type.
         yield return new("Settings", "minDepositTermTypeId", "Minimum Term Unit",
-            FieldKind.Choice, required: true, optionsKey: "periodFrequencyTypeOptions",
-            readKey: "minDepositTermType");
+            FieldKind.Choice, Required: true, Options: "periodFrequencyTypeOptions",
+            Read: "minDepositTermType");
         yield return new("Settings", "maxDepositTerm", "Maximum Deposit Term", FieldKind.Integer);
         yield return new("Settings", "maxDepositTermTypeId", "Maximum Term Unit",
-            FieldKind.Choice, optionsKey: "periodFrequencyTypeOptions",
-            readKey: "maxDepositTermType");
+            FieldKind.Choice, Options: "periodFrequencyTypeOptions",
+            Read: "maxDepositTermType");
         yield return new("Settings", "inMultiplesOfDepositTerm", "In Multiples Of Term",
             FieldKind.Integer);
         yield return new("Settings", "inMultiplesOfDepositTermTypeId", "In Multiples Unit",
-            FieldKind.Choice, optionsKey: "periodFrequencyTypeOptions",
-            readKey: "inMultiplesOfDepositTermType");
+            FieldKind.Choice, Options: "periodFrequencyTypeOptions",
+            Read: "inMultiplesOfDepositTermType");
 
         // ---- input_settings
         yield return new("Settings", "preClosurePenalApplicable",
@@ -87,23 +85,23 @@ public static class DepositProductForms
         // Both penal fields are required only while pre-closure penalty is switched on. While it
         // is off they are hidden and not demanded.
         yield return new("Settings", "preClosurePenalInterest", "Penal Interest (%)",
-            FieldKind.Decimal, required: true, when: v => v.Is("preClosurePenalApplicable"));
+            FieldKind.Decimal, Required: true, When: v => v.Is("preClosurePenalApplicable"));
         yield return new("Settings", "preClosurePenalInterestOnTypeId", "Penal Interest On",
-            FieldKind.Choice, required: true, optionsKey: "preClosurePenalInterestOnTypeOptions",
-            when: v => v.Is("preClosurePenalApplicable"), readKey: "preClosurePenalInterestOnType");
+            FieldKind.Choice, Required: true, Options: "preClosurePenalInterestOnTypeOptions",
+            When: v => v.Is("preClosurePenalApplicable"), Read: "preClosurePenalInterestOnType");
         yield return new("Settings", "withHoldTax", "Withhold Tax", FieldKind.Bool);
         // The tax group is required only while withholding is on. The loaded product supplies it
         // under "taxGroup" rather than "taxGroupId".
         yield return new("Settings", "taxGroupId", "Tax Group", FieldKind.Choice,
-            required: true, optionsKey: "taxGroupOptions",
-            when: v => v.Is("withHoldTax"), readKey: "taxGroup");
+            Required: true, Options: "taxGroupOptions",
+            When: v => v.Is("withHoldTax"), Read: "taxGroup");
 
         // ---- input_charges
         yield return new("Charges", "charges", "Charges", FieldKind.Charges);
 
         // ---- input_accounting
         yield return new("Accounting", "accountingRule", "Accounting", FieldKind.Choice,
-            required: true, optionsKey: "accountingRuleOptions", defaultValue: 1L);
+            Required: true, Options: "accountingRuleOptions", Default: 1L);
         // The mappings reuse the savings form's rules: cash or accrual shows most accounts, and
         // accrual alone adds the receivable and payable accounts.
         yield return Account("savingsReferenceAccountId", "Savings Reference", "asset",
@@ -133,21 +131,23 @@ public static class DepositProductForms
     /// </summary>
     public static readonly FormSpec FixedDeposit = new(
         Title: "Fixed Deposit Product",
-        CreateHeader: "Fixed Deposit Product",
-        Resource: "fixeddepositproducts",
+        Entity: "Fixed Deposit Product",
+        Endpoint: "fixeddepositproducts",
         Fields: Fields(recurring: false).ToList(),
         Catalog: ProductCatalog.FixedDepositProducts,
         CreatePermission: "CREATE_FIXEDDEPOSITPRODUCT",
-        UpdatePermission: "UPDATE_FIXEDDEPOSITPRODUCT");
+        UpdatePermission: "UPDATE_FIXEDDEPOSITPRODUCT",
+        Locale: true);
 
     public static readonly FormSpec RecurringDeposit = new(
         Title: "Recurring Deposit Product",
-        CreateHeader: "Recurring Deposit Product",
-        Resource: "recurringdepositproducts",
+        Entity: "Recurring Deposit Product",
+        Endpoint: "recurringdepositproducts",
         Fields: Fields(recurring: true).ToList(),
         Catalog: ProductCatalog.RecurringDepositProducts,
         CreatePermission: "CREATE_RECURRINGDEPOSITPRODUCT",
-        UpdatePermission: "UPDATE_RECURRINGDEPOSITPRODUCT");
+        UpdatePermission: "UPDATE_RECURRINGDEPOSITPRODUCT",
+        Locale: true);
 }
 
 // The details and currency fields shared by the deposit products.
@@ -160,14 +160,14 @@ internal static class CommonSteps
     public static IEnumerable<FieldSpec> DetailsAndCurrency() =>
         new[]
         {
-            new FieldSpec("Details", "name", "Product Name", FieldKind.Text, required: true),
-            new("Details", "shortName", "Short Name", FieldKind.Text, required: true, maxLength: 4),
+            new FieldSpec("Details", "name", "Product Name", FieldKind.Text, Required: true),
+            new("Details", "shortName", "Short Name", FieldKind.Text, Required: true, MaxLength: 4),
             new("Details", "description", "Description", FieldKind.Text),
             new("Currency", "currencyCode", "Currency", FieldKind.Text,
-                required: true, defaultValue: "UGX"),
+                Required: true, Default: "UGX"),
             new("Currency", "digitsAfterDecimal", "Decimal Places", FieldKind.Integer,
-                required: true, defaultValue: 0L, readKey: "currency.decimalPlaces"),
+                Required: true, Default: 0L, Read: "currency.decimalPlaces"),
             new("Currency", "inMultiplesOf", "Currency In Multiples Of", FieldKind.Integer,
-                defaultValue: 1L, readKey: "currency.inMultiplesOf"),
+                Default: 1L, Read: "currency.inMultiplesOf"),
         };
 }

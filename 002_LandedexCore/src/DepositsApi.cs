@@ -47,9 +47,9 @@ public static class DepositsApi
             new SearchColumn(amountLabel, amountColumn, ColumnKind.Money),
             new SearchColumn("Maturity Date", "maturity_date", ColumnKind.Date),
         },
-        MenuTag: "savings_account_id",
-        Noun: k.Noun + " Accounts",
-        Path: k.IsRecurring ? "recurring" : "fixed");
+        RowId: "savings_account_id",
+        ExportName: k.Noun + " Accounts",
+        Open: k.IsRecurring ? "recurring" : "fixed");
 
     public static readonly SearchSpec FixedAccounts = Accounts(DepositKind.Fixed, "deposit_amount", "Deposit Amount");
     public static readonly SearchSpec RecurringAccounts = Accounts(DepositKind.Recurring, "installment_amount", "Installment");
@@ -58,8 +58,8 @@ public static class DepositsApi
         k.Noun + " Transactions", k.Noun + " Transactions Search",
         new[]
         {
-            new SearchFilter("From Date", "R_startDate", FilterKind.Date, "", DefaultOffset: 30),
-            new SearchFilter("To Date", "R_endDate", FilterKind.Date, "", DefaultOffset: 0),
+            new SearchFilter("From Date", "R_startDate", FilterKind.Date, "", DaysAgo: 30),
+            new SearchFilter("To Date", "R_endDate", FilterKind.Date, "", DaysAgo: 0),
             new SearchFilter("Office", "R_officeId", FilterKind.Office, "-1"),
             new SearchFilter("Transaction Type", "R_transactionType", FilterKind.Choice, "-1", new[]
             {
@@ -84,9 +84,9 @@ public static class DepositsApi
             new SearchColumn("Balance", "running_balance", ColumnKind.Money),
             new SearchColumn("Performed By", "performed_by", ColumnKind.Text, 1),
         },
-        MenuTag: "savings_account_id",
-        Noun: k.Noun + " Transactions",
-        Path: k.IsRecurring ? "recurring" : "fixed");
+        RowId: "savings_account_id",
+        ExportName: k.Noun + " Transactions",
+        Open: k.IsRecurring ? "recurring" : "fixed");
 
     public static readonly SearchSpec FixedTransactions = Transactions(DepositKind.Fixed);
     public static readonly SearchSpec RecurringTransactions = Transactions(DepositKind.Recurring);
@@ -162,15 +162,15 @@ public static class DepositsApi
         return new DepositAccount(
             Id: id,
             AccountNo: S(a, "accountNo"),
-            ProductName: S(a, "depositProductName"),
+            Product: S(a, "depositProductName"),
             ClientId: a.TryGetProperty("clientId", out var cId) ? cId.GetInt64() : 0,
-            ClientName: S(a, "clientName"),
+            Client: S(a, "clientName"),
             Status: S(status, "value"),
             StatusCode: status.ValueKind == JsonValueKind.Object && status.TryGetProperty("id", out var sc) ? sc.GetInt32() : 0,
-            Rows: rows,
+            Facts: rows,
             Transactions: txns,
             ClosureOptions: Refs(a, "onAccountClosureOptions"),
-            Accounts: Refs(a, "savingsAccounts"))
+            SavingsAccounts: Refs(a, "savingsAccounts"))
         {
             Chart = ChartSlabs(a),
             DepositAmount = a.TryGetProperty("depositAmount", out var da) && da.ValueKind == JsonValueKind.Number
@@ -215,7 +215,7 @@ public static class DepositsApi
                     ("Description", S(s, "description")),
                 }.Where(x => !string.IsNullOrEmpty(x.Item2)).Select(x => KeyValuePair.Create(x.Item1, x.Item2!)).ToList();
 
-                return new RecordCard(Title: title, Badges: [], Rows: rows,
+                return new RecordCard(Title: title, Badges: [], Fields: rows,
                     Id: s.TryGetProperty("id", out var sid) && sid.ValueKind == JsonValueKind.Number ? sid.GetInt64() : i);
             })
             .ToList();
@@ -237,7 +237,7 @@ public static class DepositsApi
             ? listed.EnumerateArray().Select(i => new RecordCard(
                     Title: S(i, "name"),
                     Badges: i.TryGetProperty("status", out var st) ? new[] { S(st, "value") } : [],
-                    Rows: new (string, string?)[]
+                    Fields: new (string, string?)[]
                     {
                         ("To Account", i.TryGetProperty("toAccount", out var to) ? S(to, "accountNo") : null),
                         ("Amount (UGX)", i.TryGetProperty("amount", out var am) && am.ValueKind == JsonValueKind.Number

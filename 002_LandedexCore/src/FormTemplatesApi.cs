@@ -64,14 +64,14 @@ public static partial class FormTemplatesApi
 	{
 		if (SignedTarget(record) is not var (prefix, _))
 			throw new InvalidOperationException("A signed copy needs a customer or an account.");
-		// Posts to the existing document id with bare set, reusing the same name and description
+		// Puts over the existing document id, reusing the same name and description
 		// as a new attachment so the type lookup still matches.
 		return api.UploadAsync($"{prefix}/documents/{documentId}", new MultipartFormDataContent
 		{
 			{ new StringContent(SignedName(form)), "name" },
 			{ new StringContent($"Signed copy of the {form.Name} ({form.FormType})"), "description" },
 			{ new ByteArrayContent(file), "file", fileName },
-		}, bare: true);
+		}, replace: true);
 	}
 
 	/// <summary>

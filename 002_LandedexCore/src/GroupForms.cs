@@ -11,7 +11,7 @@ public static class GroupForms
     [
         new FieldSpec(noun, "name", "Name", FieldKind.Text, true),
         new FieldSpec(noun, "externalId", "External Id", FieldKind.Text),
-        new FieldSpec(noun, "staffId", "Staff", FieldKind.Choice, false, Source: "staffOptions"),
+        new FieldSpec(noun, "staffId", "Staff", FieldKind.Choice, false, Options: "staffOptions"),
     ], catalog, "", "UPDATE_" + noun.ToUpperInvariant(), "");
 
     /// <summary>

@@ -86,6 +86,7 @@ public enum MobileMoneyOutcome
     StillProcessing
 }
 
+/// <summary>How one column of a report table is read.</summary>
 public enum ReportColumnKind
 {
     Text,
@@ -95,15 +96,6 @@ public enum ReportColumnKind
 }
 
 public enum SavingsStage
-{
-    Pending,
-    Approved,
-    Active,
-    Closed,
-    Other
-}
-
-public enum ShareStage
 {
     Pending,
     Approved,

@@ -1,7 +1,6 @@
 namespace Landedex.Core;
 
 using System.Text.Json;
-using Landedex.Core.Models;
 
 /// <summary>Read-only loan queries backed directly by the Fineract client endpoints no other
 /// view triggers — guarantors, collateral, delinquency history, tranches/term variations, and

@@ -11,37 +11,37 @@ namespace Landedex.Core;
 public static class LoanProductForm
 {
     /// <summary>
-    /// Each field names its section, its key, its label and how it is edited. SavedInWhen gives the
+    /// Each field names its section, its key, its label and how it is edited. Read gives the
     /// path in the loaded product where the stored value is read back, when that differs from the
     /// key. For example, digitsAfterDecimal is read from currency.decimalPlaces. Fields with a When
     /// show, and are only required, while the condition holds. maxTrancheCount, for instance,
     /// applies only when multiDisburseLoan is on. crbValidDays applies only when crbCheck is
-    /// "REQUIRED". The CRB choice stores the code string from each CrbRule.Choices entry through
-    /// ChoiceValues, not the option index. Its options are numbered by position, so reordering
-    /// Choices changes the ids but keeps the saved codes intact. The account fields read their
-    /// stored ids from accountingMappings under the key without its trailing "Id". For example,
-    /// writeOffAccountId is read from accountingMappings.writeOffAccount.
+    /// "REQUIRED". The CRB check is a Code field: it stores the code string from each
+    /// CrbRule.Choices entry through FixedCodes, not the option index. Its options are numbered by
+    /// position, so reordering Choices changes the ids but keeps the saved codes intact. The
+    /// account fields read their stored ids from accountingMappings under the key without its
+    /// trailing "Id". For example, writeOffAccountId is read from accountingMappings.writeOffAccount.
     /// </summary>
     public static readonly FormSpec Spec = new(
         Title: "Loan Product",
-        CreateHeading: "Loan Product",
-        BasePath: "loanproducts",
+        Entity: "Loan Product",
+        Endpoint: "loanproducts",
         Fields: [
             // Details
             new("Details", "name", "Product Name", FieldKind.Text, Required: true),
             new("Details", "shortName", "Short Name", FieldKind.Text, Required: true, MaxLength: 4),
             new("Details", "description", "Description", FieldKind.Text),
-            new("Details", "fundId", "Fund", FieldKind.Choice, OptionsKey: "fundOptions"),
+            new("Details", "fundId", "Fund", FieldKind.Choice, Options: "fundOptions"),
             new("Details", "includeInBorrowerCycle", "Include In Customer Loan Counter", FieldKind.Bool),
             // Currency
             new("Currency", "currencyCode", "Currency", FieldKind.Text, Required: true,
-                DefaultValue: "UGX"),
+                Default: "UGX"),
             new("Currency", "digitsAfterDecimal", "Decimal Places", FieldKind.Integer, Required: true,
-                SavedInWhen: "currency.decimalPlaces", DefaultValue: 0L),
+                Read: "currency.decimalPlaces", Default: 0L),
             new("Currency", "inMultiplesOf", "Currency In Multiples Of", FieldKind.Integer,
-                SavedInWhen: "currency.inMultiplesOf", DefaultValue: 1L),
+                Read: "currency.inMultiplesOf", Default: 1L),
             new("Currency", "installmentAmountInMultiplesOf", "Installment In Multiples Of",
-                FieldKind.Integer, SavedInWhen: "installmentAmountInMultiplesOf"),
+                FieldKind.Integer, Read: "installmentAmountInMultiplesOf"),
             // Terms
             new("Terms", "minPrincipal", "Minimum Principal", FieldKind.Money),
             new("Terms", "principal", "Default Principal", FieldKind.Money, Required: true),
@@ -53,34 +53,34 @@ public static class LoanProductForm
             new("Terms", "interestRatePerPeriod", "Default Nominal Interest Rate (%)", FieldKind.Decimal, Required: true),
             new("Terms", "maxInterestRatePerPeriod", "Maximum Nominal Interest Rate (%)", FieldKind.Decimal),
             new("Terms", "interestRateFrequencyType", "Interest Rate Per", FieldKind.Choice, Required: true,
-                OptionsKey: "interestRateFrequencyTypeOptions"),
+                Options: "interestRateFrequencyTypeOptions"),
             new("Terms", "repaymentEvery", "Repay Every", FieldKind.Integer, Required: true),
             new("Terms", "repaymentFrequencyType", "Repayment Frequency", FieldKind.Choice, Required: true,
-                OptionsKey: "repaymentFrequencyTypeOptions"),
+                Options: "repaymentFrequencyTypeOptions"),
             new("Terms", "minimumDaysBetweenDisbursalAndFirstRepayment",
                 "Minimum Days Between Disbursal And First Repayment", FieldKind.Integer),
             // Settings
             new("Settings", "amortizationType", "Amortization", FieldKind.Choice, Required: true,
-                OptionsKey: "amortizationTypeOptions"),
+                Options: "amortizationTypeOptions"),
             new("Settings", "interestType", "Interest Method", FieldKind.Choice, Required: true,
-                OptionsKey: "interestTypeOptions"),
+                Options: "interestTypeOptions"),
             new("Settings", "interestCalculationPeriodType", "Interest Calculation Period",
-                FieldKind.Choice, Required: true, OptionsKey: "interestCalculationPeriodTypeOptions"),
+                FieldKind.Choice, Required: true, Options: "interestCalculationPeriodTypeOptions"),
             new("Settings", "transactionProcessingStrategyCode", "Repayment Strategy", FieldKind.Code,
-                Required: true, OptionsKey: "transactionProcessingStrategyOptions"),
+                Required: true, Options: "transactionProcessingStrategyOptions"),
             new("Settings", "loanScheduleType", "Loan Schedule Type", FieldKind.Code, Required: true,
-                OptionsKey: "loanScheduleTypeOptions"),
+                Options: "loanScheduleTypeOptions"),
             new("Settings", "daysInYearType", "Days In Year", FieldKind.Choice, Required: true,
-                OptionsKey: "daysInYearTypeOptions"),
+                Options: "daysInYearTypeOptions"),
             new("Settings", "daysInMonthType", "Days In Month", FieldKind.Choice, Required: true,
-                OptionsKey: "daysInMonthTypeOptions"),
+                Options: "daysInMonthTypeOptions"),
             new("Settings", "graceOnPrincipalPayment", "Grace On Principal Payment", FieldKind.Integer),
             new("Settings", "graceOnInterestPayment", "Grace On Interest Payment", FieldKind.Integer),
             new("Settings", "graceOnArrearsAgeing", "Grace On Arrears Ageing (Days)", FieldKind.Integer),
             new("Settings", "inArrearsTolerance", "Arrears Tolerance", FieldKind.Money),
             new("Settings", "overdueDaysForNPA", "Days In Arrears Before Non-Performing", FieldKind.Integer),
             new("Settings", "delinquencyBucketId", "Delinquency Bucket", FieldKind.Choice,
-                OptionsKey: "delinquencyBucketOptions", SavedInWhen: "delinquencyBucket"),
+                Options: "delinquencyBucketOptions", Read: "delinquencyBucket"),
             new("Settings", "accountMovesOutOfNPAOnlyOnArrearsCompletion",
                 "Leave Non-Performing Only When Arrears Are Cleared", FieldKind.Bool),
             new("Settings", "canDefineInstallmentAmount", "Allow Fixing Of The Installment Amount", FieldKind.Bool),
@@ -94,18 +94,18 @@ public static class LoanProductForm
                 When: v => v.Is("multiDisburseLoan")),
             // The CRB rule is the product's own condition, not borrower data, so it is part of
             // the product definition and saved through a companion.
-            new("Settings", "crbCheck", "CRB Check", FieldKind.Choice, Required: true,
-                DefaultValue: "OPTIONAL",
-                Options: CrbRule.Choices.Select((c, i) => new Option(i, c.Item2)).ToList(),
-                ChoiceValues: CrbRule.Choices.Select(c => c.Item1).ToList()),
+            new("Settings", "crbCheck", "CRB Check", FieldKind.Code, Required: true,
+                Default: "OPTIONAL",
+                Fixed: CrbRule.Choices.Select((c, i) => new Option(i, c.Item2)).ToList(),
+                FixedCodes: CrbRule.Choices.Select(c => c.Item1).ToList()),
             new("Settings", "crbValidDays", "CRB Check Valid For (Days)", FieldKind.Integer, Required: true,
-                DefaultValue: 30L,
+                Default: 30L,
                 When: v => v.GetValueOrDefault("crbCheck") as string == "REQUIRED"),
             // Fees and penalties applied to this product
             new("Charges", "charges", "Charges", FieldKind.Charges),
             // Accounting
             new("Accounting", "accountingRule", "Accounting", FieldKind.Choice, Required: true,
-                OptionsKey: "accountingRuleOptions", DefaultValue: 1L),
+                Options: "accountingRuleOptions", Default: 1L),
             Account("fundSourceAccountId", "Fund Source", "asset"),
             Account("loanPortfolioAccountId", "Loan Portfolio", "asset"),
             Account("receivableInterestAccountId", "Interest Receivable", "asset",
@@ -129,16 +129,15 @@ public static class LoanProductForm
             Account("chargeOffFraudExpenseAccountId", "Charge-off Fraud Expense", "expense"),
             Account("overpaymentLiabilityAccountId", "Overpayment Liability", "liability"),
         ],
-        CatalogSection: ProductCatalog.LoanProducts,
+        Catalog: ProductCatalog.LoanProducts,
         CreatePermission: "CREATE_LOANPRODUCT",
         UpdatePermission: "UPDATE_LOANPRODUCT",
-        FixedFields: true,
-        MigrateUpdate: false,
+        Locale: true,
         // The product's own CRB policy travels with the product: it is the rule a loan's
         // qualification applies, so the screen is where that rule is set.
         Companion: new FormCompanion(
-            Saves: ["crbCheck", "crbValidDays"],
-            LoadAsync: async (api, id, v) =>
+            Keys: ["crbCheck", "crbValidDays"],
+            Read: async (api, id, v) =>
             {
                 // The CRB rule comes from its own source rather than the product record, so the
                 // loader overwrites both CRB values after the product is read. The day count is
@@ -147,15 +146,15 @@ public static class LoanProductForm
                 v["crbCheck"] = rule.CrbCheck;
                 v["crbValidDays"] = (long)rule.CrbValidDays;
             },
-            SaveAsync: (api, id, v) =>
+            Save: (api, id, v) =>
             {
                 // A missing or non-string check value is saved as "OPTIONAL", the same as the
                 // field's default, so the companion never sends a null check.
                 var check = v.GetValueOrDefault("crbCheck") as string ?? "OPTIONAL";
-                // Days outside 1..365, or a value that is not a long, fall back to 30, so the rule
-                // saved always has a valid window. For example, 400 or 0 is saved as 30, while 90
-                // is kept as 90.
-                var days = v.GetValueOrDefault("crbValidDays") is long n && n is > 0 and <= 365
+                // Days outside 1..365, or a value that is not a whole number (a long as read, or the
+                // whole decimal the desktop's number box gives), fall back to 30, so the rule saved
+                // always has a valid window. For example, 400 or 0 is saved as 30, while 90 is kept.
+                var days = v.Id("crbValidDays") is { } n && n is > 0 and <= 365
                     ? (int)n : 30;
                 return LoanQualifications.SaveProductCrbRuleAsync(api, id, new CrbRule(check, days));
             }));
@@ -166,9 +165,9 @@ public static class LoanProductForm
     /// </summary>
     private static FieldSpec Account(string key, string label, string type,
         Func<FormValues, bool>? when = null) =>
-        new("Accounting", key, label, FieldKind.Account, Required: true, OptionsKey: type,
+        new("Accounting", key, label, FieldKind.Account, Required: true, Options: type,
             When: when ?? CashOrAccrual,
-            SavedInWhen: "accountingMappings." + key[..^2]); // fundSourceAccountId ⇒ fundSourceAccount
+            Read: "accountingMappings." + key[..^2]); // fundSourceAccountId ⇒ fundSourceAccount
 
     /// <summary>
     /// Accounting rules 2, 3 and 4 need the base ledger mappings. Rule 1, the default here, needs

@@ -2,28 +2,6 @@ using System.Text.Json;
 
 namespace Landedex.Core;
 
-/// <summary>One row of the Loan Accounts Search report.</summary>
-public sealed record LoanRow(long Id, string AccountNo, string Client, string Office,
-    string Product, string Status, string Outstanding, string Submitted);
-
-/// <summary>Every filter the search report takes. 0/blank means "not filtered".</summary>
-public sealed record LoanFilters(
-    string FromDate,   // yyyy-MM-dd
-    string ToDate,
-    long OfficeId,
-    string Status,     // "" = all
-    string ClientName,
-    string AccountNo,
-    long MinBalance,
-    long MaxBalance)
-{
-    /// <summary>
-    /// The fixed date range is wide enough to cover every loan, and the zeros and blanks leave the
-    /// other filters off.
-    /// </summary>
-    public static LoanFilters Open() => new("1970-01-01", "2030-12-31", 0, "", "", "", 0, 0);
-}
-
 /// <summary>
 /// Loans, for a Ugandan microfinance institution. A loan is applied for, approved (or
 /// rejected or withdrawn), disbursed, repaid in instalments, and can come off the books

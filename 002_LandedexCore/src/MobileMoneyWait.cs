@@ -24,8 +24,8 @@ public static class MobileMoneyWait
         "COMPLETED" => MobileMoneyOutcome.Completed,
         "FAILED" => MobileMoneyOutcome.Failed,
         "NEEDS_ATTENTION" => MobileMoneyOutcome.NeedsAttention,
-        _ when elapsed >= Limit => MobileMoneyOutcome.StillRunning,
-        _ => MobileMoneyOutcome.Keep,
+        _ when elapsed >= Limit => MobileMoneyOutcome.StillProcessing,
+        _ => MobileMoneyOutcome.Waiting,
     };
 
     /// <summary>A payout to a recipient who has not proved the SIM is theirs is sent only on a second,

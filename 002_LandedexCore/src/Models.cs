@@ -2,11 +2,6 @@ using System.Collections.Generic;
 
 namespace Landedex.Core;
 
-public enum LoanStage
-{
-    New, Approved, Disbursed, InRepayment, Completed, WrittenOff, Cancelled
-}
-
 /// <summary>
 /// Amounts are carried as strings, so any arithmetic or comparison needs parsing first; Status is a
 /// separate string from Stage and nothing here ties them together.

@@ -26,10 +26,10 @@ public static class MoreForms
             new FieldSpec("Collateral", "unitType", "Unit Type", FieldKind.Text, true),
             new FieldSpec("Collateral", "basePrice", "Base Price", FieldKind.Money, true),
             new FieldSpec("Collateral", "pctToBase", "Percentage To Base (%)", FieldKind.Decimal, true),
-            new FieldSpec("Collateral", "currency", "Currency", FieldKind.Code, true, Template: "options", Default: "UGX"),
+            new FieldSpec("Collateral", "currency", "Currency", FieldKind.Code, true, Options: "options", Default: "UGX"),
         },
         ProductCatalog.Collaterals, "CREATE_COLLATERAL_PRODUCT", "UPDATE_COLLATERAL_PRODUCT", Template: "collateral-management/template",
-        LocaleDate: true);
+        Locale: true);
 
     /// <summary>A delinquency range (age band).</summary>
     public static readonly FormSpec DelinquencyRange = new("Delinquency Range", "Delinquency Range",
@@ -41,7 +41,7 @@ public static class MoreForms
             new FieldSpec("Range", "maximumAgeDays", "Days Till", FieldKind.Integer),
         },
         ProductCatalog.DelinquencyRanges, "CREATE_DELINQUENCY_RANGE", "UPDATE_DELINQUENCY_RANGE",
-        LocaleDate: true);
+        Locale: true);
 
     /// <summary>A delinquency bucket grouping ranges.</summary>
     public static readonly FormSpec DelinquencyBucket = new("Delinquency Bucket", "Delinquency Bucket",
@@ -50,7 +50,7 @@ public static class MoreForms
         {
             new FieldSpec("Bucket", "name", "Name", FieldKind.Text, true),
             new FieldSpec("Bucket", "ranges", "Delinquency Ranges", FieldKind.Ids, true,
-                Template: "@delinquency/ranges", MultiAdd: "ranges"),
+                Options: "@delinquency/ranges"),
         },
         ProductCatalog.DelinquencyBuckets, "CREATE_DELINQUENCY_BUCKET", "UPDATE_DELINQUENCY_BUCKET");
 
@@ -64,7 +64,7 @@ public static class MoreForms
             new CatalogColumn("Rescheduled To", "repaymentsRescheduledTo", CellKind.Date),
             new CatalogColumn("Status", "status.value"),
         },
-        Table: "holidays/{id}", Empty: "No holidays yet.");
+        Detail: "holidays/{id}", Empty: "No holidays yet.");
 
     /// <summary>A holiday. Repayments rescheduled to is shown only when scheduling moves them.</summary>
     public static readonly FormSpec Holiday = new("Holiday", "Holiday", "holidays",
@@ -74,15 +74,15 @@ public static class MoreForms
             new FieldSpec("Holiday", "fromDate", "From Date", FieldKind.Date, true),
             new FieldSpec("Holiday", "toDate", "To Date", FieldKind.Date, true),
             new FieldSpec("Holiday", "reschedulingType", "Repayment Scheduling", FieldKind.Choice, true,
-                Template: "options", MultiAdd: "reschedulingType"),
+                Options: "options"),
             new FieldSpec("Holiday", "repaymentsRescheduledTo", "Repayments Rescheduled To", FieldKind.Date, true,
-                Visible: v => v.Id("reschedulingType") == 2),
+                When: v => v.Id("reschedulingType") == 2),
             new FieldSpec("Holiday", "description", "Description", FieldKind.Text),
-            new FieldSpec("Holiday", "offices", "Offices", FieldKind.Ids, true, Template: "@offices", MultiAdd: "officeIds"),
+            new FieldSpec("Holiday", "offices", "Offices", FieldKind.Ids, true, Options: "@offices"),
         },
         Holidays, "CREATE_HOLIDAY", "UPDATE_HOLIDAY",
-        Template: "holidays/template", LocaleDate: true,
-        Pre: (body, _) =>
+        Template: "holidays/template", Locale: true,
+        Shape: (body, _) =>
         {
             // Only an office list held as long[] is reshaped. Each id becomes an object, so [1, 5]
             // is sent as [{officeId:1},{officeId:5}]. A value of any other type is sent unchanged.
@@ -129,12 +129,12 @@ public static class MoreForms
     /// </summary>
     static MoreForms()
     {
-        // The seven weekday Bool fields are built first, keyed by their two-letter codes. Load and
-        // Pre rely on these same keys.
+        // The seven weekday Bool fields are built first, keyed by their two-letter codes. OnRead
+        // and Shape rely on these same keys.
         var fields = new List<FieldSpec>();
         fields.AddRange(Days.Select((d, i) => new FieldSpec("Working Days", d, DayNames[i], FieldKind.Bool)));
         fields.Add(new FieldSpec("Repayments", "repaymentRescheduleType", "Payment Due On Non-Working Days",
-            FieldKind.Choice, true, Template: "repaymentRescheduleOptions"));
+            FieldKind.Choice, true, Options: "repaymentRescheduleOptions"));
         fields.Add(new FieldSpec("Repayments", "extendTermForDailyRepayments",
             "Extend The Term For Loans With Daily Repayments", FieldKind.Bool));
         fields.Add(new FieldSpec("Repayments", "extendTermForRepaymentsOnHolidays",
@@ -144,8 +144,8 @@ public static class MoreForms
         WorkingDays = new FormSpec("Working Days", "Working Days", "workingdays", fields,
             new CatalogSpec("Working Days", "workingdays", Array.Empty<CatalogColumn>(), Empty: "None yet."),
             "", "UPDATE_WORKINGDAYS",
-            Template: "workingdays/template", LocaleDate: true, Standing: true,
-            Load: (v, record) =>
+            Template: "workingdays/template", Locale: true, Single: true,
+            OnRead: (v, record) =>
             {
                 // Toggle each weekday on from the recurrence string, BYDAY part ('FREQ=WEEKLY;
                 // INTERVAL=1;BYDAY=MO,TU').
@@ -160,7 +160,7 @@ public static class MoreForms
                 // and case-sensitive, so "mo" would not turn Monday on.
                 foreach (var d in Days) v[d] = byDays.Contains(d);
             },
-            Pre: (body, v) =>
+            Shape: (body, v) =>
             {
                 // The weekday toggles are form-only keys named by their codes ("MO" and so on).
                 // They are removed so that only the recurrence string carries the days to the
@@ -177,11 +177,11 @@ public static class MoreForms
         // There is a single standing record with no create permission. The chosen policy is sent
         // as validationPolicyId.
         PasswordPreferences = new FormSpec("Password Preferences", "Password Preferences", "passwordpreferences",
-            new[] { new FieldSpec("Password Policy", "validationPolicyId", "Password Policy", FieldKind.Choice, true, Template: "options") },
+            new[] { new FieldSpec("Password Policy", "validationPolicyId", "Password Policy", FieldKind.Choice, true, Options: "options") },
             new CatalogSpec("Password Preferences", "passwordpreferences", Array.Empty<CatalogColumn>(), Empty: "None yet."),
             "", "UPDATE_PASSWORD_PREFERENCES",
-            Template: "passwordpreferences/template", Standing: true,
-            Load: (v, record) => { if (record.TryGetProperty("id", out var idEl) && idEl.ValueKind == System.Text.Json.JsonValueKind.Number) v["validationPolicyId"] = idEl.GetInt64(); });
+            Template: "passwordpreferences/template", Single: true,
+            OnRead: (v, record) => { if (record.TryGetProperty("id", out var idEl) && idEl.ValueKind == System.Text.Json.JsonValueKind.Number) v["validationPolicyId"] = idEl.GetInt64(); });
 
         // Status codes 300 and 400 are the values sent for Active and Inactive, with 300 as the
         // default. The default is given as a long (300L), unlike the int used in the Option
@@ -189,22 +189,22 @@ public static class MoreForms
         Teller = new FormSpec("Teller", "Teller", "tellers",
             new[]
             {
-                new FieldSpec("Teller", "officeId", "Office", FieldKind.Choice, true, Template: "@offices"),
+                new FieldSpec("Teller", "officeId", "Office", FieldKind.Choice, true, Options: "@offices"),
                 new FieldSpec("Teller", "name", "Teller Name", FieldKind.Text, true),
                 new FieldSpec("Teller", "description", "Description", FieldKind.Text),
                 new FieldSpec("Teller", "startDate", "Start Date", FieldKind.Date, true),
                 new FieldSpec("Teller", "endDate", "End Date", FieldKind.Date),
                 new FieldSpec("Teller", "status", "Status", FieldKind.Choice, true,
-                    Choices: new[] { new Option(300, "Active"), new Option(400, "Inactive") }, Default: 300L),
+                    Fixed: new[] { new Option(300, "Active"), new Option(400, "Inactive") }, Default: 300L),
             },
-            OrganizationForms.Tellers, "CREATE_TELLER", "UPDATE_TELLER", LocaleDate: true);
+            OrganizationForms.Tellers, "CREATE_TELLER", "UPDATE_TELLER", Locale: true);
 
         AccountNumberPreference = new FormSpec("Account Number Preference", "Account Number Preference",
             "accountnumberformats",
             new[]
             {
-                new FieldSpec("Preference", "accountType", "Account Type", FieldKind.Choice, true, Template: "accountTypeOptions"),
-                new FieldSpec("Preference", "prefixType", "Prefix Type", FieldKind.Choice, true, Template: "prefixTypeOptions.*"),
+                new FieldSpec("Preference", "accountType", "Account Type", FieldKind.Choice, true, Options: "accountTypeOptions"),
+                new FieldSpec("Preference", "prefixType", "Prefix Type", FieldKind.Choice, true, Options: "prefixTypeOptions.*"),
             },
             SystemForms.AccountNumberPreferences, "CREATE_ACCOUNTNUMBERFORMAT", "UPDATE_ACCOUNTNUMBERFORMAT",
             Template: "accountnumberformats/template");
@@ -219,10 +219,11 @@ public static class MoreForms
                 new CatalogColumn("Email", "email", CellKind.Text, 1.6),
                 new CatalogColumn("Active", "isActive", CellKind.YesNo),
             },
-            Table: "adhocquery/{id}", Empty: "No ad hoc queries yet.");
+            Detail: "adhocquery/{id}", Empty: "No ad hoc queries yet.");
 
-        // Template is passed as null, so this form loads no template. Choices for
-        // reportRunFrequency are still taken from the "reportRunFrequencies" key.
+        // Template is passed as null, so a new query loads the default adhocquery/template, which
+        // carries the "reportRunFrequencies" list the reportRunFrequency choices are taken from;
+        // an edit takes that list from the record, loaded with ?template=true.
         AdhocQuery = new FormSpec("Ad Hoc Query", "Ad Hoc Query", "adhocquery",
             new[]
             {
@@ -231,7 +232,7 @@ public static class MoreForms
                 new FieldSpec("Query", "tableName", "Table Name", FieldKind.Text, true),
                 new FieldSpec("Query", "tableFields", "Table Fields", FieldKind.Text, true),
                 new FieldSpec("Query", "email", "Email", FieldKind.Text),
-                new FieldSpec("Query", "reportRunFrequency", "Report Run Frequency", FieldKind.Choice, Template: "reportRunFrequencies"),
+                new FieldSpec("Query", "reportRunFrequency", "Report Run Frequency", FieldKind.Choice, Options: "reportRunFrequencies"),
                 new FieldSpec("Query", "reportRunEvery", "Run Every", FieldKind.Integer),
                 new FieldSpec("Query", "isActive", "Active", FieldKind.Bool, Default: true),
             },

@@ -60,7 +60,7 @@ public static class OrganizationForms
     [
         new CatalogColumn("Name", "criteriaName", CellKind.Text, 2),
         new CatalogColumn("Created By", "createdBy", CellKind.Text, 1.5),
-    ], "provisioningcriteria/{id}", "None yet.", idField: "criteriaId");
+    ], "provisioningcriteria/{id}", "None yet.", IdKey: "criteriaId");
 
     /// <summary>
     /// Type, trigger and status are nested objects in the payload; the dotted keys read their
@@ -92,10 +92,10 @@ public static class OrganizationForms
     public static readonly FormSpec Office = new("Office", "Office", "offices",
     [
         new FieldSpec("Office", "name", "Office Name", FieldKind.Text, true),
-        new FieldSpec("Office", "parentId", "Parent Office", FieldKind.Choice, false, Source: "allowedParents"),
+        new FieldSpec("Office", "parentId", "Parent Office", FieldKind.Choice, false, Options: "allowedParents"),
         new FieldSpec("Office", "openingDate", "Opening Date", FieldKind.Date, true),
         new FieldSpec("Office", "externalId", "External Id", FieldKind.Text),
-    ], Offices, "CREATE_OFFICE", "UPDATE_OFFICE", actionsEnabled: true);
+    ], Offices, "CREATE_OFFICE", "UPDATE_OFFICE", Locale: true);
 
     /// <summary>
     /// The "@" prefix on the office source marks a different lookup from the plain key used by the
@@ -103,15 +103,15 @@ public static class OrganizationForms
     /// </summary>
     public static readonly FormSpec Employee = new("Employee", "Employee", "staff",
     [
-        new FieldSpec("Employee", "officeId", "Office", FieldKind.Choice, true, Source: "@offices"),
+        new FieldSpec("Employee", "officeId", "Office", FieldKind.Choice, true, Options: "@offices"),
         new FieldSpec("Employee", "firstname", "First Name", FieldKind.Text, true),
         new FieldSpec("Employee", "lastname", "Last Name", FieldKind.Text, true),
         new FieldSpec("Employee", "mobileNo", "Mobile Number", FieldKind.Text),
         new FieldSpec("Employee", "externalId", "External Id", FieldKind.Text),
         new FieldSpec("Employee", "joiningDate", "Joining Date", FieldKind.Date, true),
         new FieldSpec("Employee", "isLoanOfficer", "Is Loan Officer", FieldKind.Bool),
-        new FieldSpec("Employee", "isActive", "Active", FieldKind.Bool, DefaultValue: true),
-    ], Employees, "CREATE_STAFF", "UPDATE_STAFF", "", actionsEnabled: true);
+        new FieldSpec("Employee", "isActive", "Active", FieldKind.Bool, Default: true),
+    ], Employees, "CREATE_STAFF", "UPDATE_STAFF", "", Locale: true);
 
     /// <summary>
     /// Position is required and numeric, matching the Number column used to show it in the Payment

@@ -63,11 +63,11 @@ public static class ReportSearch
             new("Date", "transaction_date", ColumnKind.Date, 0.9),
             new("Type", "transaction_type", ColumnKind.Text),
             new("Account No", "account_no", ColumnKind.Text, 1.2),
-            new("Customer", "client_name", ColumnKind.Text, 1.5, Last: true),
+            new("Customer", "client_name", ColumnKind.Text, 1.5, Bold: true),
             new("Amount", "amount", ColumnKind.Money),
             new("Narration", "narration", ColumnKind.Text, 2),
         ], "transaction_date", "Cashier Transactions")
-    { Fixed = new() { ["R_cashierId"] = cashierId.ToString(), ["R_currencyCode"] = currency } };
+    { Fixed = new Dictionary<string, string> { ["R_cashierId"] = cashierId.ToString(), ["R_currencyCode"] = currency } };
 
     /// <summary>A batch job's run history - each version that ran, when, and whether it succeeded.</summary>
     public static SearchSpec JobHistory(long jobId) => new(
@@ -85,7 +85,7 @@ public static class ReportSearch
             new("Run Type", "run_type", ColumnKind.Text),
             new("Error", "error", ColumnKind.Text, 2.5),
         ], "version", "Job Run History")
-    { Fixed = new() { ["R_jobId"] = jobId.ToString() } };
+    { Fixed = new Dictionary<string, string> { ["R_jobId"] = jobId.ToString() } };
 
     /// <summary>One cell, formatted by its kind.</summary>
     public static string Cell(Dictionary<string, JsonElement> row, SearchColumn c)
@@ -144,7 +144,7 @@ public static class ReportSearch
         ],
         [
             new("Group No", "group_no", ColumnKind.Text, 1.2),
-            new("Name", "name", ColumnKind.Text, 2, Last: true),
+            new("Name", "name", ColumnKind.Text, 2, Bold: true),
             new("External Id", "external_id", ColumnKind.Text),
             new("Status", "status", ColumnKind.Text, 0.8),
             new("Office", "office_name", ColumnKind.Text),
@@ -166,7 +166,7 @@ public static class ReportSearch
         ],
         [
             new("Account No", "account_no", ColumnKind.Text, 1.2),
-            new("Customer", "client_name", ColumnKind.Text, 1.6, Last: true),
+            new("Customer", "client_name", ColumnKind.Text, 1.6, Bold: true),
             new("Office", "office_name", ColumnKind.Text),
             new("Product", "product_name", ColumnKind.Text),
             new("Status", "status", ColumnKind.Text, 0.8),
@@ -188,7 +188,7 @@ public static class ReportSearch
         ],
         [
             new("Centre No", "centre_no", ColumnKind.Text, 1.2),
-            new("Name", "name", ColumnKind.Text, 2, Last: true),
+            new("Name", "name", ColumnKind.Text, 2, Bold: true),
             new("External Id", "external_id", ColumnKind.Text),
             new("Status", "status", ColumnKind.Text, 0.8),
             new("Office", "office_name", ColumnKind.Text),
@@ -212,7 +212,7 @@ public static class ReportSearch
             new("Date", "entry_date", ColumnKind.Date, 0.9),
             new("Office", "office_name", ColumnKind.Text),
             new("GL Code", "gl_code", ColumnKind.Text, 0.6),
-            new("Account", "gl_account_name", ColumnKind.Text, 1.6, Last: true),
+            new("Account", "gl_account_name", ColumnKind.Text, 1.6, Bold: true),
             new("Type", "account_type", ColumnKind.Text, 0.7),
             new("Debit", "debit", ColumnKind.Money),
             new("Credit", "credit", ColumnKind.Money),
@@ -240,7 +240,7 @@ public static class ReportSearch
             new("Date", "transaction_date", ColumnKind.Date, 0.9),
             new("Type", "transaction_type", ColumnKind.Text),
             new("Account No", "account_no", ColumnKind.Text, 1.2),
-            new("Customer", "client_name", ColumnKind.Text, 1.4, Last: true),
+            new("Customer", "client_name", ColumnKind.Text, 1.4, Bold: true),
             new("Office", "office_name", ColumnKind.Text),
             new("Amount", "amount", ColumnKind.Money),
             new("Balance", "running_balance", ColumnKind.Money),
@@ -261,7 +261,7 @@ public static class ReportSearch
             new("Date", "transaction_date", ColumnKind.Date, 0.9),
             new("Type", "transaction_type", ColumnKind.Text),
             new("Account No", "account_no", ColumnKind.Text, 1.2),
-            new("Customer", "client_name", ColumnKind.Text, 1.4, Last: true),
+            new("Customer", "client_name", ColumnKind.Text, 1.4, Bold: true),
             new("Office", "office_name", ColumnKind.Text),
             new("Amount", "amount", ColumnKind.Money),
             new("Loan Balance", "outstanding_balance", ColumnKind.Money),
@@ -280,7 +280,7 @@ public static class ReportSearch
             new("Date", "transaction_date", ColumnKind.Date, 0.9),
             new("Type", "transaction_type", ColumnKind.Text),
             new("Account No", "account_no", ColumnKind.Text, 1.2),
-            new("Customer", "client_name", ColumnKind.Text, 1.4, Last: true),
+            new("Customer", "client_name", ColumnKind.Text, 1.4, Bold: true),
             new("Office", "office_name", ColumnKind.Text),
             new("Shares", "total_shares", ColumnKind.Number, 0.7),
             new("Amount", "amount", ColumnKind.Money),

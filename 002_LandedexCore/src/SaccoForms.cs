@@ -7,8 +7,8 @@ public static class SaccoForms
 {
     /// <summary>The SACCO's policy settings.</summary>
     public static readonly FormSpec Policy = new(
-        Group: "SACCO Policy", "SACCO Policy", UpdateAction: "UPDATE_SACCOPOLICY",
-        Resource: "sacco/policy", PkKind: "", Surrogate: true, Editable: true,
+        Title: "SACCO Policy", "SACCO Policy", UpdatePermission: "UPDATE_SACCOPOLICY",
+        Endpoint: "sacco/policy", Single: true,
         Fields:
         [
             new FieldSpec("Membership", "minimumShares", "Minimum Shares To Join",
@@ -30,8 +30,8 @@ public static class SaccoForms
             new FieldSpec("Savings", "regularDepositAmount", "Regular Deposit (UGX)",
                           FieldKind.Money),
             new FieldSpec("Savings", "regularDepositFrequency", "Regular Deposit Frequency",
-                          FieldKind.Code, Choices: ["WEEKLY", "MONTHLY"],
-                          Options: [new Option(0, "Weekly"), new Option(1, "Monthly")]),
+                          FieldKind.Code, FixedCodes: ["WEEKLY", "MONTHLY"],
+                          Fixed: [new Option(0, "Weekly"), new Option(1, "Monthly")]),
             new FieldSpec("Savings", "compulsorySavingsLocked",
                           "Compulsory Savings Cannot Be Withdrawn", FieldKind.Bool),
             new FieldSpec("Savings", "withdrawalNoticeDays",
@@ -55,13 +55,13 @@ public static class SaccoForms
             new FieldSpec("Compliance", "crbInstitutionCode", "CRB Institution Code",
                           FieldKind.Text)
         ],
-        List: new CatalogSpec("SACCO Policy", "sacco/policy", [], Empty: "None yet."));
+        Catalog: new CatalogSpec("SACCO Policy", "sacco/policy", [], Empty: "None yet."));
 
     /// <summary>The mobile app's transfer rules.</summary>
     public static readonly FormSpec MobileApp = new(
-        Group: "Mobile App Settings", "Mobile App Transfer Rules",
-        UpdateAction: "UPDATE_MOBILEAPPSETTINGS",
-        Resource: "mobile-app/settings", PkKind: "", Surrogate: false, Editable: true,
+        Title: "Mobile App Settings", "Mobile App Transfer Rules",
+        UpdatePermission: "UPDATE_MOBILEAPPSETTINGS",
+        Endpoint: "mobile-app/settings", Single: true,
         Fields:
         [
             new FieldSpec("Transfers", "transfersEnabled",
@@ -69,8 +69,8 @@ public static class SaccoForms
                           Default: true),
             new FieldSpec("Transfers", "transferOtp", "Transfers That Need an SMS Code",
                           FieldKind.Code,
-                          Choices: ["ALWAYS", "ABOVE", "NEVER"],
-                          Options:
+                          FixedCodes: ["ALWAYS", "ABOVE", "NEVER"],
+                          Fixed:
                           [
                               new Option(0, "Every Transfer to Others and Cash-out"),
                               new Option(1, "Transfers Above an Amount"),
@@ -79,18 +79,18 @@ public static class SaccoForms
                           Required: true, Default: "ALWAYS"),
             new FieldSpec("Transfers", "transferOtpAbove", "SMS Code Above (UGX)",
                           FieldKind.Money, Required: true,
-                          ShownWhen: f => f.TryGetValue("transferOtp", out var v) &&
+                          When: f => f.TryGetValue("transferOtp", out var v) &&
                                           v is string s && s == "ABOVE"),
             new FieldSpec("Transfers", "dailyTransferLimit", "Daily Limit per Customer (UGX)",
                           FieldKind.Money, Required: true, Default: 1_000_000L)
         ],
-        List: new CatalogSpec("Mobile App Settings", "mobile-app/settings", [], Empty: "None yet."),
-        Body: (body, values) =>
+        Catalog: new CatalogSpec("Mobile App Settings", "mobile-app/settings", [], Empty: "None yet."),
+        Shape: (body, values) =>
         {
             // The threshold only means something when the SMS code rule is ABOVE, so any other
             // rule sends zero in its place rather than a stale amount left from an earlier choice.
             // A missing transferOtp counts as not ABOVE, so the amount is zeroed then too. The
-            // field is hidden in that case by its ShownWhen test, which checks the same key and
+            // field is hidden in that case by its When test, which checks the same key and
             // value, so the form and the body agree on when the amount applies. If this line went,
             // switching from ABOVE to ALWAYS or NEVER would still post the old amount, and
             // whatever reads the settings would see a threshold that no longer applies to the
@@ -115,20 +115,20 @@ public static class SaccoForms
             new CatalogColumn("Term From", "termFrom", CellKind.Date),
             new CatalogColumn("Term To", "termTo", CellKind.Date)
         ],
-        RowAction: "sacco/officials/{id}",
+        Detail: "sacco/officials/{id}",
         Empty: "No officials registered yet.");
 
     /// <summary>An official — a member or a member of staff, on one of the four bodies.</summary>
     public static readonly FormSpec Official = new(
-        Group: "SACCO Official", "SACCO Official",
-        Resource: "sacco/officials", PkKind: "", Surrogate: true, Editable: false,
+        Title: "SACCO Official", "SACCO Official",
+        Endpoint: "sacco/officials", Single: false,
         Fields:
         [
             new FieldSpec("Official", "clientId", "Member", FieldKind.Choice, true,
                           "@clients?limit=1000&status=ACTIVE"),
             new FieldSpec("Official", "body", "Body", FieldKind.Code,
-                          Choices: ["BOARD", "SUPERVISORY_COMMITTEE", "OTHER_COMMITTEE", "STAFF"],
-                          Options:
+                          FixedCodes: ["BOARD", "SUPERVISORY_COMMITTEE", "OTHER_COMMITTEE", "STAFF"],
+                          Fixed:
                           [
                               new Option(0, "Board"),
                               new Option(1, "Supervisory Committee"),
@@ -141,6 +141,6 @@ public static class SaccoForms
             new FieldSpec("Official", "termFrom", "Term From", FieldKind.Date, Required: true),
             new FieldSpec("Official", "termTo", "Term To", FieldKind.Date)
         ],
-        List: Officials,
-        CreateAction: "CREATE_SACCOOFFICIAL", UpdateAction: "UPDATE_SACCOOFFICIAL");
+        Catalog: Officials,
+        CreatePermission: "CREATE_SACCOOFFICIAL", UpdatePermission: "UPDATE_SACCOOFFICIAL");
 }

@@ -130,7 +130,7 @@ public static class SavingsApi
             Ugx(summary.ValueKind == JsonValueKind.Object && summary.TryGetProperty("accountBalance", out var bal) ? bal : null),
             Ugx(summary.ValueKind == JsonValueKind.Object && summary.TryGetProperty("availableBalance", out var avail) ? avail : null),
             rows,
-            a.TryGetProperty("status", out var stage) ? SavingsOps.StageOf(stage) : SavingsStage.Unknown);
+            a.TryGetProperty("status", out var stage) ? SavingsOps.StageOf(stage) : SavingsStage.Other);
     }
 
     // ------------------------------------------------------------------ post

@@ -1,7 +1,5 @@
 namespace Landedex.Core;
 
-using Landedex.Core.Net;
-
 /// <summary>
 /// Declares the savings product form: the fields, grouped into Details, Currency, Terms, Settings,
 /// Charges and Accounting steps, that build a product on the savingsproducts resource, guarded by
@@ -30,8 +28,8 @@ public static class SavingsProductForm
     /// </summary>
     private static FieldSpec Account(string key, string label, string type,
         string read, Func<FormValues, bool>? when = null) =>
-        new("Accounting", key, label, FieldKind.Account, required: true,
-            optionsKey: type, when: when ?? CashOrAccrual, readKey: "accountingMappings." + read);
+        new("Accounting", key, label, FieldKind.Account, Required: true,
+            Options: type, When: when ?? CashOrAccrual, Read: "accountingMappings." + read);
 
     /// <summary>
     /// The order of this array is the order the fields are shown. Conditional fields follow the
@@ -39,34 +37,34 @@ public static class SavingsProductForm
     /// </summary>
     public static readonly FormSpec Spec = new(
         Title: "Savings Product",
-        CreateHeader: "Savings Product",
-        Resource: "savingsproducts",
+        Entity: "Savings Product",
+        Endpoint: "savingsproducts",
         Fields: new[]
         {
             // ---- input_details
-            new FieldSpec("Details", "name", "Product Name", FieldKind.Text, required: true),
-            new("Details", "shortName", "Short Name", FieldKind.Text, required: true, maxLength: 4),
+            new FieldSpec("Details", "name", "Product Name", FieldKind.Text, Required: true),
+            new("Details", "shortName", "Short Name", FieldKind.Text, Required: true, MaxLength: 4),
             new("Details", "description", "Description", FieldKind.Text),
 
             // ---- input_currency
             new("Currency", "currencyCode", "Currency", FieldKind.Text,
-                required: true, defaultValue: "UGX"),
+                Required: true, Default: "UGX"),
             new("Currency", "digitsAfterDecimal", "Decimal Places", FieldKind.Integer,
-                required: true, defaultValue: 0L, readKey: "currency.decimalPlaces"),
+                Required: true, Default: 0L, Read: "currency.decimalPlaces"),
             new("Currency", "inMultiplesOf", "Currency In Multiples Of", FieldKind.Integer,
-                defaultValue: 1L, readKey: "currency.inMultiplesOf"),
+                Default: 1L, Read: "currency.inMultiplesOf"),
 
             // ---- input_nominal_annual
             new("Terms", "nominalAnnualInterestRate", "Nominal Annual Interest Rate (%)",
-                FieldKind.Decimal, required: true),
+                FieldKind.Decimal, Required: true),
             new("Terms", "interestCompoundingPeriodType", "Interest Compounding Period",
-                FieldKind.Choice, required: true, optionsKey: "interestCompoundingPeriodTypeOptions"),
+                FieldKind.Choice, Required: true, Options: "interestCompoundingPeriodTypeOptions"),
             new("Terms", "interestPostingPeriodType", "Interest Posting Period",
-                FieldKind.Choice, required: true, optionsKey: "interestPostingPeriodTypeOptions"),
+                FieldKind.Choice, Required: true, Options: "interestPostingPeriodTypeOptions"),
             new("Terms", "interestCalculationType", "Interest Calculated Using",
-                FieldKind.Choice, required: true, optionsKey: "interestCalculationTypeOptions"),
+                FieldKind.Choice, Required: true, Options: "interestCalculationTypeOptions"),
             new("Terms", "interestCalculationDaysInYearType", "Days In Year",
-                FieldKind.Choice, required: true, optionsKey: "interestCalculationDaysInYearTypeOptions"),
+                FieldKind.Choice, Required: true, Options: "interestCalculationDaysInYearTypeOptions"),
 
             // ---- input_settings
             new("Settings", "minRequiredOpeningBalance", "Minimum Opening Balance",
@@ -74,7 +72,7 @@ public static class SavingsProductForm
             new("Settings", "lockinPeriodFrequency", "Lock-in Period",
                 FieldKind.Integer),
             new("Settings", "lockinPeriodFrequencyType", "Lock-in Period Unit",
-                FieldKind.Choice, optionsKey: "lockinPeriodFrequencyTypeOptions"),
+                FieldKind.Choice, Options: "lockinPeriodFrequencyTypeOptions"),
             new("Settings", "minBalanceForInterestCalculation", "Balance Required For Interest Calculation",
                 FieldKind.Money),
             new("Settings", "minRequiredBalance", "Minimum Balance", FieldKind.Money),
@@ -87,35 +85,35 @@ public static class SavingsProductForm
 
             // ---- input_taxes
             new("Settings", "withHoldTax", "Withhold Tax", FieldKind.Bool),
-            new("Settings", "taxGroupId", "Tax Group", FieldKind.Choice, required: true,
-                optionsKey: "taxGroupOptions",
-                when: v => v.Is("withHoldTax"), readKey: "taxGroup"),
+            new("Settings", "taxGroupId", "Tax Group", FieldKind.Choice, Required: true,
+                Options: "taxGroupOptions",
+                When: v => v.Is("withHoldTax"), Read: "taxGroup"),
 
             // ---- input_overdraft_settings
             new("Settings", "allowOverdraft", "Allow Overdraft", FieldKind.Bool),
             new("Settings", "overdraftLimit", "Maximum Overdraft Amount",
-                FieldKind.Money, when: v => v.Is("allowOverdraft")),
+                FieldKind.Money, When: v => v.Is("allowOverdraft")),
             new("Settings", "nominalAnnualInterestRateOverdraft", "Overdraft Interest Rate (%)",
-                FieldKind.Decimal, when: v => v.Is("allowOverdraft")),
+                FieldKind.Decimal, When: v => v.Is("allowOverdraft")),
             new("Settings", "minOverdraftForInterestCalculation", "Minimum Overdraft For Interest",
-                FieldKind.Money, when: v => v.Is("allowOverdraft")),
+                FieldKind.Money, When: v => v.Is("allowOverdraft")),
 
             // ---- input_dormancy_settings
             new("Settings", "isDormancyTrackingActive", "Enable Dormancy Tracking",
                 FieldKind.Bool),
-            new("Settings", "daysToInactive", "Days To Inactive", FieldKind.Integer, required: true,
-                when: v => v.Is("isDormancyTrackingActive")),
-            new("Settings", "daysToDormancy", "Days To Dormancy", FieldKind.Integer, required: true,
-                when: v => v.Is("isDormancyTrackingActive")),
-            new("Settings", "daysToEscheat", "Days To Escheat", FieldKind.Integer, required: true,
-                when: v => v.Is("isDormancyTrackingActive")),
+            new("Settings", "daysToInactive", "Days To Inactive", FieldKind.Integer, Required: true,
+                When: v => v.Is("isDormancyTrackingActive")),
+            new("Settings", "daysToDormancy", "Days To Dormancy", FieldKind.Integer, Required: true,
+                When: v => v.Is("isDormancyTrackingActive")),
+            new("Settings", "daysToEscheat", "Days To Escheat", FieldKind.Integer, Required: true,
+                When: v => v.Is("isDormancyTrackingActive")),
 
             // ---- input_charges
             new("Charges", "charges", "Charges", FieldKind.Charges),
 
             // ---- input_accounting
             new("Accounting", "accountingRule", "Accounting", FieldKind.Choice,
-                required: true, optionsKey: "accountingRuleOptions", defaultValue: 1L),
+                Required: true, Options: "accountingRuleOptions", Default: 1L),
             Account("savingsReferenceAccountId", "Savings Reference", "asset",
                 "savingsReferenceAccount"),
             Account("overdraftPortfolioControlId", "Overdraft Portfolio", "asset",
@@ -145,5 +143,6 @@ public static class SavingsProductForm
         },
         Catalog: ProductCatalog.SavingsProducts,
         CreatePermission: "CREATE_SAVINGSPRODUCT",
-        UpdatePermission: "UPDATE_SAVINGSPRODUCT");
+        UpdatePermission: "UPDATE_SAVINGSPRODUCT",
+        Locale: true);
 }

@@ -10,23 +10,22 @@ public static class ShareProductForm
 {
     /// <summary>
     /// Fields are the shared details and currency steps followed by the share terms, settings,
-    /// charges and accounting, in that order, and the form shows them in list order. Each DependsOn
+    /// charges and accounting, in that order, and the form shows them in list order. Each Read
     /// names the key the existing product's data uses for the value, which can differ from the
     /// field key, for example "lockPeriodTypeEnum" for "lockinPeriodFrequencyType". The keys are
     /// kept exactly as they are because they must match that data. Choice fields that carry
-    /// AccountType take their options from the named option list rather than from a fixed Options
-    /// array.
+    /// Options take their options from the named option list rather than from a Fixed array.
     /// </summary>
     public static readonly FormSpec Spec = new(
         Title: "Share Product",
         Entity: "Share Product",
-        Path: "products/share",
+        Endpoint: "products/share",
         Fields: CommonSteps.DetailsAndCurrency()
             .Concat(new[]
             {
                 new FS("Terms", "totalShares", "Total Number Of Shares", FieldKind.Integer, Required: true),
                 new FS("Terms", "sharesIssued", "Shares To Be Issued", FieldKind.Integer, Required: true,
-                    DependsOn: "totalSharesIssued"),
+                    Read: "totalSharesIssued"),
                 new FS("Terms", "unitPrice", "Nominal Price", FieldKind.Money, Required: true),
                 new FS("Terms", "shareCapital", "Capital Value", FieldKind.Money, Required: false),
                 new FS("Settings", "minimumShares", "Shares Per Customer (Minimum)", FieldKind.Integer,
@@ -38,41 +37,41 @@ public static class ShareProductForm
                 new FS("Settings", "minimumActivePeriodForDividends", "Minimum Active Period For Dividends",
                     FieldKind.Integer, Required: false),
                 new FS("Settings", "minimumactiveperiodFrequencyType", "Active Period Unit", FieldKind.Choice,
-                    Required: false, AccountType: "minimumActivePeriodFrequencyTypeOptions",
-                    DependsOn: "minimumActivePeriodForDividendsType"),
+                    Required: false, Options: "minimumActivePeriodFrequencyTypeOptions",
+                    Read: "minimumActivePeriodForDividendsType"),
                 new FS("Settings", "lockinPeriodFrequency", "Lock-in Period", FieldKind.Integer, Required: false),
                 new FS("Settings", "lockinPeriodFrequencyType", "Lock-in Period Unit", FieldKind.Choice,
-                    Required: false, AccountType: "lockinPeriodFrequencyTypeOptions",
-                    DependsOn: "lockPeriodTypeEnum"),
+                    Required: false, Options: "lockinPeriodFrequencyTypeOptions",
+                    Read: "lockPeriodTypeEnum"),
                 new FS("Settings", "allowDividendCalculationForInactiveClients",
                     "Allow Dividends For Inactive Customers", FieldKind.Bool, Required: false),
                 new FS("Charges", "chargesSelected", "Charges", FieldKind.Charges, Required: false,
-                    DependsOn: "charges"),
+                    Read: "charges"),
                 new FS("Accounting", "accountingRule", "Accounting", FieldKind.Choice, Required: true,
-                    InitialValue: 1L,
-                    Options: new Option[] { new(1, "None"), new(2, "Cash") }),
+                    Default: 1L,
+                    Fixed: new Option[] { new(1, "None"), new(2, "Cash") }),
                 new FS("Accounting", "shareReferenceId", "Share Reference", FieldKind.Account, Required: true,
-                    AccountType: "asset",
-                    VisibleWhen: Cash,
-                    DependsOn: "accountingMappings.shareReferenceId"),
+                    Options: "asset",
+                    When: Cash,
+                    Read: "accountingMappings.shareReferenceId"),
                 new FS("Accounting", "shareSuspenseId", "Share Suspense Control", FieldKind.Account,
-                    Required: true, AccountType: "liability",
-                    VisibleWhen: Cash,
-                    DependsOn: "accountingMappings.shareSuspenseId"),
+                    Required: true, Options: "liability",
+                    When: Cash,
+                    Read: "accountingMappings.shareSuspenseId"),
                 new FS("Accounting", "shareEquityId", "Equity", FieldKind.Account, Required: true,
-                    AccountType: "equity",
-                    VisibleWhen: Cash,
-                    DependsOn: "accountingMappings.shareEquityId"),
+                    Options: "equity",
+                    When: Cash,
+                    Read: "accountingMappings.shareEquityId"),
                 new FS("Accounting", "incomeFromFeeAccountId", "Income From Fees", FieldKind.Account,
-                    Required: true, AccountType: "income",
-                    VisibleWhen: Cash,
-                    DependsOn: "accountingMappings.incomeFromFeeAccountId"),
+                    Required: true, Options: "income",
+                    When: Cash,
+                    Read: "accountingMappings.incomeFromFeeAccountId"),
             })
             .ToList(),
-        CatalogKind: ProductCatalog.ShareProducts,
-        CreateCommand: "CREATE_SHAREPRODUCT",
-        UpdateCommand: "UPDATE_SHAREPRODUCT",
-        CanClose: true);
+        Catalog: ProductCatalog.ShareProducts,
+        CreatePermission: "CREATE_SHAREPRODUCT",
+        UpdatePermission: "UPDATE_SHAREPRODUCT",
+        Locale: true);
 
     /// <summary>
     /// The four ledger account fields are visible only when the accounting rule is Cash (option 2).

@@ -208,22 +208,10 @@ public static class SupportApi
             ? DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime() : null;
 }
 
-/// <summary>One ticket in the owner's queue.</summary>
-public sealed record SupportTicket(
-    string Number, string Reference, string Title, string Status, string StatusKey,
-    string Category, string ProductArea, string OpenedBy,
-    DateTime? CreatedAt, DateTime? UpdatedAt, DateTime? ClosedAt);
-
 /// <summary>A ticket opened, with its messages and the actions the signed-in owner may take on it.</summary>
 public sealed record SupportDetail(
     SupportTicket Ticket, IReadOnlyList<SupportMessage> Messages,
     bool CanReply, bool CanResolve, bool CanReopen);
-
-public sealed record SupportMessage(
-    long Id, bool FromLandedex, string Author, DateTime? CreatedAt, string Body,
-    IReadOnlyList<SupportFile> Attachments);
-
-public sealed record SupportFile(long Id, long MessageId, string Name, long Size, string ContentType);
 
 /// <summary>One file chosen to send, as its own bytes rather than a path the network code could not reach twice.</summary>
 public sealed record SupportUpload(string Name, byte[] Bytes);

@@ -1,5 +1,6 @@
 namespace Landedex.Core;
 
+/// <summary>One ticket in the owner's queue.</summary>
 public sealed record SupportTicket(
     string Number,
     string Reference,

@@ -139,7 +139,7 @@ public static class SurveysApi
 
     /// <summary>Surveys.</summary>
     public static readonly CatalogSpec Surveys = new(
-        Title: "Surveys", Collection: "surveys",
+        Title: "Surveys", Endpoint: "surveys",
         Columns:
         [
             new("Name", "name", CellKind.Text, 2),
@@ -147,5 +147,5 @@ public static class SurveysApi
             new("Description", "description", CellKind.Text, 2.5),
             new("Country", "countryCode", CellKind.Text, 0.8),
         ],
-        RowRoute: "surveys/{id}", Empty: "No surveys yet.", RowIdKey: "id");
+        Detail: "surveys/{id}", Empty: "No surveys yet.", IdKey: "id");
 }

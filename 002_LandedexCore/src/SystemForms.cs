@@ -40,7 +40,7 @@ public static class SystemForms
         new CatalogColumn("Active", "active", CellKind.YesNo),
         new CatalogColumn("Next Run", "nextRunTime", CellKind.Date, 1.4),
         new CatalogColumn("Running", "currentlyRunning", CellKind.YesNo),
-    ], "jobs/{id}", "None yet.", idField: "jobId");
+    ], "jobs/{id}", "None yet.", IdKey: "jobId");
 
     public static readonly CatalogSpec Hooks = new("Hooks", "hooks",
     [
@@ -78,7 +78,7 @@ public static class SystemForms
     ], "accountnumberformats/{id}", "No account number preferences yet.");
 
     /// <summary>
-    /// Capped at 200 pending tasks; idField names "id" explicitly, the same key the first column
+    /// Capped at 200 pending tasks; IdKey names "id" explicitly, the same key the first column
     /// shows.
     /// </summary>
     public static readonly CatalogSpec MakerChecker = new("Maker Checker Tasks", "makercheckers?limit=200",
@@ -88,7 +88,7 @@ public static class SystemForms
         new CatalogColumn("Entity", "entityName", CellKind.Text, 1.4),
         new CatalogColumn("Made By", "maker", CellKind.Text, 2),
         new CatalogColumn("Made On", "madeOnDate", CellKind.Date),
-    ], "makercheckers/{id}", "No tasks waiting for approval.", idField: "id");
+    ], "makercheckers/{id}", "No tasks waiting for approval.", IdKey: "id");
 
     public static readonly FormSpec Role = new("Role", "Role", "roles",
     [
@@ -112,7 +112,8 @@ public static class SystemForms
     ], Configurations, "", "UPDATE_CONFIGURATION", "");
 
     /// <summary>
-    /// Passes no third command argument and turns actions off, unlike the other system forms.
+    /// Passes no Template, unlike the other system forms (which pass "" and load none): a new
+    /// user loads users/template, whose allowedOffices and availableRoles fill the pickers.
     /// </summary>
     public static readonly FormSpec User = new("User", "User", "users",
     [
@@ -120,8 +121,8 @@ public static class SystemForms
         new FieldSpec("User", "lastname", "Last Name", FieldKind.Text, true),
         new FieldSpec("User", "email", "Email", FieldKind.Text, true),
         new FieldSpec("User", "phoneNumber", "Phone Number", FieldKind.Text),
-        new FieldSpec("User", "officeId", "Office", FieldKind.Choice, true, Source: "allowedOffices"),
-        new FieldSpec("User", "roles", "Roles", FieldKind.Ids, true, Source: "availableRoles+selectedRoles", SourceKey: "selectedRoles"),
+        new FieldSpec("User", "officeId", "Office", FieldKind.Choice, true, Options: "allowedOffices"),
+        new FieldSpec("User", "roles", "Roles", FieldKind.Ids, true, Options: "availableRoles+selectedRoles", Read: "selectedRoles"),
         new FieldSpec("User", "passwordNeverExpires", "Password Never Expires", FieldKind.Bool),
-    ], Users, "CREATE_USER", "UPDATE_USER", actionsEnabled: false);
+    ], Users, "CREATE_USER", "UPDATE_USER");
 }

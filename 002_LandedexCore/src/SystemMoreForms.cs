@@ -5,8 +5,8 @@ public static class SystemMoreForms
 {
     /// <summary>A scheduled job.</summary>
     public static readonly FormSpec Job = new(
-        Group: "Scheduler Job", "Scheduler Job", UpdateAction: "UPDATE_SCHEDULER",
-        Resource: "jobs", PkKind: "", Surrogate: false, Editable: false,
+        Title: "Scheduler Job", "Scheduler Job", UpdatePermission: "UPDATE_SCHEDULER",
+        Endpoint: "jobs", Single: false,
         Fields:
         [
             new FieldSpec("Job", "displayName", "Job Name", FieldKind.Text, Required: true),
@@ -14,20 +14,20 @@ public static class SystemMoreForms
                           Required: true),
             new FieldSpec("Job", "active", "Active", FieldKind.Bool)
         ],
-        List: SystemForms.Jobs);
+        Catalog: SystemForms.Jobs);
 
     /// <summary>An entry on the Reports page.</summary>
     public static readonly FormSpec Report = new(
-        Group: "Report", "Report",
-        Resource: "reports", PkKind: "", Surrogate: false, Editable: false,
+        Title: "Report", "Report",
+        Endpoint: "reports", Single: false,
         Fields:
         [
             new FieldSpec("Report", "reportName", "Report Name", FieldKind.Text, Required: true),
             // reportType says how the result is shown; reportSubType is the
             // chart style, offered only for charts.
             new FieldSpec("Report", "reportType", "Report Type", FieldKind.Code,
-                          Choices: ["Table", "Chart", "SMS"],
-                          Options:
+                          FixedCodes: ["Table", "Chart", "SMS"],
+                          Fixed:
                           [
                               new Option(0, "Table"),
                               new Option(1, "Chart"),
@@ -35,9 +35,9 @@ public static class SystemMoreForms
                           ],
                           Required: true, Default: "Table"),
             new FieldSpec("Report", "reportSubType", "Chart Type", FieldKind.Code,
-                          Choices: ["Bar", "Pie"],
-                          Options: [new Option(0, "Bar"), new Option(1, "Pie")],
-                          ShownWhen: f => f.TryGetValue("reportType", out var v) &&
+                          FixedCodes: ["Bar", "Pie"],
+                          Fixed: [new Option(0, "Bar"), new Option(1, "Pie")],
+                          When: f => f.TryGetValue("reportType", out var v) &&
                                           v is string s && s == "Chart"),
             new FieldSpec("Report", "reportCategory", "Category", FieldKind.Text),
             new FieldSpec("Report", "description", "Description", FieldKind.Text),
@@ -45,6 +45,6 @@ public static class SystemMoreForms
                           FieldKind.Bool, Default: true),
             new FieldSpec("Report", "reportSql", "SQL", FieldKind.Text, Required: true)
         ],
-        List: SystemForms.SystemReports,
-        CreateAction: "CREATE_REPORT", UpdateAction: "UPDATE_REPORT");
+        Catalog: SystemForms.SystemReports,
+        CreatePermission: "CREATE_REPORT", UpdatePermission: "UPDATE_REPORT");
 }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Landedex.Core.Conventions;
 
 namespace Landedex.Core;
 

@@ -68,7 +68,7 @@ public static class TogglesApi
         },
         (api, _, changes) => api.PutAsync("externalevents/configuration",
             new { externalEventConfiguration = changes }),
-        fixedColumns: false);
+        Scoped: false);
 
     /// <summary>
     /// The save goes to the same makerCheckerable query the load used, so the filter applies on
@@ -80,13 +80,12 @@ public static class TogglesApi
         (api, _, changes) => api.PutAsync("permissions?makerCheckerable=true",
             new { permissions = changes }));
 
-    /// <summary>Role Permissions is the same screen for one chosen role, shown on
-    /// fixed-width columns.</summary>
+    /// <summary>Role Permissions is the same screen for one chosen role.</summary>
     public static readonly ToggleSpec RolePermissions = new(
         "Role Permissions", "PERMISSIONS_ROLE",
         async (api, role) => Permissions(
             (await api.GetAsync($"roles/{role}/permissions")).TryGetProperty("permissionUsageData", out var p) ? p : default),
         (api, role, changes) => api.PutAsync($"roles/{role}/permissions",
             new { permissions = changes }),
-        fixedColumns: true);
+        Scoped: true);
 }

@@ -100,7 +100,7 @@ public static class TransfersApi
 
     /// <summary>
     /// Lists are capped at 200 rows per request; {id} in the detail template is filled from the
-    /// idField.
+    /// IdKey.
     /// </summary>
     public static readonly CatalogSpec StandingInstructions = new(
         "Standing Instructions", "standinginstructions?limit=200",
@@ -113,9 +113,9 @@ public static class TransfersApi
             new("Status", "status.value", CellKind.Text, 1),
             new("Valid From", "validFrom", CellKind.Date, 1),
         ],
-        idField: "id",
-        emptyMessage: "No standing instructions yet.",
-        detailTemplate: "standinginstructions/{id}");
+        IdKey: "id",
+        Empty: "No standing instructions yet.",
+        Detail: "standinginstructions/{id}");
 
     // Run history has no detail page.
     public static readonly CatalogSpec StandingInstructionHistory = new(
@@ -128,6 +128,6 @@ public static class TransfersApi
             new("Status", "status", CellKind.Text, 1),
             new("Executed On", "executionTime", CellKind.Date, 1),
         ],
-        idField: "id",
-        emptyMessage: "No standing instructions have run yet.");
+        IdKey: "id",
+        Empty: "No standing instructions have run yet.");
 }
