@@ -29,7 +29,7 @@ public sealed class CollectionLine
 /// <summary>
 /// The collection sheet: everything due on a date, collected in one tick.
 /// </summary>
-public static class CollectionsApi
+public static partial class CollectionsApi
 {
     /// <summary>
     /// The same pattern is sent as dateFormat, so the server parses transactionDate with exactly

@@ -72,7 +72,7 @@ public sealed partial class ProductFormPage : Page
                     // Keyed by field key, so a duplicate key in the spec leaves only the last
                     // control in the dictionary while both stay in the grid.
                     fields[field.Key] = (box, read);
-                    if (field.Kind is FieldKind.Multi or FieldKind.Textarea)
+                    if (field.Kind is FieldKind.Ids or FieldKind.Charges)
                     {
                         // Lists span both columns and three rows of the grid, matching their wider
                         // width and taller height.
@@ -107,7 +107,7 @@ public sealed partial class ProductFormPage : Page
         var current = values.GetValueOrDefault(f.Key);
         switch (f.Kind)
         {
-            case FieldKind.Check:
+            case FieldKind.Bool:
                 var check = new CheckBox
                 {
                     Content = f.Label,
@@ -117,8 +117,8 @@ public sealed partial class ProductFormPage : Page
                 check.Checked += (_, _) => Refresh();
                 check.Unchecked += (_, _) => Refresh();
                 return (check, () => check.IsChecked ?? false);
-            case FieldKind.Select:
             case FieldKind.Choice:
+            case FieldKind.Account:
                 var options = ProductForms.Choices(template, f);
                 var box = new ComboBox
                 {
@@ -129,8 +129,8 @@ public sealed partial class ProductFormPage : Page
                 };
                 box.SelectionChanged += (_, _) => Refresh();
                 return (box, () => (box.SelectedItem as Option)?.Id);
-            case FieldKind.Multi:
-            case FieldKind.Textarea:
+            case FieldKind.Ids:
+            case FieldKind.Charges:
                 var list = new ListView
                 {
                     Header = f.Label,
@@ -146,7 +146,7 @@ public sealed partial class ProductFormPage : Page
                     list.SelectedItems.Add(o);
                 return (list, () => list.SelectedItems
                     .OfType<Option>().Select(o => o.Id).ToList());
-            case FieldKind.Codes:
+            case FieldKind.Code:
                 var options2 = ProductForms.Choices(template, f);
                 var optionCodes = ProductForms.Codes(template, f);
                 var codeBox = new ComboBox
@@ -175,8 +175,8 @@ public sealed partial class ProductFormPage : Page
                     Text = current is decimal a ? a.ToString("N0") : "",
                 };
                 return (amount, () => amount.Amount is { } a ? (decimal)a : null);
-            case FieldKind.Count:
-            case FieldKind.Rate:
+            case FieldKind.Integer:
+            case FieldKind.Decimal:
                 var day = new NumberBox
                 {
                     Header = f.Label, Width = 320, Minimum = 0,
@@ -184,10 +184,10 @@ public sealed partial class ProductFormPage : Page
                     Value = current is decimal c ? (double)c
                         : current is long cl ? cl : System.Double.NaN,
                 };
-                // Count values drop their fraction before saving, while Rate keeps it; an empty
-                // box reads as NaN and is saved as null.
+                // Integer values drop their fraction before saving, while Decimal keeps it; an
+                // empty box reads as NaN and is saved as null.
                 return (day, () => Numbers.Read(day) is var d && !double.IsNaN(d)
-                    ? f.Kind is FieldKind.Count ? (decimal)(long)d : (decimal)d : null);
+                    ? f.Kind is FieldKind.Integer ? (decimal)(long)d : (decimal)d : null);
         }
         // The currency is picked from the template's currencies instead of
         // typed as free text.
@@ -270,11 +270,11 @@ public sealed partial class ProductFormPage : Page
                 (saved ?? spec.Title) + " was saved.");
             // A single-record form stays on the page after saving.
             if (spec.Single) return;
-            if (target.Id is null)
+            if (target.Id is null && spec.Catalog is { } catalog)
             {
-                // A new record is opened using the id the save returned; an edit returns to the
-                // previous page.
-                FormLayout.OpenCreated(Frame, spec.Catalog, id);
+                // A new record is opened in its catalog using the id the save returned; an edit
+                // (or a form with no catalog) returns to the previous page.
+                FormLayout.OpenCreated(Frame, catalog, id);
             }
             else Frame.GoBack();
         }
