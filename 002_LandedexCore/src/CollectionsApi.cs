@@ -143,8 +143,6 @@ public static partial class CollectionsApi
             ["locale"] = "en",
             ["transactionDate"] = date.ToString(DateFormat),
             ["actualDisbursementDate"] = date.ToString(DateFormat),
-            ["bulkDisbursementTransactions"] = new Dictionary<string, object?>
-            {
                 ["bulkRepaymentTransactions"] = chosen.Where(l => l.IsLoan)
                     .Select(l => T(new Dictionary<string, object?>
                     {
@@ -158,7 +156,6 @@ public static partial class CollectionsApi
                         ["transactionAmount"] = l.Collect,
                         ["depositAccountType"] = l.DepositAccountType
                     })).ToArray()
-            }
         };
     }
 

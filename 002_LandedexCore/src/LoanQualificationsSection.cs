@@ -46,8 +46,8 @@ public static class LoanQualifications
         {
             // Known codes get readable labels; any other string passes through unchanged, and a
             // missing value stays null.
-            var status = S(a, "status") switch { "FAILED" => "Failed", "COMPLETED" => "Completed", "PENDING" => "Waiting for Answer", string s => s };
-            var decision = S(a, "decision") switch { "PREQUALIFIED" => "Qualified", "REVIEW" => "Review", "DECLINED" => "Declined", string s => s };
+            var status = S(a, "status") switch { "FAILED" => "Failed", "COMPLETED" => "Completed", "PENDING" => "Waiting for Answer", var s => s };
+            var decision = S(a, "decision") switch { "PREQUALIFIED" => "Qualified", "REVIEW" => "Review", "DECLINED" => "Declined", var s => s };
             // Chips leave out a status or decision that is missing or empty.
             var chips = new[] { status, decision }.Where(b => !string.IsNullOrEmpty(b))
                 .Select(b => b!).ToList();

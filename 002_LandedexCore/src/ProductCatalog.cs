@@ -306,10 +306,11 @@ public static class ProductCatalog
 
     /// <summary>
     /// Only a single-dot code with no spaces is shortened: "loanStatusType.active" gives "Active",
-    /// while "a.b.c", "1.5 kg" and a trailing dot "x." stay as they are.
+    /// while "a.b.c", "1.5 kg", an email address "ann@example.test" and a trailing dot "x." stay
+    /// as they are.
     /// </summary>
     static string Status(string s) =>
-        s.Contains('.') && !s.Contains(' ')
+        s.Contains('.') && !s.Contains(' ') && !s.Contains('@')
         && s.Split('.') is { Length: 2 } parts && parts[1].Length > 0
             ? char.ToUpperInvariant(parts[1][0]) + parts[1][1..]
             : s;

@@ -141,7 +141,7 @@ public static class TaxesApi
         ["dateFormat"] = DateFormat,
         ["locale"] = "en",
         ["taxComponents"] = lines.Where(l => l.AssociationId is not null || l.StartDate is not null).Select(l => l.AssociationId is { } aid
-            ? (object?)new Dictionary<string, object?> { ["id"] = aid, ["endDate"] = l.EndDate!.Value.ToString(DateFormat) }
+            ? (object?)new Dictionary<string, object?> { ["id"] = aid, ["endDate"] = l.EndDate?.ToString(DateFormat) }
             : new Dictionary<string, object?> { ["taxComponentId"] = l.ComponentId, ["startDate"] = l.StartDate!.Value.ToString(DateFormat) }).ToArray()
     };
 

@@ -67,7 +67,7 @@ public static class TogglesApi
                 : [];
         },
         (api, _, changes) => api.PutAsync("externalevents/configuration",
-            new { externalEventConfiguration = changes }),
+            new { externalEventConfigurations = changes }),
         Scoped: false);
 
     /// <summary>

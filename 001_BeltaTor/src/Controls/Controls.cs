@@ -126,7 +126,8 @@ public sealed class RecordList : UserControl
             // Removes the spinner. The add button, toolbar, empty message and cards are then
             // rebuilt from scratch in that order.
             panel.Children.Clear();
-            if (add != null)
+            // A null label is how callers withhold the add action from staff without its permission.
+            if (add != null && addLabel != null)
             {
                 var addButton = new Button
                 {

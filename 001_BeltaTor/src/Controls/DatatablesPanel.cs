@@ -66,10 +66,10 @@ public sealed class DatatablesPanel : StackPanel
                 // action.
                 list.Configure(() => DatatablesApi.EntriesAsync(App.Api, table, entityId),
                     "No entries yet.",
-                    addActionLabel: Can("CREATE_" + table.Name.ToUpperInvariant()) ? "Add Entry" : null,
-                    addAction: () => Add(table),
-                    editAction: null,
-                    deleteAction: Can("DELETE_" + table.Name.ToUpperInvariant()) ? (async card =>
+                    addButton: Can("CREATE_" + table.Name.ToUpperInvariant()) ? "Add Entry" : null,
+                    onAdd: () => Add(table),
+                    onEdit: null,
+                    onDelete: Can("DELETE_" + table.Name.ToUpperInvariant()) ? (async card =>
                     {
                         // Returning false when the user declines means no delete request is sent.
                         if (!await Dialogs.ConfirmAsync(XamlRoot, "Delete Entry",

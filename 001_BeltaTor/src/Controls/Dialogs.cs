@@ -50,6 +50,13 @@ public static class Dialogs
     }
 
     /// <summary>
+    /// A failure told in a one-button dialog: the ledger's own message for an API error, a
+    /// connection message for anything else.
+    /// </summary>
+    public static Task ErrorAsync(XamlRoot root, string heading, Exception ex) => DoneAsync(root, heading,
+        ex is ApiException ? ex.Message : "Landedex could not be reached. Check your connection and try again.");
+
+    /// <summary>
     /// Asks for a piece of text. When <paramref name="required"/> is true (the default), Confirm
     /// stays disabled until something other than white space is typed. Returns null when cancelled.
     /// </summary>

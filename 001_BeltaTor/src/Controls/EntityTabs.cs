@@ -20,7 +20,7 @@ public static class EntityTabs
             Can("CREATE_" + entity + "NOTE") ? "Add Note" : null,
             async () =>
             {
-                var text = await Dialogs.AskTextAsync(root(), "Add Note", "Note", "", multiline: true);
+                var text = await Dialogs.AskTextAsync(root(), "Add Note", "Note", "");
                 // A null result means the dialog was cancelled, and false leaves the list
                 // unchanged; an empty string is still sent.
                 if (text == null) return false;
@@ -30,7 +30,7 @@ public static class EntityTabs
             Can("UPDATE_" + entity + "NOTE")
                 ? async card =>
                 {
-                    var text = await Dialogs.AskTextAsync(root(), "Edit Note", "Note", card.Title, multiline: true);
+                    var text = await Dialogs.AskTextAsync(root(), "Edit Note", "Note", card.Title);
                     if (text == null) return false;
                     await EntityRecordsApi.EditNoteOnAsync(App.Api, path, card.Id, text);
                     return true;
@@ -44,8 +44,8 @@ public static class EntityTabs
                     return true;
                 }
                 : null,
-            openLabel: "Edit",
-            deleteLabel: "Delete");
+            editButton: "Edit",
+            deleteButton: "Delete");
         return r;
     }
 
@@ -58,7 +58,7 @@ public static class EntityTabs
             Can("CREATE_DOCUMENT") ? "Add Document" : null,
             async () =>
             {
-                var name = await Dialogs.AskTextAsync(root(), "Add Document", "Document Name", "", multiline: true);
+                var name = await Dialogs.AskTextAsync(root(), "Add Document", "Document Name", "");
                 if (name == null) return false;
                 var picker = new Windows.Storage.Pickers.FileOpenPicker();
                 // The file picker must be tied to the app window's handle before it is shown; this
@@ -100,8 +100,8 @@ public static class EntityTabs
                     return true;
                 }
                 : null,
-            openLabel: "Download",
-            deleteLabel: "Delete");
+            editButton: "Download",
+            deleteButton: "Delete");
         return r;
     }
 }

@@ -165,6 +165,63 @@ public sealed partial class FormCards
             grid.Children.Add(Card(form));
     }
 
+    // One form's card: its name and purpose, Print / View / Download of the form, and its signed
+    // copies (stored or held) with what the officer's permissions allow on them.
+    private FrameworkElement Card(FormTemplate form)
+    {
+        var stack = new StackPanel { Spacing = 8 };
+        stack.Children.Add(new TextBlock { Text = form.Name, FontWeight = FontWeights.SemiBold,
+            TextWrapping = TextWrapping.WrapWholeWords });
+        if (form.Description.Length > 0)
+            stack.Children.Add(new TextBlock { Text = form.Description, FontSize = 12, Opacity = 0.7,
+                TextWrapping = TextWrapping.WrapWholeWords });
+        var print = Row(CanPrefill ? "Filled for " + (recordName.Length > 0 ? recordName : "this record") : "Blank form");
+        Link(print, "Print", () => Render(form, true, false));
+        Link(print, "View", () => Render(form, false, false));
+        Link(print, "Download", () => Render(form, false, true));
+        stack.Children.Add(print);
+
+        // Signed copies apply only where there is somewhere to keep them: a held record, or a
+        // record with a signed target.
+        if (pending || FormTemplatesApi.SignedTarget(record) != null)
+        {
+            var held = waiting.GetValueOrDefault(form.FormType) ?? [];
+            var stored = copies.GetValueOrDefault(form.FormType) ?? [];
+            if (held.Count > 0)
+                stack.Children.Add(Badge("Signed Copy Waiting", WaitingTint, WaitingText));
+            else if (stored.Count > 0)
+                stack.Children.Add(Badge("Signed", SignedTint, SignedText));
+            foreach (var file in held)
+                stack.Children.Add(Row(file.Name));
+            foreach (var copy in stored)
+            {
+                var row = Row(copy.Label);
+                Link(row, "View", () => ViewAsync(form, copy));
+                if (Can("UPDATE_DOCUMENT"))
+                    Link(row, "Replace", () => AttachAsync(form, copy));
+                if (Can("DELETE_DOCUMENT"))
+                    Link(row, "Delete", () => DeleteAsync(form, copy), danger: true);
+                stack.Children.Add(row);
+            }
+            if (Can("CREATE_DOCUMENT"))
+            {
+                var attach = new Button { Content = "Attach Signed Copy" };
+                attach.Click += async (_, _) => await Guard(() => AttachAsync(form, null));
+                stack.Children.Add(attach);
+            }
+        }
+        return new Border
+        {
+            Child = stack,
+            MinWidth = 300,
+            Padding = new Thickness(16),
+            CornerRadius = new CornerRadius(8),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            Background = (Brush)Application.Current.Resources["CardBackgroundFillColorDefaultBrush"],
+        };
+    }
+
     private static Border Badge(string text, Brush background, Brush foreground) => new()
     {
         Child = new TextBlock { Text = text, FontSize = 12, Foreground = foreground },

@@ -57,8 +57,7 @@ public static class MobileMoneyPanel
                     p.Id)).ToList();
             },
             "No mobile money payments on this account.",
-            search: null,
-            resolve: Can("RESOLVE_MOBILEMONEYPAYMENT") ? async card =>
+            onEdit: Can("RESOLVE_MOBILEMONEYPAYMENT") ? async card =>
             {
                 // The card only carries an Id, so the payment is looked up in the list kept from
                 // the last load.
@@ -104,7 +103,7 @@ public static class MobileMoneyPanel
                     resolution, resolution == "POSTED" ? txId : null, note.Text);
                 return true;
             } : null,
-            actions: null, newLabel: "Resolve", deleteLabel: "Delete");
+            editButton: "Resolve", deleteButton: "Delete");
         return list;
     }
 }

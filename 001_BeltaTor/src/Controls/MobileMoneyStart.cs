@@ -200,7 +200,7 @@ public static class MobileMoneyStart
 
         switch (outcome)
         {
-            case MobileMoneyOutcome.Succeeded:
+            case MobileMoneyOutcome.Completed:
                 // A disbursement is found from the account's latest disbursement; everything else
                 // carries the posted transaction in its status.
                 long? transactionId = kind.Purpose == "DISBURSEMENT"
@@ -290,12 +290,12 @@ public static class MobileMoneyStart
 
         DateTime started = DateTime.UtcNow;
         MobileMoneyStatus? status = null;
-        MobileMoneyOutcome outcome = MobileMoneyOutcome.Undecided;
+        MobileMoneyOutcome outcome = MobileMoneyOutcome.Waiting;
         // Not awaited here so polling can run while the dialog is open; it is awaited after Hide
         // so the dialog finishes closing before the next one can be shown.
         var show = waiting.ShowAsync();
 
-        while (outcome == MobileMoneyOutcome.Undecided)
+        while (outcome == MobileMoneyOutcome.Waiting)
         {
             // Sleeps first, so the first status read comes one poll interval after the payment was
             // started.

@@ -135,7 +135,7 @@ public sealed class ReportGrid : UserControl
         {
             var column = layout.Columns[c];
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(widths[c]) });
-            bool right = column.Kind is ReportColumnKind.Amount or ReportColumnKind.Count;
+            bool right = column.Kind is ReportColumnKind.Number or ReportColumnKind.Percent;
             var inner = new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 6,
@@ -205,7 +205,7 @@ public sealed class ReportGrid : UserControl
         Render();
         IComparable Key(ReportRow r) => kind switch
         {
-            ReportColumnKind.Amount or ReportColumnKind.Count => r.Numbers[column] ?? decimal.MinValue,
+            ReportColumnKind.Number or ReportColumnKind.Percent => r.Numbers[column] ?? decimal.MinValue,
             ReportColumnKind.Date when DateTime.TryParseExact(r.Cells[column],
                 ["d MMM yyyy", "d MMM yyyy HH:mm"], CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var d) => d,
@@ -272,7 +272,7 @@ public sealed class ReportGrid : UserControl
         for (int c = 0; c < layout.Columns.Count; c++)
         {
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(widths[c]) });
-            bool right = layout.Columns[c].Kind is ReportColumnKind.Amount or ReportColumnKind.Count;
+            bool right = layout.Columns[c].Kind is ReportColumnKind.Number or ReportColumnKind.Percent;
             string text = c < row.Cells.Count ? row.Cells[c] : "";
             var cell = new TextBlock
             {

@@ -22,7 +22,7 @@ public sealed partial class AnnouncementsPage : Page
         // The list is given a loader rather than data, so each reload fetches from the server
         // again.
         results.Configure(() => SubscriptionApi.AnnouncementsAsync(App.Api), "No announcements yet.",
-            editLabel: "Edit", deleteLabel: "Delete");
+            editButton: "Edit", deleteButton: "Delete");
         Content = ServicesLayout.Wrap("Announcements", problem, results);
         try
         {

@@ -24,15 +24,15 @@ public sealed partial class BillingPage : Page
     {
         AutomationProperties.SetAutomationId(invoices, "Invoices");
         invoices.Configure(() => SubscriptionApi.InvoicesAsync(App.Api), "No invoices yet.",
-            action: async card =>
+            onEdit: async card =>
             {
                 // Review the invoice itself; the PDF is one click away in the preview.
-                await ReportFiles.PreviewAsync(XamlRoot, "Invoice " + card.Title, downloadable: true,
+                await ReportFiles.PreviewAsync(XamlRoot, "Invoice " + card.Title, pdf: true,
                     fetch: () => SubscriptionApi.InvoicePdfAsync(App.Api, card.Id));
                 // Returning false means previewing an invoice never triggers a list reload.
                 return false;
             },
-            actionLabel: "Download PDF", deleteLabel: "Delete");
+            editButton: "Download PDF", deleteButton: "Delete");
 
         // The service prices arrive with the plans and fill the price list.
         IReadOnlyList<RecordCard> priceCards = Array.Empty<RecordCard>();
@@ -49,7 +49,7 @@ public sealed partial class BillingPage : Page
                 ? idProperty.GetInt64() : null;
             (var cards, priceCards) = await SubscriptionApi.PlanAsync(App.Api, currentId);
             return cards;
-        }, "No plans on offer.", action: async card =>
+        }, "No plans on offer.", onEdit: async card =>
         {
             // Picking the plan already in use makes no API call, and returning false keeps the
             // list from reloading.
@@ -68,9 +68,9 @@ public sealed partial class BillingPage : Page
             await Dialogs.DoneAsync(XamlRoot, "Plan Changed",
                 "The " + card.Title + " plan starts from the next billing cycle.");
             return true;
-        }, actionLabel: "Choose Plan", deleteLabel: "Delete");
+        }, editButton: "Choose Plan", deleteButton: "Delete");
         prices.Configure(() => Task.FromResult(priceCards), "No service prices.",
-            actionLabel: "Edit", deleteLabel: "Delete");
+            editButton: "Edit", deleteButton: "Delete");
 
         Content = ServicesLayout.Wrap("Billing", problem,
             ServicesLayout.Heading("Invoices"), invoices,

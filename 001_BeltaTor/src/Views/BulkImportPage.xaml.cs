@@ -218,4 +218,57 @@ public sealed partial class BulkImportPage : Page
                 (office.SelectedItem as Option)?.Id,
                 bulk.FormFields >= 2 ? (staff.SelectedItem as Option)?.Id : null, legal));
     }
+
+    /// <summary>Posts a filled template for the chosen import, then lists the runs again.</summary>
+    private async Task Upload()
+    {
+        if (Chosen is not { } bulk)
+        {
+            return;
+        }
+
+        try
+        {
+            // A cancelled picker uploads nothing.
+            if (await ServicesLayout.PickFileAsync(".xls", ".xlsx") is not var (bytes, name))
+            {
+                return;
+            }
+
+            await BulkImportsApi.UploadImportAsync(App.Api, bulk, bytes, name);
+            FormLayout.Show(done, $"Uploaded {name}.");
+            await LoadRuns();
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            FormLayout.Show(problem, ex);
+        }
+    }
+
+    /// <summary>Fetches a workbook and saves it under a name the user chooses.</summary>
+    private async Task SaveAs(string name, Func<Task<byte[]>> fetch)
+    {
+        try
+        {
+            // The file is fetched before the picker opens, so a failed download shows no save
+            // dialog.
+            var bytes = await fetch();
+            var save = new FileSavePicker { SuggestedFileName = name };
+            save.FileTypeChoices.Add("Excel Workbook", [".xls"]);
+            // A desktop WinUI 3 picker must be given the owning window handle before it is shown.
+            InitializeWithWindow.Initialize(save, WindowNative.GetWindowHandle(App.Window));
+            // A cancelled picker writes nothing.
+            if (await save.PickSaveFileAsync() is not { } file)
+            {
+                return;
+            }
+
+            await Windows.Storage.FileIO.WriteBytesAsync(file, bytes);
+            FormLayout.Show(done, $"Saved {file.Name}.");
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            FormLayout.Show(problem, ex);
+        }
+    }
 }

@@ -84,7 +84,7 @@ public sealed partial class CampaignPage : Page
         AutomationProperties.SetAutomationId(subject, "CampaignSubject");
         AutomationProperties.SetAutomationId(type, "CampaignType");
         AutomationProperties.SetAutomationId(preview, "CampaignPreview");
-        recurrence.ItemsSource = CampaignsApi.Recurrences.Select(r => r.Label).ToList();
+        recurrence.ItemsSource = CampaignsApi.Recurrences.Select(r => r.label).ToList();
         Content = new ScrollViewer { Content = body };
         body.Children.Add(new ProgressBar { IsIndeterminate = true, Width = 320, HorizontalAlignment = HorizontalAlignment.Left });
         try
@@ -149,7 +149,7 @@ public sealed partial class CampaignPage : Page
             message.Text = campaign.Message;
             // FindIndex gives -1 when the stored recurrence matches no option, so Max falls back
             // to the first option instead of clearing the selection.
-            recurrence.SelectedIndex = Math.Max(0, CampaignsApi.Recurrences.ToList().FindIndex(r => r.Value == CampaignsApi.MatchRecurrence(campaign.Recurrence)));
+            recurrence.SelectedIndex = Math.Max(0, CampaignsApi.Recurrences.ToList().FindIndex(r => r.code == CampaignsApi.MatchRecurrence(campaign.Recurrence)));
             var at = campaign.Start ?? DateTime.Today.AddHours(9);
             startDate.Date = new DateTimeOffset(at.Date);
             // The minute is rounded down to the picker's 5-minute step so the stored time is one
@@ -513,7 +513,7 @@ public sealed partial class CampaignPage : Page
     /// Start is the picked date plus the time of day. An empty date falls back to today.
     /// </summary>
     private DateTime Start => (startDate.Date?.Date ?? DateTime.Today) + startTime.Time;
-    private string Recurrence => CampaignsApi.Recurrences[Math.Max(0, recurrence.SelectedIndex)].Value;
+    private string Recurrence => CampaignsApi.Recurrences[Math.Max(0, recurrence.SelectedIndex)].code;
 
     private string? Invalid()
     {

@@ -71,11 +71,11 @@ public sealed record CatalogActions(
         },
         [OrganizationForms.SmsCampaigns] = new(typeof(Views.CampaignPage), "SMS Campaign", "CREATE_SMSCAMPAIGN", "UPDATE_SMSCAMPAIGN", "", null)
         {
-            FormArgument = id => new CampaignRef(false, id, Create: false), OpensForm = true
+            FormArgument = id => new CampaignRef(false, id, Edit: false), OpensForm = true
         },
         [OrganizationForms.EmailCampaigns] = new(typeof(Views.CampaignPage), "Email Campaign", "CREATE_EMAIL_CAMPAIGN", "UPDATE_EMAIL_CAMPAIGN", "", null)
         {
-            FormArgument = id => new CampaignRef(true, id, Create: false), OpensForm = true
+            FormArgument = id => new CampaignRef(true, id, Edit: false), OpensForm = true
         },
         [TransfersApi.StandingInstructions] = new(typeof(Views.StandingInstructionPage), "Standing Instruction", "", "UPDATE_STANDINGINSTRUCTION", "", null)
         {

@@ -395,7 +395,7 @@ public sealed partial class ClientViewPage : Page
         {
             return false;
         }
-        await ClientOps.AddIdentityAsync(App.Api, id, added.Value.Key, added.Value.Text);
+        await ClientOps.AddIdentityAsync(App.Api, id, added.Value.Selection, added.Value.Text);
         return true;
     }
 
@@ -534,7 +534,7 @@ public sealed partial class ClientViewPage : Page
             Entry("Create Standing Instructions", () =>
             {
                 Frame.Navigate(typeof(StandingInstructionPage),
-                    new InstructionRef(ClientName: ClientName.Text, ClientId: id));
+                    new InstructionRef(Id: null, ClientName: ClientName.Text, ClientId: id));
                 return Task.CompletedTask;
             });
         }
@@ -543,7 +543,7 @@ public sealed partial class ClientViewPage : Page
             Entry("View Standing Instructions", () =>
             {
                 Frame.Navigate(typeof(StandingInstructionsPage),
-                    new InstructionRef(ClientName: ClientName.Text, ClientId: id));
+                    new InstructionRef(Id: null, ClientName: ClientName.Text, ClientId: id));
                 return Task.CompletedTask;
             });
         }
@@ -783,7 +783,7 @@ public sealed partial class ClientViewPage : Page
         var disburse = new CalendarDatePicker { Header = "Expected Disbursement On",
             Date = DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch };
         var panel = new StackPanel { Spacing = 12, Width = 360 };
-        foreach (FrameworkElement field in [product, principal, submitted, disburse])
+        foreach (FrameworkElement field in new FrameworkElement[] { product, principal, submitted, disburse })
         {
             panel.Children.Add(field);
         }
@@ -985,7 +985,7 @@ public sealed partial class ClientViewPage : Page
                 }
                 // After a successful command the header reloads, so the buttons match the new
                 // status.
-                await ClientOps.CommandAsync(App.Api, id, command, confirmed.Value.Date, confirmed.Value.Reason);
+                await ClientOps.CommandAsync(App.Api, id, command, confirmed.Value.Date, confirmed.Value.OptionId);
                 await LoadHeader();
             }
             catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)

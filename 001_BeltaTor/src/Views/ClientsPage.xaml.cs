@@ -49,8 +49,7 @@ public sealed partial class ClientsPage : Page
     {
         try
         {
-            var offices = await OfficeScopeApi.TenantAsync(
-                App.Api, App.Api.Session?.TenantId ?? 0);
+            var offices = await ClientsApi.OfficesAsync(App.Api);
 
             // -1 stands for all offices, matching the default CurrentFilters sends when nothing is
             // selected.

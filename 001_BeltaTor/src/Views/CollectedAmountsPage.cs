@@ -13,8 +13,8 @@ namespace BeltaTor.Views;
 /// an office (/get-collected-amounts).</summary>
 public sealed partial class CollectedAmountsPage : Page
 {
-    private readonly ComboBox office = new() { Header = "Office", Width = 260 };
-    private readonly ComboBox staff = new() { Header = "Staff", Width = 260, PlaceholderText = "All staff" };
+    private readonly ComboBox office = new() { Header = "Office", Width = 260, DisplayMemberPath = "Name" };
+    private readonly ComboBox staff = new() { Header = "Staff", Width = 260, DisplayMemberPath = "Name", PlaceholderText = "All staff" };
     /// <summary>
     /// Starts on the current day; LoadRows falls back to today if the picker is cleared.
     /// </summary>
@@ -42,6 +42,9 @@ public sealed partial class CollectedAmountsPage : Page
         };
 
         var filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { office, staff, date, show } };
+        // Opened from the collection sheet, so Back returns to it.
+        var back = new Button { Content = "Back" };
+        back.Click += (_, _) => Frame.GoBack();
 
         Content = new ScrollViewer
         {
@@ -51,6 +54,7 @@ public sealed partial class CollectedAmountsPage : Page
                 Padding = new Thickness(24),
                 Children =
                 {
+                    back,
                     new TextBlock { Text = "Collected Amounts", Style = (Style)Application.Current.Resources["TitleTextBlockStyle"] },
                     problem, filters, total, rows,
                 },
@@ -96,6 +100,17 @@ public sealed partial class CollectedAmountsPage : Page
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException) { Show(ex); }
     }
+
+    /// <summary>
+    /// One cell of the two-column table: column 0 the staff member, column 1 the amount, each in a
+    /// lane as wide as the filters above it, amounts aligned right.
+    /// </summary>
+    private static TextBlock Amount(int column, string text) => new()
+    {
+        Text = text, Width = 260, Margin = new Thickness(column * 272, 0, 0, 0),
+        HorizontalAlignment = HorizontalAlignment.Left, TextTrimming = TextTrimming.CharacterEllipsis,
+        TextAlignment = column == 0 ? TextAlignment.Left : TextAlignment.Right,
+    };
 
     /// <summary>
     /// Server errors carry their own message; network failures and timeouts get one generic line

@@ -48,6 +48,11 @@ public sealed partial class CollectionSheetPage : Page
         };
         AutomationProperties.SetAutomationId(search, "SheetGenerate");
         search.Click += async (_, _) => await Generate();
+        // The day's collected amounts per staff member open in their own page, reached from the
+        // sheet they were collected on.
+        var collected = new Button { Content = "Collected Amounts", VerticalAlignment = VerticalAlignment.Bottom };
+        AutomationProperties.SetAutomationId(collected, "SheetCollected");
+        collected.Click += (_, _) => Frame.Navigate(typeof(CollectedAmountsPage));
         save.Click += async (_, _) => await Save();
         office.SelectionChanged += async (_, _) =>
         {
@@ -63,7 +68,7 @@ public sealed partial class CollectionSheetPage : Page
         {
             Orientation = Orientation.Horizontal,
             Spacing = 12,
-            Children = { office, staff, date, search },
+            Children = { office, staff, date, search, collected },
         };
 
         Content = new ScrollViewer

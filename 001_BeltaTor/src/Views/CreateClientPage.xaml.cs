@@ -8,6 +8,7 @@ using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Navigation;
 
 namespace BeltaTor.Views;
 
@@ -30,6 +31,29 @@ public sealed partial class CreateClientPage : Page
         LegalForm.ItemsSource = new[] { new Option(1, "Person"), new Option(2, "Entity") };
         LegalForm.SelectedIndex = 0;
         Loaded += OnLoaded;
+    }
+
+    /// <summary>
+    /// The template fills every option list, as Edit Client loads its own; until it has loaded,
+    /// Add Kin does nothing.
+    /// </summary>
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        try
+        {
+            template = await CreateClientApi.ClientTemplateAsync(App.Api);
+            Office.ItemsSource = template.Offices;
+            Staff.ItemsSource = template.Staff;
+            Gender.ItemsSource = template.Genders;
+            Income.ItemsSource = template.SourcesOfIncome;
+            Marital.ItemsSource = template.MaritalStatuses;
+            DocumentType.ItemsSource = template.DocumentTypes;
+            BusinessLine.ItemsSource = template.BusinessLines;
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            Show(Message(ex));
+        }
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -80,7 +80,7 @@ public sealed partial class DashboardPage : Page
             // and falls back to the first period.
             var p = DashboardApi.Periods[Math.Max(0, period.SelectedIndex)];
             var picked = office.SelectedItem as Option;
-            var view = await DashboardApi.DashboardAsync(App.Api, p.Value, picked?.Id);
+            var view = await DashboardApi.DashboardAsync(App.Api, p.Id, picked?.Id);
 
             // The office list is filled once, from the first response that offers more than one
             // office, so later responses never reset the user's choice.

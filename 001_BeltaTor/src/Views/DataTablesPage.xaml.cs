@@ -36,7 +36,7 @@ public sealed partial class DataTablesPage : Page
                     {
                         System.Collections.Generic.KeyValuePair.Create("Name", t.Name),
                         System.Collections.Generic.KeyValuePair.Create("Record",
-                            DatatablesApi.AppTables.FirstOrDefault(a => a.AppTable == t.AppTable).Label ?? t.AppTable),
+                            DatatablesApi.AppTables.FirstOrDefault(a => a.Id == t.AppTable).Label ?? t.AppTable),
                         System.Collections.Generic.KeyValuePair.Create("Columns",
                             string.Join(", ", t.Columns.Where(c => !c.System).Select(c =>
                                 DatatablesApi.Label(c.Name))))
@@ -89,7 +89,7 @@ public sealed partial class DataTablesPage : Page
         // An unknown record type would give -1 from FindIndex; clamping to 0 keeps a valid
         // selection so the indexer on save never goes out of range.
         appBox.SelectedIndex = Math.Max(0,
-            DatatablesApi.AppTables.ToList().FindIndex(a => a.AppTable == table.AppTable));
+            DatatablesApi.AppTables.ToList().FindIndex(a => a.Id == table.AppTable));
 
         var subType = new ComboBox { Header = "Customer Type" };
         subType.ItemsSource = new[] { "Person", "Entity" };
@@ -188,7 +188,7 @@ public sealed partial class DataTablesPage : Page
             // The record type is mapped back by index, which holds because the combo box items
             // were built from AppTables in the same order.
             await DatatablesApi.UpdateDatatableAsync(App.Api, table.Name,
-                DatatablesApi.AppTables[appBox.SelectedIndex].AppTable,
+                DatatablesApi.AppTables[appBox.SelectedIndex].Id,
                 (string)subType.SelectedItem, changes, added);
         }
         catch (ApiException ex)
@@ -262,7 +262,7 @@ public sealed partial class DataTablesPage : Page
             // Any ApiException keeps the user on the page with the server message and reports the
             // create as not done.
             await DatatablesApi.CreateDatatableAsync(App.Api, name.Text,
-                DatatablesApi.AppTables[app.SelectedIndex].AppTable,
+                DatatablesApi.AppTables[app.SelectedIndex].Id,
                 multi.IsChecked == true, columns, (string)subType.SelectedItem);
         }
         catch (ApiException ex)

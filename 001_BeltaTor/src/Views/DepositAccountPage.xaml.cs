@@ -509,7 +509,7 @@ public sealed partial class DepositAccountPage : Page
                         : (await DepositsApi.DepositAccountAsync(App.Api, target.Kind, target.Id)).Transactions,
                     "No transactions yet.",
                     onAdd: null,
-                    onRecord: async card =>
+                    onEdit: async card =>
                     {
                         var changed = await SavingsTransactionDialog.ShowAsync(
                             XamlRoot, target.Id, card.Id, a.AccountNo);
@@ -519,37 +519,34 @@ public sealed partial class DepositAccountPage : Page
                         // refresh.
                         return false;
                     },
-                    onEdit: null,
                     onDelete: null,
-                    open: "View", remove: "Delete");
+                    editButton: "View", deleteButton: "Delete");
                 break;
             case "Interest Rate Chart":
                 list.Configure(() => Task.FromResult(a.Chart),
                     "This account has no interest rate chart.",
-                    onAdd: null, onRecord: null, onEdit: null, onDelete: null,
-                    open: "Edit", remove: "Delete");
+                    onAdd: null, onEdit: null, onDelete: null,
+                    editButton: "Edit", deleteButton: "Delete");
                 break;
             case "Charges":
                 list.Configure(() => SavingsOps.SavingsChargesAsync(App.Api, target.Id),
                     "No charges on this account.",
                     onAdd: null,
-                    onRecord: Can("PAY_SAVINGSACCOUNTCHARGE") ? PayCharge : null,
-                    onEdit: null,
+                    onEdit: Can("PAY_SAVINGSACCOUNTCHARGE") ? PayCharge : null,
                     onDelete: Can("WAIVE_SAVINGSACCOUNTCHARGE") ? WaiveCharge : null,
-                    open: "Pay", remove: "Waive");
+                    editButton: "Pay", deleteButton: "Waive");
                 break;
             case "Standing Instructions":
                 list.Configure(() => DepositsApi.DepositInstructionsAsync(App.Api, a.ClientId, target.Id),
                     "No standing instructions from this account.",
                     onAdd: null,
-                    onRecord: card =>
+                    onEdit: card =>
                     {
                         Frame.Navigate(typeof(StandingInstructionPage), new InstructionRef(card.Id, 0, "", false, 2));
                         return Task.FromResult(false);
                     },
-                    onEdit: null,
                     onDelete: null,
-                    open: "Open", remove: "Delete");
+                    editButton: "Open", deleteButton: "Delete");
                 break;
         }
         AutomationProperties.SetAutomationId(list, "DepositTabContent");

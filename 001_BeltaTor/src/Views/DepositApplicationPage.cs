@@ -1,5 +1,6 @@
 using System.Net.Http;
 using Landedex.Core;
+using Core = Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -80,7 +81,7 @@ public sealed partial class DepositApplicationPage : Page
             // page is being built.
             forms = new FormCards(() => XamlRoot,
                                   recurring ? "recurringdeposit.open" : "fixeddeposit.open",
-                                  [], new FormRecord(target.Id), receivable: true);
+                                  [], new FormRecord(target.Id), "", pending: true);
             children.Add(forms.View);
             // This load is not awaited, so the page does not wait for the forms to finish loading.
             _ = forms.LoadAsync();

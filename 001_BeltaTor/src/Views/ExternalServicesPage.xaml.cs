@@ -28,7 +28,7 @@ public sealed partial class ExternalServicesPage : Page
         InitializeComponent();
         AutomationProperties.SetAutomationId(service, "ExternalService");
 
-        service.ItemsSource = ProductExtrasApi.Services.Select(s => s.Caption).ToList();
+        service.ItemsSource = ProductExtrasApi.Services.Select(s => s.Title).ToList();
         // Every selection change rebuilds the field list from the server, dropping any unsaved
         // edits for the previous service.
         service.SelectionChanged += async (_, _) => await Load();
@@ -44,8 +44,8 @@ public sealed partial class ExternalServicesPage : Page
                 return;
             // The key is taken before the confirmation so the save targets the service selected at
             // click time.
-            var key = ProductExtrasApi.Services[service.SelectedIndex].Key;
-            if (!await Dialogs.ConfirmAsync(XamlRoot, "Save Settings", $"Save the {ProductExtrasApi.Services[service.SelectedIndex].Caption} settings?"))
+            var key = ProductExtrasApi.Services[service.SelectedIndex].Service;
+            if (!await Dialogs.ConfirmAsync(XamlRoot, "Save Settings", $"Save the {ProductExtrasApi.Services[service.SelectedIndex].Title} settings?"))
                 return;
             try
             {
@@ -72,7 +72,7 @@ public sealed partial class ExternalServicesPage : Page
         try
         {
             foreach (var (key, value) in await ProductExtrasApi.ExternalServiceAsync(App.Api,
-                         ProductExtrasApi.Services[service.SelectedIndex].Key))
+                         ProductExtrasApi.Services[service.SelectedIndex].Service))
             {
                 if (ProductExtrasApi.IsSecret(key))
                 {

@@ -46,6 +46,19 @@ internal static class FormLayout
     public static void Show(InfoBar bar, Exception ex) => Show(bar, ex is ApiException x
         ? x.Message : "Landedex could not be reached. Check your connection and try again.");
 
+    /// <summary>Puts <paramref name="label"/> on the control as its header and hands the control back.</summary>
+    public static FrameworkElement Field(string label, FrameworkElement control)
+    {
+        switch (control)
+        {
+            case ComboBox box: box.Header = label; break;
+            case TextBox box: box.Header = label; break;
+            case NumberBox box: box.Header = label; break;
+            case CalendarDatePicker box: box.Header = label; break;
+        }
+        return control;
+    }
+
     /// <summary>The accent-styled submit button every write form shares, tagged for automation.</summary>
     public static Button Submit()
     {

@@ -19,7 +19,7 @@ public sealed partial class GroupAccountsPage : Page
         var list = new RecordList();
         AutomationProperties.SetAutomationId(list, "GroupAccounts");
         list.Configure(
-            load: async () =>
+            source: async () =>
             {
                 // The three sources are fetched one after another and concatenated in this order:
                 // owned accounts, then GSIM, then GLIM. Any failure aborts the whole list.
@@ -28,10 +28,10 @@ public sealed partial class GroupAccountsPage : Page
                 var glim = await GroupAccountsApi.GlimAccountsAsync(App.Api, target.Id);
                 return [.. owned, .. gsim, .. glim];
             },
-            emptyText: "This group has no accounts yet.",
-            addLabel: null,
-            addAsync: null,
-            editAsync: card =>
+            emptyMessage: "This group has no accounts yet.",
+            addButton: null,
+            onAdd: null,
+            onEdit: card =>
             {
                 // Loan and GLIM accounts open as loans; all others open as savings.
                 if (card.Badges.Contains("Loan") || card.Badges.Contains("GLIM"))
@@ -42,9 +42,9 @@ public sealed partial class GroupAccountsPage : Page
                 // navigating away.
                 return Task.FromResult(false);
             },
-            removeAsync: null,
-            editLabel: "Open",
-            removeLabel: "Delete");
+            onDelete: null,
+            editButton: "Open",
+            deleteButton: "Delete");
         var back = new Button { Content = "Back" };
         back.Click += (_, _) => Frame.GoBack();
         var problem = new InfoBar { Severity = InfoBarSeverity.Error, IsClosable = true };

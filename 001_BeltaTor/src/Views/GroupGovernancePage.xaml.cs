@@ -1,4 +1,5 @@
 using Landedex.Core;
+using Core = Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -35,7 +36,7 @@ public sealed partial class GroupGovernancePage : Page
         target = (GroupRef)e.Parameter;
         AutomationProperties.SetAutomationId(committee, "GroupCommittee");
         committee.Configure(
-            load: async () =>
+            source: async () =>
             {
                 (roles, _, _) = await GroupGovernanceApi.CommitteeAsync(App.Api, target.Id);
                 // The load callback refreshes the roles field as a side effect, so the remove
@@ -45,11 +46,11 @@ public sealed partial class GroupGovernancePage : Page
                     r.ClientName, [r.Role],
                     [KeyValuePair.Create("Client Id", r.ClientId.ToString())], r.Id, ""))];
             },
-            emptyText: "No committee roles yet.",
-            addLabel: Can("ASSIGNROLE_GROUP") ? "Add Role" : null,
-            addAsync: AddRole,
-            editAsync: null,
-            removeAsync: Can("UNASSIGNROLE_GROUP")
+            emptyMessage: "No committee roles yet.",
+            addButton: Can("ASSIGNROLE_GROUP") ? "Add Role" : null,
+            onAdd: AddRole,
+            onEdit: null,
+            onDelete: Can("UNASSIGNROLE_GROUP")
                 ? async card =>
                 {
                     // First throws if the card's Id is no longer among the loaded roles; that can
@@ -65,8 +66,8 @@ public sealed partial class GroupGovernancePage : Page
                     return true;
                 }
                 : null,
-            editLabel: "Edit",
-            removeLabel: "Unassign");
+            editButton: "Edit",
+            deleteButton: "Unassign");
         Content = new ScrollViewer { Content = body };
         // Content is swapped to the page's own ScrollViewer before loading so the panel is visible
         // while the governance call is awaited.
@@ -165,7 +166,7 @@ public sealed partial class GroupGovernancePage : Page
             ItemsSource = GroupGovernanceApi.GroupTypes.Select(x => x.Label).ToList(),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             SelectedIndex = Math.Max(0, GroupGovernanceApi.GroupTypes.ToList()
-                .FindIndex(x => x.Value == g.GroupType))
+                .FindIndex(x => x.Code == g.GroupType))
         };
         var legal = new ComboBox
         {
@@ -173,7 +174,7 @@ public sealed partial class GroupGovernancePage : Page
             ItemsSource = GroupGovernanceApi.LegalCapacities.Select(x => x.Label).ToList(),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             SelectedIndex = Math.Max(0, GroupGovernanceApi.LegalCapacities.ToList()
-                .FindIndex(x => x.Value == g.LegalCapacity))
+                .FindIndex(x => x.Code == g.LegalCapacity))
         };
         var authority = new TextBox
         {
@@ -214,8 +215,8 @@ public sealed partial class GroupGovernancePage : Page
         // A cleared combo box reports index -1; Math.Max maps it to the first option rather than
         // indexing out of range. Dates drop their time and offset, keeping only the calendar day.
         var next = new Core.Governance(
-            GroupGovernanceApi.GroupTypes[Math.Max(0, type.SelectedIndex)].Value,
-            GroupGovernanceApi.LegalCapacities[Math.Max(0, legal.SelectedIndex)].Value,
+            GroupGovernanceApi.GroupTypes[Math.Max(0, type.SelectedIndex)].Code,
+            GroupGovernanceApi.LegalCapacities[Math.Max(0, legal.SelectedIndex)].Code,
             authority.Text, reference.Text,
             registered.Date?.Date, renewal.Date?.Date,
             constitution.Text, resolution.Text);

@@ -104,7 +104,7 @@ public sealed partial class InvestorsPage : Page
                 await Search();
                 return false;
             },
-            editName: "Cancel Sale");
+            editButton: "Cancel Sale");
         Content = new ScrollViewer
         {
             Content = new StackPanel

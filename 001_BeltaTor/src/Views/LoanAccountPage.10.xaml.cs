@@ -54,15 +54,16 @@ public sealed partial class LoanAccountPage : Page
         // The summary turns to the danger colour whenever any amount is overdue.
         if (s.Overdue > 0) summary.Foreground = (Brush)Danger;
 
-        void SyncSavingsVisibility()
+        // The form shows the fields the chosen way needs, fills the payment types for cash or bank,
+        // and loads the customer's savings accounts when paying from savings.
+        var form = new RepaymentForm
         {
-            var banker = PayingFor() == "Customer's Savings";
-            from.Visibility = banker ? Visibility.Visible : Visibility.Collapsed;
-            receipt.Visibility = banker ? Visibility.Collapsed : Visibility.Visible;
-        }
-        how.SelectionChanged += (_, _) => SyncSavingsVisibility();
+            how = how, date = date, amount = amount, type = type, from = from, narration = narration,
+            receipt = receipt, note = note, types = types, savings = savings, s = s, prepay = prepay,
+        };
+        how.SelectionChanged += (_, _) => form.Refresh();
         // This runs once so the fields match the default first choice before any selection change.
-        SyncSavingsVisibility();
+        form.Refresh();
 
         // Only "Mobile…" and "Customer…" labels get their own path. Cash, Bank and anything else
         // all map to "Cash", so Bank also needs a payment type.

@@ -19,9 +19,9 @@ namespace BeltaTor.Views
         {
             // Approval and disbursement match on Command, repayments on Label, and all three
             // return here, so they never reach the generic form below.
-            if (action.Command == "approve") return await Approve();
-            if (action.Command == "disburse") return await Disburse(action);
-            if (action.Label is "Make Repayment" or "Prepay Loan") return await PayIn(action.Label == "Prepay Loan");
+            if (action.Command == "approve") return await ApproveAsync();
+            if (action.Command == "disburse") return await DisburseAsync();
+            if (action.Label is "Make Repayment" or "Prepay Loan") return await PayInAsync(action.Label == "Prepay Loan");
 
             var rows = new List<FrameworkElement>();
 

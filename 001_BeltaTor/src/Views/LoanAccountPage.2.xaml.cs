@@ -19,57 +19,52 @@ public sealed partial class LoanAccountPage : Page
 
     private async Task LoadDetails(StackPanel panel)
     {
+        var sections = new DetailsSections { panel = panel, page = this };
         // Guarantors — a part of the loan detail, with their Edit and Remove.
         var guarantors = new RecordList();
-        // Add Guarantor appears only while the loan is New, Pending or Approved, and only with the
+        // Add Guarantor appears only while the loan is Pending or Approved, and only with the
         // create permission.
-        guarantors.Configure(() => LoanDetailsApi.GuarantorsAsync(App.Api, id),
+        guarantors.Configure(() => sections.GuarantorsAsync(),
             "No guarantors.",
-            Can("CREATE_GUARANTOR") && (loan?.Stage is LoanStage.New or LoanStage.Pending or LoanStage.Approved) ? "Add Guarantor" : null,
-            () => LoanDetailsApi.AddGuarantorAsync(XamlRoot, App.Api, id),
+            Can("CREATE_GUARANTOR") && (loan?.Stage is LoanStage.Pending or LoanStage.Approved) ? "Add Guarantor" : null,
+            () => sections.AddGuarantorAsync(),
             null,
-            Can("DELETE_GUARANTOR") ? async card =>
-            {
-                // Declining the confirmation returns false, so the list is not reloaded.
-                if (!await Dialogs.ConfirmAsync(XamlRoot, "Remove Guarantor", $"Remove {card.Title}?")) return false;
-                await LoanDetailsApi.RemoveGuarantorAsync(App.Api, id, card.Id);
-                return true;
-            } : null, "Edit", "Remove");
+            Can("DELETE_GUARANTOR") ? card => RemoveGuarantor(card) : null, "Edit", "Remove");
 
         // A failure in any section stops the sections after it. The sections already added stay on
         // the page, with the error bar added below them.
         try
         {
             var schedule = new RecordList();
-            schedule.Configure(() => EntityRecordsApi.LoanScheduleAsync(App.Api, id), "No loan terms.");
-            await Section("Account Detail", schedule);
-            await Section("Guarantors", guarantors);
+            schedule.Configure(() => sections.AccountDetailAsync(), "No loan terms.");
+            await sections.AddSectionAsync("Account Detail", schedule);
+            await sections.AddSectionAsync("Guarantors", guarantors);
 
             var collateral = new RecordList();
-            collateral.Configure(() => LoanDetailsApi.CollateralAsync(App.Api, id), "No collateral on this loan yet.",
+            collateral.Configure(() => sections.CollateralAsync(), "No collateral on this loan yet.",
                 Can("CREATE_COLLATERAL") ? "Add Collateral" : null,
-                () => LoanDetailsApi.AddCollateralAsync(XamlRoot, App.Api, id),
-                Can("UPDATE_COLLATERAL") ? card => LoanDetailsApi.EditCollateralAsync(XamlRoot, App.Api, card) : null,
-                Can("DELETE_COLLATERAL") ? card => LoanDetailsApi.RemoveCollateralAsync(XamlRoot, App.Api, card) : null);
-            await Section("Collateral", collateral);
+                () => sections.AddCollateralAsync(),
+                Can("UPDATE_COLLATERAL") ? card => sections.EditCollateralAsync(card) : null,
+                Can("DELETE_COLLATERAL") ? card => DeleteCollateral(card) : null);
+            await sections.AddSectionAsync("Collateral", collateral);
 
             // Tranches and variations arrive in one call. The two lists just replay that result,
             // so reloading them does not fetch again.
             var (tranches, variations) = await LoanDetailsApi.LoanExtrasAsync(App.Api, id);
             var trancheList = new RecordList();
             trancheList.Configure(() => Task.FromResult(tranches), "Single disbursement (no tranches).");
-            await Section("Tranches", trancheList);
+            await sections.AddSectionAsync("Tranches", trancheList);
             var variationList = new RecordList();
             variationList.Configure(() => Task.FromResult(variations), "No term variations.");
-            await Section("Term Variations", variationList);
+            await sections.AddSectionAsync("Term Variations", variationList);
 
             var delinquency = new RecordList();
-            delinquency.Configure(() => LoanDetailsApi.DelinquencyAsync(App.Api, id), "Never delinquent.");
-            await Section("Delinquency History", delinquency);
+            delinquency.Configure(() => sections.DelinquencyHistoryAsync(), "Never delinquent.");
+            await sections.AddSectionAsync("Delinquency History", delinquency);
 
             var original = new RecordList();
-            original.Configure(() => LoanDetailsApi.OriginalScheduleAsync(App.Api, id), "The schedule has not changed since disbursement.");
-            await Section("Original Schedule", original);
+            original.Configure(() => sections.OriginalScheduleAsync(), "The schedule has not changed since disbursement.");
+            await sections.AddSectionAsync("Original Schedule", original);
         }
         catch (Exception ex) when (ex is ApiException || ex is HttpRequestException || ex is TaskCanceledException)
         {
@@ -85,32 +80,23 @@ public sealed partial class LoanAccountPage : Page
     /// The credit reference bureau check, the checks already run for this loan, and the AI assessment.
     private async Task LoadQualifications(StackPanel panel)
     {
-        // Stays null until Publish picks a card, so the View Report action stays disabled until
-        // the summary has loaded at least one card without an error.
-        RecordCard? view = null;
         var checks = new RecordList();
         AutomationProperties.SetAutomationId(checks, "LoanCrbChecks");
         var summary = new RecordList();
         AutomationProperties.SetAutomationId(summary, "LoanQualificationsSummary");
-        summary.Configure(() => LoanDetailsApi.CrbSummaryAsync(App.Api, id, loanId: id), "No qualifications.");
-        summary.UseToolbar(() => new (string, Func<Task<bool>>, bool)[]
-        {
-            ("View Report", async () =>
-            {
-                // Returning false leaves the summary list as it is; only the checks list reloads,
-                // and only when a report was actually requested.
-                if (view != null && await ViewCrbReport(view)) await checks.ReloadAsync();
-                return false;
-            }, view != null)
-        });
+        // The summary card on top and the checks below it come from one answer, which the tab
+        // keeps; each check opens its bureau report.
+        var tab = new QualificationTab { Owner = this, Checks = checks, Summary = summary };
+        summary.Configure(tab.LoadSummaryAsync, "No qualifications.");
+        summary.UseToolbar(tab.Options);
         try
         {
             panel.Children.Add(new TextBlock { Text = "CRB Check", Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
             panel.Children.Add(summary);
             await summary.ReloadAsync();
-            // Must run after the summary has loaded, because the toolbar reads view to decide
-            // whether View Report is enabled.
-            Publish();
+            // Must run after the summary has loaded, because the checks' empty message reads
+            // whether checks are switched off for the product.
+            tab.ConfigureChecks();
 
             panel.Children.Add(new TextBlock { Text = "Checks Run for This Loan", Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
             panel.Children.Add(checks);
@@ -119,12 +105,13 @@ public sealed partial class LoanAccountPage : Page
             if (Can("READ_AIPREQUALIFICATION"))
             {
                 // Only changes the empty-list message. Assessments are loaded for any stage.
-                var pending = loan?.Stage is LoanStage.New or LoanStage.Pending;
+                var pending = loan?.Stage is LoanStage.Pending;
                 var assessments = new RecordList();
                 AutomationProperties.SetAutomationId(assessments, "LoanAiAssessments");
                 assessments.Configure(
-                    () => EntityRecordsApi.LoanAiAssessmentsAsync(App.Api, id),
+                    tab.Assessments,
                     pending ? "No AI assessment on this loan yet." : "AI assessment runs on applications awaiting approval or disbursal.");
+                assessments.UseToolbar(new AssessmentOptions { Pending = pending, Tab = tab }.Options);
                 panel.Children.Add(new TextBlock { Text = "AI Assessment", Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
                 panel.Children.Add(assessments);
                 await assessments.ReloadAsync();
@@ -139,29 +126,6 @@ public sealed partial class LoanAccountPage : Page
                 Message = ex is ApiException ? ex.Message : "Landedex could not be reached. Check your connection and try again."
             });
         }
-
-        // Takes the first card with no error. If every card failed, or there are none, view goes
-        // back to null.
-        void Publish() => view = summary.Cards.FirstOrDefault(c => c.Error == null);
-    }
-
-    private async Task<bool> ViewCrbReport(RecordCard card)
-    {
-        // A rating is derived from the card title only when the card has no detail text. Otherwise
-        // an empty rating is sent.
-        var rating = card.Detail.Trim().Length == 0 ? LoanDetailsApi.CrbRatingFrom(card.Title) : "";
-        try
-        {
-            // Assumes loan is set by the time a report is requested; the null-forgiving operator
-            // throws if it is not.
-            await LoanDetailsApi.CrbReportAsync(App.Api, loan!.AccountNo, rating);
-            return true;
-        }
-        catch (ApiCallException ex)
-        {
-            await Dialogs.ConfirmAsync(XamlRoot, "View CBR Report", ex.Message, "Cancel");
-            return false;
-        }
     }
 
     private RecordList Charges()
@@ -170,7 +134,7 @@ public sealed partial class LoanAccountPage : Page
         // The && binds tighter than the stage pattern, so the permission check applies to the
         // whole stage test.
         list.Configure(() => EntityRecordsApi.LoanChargesAsync(App.Api, id), "No charges on this loan.",
-            loan?.Stage is LoanStage.New or LoanStage.Pending or LoanStage.Approved
+            loan?.Stage is LoanStage.Pending or LoanStage.Approved
                 && Can("CREATE_LOANCHARGE") ? "Add Charge" : null,
             async () =>
             {
@@ -189,7 +153,7 @@ public sealed partial class LoanAccountPage : Page
                 // A cleared due date is passed as null.
                 await EntityRecordsApi.AddLoanChargeAsync(App.Api, id, selected.Id, amount.Amount.Value, due.Date?.Date);
                 return true;
-            }, ChargeAction,
+            }, ActOnChargeAsync,
             Can("WAIVE_LOANCHARGE") ? async card =>
             {
                 if (!await Dialogs.ConfirmAsync(XamlRoot, "Waive Charge", $"Waive {card.Title}?")) return false;
@@ -197,46 +161,6 @@ public sealed partial class LoanAccountPage : Page
                 return true;
             } : null, "Actions", "Waive");
         return list;
-    }
-
-    private async Task<bool> ChargeAction(RecordCard card)
-    {
-        // Apply is offered only for charges whose title contains WAIVED, compared without regard
-        // to case. Otherwise the action falls back to collect, if the officer is allowed to
-        // collect.
-        var apply = Can(LandedexPermissions.ApplyLoanCharge) && card.Title.Contains("WAIVED", StringComparison.OrdinalIgnoreCase);
-        var collect = Can(LandedexPermissions.CollectLoanCharge) && !apply;
-        // Returning false when neither is allowed means the list does not reload.
-        if (!apply && !collect) return false;
-
-        var intent = new ComboBox { Header = "How", ItemsSource = new[] { "Apply Charge", "Collect Fee" } };
-        var date = new CalendarDatePicker { Header = "Date of Payment", Date = DateTimeOffset.Now };
-        // The handler is attached before the initial selection, so setting SelectedItem below
-        // already enables or disables the date for that choice.
-        intent.SelectionChanged += (_, _) => date.IsEnabled = (string)intent.SelectedItem == "Collect Fee";
-        // Starts on Collect Fee whenever collect is allowed. The officer can still switch to Apply
-        // Charge in the dialog.
-        intent.SelectedItem = collect ? "Collect Fee" : "Apply Charge";
-
-        if (!await Dialogs.FormAsync(XamlRoot, "Charge", intent, date)) return false;
-        try
-        {
-            if ((string)intent.SelectedItem == "Apply Charge")
-            {
-                await EntityRecordsApi.ApplyLoanChargeAsync(App.Api, id, card.Id);
-            }
-            else
-            {
-                // Falls back to today if the date was cleared. Only the date part is sent.
-                await EntityRecordsApi.CollectLoanChargeAsync(App.Api, id, card.Id, (date.Date ?? DateTimeOffset.Now).Date);
-            }
-            return true;
-        }
-        catch (ApiCallException ex)
-        {
-            await Dialogs.DoneAsync(XamlRoot, "Charge Not Updated", ex.Message);
-            return false;
-        }
     }
 
     private void Show(Exception ex)

@@ -16,6 +16,19 @@ public sealed partial class LoanAccountPage
     /// <summary>The repayment form's fields, shown or hidden to suit the channel the money comes in through.</summary>
     private sealed partial class RepaymentForm
     {
+        public RadioButtons how = null!;
+        public CalendarDatePicker date = null!;
+        public AmountBox amount = null!;
+        public ComboBox type = null!, from = null!;
+        public TextBox narration = null!, receipt = null!, note = null!;
+        public IReadOnlyList<PaymentTypeChoice> types = [];
+        public IReadOnlyList<PayFromAccount> savings = [];
+        public PayInSummary s = null!;
+        public bool prepay;
+
+        /// <summary>The channel the radio buttons name.</summary>
+        private string Channel() => LoanAccountPage.Channel(how);
+
         /// <summary>Shows the fields the chosen channel needs, and loads the customer's savings accounts when paying from savings.</summary>
         internal async void Refresh()
         {
@@ -58,26 +71,6 @@ public sealed partial class LoanAccountPage
                 narration.Text = prepay ? "Loan payoff from savings" : "Loan repayment from savings";
             }
         }
-    }
-
-    /// <summary>Keeps a dialog's primary button enabled only while its form is complete.</summary>
-    private sealed class DialogCompletion
-    {
-        public ContentDialog dialog;
-        public Func<bool> complete;
-
-        internal void Refresh()
-        {
-            // Called on each text, selection or date change, so the button follows the form's
-            // state as it is edited.
-            dialog.IsPrimaryButtonEnabled = complete();
-        }
-
-        internal void OnTextChanged(object sender, TextChangedEventArgs e) => Refresh();
-
-        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e) => Refresh();
-
-        internal void OnDateChanged(CalendarDatePicker sender, CalendarDatePickerDateChangedEventArgs e) => Refresh();
     }
 
     /// <summary>A chargeback amount, which must be above zero and no more than the transaction allows.</summary>
@@ -195,9 +188,9 @@ public sealed partial class LoanAccountPage
 
         internal Task<IReadOnlyList<RecordCard>> CollateralAsync() => LoanCollateralApi.CollateralCardsAsync(App.Api, page.id);
 
-        internal Task<bool> AddCollateralAsync() => page.CollateralForm(null);
+        internal Task<bool> AddCollateralAsync() => page.Collateral(null);
 
-        internal Task<bool> EditCollateralAsync(RecordCard card) => page.CollateralForm(card.Id);
+        internal Task<bool> EditCollateralAsync(RecordCard card) => page.Collateral(card.Id);
 
         internal Task<IReadOnlyList<RecordCard>> DelinquencyHistoryAsync() => LoanDetailsApi.DelinquencyHistoryAsync(App.Api, page.id);
 

@@ -70,7 +70,7 @@ public sealed partial class LoanAccountPage : Page
             View?.CrbCheck == "OFF"
                 ? "CRB checks are switched off for this loan product."
                 : "No CRB check on this loan yet.",
-            null, null, Owner.ViewCrbReport, null, "View Report", "Delete");
+            null, null, Owner.CrbReport, null, "View Report", "Delete");
 
         /// <summary>
         /// This reads the View cached by LoadSummaryAsync. Until the summary has loaded it yields
@@ -157,7 +157,7 @@ public sealed partial class LoanAccountPage : Page
 
         internal Task<bool> RunMain() => Owner.Run(Main);
 
-        internal Task Modify() => Owner.Guard(Owner.Modify);
+        internal Task Modify() => Owner.Guard(Owner.ModifyAsync);
 
         internal Task Transfer()
         {

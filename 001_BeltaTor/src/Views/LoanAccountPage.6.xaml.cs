@@ -27,7 +27,7 @@ public sealed partial class LoanAccountPage
 
         var actions = new List<Option>();
 
-        if (loan?.Stage == LoanStage.Submitted)
+        if (loan?.Stage == LoanStage.Pending)
         {
             if (Can("UPDATE_LOANCHARGE")) actions.Add(new Option(1, "Edit Charge"));
             if (Can("DELETE_LOANCHARGE")) actions.Add(new Option(2, "Delete Charge"));
@@ -77,7 +77,7 @@ public sealed partial class LoanAccountPage
                     await Dialogs.DoneAsync(XamlRoot, "Not Saved", "Enter an amount.");
                     return false;
                 }
-                await EntityRecordsApi.UpdateLoanChargeAsync(App.Api, id, card.Id, box.Amount!.Value);
+                await EntityRecordsApi.UpdateLoanChargeAsync(App.Api, id, card.Id, box.Amount!.Value, null);
                 await Dialogs.DoneAsync(XamlRoot, "Charge Updated", $"{card.Title} is now UGX {box.Amount:N0}.");
                 return true;
             }

@@ -108,11 +108,12 @@ public sealed partial class LoanAccountPage : Page
                 };
                 if (secondary == "Chargeback")
                 {
-                    // The form only accepts a positive amount. The cast of SelectedItem assumes a
-                    // payment type is selected, which is the case whenever the list is non-empty,
-                    // because the first entry is preselected.
+                    // The form only accepts a positive amount no more than the transaction allows
+                    // (ChargebackEntry). The cast of SelectedItem assumes a payment type is
+                    // selected, which is the case whenever the list is non-empty, because the
+                    // first entry is preselected.
                     if (!await Form($"Chargeback {txn.Type} Transaction",
-                        types_combo, amount, () => amount.Amount is > 0)) return;
+                        [types_combo, amount], new ChargebackEntry { detail = txn, amount = amount }.IsValid)) return;
                     await LoanTransactionsApi.ChargebackAsync(App.Api, id, txn.Id,
                         amount.Amount!.Value,
                         ((Option)types_combo.SelectedItem).Id);
@@ -128,7 +129,7 @@ public sealed partial class LoanAccountPage : Page
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                     };
                     if (!await Form($"Edit {txn.Type}",
-                        edit_date, amount, types_combo,
+                        [edit_date, amount, types_combo],
                         () => edit_date.Date is not null && amount.Amount is > 0)) return;
                     // Only the calendar date is sent, so the time of day and the offset are
                     // dropped. The payment type may be null when no types exist.

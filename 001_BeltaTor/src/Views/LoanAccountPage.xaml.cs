@@ -40,8 +40,7 @@ public sealed partial class LoanAccountPage : Page
         Busy.Visibility = Visibility.Visible;
         try
         {
-            // The loan is stored in the field before any control is filled. Later handlers such as
-            // PayIn dereference it without a null check, so they rely on a successful load.
+            // The loan is stored in the field before any control is filled.
             var a = loan = await LoansApi.LoanAccountAsync(App.Api, id);
             Product.Text = a.Product; Status.Text = a.Status;
             // The rows are cleared first so that a reload after an action does not stack a second
@@ -76,20 +75,20 @@ public sealed partial class LoanAccountPage : Page
         // Spaces are stripped for the automation id, so "Make Repayment" becomes
         // "LoanMakeRepayment".
         AutomationProperties.SetAutomationId(button, "Loan" + main.Label.Replace(" ", ""));
-        button.Click += async (s, a2) => await Guard(() => Run(main));
+        var owner = new AccountActions { Owner = this, Main = main, Account = a };
+        button.Click += owner.MainClicked;
         Actions.Children.Add(button);
         var entries = new List<ActionPanel.Entry>();
-        if (loan?.Stage == LoanStage.Submitted && Can("UPDATE_LOAN"))
-            entries.Add(new("Modify Application", () => Guard(Modify)));
+        if (loan?.Stage == LoanStage.Pending && Can("UPDATE_LOAN"))
+            entries.Add(new("Modify Application", owner.Modify));
         // Transfer Funds is offered only when repayment is already among the allowed actions and
         // the user can create account transfers.
         if (actions.Any(x => x.Label == "Make Repayment") && Can("CREATE_ACCOUNTTRANSFER"))
-            entries.Add(new("Transfer Funds", () => Transfer.OpenAsync(XamlRoot, "loan", id)));
+            entries.Add(new("Transfer Funds", owner.Transfer));
         foreach (var action in actions.Skip(1))
-            entries.Add(new(action.Label, () => Guard(() => Run(action))));
-        entries.Add(new("Export Transactions", () =>
-            Exporting.CompletedAsync(XamlRoot, "loans/" + id + "/transactions.csv", "loan_" + Stamp())));
-        if (FormCards.CanOpen) entries.Add(new("Forms", () => FormCards.OpenAsync(XamlRoot, "LOAN")));
+            entries.Add(new(action.Label, new LoanActionItem { Action = action, Actions = owner }.Click));
+        entries.Add(new("Export Transactions", owner.ExportTransactions));
+        if (FormCards.CanOpen) entries.Add(new("Forms", owner.RecordForms));
         Actions.Children.Add(ActionPanel.Create("Loan Actions", entries, RecordActions.Loan,
             RecordActions.LoanGroups, "Payments", "LoanMore"));
     }
@@ -106,24 +105,6 @@ public sealed partial class LoanAccountPage : Page
             if (await action()) await Load();
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException) { Show(ex); }
-    }
-
-    private async Task<bool> PayIn(bool prepay)
-    {
-        // This needs a loaded loan. It is reached only through actions built in ShowActions, which
-        // runs after a successful load.
-        var a = loan!;
-        var product = await ResolveProduct(a);
-        var fields = new LoanForms.TransactionFields();
-        LoanForms.ConfigurePayIn(fields, prepay);
-        // When the form is cancelled, this returns false before any request is sent, so Guard does
-        // not reload.
-        if (!await Form(prepay ? "Payment Due" : "Loan Transaction", new FrameworkElement[]
-        {
-            fields.Channel, fields.Amount, fields.Date, fields.PayType, fields.Note
-        }, () => LoanForms.OnComplete(fields))) return false;
-        await LoansApi.PayInAsync(App.Api, id, prepay, fields.ToRequest(prepay));
-        return true;
     }
 
     private async Task<bool> Form(string heading, FrameworkElement[] fields, Func<bool> complete)

@@ -17,7 +17,7 @@ public sealed partial class LoansPage : Page {
 
     private async void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) {
         List<Option> offices = [new(-1, "All offices")];
-        offices.AddRange(await LoansApi.LookupAsync(App.Api, "offices", 5));
+        offices.AddRange(await ClientsApi.OfficesAsync(App.Api));
         OfficeBox.ItemsSource = offices;
         OfficeBox.SelectedIndex = 0;
         await Search(true);

@@ -48,7 +48,7 @@ public sealed partial class MyTillPage : Page
                 var moves = new RecordList();
                 // The loader returns the already fetched transactions, so reloading this list
                 // never calls the server again.
-                moves.Configure(() => Task.FromResult<IReadOnlyList<RecordCard>>(till.Transactions), empty: "No till movements yet today.", openText: "Edit", clearText: "Delete");
+                moves.Configure(() => Task.FromResult<IReadOnlyList<RecordCard>>(till.Transactions), emptyMessage: "No till movements yet today.", editButton: "Edit", deleteButton: "Delete");
                 body.Children.Add(moves);
                 // Awaited inside the try so a failure here also shows the error bar.
                 await moves.ReloadAsync();

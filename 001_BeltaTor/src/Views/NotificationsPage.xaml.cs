@@ -34,10 +34,8 @@ public sealed partial class NotificationsPage : Page
             // latest unread set.
             unreadIds = list.Select(n => n.Id).ToHashSet();
             return Cards(list);
-        }, empty: "You're all caught up.",
-           toolbarLabel: "Mark All as Read",
-           onToolbar: async () => { await PersonalApi.MarkNotificationsReadAsync(App.Api); await read.ReloadAsync(); return true; },
-           onOpen: async card =>
+        }, emptyMessage: "You're all caught up.",
+           onEdit: async card =>
            {
                // Marked read before navigating away; if the call throws, the page is left and
                // nothing else happens.
@@ -45,10 +43,14 @@ public sealed partial class NotificationsPage : Page
                ShellPage.OpenEntity(Frame, card.Kind, card.Id);
                return false;
            },
-           onClear: card => DismissAsync(card),
-           openText: "Open", clearText: "Clear");
+           onDelete: card => DismissAsync(card),
+           editButton: "Open", deleteButton: "Clear");
 
-        unread.UseToolbar(() => new[] { ("Clear All", (Func<Task<bool>>)ClearAll, true) });
+        unread.UseToolbar(() => new[]
+        {
+            ("Mark All as Read", (Func<Task<bool>>)(async () => { await PersonalApi.MarkNotificationsReadAsync(App.Api); await read.ReloadAsync(); return true; }), false),
+            ("Clear All", (Func<Task<bool>>)ClearAll, true),
+        });
 
         read.Configure(async () =>
         {
@@ -56,10 +58,10 @@ public sealed partial class NotificationsPage : Page
             // Items still shown as new are left out here so one notification never appears in both
             // lists.
             return Cards(list.Where(n => !unreadIds.Contains(n.Id)));
-        }, empty: "No earlier notifications.",
-           onOpen: card => { ShellPage.OpenEntity(Frame, card.Kind, card.Id); return Task.FromResult(false); },
-           onClear: card => DismissAsync(card),
-           openText: "Open", clearText: "Clear");
+        }, emptyMessage: "No earlier notifications.",
+           onEdit: card => { ShellPage.OpenEntity(Frame, card.Kind, card.Id); return Task.FromResult(false); },
+           onDelete: card => DismissAsync(card),
+           editButton: "Open", deleteButton: "Clear");
 
         // Order matters: unread first refreshes unreadIds, which the earlier list then filters by.
         async Task ReloadAll() { await unread.ReloadAsync(); await read.ReloadAsync(); }

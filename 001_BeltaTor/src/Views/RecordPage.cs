@@ -477,7 +477,7 @@ public sealed partial class RecordPage : Page
             {
                 return false;
             }
-            SearchPage<ClientRow> found = await ClientsApi.SearchAsync(App.Api, new ClientFilters(g.OfficeId, 300, name.Trim(), "", ""), 0, 50);
+            ClientPage found = await ClientsApi.SearchAsync(App.Api, new ClientFilters(g.OfficeId, 300, name.Trim(), "", ""), 0, 50);
             List<Option> options = found.Rows.Select(r => new Option(r.ClientId, r.Name + " (" + r.CustomerNo + ")")).ToList();
             if (options.Count == 0)
             {

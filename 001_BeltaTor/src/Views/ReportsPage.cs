@@ -325,7 +325,7 @@ public sealed partial class ReportsPage : Page
         results.Children.Clear(); problem.IsOpen = false; busy.Visibility = Visibility.Visible;
         try
         {
-            var layout = await ReportsLayouts.RunReportLayoutAsync(App.Api, current.Name, Values());
+            var layout = await ReportLayouts.RunReportLayoutAsync(App.Api, current.Name, Values());
             results.Children.Add(new TextBlock { Text = $"{layout.Rows.Count:N0} rows", Foreground = (Brush)Application.Current.Resources["MutedTextBrush"] });
             // The row count is always the first child here, because results was cleared just
             // before.

@@ -51,8 +51,8 @@ public sealed partial class SaccoRulesPage : Page
                     KeyValuePair.Create("Recorded By", r.RecordedBy) }
                     .Where(f => f.Value.Length > 0)], i)).ToList(),
             "No dividend tax rates recorded.",
-            createLabel: Can("CREATE_SACCODIVIDENDTAXRATE") ? "Add Dividend Tax Rate" : null,
-            onCreate: AddRate);
+            addButton: Can("CREATE_SACCODIVIDENDTAXRATE") ? "Add Dividend Tax Rate" : null,
+            onAdd: AddRate);
 
         Content = new ScrollViewer
         {

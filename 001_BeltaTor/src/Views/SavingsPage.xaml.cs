@@ -27,11 +27,12 @@ public sealed partial class SavingsPage : Page
     {
         try
         {
-            var offices = await OfficeApi.GetOfficesAsync(App.Api);
+            var offices = await ClientsApi.OfficesAsync(App.Api);
             OfficeBox.ItemsSource = offices;
             if (offices.Count > 0) OfficeBox.SelectedIndex = 0;
         }
         catch (Exception ex) when (ex is ApiException || ex is HttpRequestException || ex is TaskCanceledException) { }
+        await Search(true);
     }
 
     private SavingsFilters Filters()

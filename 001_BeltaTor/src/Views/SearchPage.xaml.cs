@@ -154,13 +154,13 @@ public sealed partial class SearchPage : Page
                 // search runs; its reader then sends "-1".
                 _ = FillLookup(lookup, f);
                 return lookup;
-            case FilterKind.Text:
-                var choice = new ComboBox { Header = f.Label, ItemsSource = f.Choices.Select(c => c.Label).ToList(), SelectedIndex = 0, Width = 215 };
+            case FilterKind.Choice:
+                var choice = new ComboBox { Header = f.Label, ItemsSource = f.Choices!.Select(c => c.Name).ToList(), SelectedIndex = 0, Width = 215 };
                 // Clamped because SelectedIndex is -1 when nothing is selected; that falls back to
                 // the first choice. Choices must therefore be non-empty.
-                readers[f.Param] = () => f.Choices[Math.Max(0, choice.SelectedIndex)].Value;
+                readers[f.Param] = () => f.Choices![Math.Max(0, choice.SelectedIndex)].Code;
                 return choice;
-            case FilterKind.From:
+            case FilterKind.Date:
                 var date = new CalendarDatePicker { Header = f.Label, Width = 215 };
                 if (f.DaysAgo is { } days) date.Date = DateTimeOffset.Now.AddDays(-days);
                 // An unset date is sent as an empty string, not as an omitted parameter.
@@ -170,7 +170,7 @@ public sealed partial class SearchPage : Page
                 var amount = new AmountBox { Header = f.Label, Width = 215 };
                 readers[f.Param] = () => amount.Amount?.ToString() ?? "";
                 return amount;
-            case FilterKind.Toggle:
+            case FilterKind.Check:
                 var check = new CheckBox { Content = f.Label, VerticalAlignment = VerticalAlignment.Bottom, MinWidth = 0 };
                 AutomationProperties.SetAutomationId(check, "Filter" + f.Param);
                 readers[f.Param] = () => check.IsChecked == true ? "true" : "false";
@@ -192,7 +192,7 @@ public sealed partial class SearchPage : Page
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(column.Width, GridUnitType.Star) });
             // The bold array must be at least as long as spec.Columns; the same is true for cells.
             var text = new TextBlock { Text = cells[i], TextTrimming = TextTrimming.CharacterEllipsis, FontWeight = header || bold is { } b && b[i] ? FontWeights.SemiBold : FontWeights.Normal };
-            text.HorizontalAlignment = column.Kind is ColumnKind.Amount or ColumnKind.Count ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+            text.HorizontalAlignment = column.Kind is ColumnKind.Money or ColumnKind.Number ? HorizontalAlignment.Right : HorizontalAlignment.Left;
             Grid.SetColumn(text, i);
             grid.Children.Add(text);
         }

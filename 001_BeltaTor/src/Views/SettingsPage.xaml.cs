@@ -41,20 +41,20 @@ public sealed partial class SettingsPage : Page
         ComboBox theme = new()
         {
             Header = "Theme",
-            ItemsSource = DisplaySettings.Themes.Select(t => t.Label).ToList(),
+            ItemsSource = DisplaySettings.Themes.Select(t => t.Name).ToList(),
             Width = 320,
         };
         AutomationProperties.SetAutomationId(theme, "SettingsTheme");
         // FindIndex gives -1 when the stored theme key matches no listed theme, so Math.Max falls
         // back to the first entry rather than leaving the box empty.
-        theme.SelectedIndex = Math.Max(DisplaySettings.Themes.ToList().FindIndex(t => t.Key == DisplaySettings.Theme), 0);
+        theme.SelectedIndex = Math.Max(DisplaySettings.Themes.ToList().FindIndex(t => t.Hex == DisplaySettings.Theme), 0);
         // The handler is attached after the initial index is set, so showing the page never writes
         // the theme back.
         theme.SelectionChanged += (_, _) =>
         {
             // SelectedIndex can be -1 while the selection is cleared; indexing Themes with it
             // would throw, so only real choices are stored.
-            if (theme.SelectedIndex >= 0) DisplaySettings.Theme = DisplaySettings.Themes[theme.SelectedIndex].Key;
+            if (theme.SelectedIndex >= 0) DisplaySettings.Theme = DisplaySettings.Themes[theme.SelectedIndex].Hex;
         };
         return theme;
     }

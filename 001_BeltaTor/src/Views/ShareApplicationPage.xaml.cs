@@ -61,7 +61,7 @@ public sealed partial class ShareApplicationPage : Page
         if (accountId is null && FormCards.CanOpen)
         {
             forms = new FormCards(() => XamlRoot, "share.open", [],
-                new FormRecord(clientId, null, null, null));
+                new FormRecord(clientId, null, null, null), "", pending: true);
             page.Add(forms.View);
             // Not awaited, so the cards load alongside the product and payment lookups below.
             forms.LoadAsync();

@@ -96,7 +96,7 @@ public sealed partial class StatementDispatchesPage : Page
                 .Where(x => x.Item2.Length > 0)
                 .Select(x => KeyValuePair.Create(x.Item1, x.Item2)).ToList(), i)).ToList()),
             emptyMessage: "No statements for this month yet.",
-            onSelect: Can("REQUEUE_ESTATEMENTDISPATCH") ? async card =>
+            onEdit: Can("REQUEUE_ESTATEMENTDISPATCH") ? async card =>
             {
                 var dispatch = rows[(int)card.Id];
                 if (!dispatch.CanRequeue)
@@ -115,7 +115,7 @@ public sealed partial class StatementDispatchesPage : Page
                 // Returning false in every path leaves the selection handling to this handler
                 // alone.
                 return false;
-            } : null, selectLabel: "Send Again");
+            } : null, editButton: "Send Again");
 
         Content = new ScrollViewer
         {

@@ -29,10 +29,10 @@ public sealed partial class SubscriptionDocumentsPage : Page
         AutomationProperties.SetAutomationId(list, "InstitutionDocuments");
         list.Configure(
             () => SubscriptionApi.InstitutionDocumentsAsync(App.Api),
-            emptyText: "No documents uploaded yet.",
-            addText: ServicesLayout.Can("CREATE_SUBSCRIPTION") ? "Upload Document" : null,
-            add: Upload,
-            collect: async card =>
+            emptyMessage: "No documents uploaded yet.",
+            addButton: ServicesLayout.Can("CREATE_SUBSCRIPTION") ? "Upload Document" : null,
+            onAdd: Upload,
+            onEdit: async card =>
             {
                 // A stored file name, when present, names the download without its extension;
                 // otherwise the card title is used.
@@ -42,15 +42,15 @@ public sealed partial class SubscriptionDocumentsPage : Page
                 // Returning false tells the list that a download changed nothing.
                 return false;
             },
-            delete: !ServicesLayout.Can("UPDATE_SUBSCRIPTION") ? null : async card =>
+            onDelete: !ServicesLayout.Can("UPDATE_SUBSCRIPTION") ? null : async card =>
             {
                 // Cancelling the confirmation returns false, so the list stays as it was.
                 if (!await Dialogs.ConfirmAsync(XamlRoot, "Delete Document", $"Delete the {card.Title}?")) return false;
                 await SubscriptionApi.DeleteInstitutionDocumentAsync(App.Api, card.Id);
                 return true;
             },
-            collectLabel: "Download",
-            deleteLabel: "Delete");
+            editButton: "Download",
+            deleteButton: "Delete");
 
         // The list is configured before it goes on the page and is loaded only afterwards, so a
         // load failure shows in the error bar.
@@ -79,7 +79,7 @@ public sealed partial class SubscriptionDocumentsPage : Page
         if (file is not var (bytes, name)) return false;
 
         await SubscriptionApi.UploadInstitutionDocumentAsync(App.Api,
-            SubscriptionApi.DocumentTypes[Math.Max(0, type.SelectedIndex)].Key,
+            SubscriptionApi.DocumentTypes[Math.Max(0, type.SelectedIndex)].Value,
             bytes, name, replace.IsChecked == true);
         await Dialogs.DoneAsync(XamlRoot, "Document Uploaded", $"{name} was uploaded.");
         return true;

@@ -61,7 +61,7 @@ public sealed partial class SupportPage : Page
             ? "" : $"{open} open · {waiting} waiting for your reply · {all.Count - open} resolved";
         // Index 0 is the "All" entry prepended in OnNavigatedTo, so a selected index i maps to
         // Statuses[i - 1]; -1 (no selection) is treated like "All".
-        var key = status.SelectedIndex <= 0 ? null : global::Landedex.Core.SupportApi.Statuses[status.SelectedIndex - 1].StatusKey;
+        var key = status.SelectedIndex <= 0 ? null : global::Landedex.Core.SupportApi.Statuses[status.SelectedIndex - 1].Key;
         // A leading "gl#" is stripped so "GL#123" finds ticket 123; the number is matched
         // case-sensitively against this lowered text, the title case-insensitively.
         var text = search.Text.Trim().ToLowerInvariant().Replace("gl#", "");

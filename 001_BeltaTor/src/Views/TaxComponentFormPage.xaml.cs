@@ -119,19 +119,23 @@ public sealed partial class TaxComponentFormPage : Page
     private async Task Submit()
     {
         // With no date picked, today is sent. Without a loaded start, DateTime.MinValue is sent.
-        var body = new TaxComponentBody(name.Text, start.Date?.DateTime ?? DateTime.Today,
-            savedStart ?? DateTime.MinValue, percentage.Value,
-            (debitType.SelectedItem as Option)?.Id, (debitAccount.SelectedItem as Option)?.Id,
-            (creditType.SelectedItem as Option)?.Id, (creditAccount.SelectedItem as Option)?.Id);
+        var body = new TaxComponentForm
+        {
+            Name = name.Text, StartDate = start.Date?.DateTime ?? DateTime.Today,
+            OriginalStartDate = savedStart ?? DateTime.MinValue,
+            Percentage = double.IsNaN(percentage.Value) ? null : (decimal)percentage.Value,
+            DebitAccountType = (debitType.SelectedItem as Option)?.Id, DebitAccountId = (debitAccount.SelectedItem as Option)?.Id,
+            CreditAccountType = (creditType.SelectedItem as Option)?.Id, CreditAccountId = (creditAccount.SelectedItem as Option)?.Id,
+        };
         // The button is disabled while the request runs, so a second click cannot send a
         // duplicate.
         submit.IsEnabled = false;
         try
         {
-            var id = editId is { } existing
-                ? await TaxesApi.UpdateTaxComponentAsync(App.Api, existing, body)
-                : await TaxesApi.StoreTaxComponentAsync(App.Api, body);
-            FormLayout.OpenCreated(Frame!, TaxesApi.TaxComponents, id);
+            // Update returns no id, so an edit reopens the record it edited.
+            if (editId is { } existing) await TaxesApi.UpdateTaxComponentAsync(App.Api, existing, body);
+            var id = editId ?? await TaxesApi.CreateTaxComponentAsync(App.Api, body);
+            FormLayout.OpenCreated(Frame!, ProductCatalog.TaxComponents, id);
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         { FormLayout.Show(problem, ex); submit.IsEnabled = true; }

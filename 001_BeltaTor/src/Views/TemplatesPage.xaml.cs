@@ -46,8 +46,8 @@ public sealed partial class TemplatesPage : Page
           .ToList();
       },
       "No templates yet.",
-      onCreate: Can("CREATE_TEMPLATE") ? "Create Template" : null,
-      onCreateAsync: () => Edit(null),
+      addButton: Can("CREATE_TEMPLATE") ? "Create Template" : null,
+      onAdd: () => Edit(null),
       onEdit: Can("UPDATE_TEMPLATE")
         ? card => Edit(
             templates.First(t => t.Id == card.Id))
@@ -64,8 +64,8 @@ public sealed partial class TemplatesPage : Page
           return true;
         }
         : null,
-      editName: "Edit",
-      deleteName: "Delete");
+      editButton: "Edit",
+      deleteButton: "Delete");
 
     // Problems go in a banner above the list rather than replacing it.
     var host = new Grid { Padding = new(24), RowSpacing = 12 };

@@ -120,7 +120,7 @@ public sealed partial class WalletPage : Page
             return false;
 
         // SelectedIndex can be -1 when nothing is selected, so it is clamped to the first channel.
-        var code = SubscriptionApi.TopupChannels[Math.Max(0, channel.SelectedIndex)].Code;
+        var code = SubscriptionApi.TopupChannels[Math.Max(0, channel.SelectedIndex)].Value;
         var problems = SubscriptionApi.ValidateTopup(code, amount.Amount,
             bank.Text, reference.Text, msisdn.Text);
         if (problems.Count > 0)

@@ -61,7 +61,7 @@ public sealed partial class YearEndPage : Page
                  new("Education Fund", a.EducationFund.ToString("N0")),
                  new("Dividend", a.Dividend.ToString("N0"))], a.Id)).ToList();
         }, "No appropriations yet.",
-            edit: card =>
+            onEdit: card =>
             {
                 // An existing appropriation opens in the same page used for proposing, by passing
                 // its Id instead of null.
