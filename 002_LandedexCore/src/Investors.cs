@@ -23,8 +23,9 @@ public static class InvestorsApi
         if (text.Trim().Length > 0) request["text"] = text.Trim();
         Date("effectiveFromDate", effectiveFrom);
         Date("effectiveToDate", effectiveTo);
-        Date("settlementFromDate", settlementFrom);
-        Date("settlementToDate", settlementTo);
+        // The ledger bounds the settlement date by submittedFromDate and submittedToDate.
+        Date("submittedFromDate", settlementFrom);
+        Date("submittedToDate", settlementTo);
         return new() { ["request"] = request, ["page"] = page, ["size"] = size };
     }
 

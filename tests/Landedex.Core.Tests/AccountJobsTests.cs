@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -10,16 +11,6 @@ namespace Landedex.Core.Tests;
 /// </summary>
 public class AccountJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    /// <summary>A stretchy report's answer: column headers and positional rows.</summary>
-    static string Report(string[] columns, params object?[][] rows) => JsonSerializer.Serialize(new
-    {
-        columnHeaders = columns.Select(c => new { columnName = c }),
-        data = rows.Select(r => new { row = r }),
-    });
-
     static readonly string[] ClientColumns =
         ["client_id", "customer_no", "client_name", "id_no", "mobile_no", "status", "office_name", "submitted_date"];
 

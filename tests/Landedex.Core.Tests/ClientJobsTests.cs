@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -11,11 +12,6 @@ namespace Landedex.Core.Tests;
 /// </summary>
 public class ClientJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    static IEnumerable<string> Paths(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}");
-
     /// <summary>A card's title, badges, id and its fields as "Label: Value".</summary>
     static void AssertCard(RecordCard card, string title, string[] badges, long id, params string[] fields)
     {
@@ -23,13 +19,6 @@ public class ClientJobsTests
         Assert.Equal(badges, card.Badges);
         Assert.Equal(fields, card.Fields.Select(f => $"{f.Key}: {f.Value}"));
     }
-
-    /// <summary>A stretchy report's answer: column headers and positional rows.</summary>
-    static string Report(string[] columns, params object?[][] rows) => JsonSerializer.Serialize(new
-    {
-        columnHeaders = columns.Select(c => new { columnName = c }),
-        data = rows.Select(r => new { row = r }),
-    });
 
     static readonly string[] ClientColumns =
         ["client_id", "customer_no", "client_name", "id_no", "mobile_no", "status", "office_name", "submitted_date"];
@@ -148,7 +137,7 @@ public class ClientJobsTests
         Assert.Equal(77, await CreateClientApi.CreateClientAsync(api, client, "ext-1"));
 
         Assert.Equal(["GET clients/template", "GET clients/0/identifiers/template", "GET administrativeunits/levels",
-            "GET administrativeunits?level=1", "GET administrativeunits?parentId=100", "POST clients"], Paths(ledger));
+            "GET administrativeunits?level=1", "GET administrativeunits?parentId=100", "POST clients"], Calls(ledger));
         AssertBody("""
             {"officeId":1,"legalFormId":1,"isStaff":false,"active":false,"dateOfBirth":"1990-04-07",
              "mobileNo":"256772000007","sourceOfIncomeId":21,"addressFreeText":"Plot 4, Gulu Road",
@@ -202,7 +191,7 @@ public class ClientJobsTests
             BusinessLineId: 60);
         Assert.Equal(78, await CreateClientApi.CreateClientAsync(api, entity, "ext-2"));
 
-        Assert.Equal(["GET clients/template", "POST clients"], Paths(ledger));
+        Assert.Equal(["GET clients/template", "POST clients"], Calls(ledger));
         AssertBody("""
             {"officeId":1,"legalFormId":2,"isStaff":false,"active":false,"dateOfBirth":"2010-01-01",
              "mobileNo":"256772000009","sourceOfIncomeId":20,"addressFreeText":"Plot 4","submittedOnDate":"2024-06-05",
@@ -463,7 +452,7 @@ public class ClientJobsTests
         await ClientOps.UploadSignatureAsync(api, 7, png, "sign.png");
 
         Assert.Equal(["POST clients/7/images", "POST clients/7/images", "DELETE clients/7/images", "POST clients/7/documents"],
-            Paths(ledger));
+            Calls(ledger));
         var uploads = ledger.Calls.Where(c => c.Path == "clients/7/images" && c.Method == "POST").ToList();
         Assert.Contains("filename=jane.png", uploads[0].Body);
         Assert.Contains("Content-Type: image/png", uploads[0].Body);
@@ -496,7 +485,7 @@ public class ClientJobsTests
         Assert.Equal("%PDF-1.4 title"u8.ToArray(), file);
         Assert.Contains("\r\n\r\nLand title\r\n", ledger.Request("POST", "clients/7/documents").Body);
         Assert.Equal(["POST clients/7/documents", "GET clients/7/documents", "GET clients/7/documents/3/attachment",
-            "DELETE clients/7/documents/3"], Paths(ledger));
+            "DELETE clients/7/documents/3"], Calls(ledger));
     }
 
     // D10 Add or delete an identity document
@@ -521,7 +510,7 @@ public class ClientJobsTests
         Assert.Equal([new Option(50, "National ID"), new Option(51, "Passport")], types);
         AssertBody("""{"documentTypeId":50,"documentKey":"CM900","status":"Active"}""", ledger.Request("POST", "clients/7/identifiers"));
         AssertCard(identities.Single(), "National ID", ["Active"], 2, "ID Number: CM900", "Description: Issued 2015");
-        Assert.Equal("DELETE clients/7/identifiers/2", Paths(ledger).Last());
+        Assert.Equal("DELETE clients/7/identifiers/2", Calls(ledger).Last());
     }
 
     // D11 Add, edit or delete client notes
@@ -547,7 +536,7 @@ public class ClientJobsTests
         AssertCard(notes[0], "Visited the shop", [], 8, "Created By: ann", "Created On: 5 Jun 2024");
         AssertCard(notes[1], "Called", [], 9, "Created On: 6 Jun 2024");
         AssertBody("""{"note":"Visited the shop twice"}""", ledger.Request("PUT", "clients/7/notes/8"));
-        Assert.Equal("DELETE clients/7/notes/9", Paths(ledger).Last());
+        Assert.Equal("DELETE clients/7/notes/9", Calls(ledger).Last());
     }
 
     // D12 Edit the address (line + admin units)
@@ -692,7 +681,7 @@ public class ClientJobsTests
             "Daily Withdrawal Limit (UGX): 200,000", "Registered On: 5 Jun 2024", "Registered By: Ann Okello", "Dial: *284*77#");
         AssertBody("""{"dailyWithdrawalLimit":250000}""", ledger.Request("PUT", "clients/7/ussd"));
         AssertBody("{}", ledger.Request("POST", "clients/7/ussd?command=resetPin"));
-        Assert.Equal("POST clients/7/ussd?command=disable", Paths(ledger).Last());
+        Assert.Equal("POST clients/7/ussd?command=disable", Calls(ledger).Last());
     }
 
     // D16 Landedex Mobile app: link/invite or remove access
@@ -718,7 +707,7 @@ public class ClientJobsTests
         AssertCard(app.Cards.Single(), "Landedex Mobile", ["Active"], 0, "Mobile No.: +256 772000007", "Trusted Phones: 1",
             "Linked On: 5 Jun 2024", "Linked By: Ann Okello", "Download Link: https://app.example/get");
         Assert.Equal(["POST clients/7/customer-app?command=link", "GET clients/7/customer-app",
-            "POST clients/7/customer-app?command=invite", "POST clients/7/customer-app?command=unlink"], Paths(ledger));
+            "POST clients/7/customer-app?command=invite", "POST clients/7/customer-app?command=unlink"], Calls(ledger));
         AssertBody("{}", ledger.Request("POST", "clients/7/customer-app?command=invite"));
     }
 
@@ -785,7 +774,7 @@ public class ClientJobsTests
         Assert.Equal(500000, principal);
         Assert.Equal(88, loan);
         Assert.Equal(["GET loans/template?templateType=individual&clientId=7", "GET " + product, "GET " + product, "POST loans"],
-            Paths(ledger));
+            Calls(ledger));
         AssertBody("""
             {"clientId":7,"productId":2,"loanType":"individual","principal":600000,"submittedOnDate":"2024-06-05",
              "expectedDisbursementDate":"2024-06-10","dateFormat":"yyyy-MM-dd","locale":"en",
@@ -970,7 +959,7 @@ public class ClientJobsTests
         Assert.Equal((6_000_000m, 4_200_000m), types[0].Values(2));
         AssertBody("""{"collateralId":1,"quantity":2,"locale":"en"}""", ledger.Request("POST", "clients/7/collaterals"));
         AssertBody("""{"quantity":2.5,"locale":"en"}""", ledger.Request("PUT", "clients/7/collaterals/2"));
-        Assert.Equal("DELETE clients/7/collaterals/3", Paths(ledger).Last());
+        Assert.Equal("DELETE clients/7/collaterals/3", Calls(ledger).Last());
         // A new record needs its collateral; any record needs a quantity above zero.
         Assert.Equal(["Collateral is required.", "Quantity must be more than zero."], ClientCollateralApi.Validate(null, 0, true));
         Assert.Equal(["Quantity must be more than zero."], ClientCollateralApi.Validate(null, null, false));
@@ -1019,7 +1008,7 @@ public class ClientJobsTests
         Assert.Equal([new Option(31, "Boda Loan 000000031")], narrower.ToAccounts);
         Assert.Equal(15, created);
         Assert.Equal(["GET standinginstructions/template?fromAccountType=2&fromClientId=7", "GET " + narrowed,
-            "POST standinginstructions"], Paths(ledger));
+            "POST standinginstructions"], Calls(ledger));
         AssertBody("""
             {"dateFormat":"yyyy-MM-dd","locale":"en","monthDayFormat":"dd MMMM","amount":50000,"instructionType":1,
              "priority":2,"recurrenceFrequency":2,"recurrenceInterval":1,"recurrenceType":1,"status":1,
@@ -1118,7 +1107,7 @@ public class ClientJobsTests
         Assert.Contains("\r\n\r\nSigned copy of the CRB Consent (crb_consent)\r\n", attached);
         Assert.Contains("filename=consent3.pdf", ledger.Request("PUT", "clients/7/documents/21").Body);
         Assert.Equal("%PDF-1.4 signed"u8.ToArray(), signed);
-        Assert.Equal("DELETE clients/7/documents/21", Paths(ledger).Last());
+        Assert.Equal("DELETE clients/7/documents/21", Calls(ledger).Last());
     }
 
     [Fact]

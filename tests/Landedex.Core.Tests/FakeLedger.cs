@@ -62,3 +62,33 @@ public sealed class FakeLedger : HttpMessageHandler
             : new HttpResponseMessage(match.Status) { Content = new StringContent(match.Json, Encoding.UTF8, "application/json") };
     }
 }
+
+/// <summary>The checks the job tests share on what was sent and the report answers they give.</summary>
+public static class LedgerAsserts
+{
+    /// <summary>The request's JSON body equals the expected JSON, whatever the order of its keys.</summary>
+    public static void AssertBody(string expected, SentRequest sent) =>
+        Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(
+            System.Text.Json.Nodes.JsonNode.Parse(expected), System.Text.Json.Nodes.JsonNode.Parse(sent.Body)), sent.Body);
+
+    /// <summary>A stretchy report's answer in the ledger's shape: column headers and positional rows.</summary>
+    public static string Report(string[] columns, params object?[][] rows) => System.Text.Json.JsonSerializer.Serialize(new
+    {
+        columnHeaders = columns.Select(c => new { columnName = c }),
+        data = rows.Select(r => new { row = r }),
+    });
+
+    /// <summary>A card as the page shows it: title, badges and "label: value" rows.</summary>
+    public static void AssertCard(string title, string[] badges, string[] fields, RecordCard card)
+    {
+        Assert.Equal(title, card.Title);
+        Assert.Equal(badges, card.Badges);
+        Assert.Equal(fields, card.Fields.Select(f => $"{f.Key}: {f.Value}"));
+    }
+
+    /// <summary>A JSON answer as the parsers take it.</summary>
+    public static System.Text.Json.JsonElement Json(string json) => System.Text.Json.JsonDocument.Parse(json).RootElement;
+
+    /// <summary>Every request but sign-in, as "METHOD path", in the order sent.</summary>
+    public static string[] Calls(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}").ToArray();
+}

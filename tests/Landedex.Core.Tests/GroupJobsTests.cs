@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -10,11 +11,6 @@ namespace Landedex.Core.Tests;
 /// </summary>
 public class GroupJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    static string[] Calls(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}").ToArray();
-
     static KeyValuePair<string, string> F(string label, string value) => KeyValuePair.Create(label, value);
 
     static string Today => DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);

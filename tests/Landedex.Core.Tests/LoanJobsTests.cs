@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -12,26 +13,6 @@ namespace Landedex.Core.Tests;
 public class LoanJobsTests
 {
     static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
-
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    /// <summary>A report answer in the ledger's columnHeaders/data shape.</summary>
-    static string Report(string[] columns, params object?[][] rows) => JsonSerializer.Serialize(new
-    {
-        columnHeaders = columns.Select(c => new { columnName = c }),
-        data = rows.Select(r => new { row = r }),
-    });
-
-    /// <summary>A card as the page shows it: title, badges and "label: value" rows.</summary>
-    static void AssertCard(string title, string[] badges, string[] fields, RecordCard card)
-    {
-        Assert.Equal(title, card.Title);
-        Assert.Equal(badges, card.Badges);
-        Assert.Equal(fields, card.Fields.Select(f => $"{f.Key}: {f.Value}"));
-    }
-
-    static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
 
     const string PaymentTypes = """
         [{"id":1,"name":"Cash","isCashPayment":true},{"id":2,"name":"Stanbic Transfer","isCashPayment":false},

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -11,11 +12,6 @@ namespace Landedex.Core.Tests;
 /// </summary>
 public class OrganizationJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    static IEnumerable<string> Calls(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}");
-
     static FieldSpec Field(FormSpec spec, string key) => spec.Fields.Single(f => f.Key == key);
 
     // M1 Browse organisation lists
@@ -491,8 +487,9 @@ public class OrganizationJobsTests
         var transfer = page.Rows.Single();
         await api.CancelTransferAsync(transfer);
 
+        // The settlement dates go under the ledger's submittedFromDate/submittedToDate.
         AssertBody("""
-            {"request":{"text":"TR-9","effectiveFromDate":"2025-01-01","settlementToDate":"2025-01-31"},"page":0,"size":20}
+            {"request":{"text":"TR-9","effectiveFromDate":"2025-01-01","submittedToDate":"2025-01-31"},"page":0,"size":20}
             """, ledger.Request("POST", "external-asset-owners/search"));
         Assert.Equal(21, page.Total);
         Assert.Equal((9L, true, "OWN-1", "000000007", "2 Jan 2025", "1 Jan 2025"),
@@ -807,11 +804,6 @@ public class OrganizationJobsTests
 /// </summary>
 public class SystemJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    static IEnumerable<string> Calls(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}");
-
     // N1 Browse users, roles, maker-checker tasks, audit trails, codes, configurations, scheduler jobs, hooks, surveys, reports, account-number preferences
     [Fact]
     public async Task SystemListsReadTheirRowsUnderTheirOwnKeys()

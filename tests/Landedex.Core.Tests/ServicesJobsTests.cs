@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Landedex.Core.Tests.LedgerAsserts;
 
 namespace Landedex.Core.Tests;
 
@@ -176,11 +177,6 @@ public class ReportJobsTests
 /// </summary>
 public class ServicesJobsTests
 {
-    static void AssertBody(string expected, SentRequest sent) =>
-        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(expected), JsonNode.Parse(sent.Body)), sent.Body);
-
-    static IEnumerable<string> Calls(FakeLedger ledger) => ledger.Calls.Select(c => $"{c.Method} {c.Path}");
-
     static IEnumerable<string> Pairs(IEnumerable<KeyValuePair<string, string>> pairs) => pairs.Select(p => $"{p.Key}: {p.Value}");
 
     const string Profile = """
@@ -512,12 +508,13 @@ public class ServicesJobsTests
         Assert.Equal(["Keep the subject under 150 characters."], SupportApi.ValidateTicket(new string('x', 151), "Question", "Loans", "m"));
         Assert.Equal([
             "setup.exe is not allowed. Attach a PDF, PNG or JPG image, Word or Excel document, or a text or CSV file.",
-            "notes.txt is empty.", "scan.PDF is larger than 10 MB.", null,
+            "notes.txt is empty.", "scan.PDF is larger than 10 MB.",
         ], new[]
         {
             SupportApi.FileProblem("setup.exe", 10), SupportApi.FileProblem("notes.txt", 0),
-            SupportApi.FileProblem("scan.PDF", SupportApi.MaxFileBytes + 1), SupportApi.FileProblem("book.xlsx", SupportApi.MaxFileBytes),
-        });
+            SupportApi.FileProblem("scan.PDF", SupportApi.MaxFileBytes + 1),
+        }.Select(p => p ?? "(accepted)"));
+        Assert.Null(SupportApi.FileProblem("book.xlsx", SupportApi.MaxFileBytes));
         Assert.Equal(["1 KB", "2 KB", "1.5 MB"], new[] { 300L, 1536L, 1_572_864L }.Select(SupportApi.FileSize));
     }
 

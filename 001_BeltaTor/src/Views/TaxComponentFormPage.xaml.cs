@@ -127,6 +127,13 @@ public sealed partial class TaxComponentFormPage : Page
             DebitAccountType = (debitType.SelectedItem as Option)?.Id, DebitAccountId = (debitAccount.SelectedItem as Option)?.Id,
             CreditAccountType = (creditType.SelectedItem as Option)?.Id, CreditAccountId = (creditAccount.SelectedItem as Option)?.Id,
         };
+        // Validation runs before any request, as on the tax group form.
+        var input = TaxesApi.Validate(body, editId is not null);
+        if (input.Count > 0)
+        {
+            FormLayout.Show(problem, string.Join(" ", input));
+            return;
+        }
         // The button is disabled while the request runs, so a second click cannot send a
         // duplicate.
         submit.IsEnabled = false;
