@@ -39,6 +39,14 @@ public sealed partial class CreateClientPage : Page
     /// </summary>
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
+        // The opening forms come up blank and wait for the new customer, as on the other
+        // application pages; they are stored once the customer has an id.
+        if (FormCards.CanOpen)
+        {
+            forms = new FormCards(() => XamlRoot, "client.open", [], new FormRecord(), "", pending: true);
+            FormsPanel.Children.Add(forms.View);
+            _ = forms.LoadAsync();
+        }
         try
         {
             template = await CreateClientApi.ClientTemplateAsync(App.Api);
