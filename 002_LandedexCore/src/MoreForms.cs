@@ -197,7 +197,9 @@ public static class MoreForms
                 new FieldSpec("Teller", "status", "Status", FieldKind.Choice, true,
                     Fixed: new[] { new Option(300, "Active"), new Option(400, "Inactive") }, Default: 300L),
             },
-            OrganizationForms.Tellers, "CREATE_TELLER", "UPDATE_TELLER", Locale: true);
+            OrganizationForms.Tellers, "CREATE_TELLER", "UPDATE_TELLER", Locale: true,
+            // The ledger reads a teller's status back as text (ACTIVE/INACTIVE) but takes it as 300/400.
+            OnRead: (v, record) => { if (record.TryGetProperty("status", out var st) && st.ValueKind == System.Text.Json.JsonValueKind.String) v["status"] = st.GetString() == "INACTIVE" ? 400L : 300L; });
 
         AccountNumberPreference = new FormSpec("Account Number Preference", "Account Number Preference",
             "accountnumberformats",

@@ -55,6 +55,23 @@ public class OrganizationJobsTests
         Assert.Equal(["Rent", "000000011", "000000012", "150,000", "success", "5 Mar 2025"], history[0].Cells);
     }
 
+    // M2: a teller's status comes back as text and is edited as the id the ledger takes.
+    [Fact]
+    public async Task EditingATellerKeepsItsStatus()
+    {
+        var ledger = new FakeLedger().On("GET", "tellers/4?template=true",
+            """{"id":4,"officeId":1,"name":"Till 4","startDate":[2025,1,2],"status":"INACTIVE"}""")
+            .On("GET", "offices", """[{"id":1,"name":"Head Office"}]""")
+            .On("PUT", "tellers/4", """{"resourceId":4}""");
+        var api = await ledger.SignedInAsync();
+
+        var (_, values) = await api.LoadFormAsync(MoreForms.Teller, 4);
+        await api.SaveFormAsync(MoreForms.Teller, values, 4);
+
+        Assert.Equal(400L, values["status"]);
+        Assert.Contains("\"status\":400", ledger.Request("PUT", "tellers/4").Body);
+    }
+
     // M2 Create, edit or delete an office, employee, payment type, fund, teller, holiday, ad-hoc query or SACCO official
     [Fact]
     public async Task CreatingAnEmployeeOffersTheOfficesAndPostsTheStaffMemberThenAHolidayIsDeleted()
