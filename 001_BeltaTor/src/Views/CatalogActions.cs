@@ -176,8 +176,9 @@ public sealed record CatalogActions(
         All.GetValueOrDefault(spec);
 
     /// <summary>
-    /// Whether this session holds the permission; false when there is no session.
+    /// Whether this session holds the permission; false when there is no session, and for an
+    /// empty permission, which names none, so what it guards is not offered.
     /// </summary>
     public static bool Can(string permission) =>
-        App.Api.Session?.Can(permission) ?? false;
+        permission.Length > 0 && (App.Api.Session?.Can(permission) ?? false);
 }

@@ -32,8 +32,7 @@ public sealed partial class CatalogPage : Page
         InitializeComponent();
     }
 
-    /// <summary>An empty permission names none, so what it guards is not offered.</summary>
-    private static bool Can(string permission) => permission.Length > 0 && CatalogActions.Can(permission);
+    private static bool Can(string permission) => CatalogActions.Can(permission);
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {

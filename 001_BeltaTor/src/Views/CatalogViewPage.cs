@@ -28,8 +28,7 @@ public sealed partial class CatalogViewPage : Page
 
     public CatalogViewPage() => InitializeComponent();
 
-    /// <summary>An empty permission names none, so what it guards is not offered.</summary>
-    private static bool Can(string permission) => permission.Length > 0 && CatalogActions.Can(permission);
+    private static bool Can(string permission) => CatalogActions.Can(permission);
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
