@@ -23,17 +23,13 @@ public static class PayOutBy
     /// <summary>
     /// Whether the form can be confirmed for <paramref name="how"/>: an amount above zero (cash no
     /// more than <see cref="PayOutByCash.LimitUgx"/>), and for cash and bank a payment type. The
-    /// form re-runs this on every edit to enable Confirm, so an incomplete form is refused quietly;
-    /// only a cash amount over the limit is told, once, through <paramref name="tell"/>.
+    /// form re-runs this on every edit to enable Confirm, so a form that fails is refused quietly:
+    /// <paramref name="tell"/> is not called, since a second dialog cannot open over the form.
     /// </summary>
     public static bool Valid(string? how, AmountBox amount, ComboBox type, Func<string, Task> tell)
     {
         if (amount.Amount is not > 0) return false;
-        if (how == "Cash" && amount.Amount > PayOutByCash.LimitUgx)
-        {
-            amount.Amount = PayOutByCash.LimitUgx;
-            _ = tell($"Cash payouts are limited to UGX {PayOutByCash.LimitUgx:N0}; the amount was set to the limit.");
-        }
+        if (how == "Cash" && amount.Amount > PayOutByCash.LimitUgx) return false;
         return how == "Customer's Savings" || type.SelectedItem is PaymentTypeChoice;
     }
 }
