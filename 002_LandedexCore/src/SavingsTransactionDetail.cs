@@ -21,9 +21,9 @@ public sealed record SavingsTransactionDetail(
     /// Whether a held amount can be released: only a hold that has not been reversed.
     public bool CanRelease => !Reversed && AmountHold;
 
-    /// Whether the transaction can be edited: a deposit (3) or a withdrawal (17) only once
+    /// Whether the transaction can be edited: a deposit (1) or a withdrawal (2) only once
     /// interest has been posted as of a date; otherwise only a transfer.
     public bool CanEdit =>
-        !(!InterestPostedAsOn && TypeId is 3 or 17) &&
-        (Type == "Transfer" || TypeId is 3 or 17);
+        !(!InterestPostedAsOn && TypeId is 1 or 2) &&
+        (Type == "Transfer" || TypeId is 1 or 2);
 }

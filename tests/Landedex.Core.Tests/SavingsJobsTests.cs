@@ -363,8 +363,8 @@ public class SavingsJobsTests
         Assert.Equal(["ID: 91", "Transaction Type: Deposit", "Transaction Date: 3 Mar 2025", "Currency: UGX",
             "Amount: 100,000", "Running Balance: 250,000", "Payment Type: Cash", "Receipt Number: R-1", "Note: counter",
             "Status: Active"], deposit.Fields.Select(f => $"{f.Key}: {f.Value}"));
-        Assert.Equal((true, false), (deposit.CanUndo, deposit.CanRelease));
-        Assert.True(hold.CanRelease);
+        Assert.Equal((true, false, true), (deposit.CanUndo, deposit.CanRelease, deposit.CanEdit));
+        Assert.Equal((true, false), (hold.CanRelease, hold.CanEdit));
         AssertBody("""{"transactionDate":"2025-03-03","transactionAmount":0,"locale":"en","dateFormat":"yyyy-MM-dd"}""",
             ledger.Request("POST", "savingsaccounts/4/transactions/91?command=undo"));
         AssertBody("{}", ledger.Request("POST", "savingsaccounts/4/transactions/95?command=releaseAmount"));

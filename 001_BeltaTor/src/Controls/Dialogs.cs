@@ -91,19 +91,25 @@ public static class Dialogs
         var panel = new StackPanel { Spacing = 12, Width = 400 };
         foreach (var field in fields)
         {
-            // This changes the caller's own field objects, which are then parented to this panel.
+            // This changes the caller's own field objects, which are parented to this panel until
+            // the dialog closes.
             field.HorizontalAlignment = HorizontalAlignment.Stretch;
             panel.Children.Add(field);
         }
-        return await ShowConfirmedAsync(new ContentDialog
+        try
         {
-            XamlRoot = root,
-            Title = heading,
-            Content = panel,
-            PrimaryButtonText = "Confirm",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-        });
+            return await ShowConfirmedAsync(new ContentDialog
+            {
+                XamlRoot = root,
+                Title = heading,
+                Content = panel,
+                PrimaryButtonText = "Confirm",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+            });
+        }
+        // The fields are let go, so the caller can show the same form again.
+        finally { panel.Children.Clear(); }
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using Landedex.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using System.Net.Http;
 
 namespace BeltaTor.Controls;
@@ -71,21 +72,31 @@ public static class ReportFiles
         // Automation tools find the button by this id.
         AutomationProperties.SetAutomationId(button, "TransactionReceipt");
         // The handler catches only API, HTTP, cancellation and IO failures; any other exception
-        // escapes the async void handler. After a failure the button keeps its error text and
-        // still responds to clicks.
+        // escapes the async void handler. The transaction's dialog is closed by then, so a
+        // failure is shown in a dialog of its own.
         button.Click += async (_, _) =>
         {
+            var root = button.XamlRoot;
             try
             {
-                await PreviewAsync(button.XamlRoot, $"Receipt {transactionId}", pdf: true,
+                // WinUI opens one ContentDialog at a time, so the transaction's own dialog closes
+                // before the preview opens.
+                foreach (var popup in VisualTreeHelper.GetOpenPopupsForXamlRoot(root))
+                {
+                    if (popup.Child is not ContentDialog open) continue;
+                    var closed = new TaskCompletionSource();
+                    open.Closed += (_, _) => closed.TrySetResult();
+                    open.Hide();
+                    await closed.Task;
+                }
+                await PreviewAsync(root, $"Receipt {transactionId}", pdf: true,
                     () => ReportsApi.ExportReportAsync(App.Api, report,
                         new Dictionary<string, string> { ["R_transactionId"] = transactionId.ToString() },
                         pdf: true));
             }
             catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException or IOException)
             {
-                // Report the failure on the button itself.
-                button.Content = "Receipt could not be created";
+                await Dialogs.ErrorAsync(root, "Receipt could not be created", ex);
             }
         };
         return button;

@@ -44,9 +44,9 @@ public sealed partial class LoanAccountPage : Page
         kind.SelectedItem = options.Registrations.FirstOrDefault(option => option.Code == Details("registrationKind"));
         TextBox registration = new() { Header = "Registration No.", Text = Details("registrationNumber"), MaxLength = 100 };
         CalendarDatePicker registered = new() { Header = "Registered On", Date = Date("registeredOn"), MaxDate = DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch };
-        // Land-only fields are cleared when a non-land type is picked, so stale title, tenure,
-        // registration kind or consent data is never sent for other collateral.
-        void Sync() { bool land = type.SelectedItem is Option option && LoanCollateralApi.IsLand(option.Name); spouse.IsEnabled = land; tenure.IsEnabled = land; kind.IsEnabled = land; reference.IsEnabled = land; if (!land) { spouse.IsChecked = false; reference.Text = ""; tenure.SelectedItem = kind.SelectedItem = null; } }
+        // Land shows its tenure and consent under "Title or Plot No."; other collateral keeps the
+        // same field as "Logbook or Serial No." (ShowCollateralType).
+        void Sync() => ShowCollateralType(type, tenure, spouse, reference, kind, record, options);
         // A missing, non-string or absent details entry reads as "", so text boxes start empty
         // instead of null.
         string Details(string name) => record?.Details is { ValueKind: JsonValueKind.Object } data && data.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : "";
@@ -55,7 +55,7 @@ public sealed partial class LoanAccountPage : Page
         DateTimeOffset? Date(string name) { string value = Details(name); return value == "" ? null : DateTimeOffset.TryParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTimeOffset date) ? date : null; }
         type.SelectionChanged += delegate { Sync(); };
         // This runs once before the form opens, so an edited non-land record starts with its land
-        // fields disabled.
+        // fields hidden.
         Sync();
         string title = record == null ? "Add Collateral" : "Edit Collateral";
         // The form reopens until input passes every check or the user cancels. Returning false

@@ -75,7 +75,8 @@ public sealed partial class LoanAccountPage : Page
         {
             Header = "Disbursed On", Date = DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        var amount = new AmountBox { Header = "Amount (UGX)", Amount = ClientCharges.ParseAmount(this.loan?.Principal ?? "") };
+        var principal = ClientCharges.ParseAmount(this.loan?.Principal ?? "");
+        var amount = new AmountBox { Header = "Amount (UGX)", Amount = principal };
         AutomationProperties.SetAutomationId(amount, "LoanAmount");
         var type = new ComboBox
         {
@@ -86,8 +87,8 @@ public sealed partial class LoanAccountPage : Page
         var receipt = new TextBox { Header = "Receipt or Reference No.", PlaceholderText = "Optional", MaxLength = 100 };
         var note = new TextBox { Header = "Internal Note" };
         // Only a payout into savings lets the officer edit the amount. Cash is held at
-        // PayOutByCash.LimitUgx: a larger or empty amount is set to the limit. The limit is not
-        // raised back up if the officer switches away from cash.
+        // PayOutByCash.LimitUgx: a larger or empty amount is set to the limit. Switching to any
+        // other way gives back the loan's amount.
         void Sync()
         {
             type.ItemsSource = types;
@@ -100,6 +101,8 @@ public sealed partial class LoanAccountPage : Page
                 amount.Amount = PayOutByCash.LimitUgx;
             if (through == "Cash" && amount.Amount is null)
                 amount.Amount = PayOutByCash.LimitUgx;
+            if (through != "Cash")
+                amount.Amount = principal;
         }
         how.SelectionChanged += (_, _) => Sync();
         // Calling it once here sets the fields for the first choice, Mobile Money, before any

@@ -129,7 +129,9 @@ public sealed partial class LoanAccountPage : Page
         }
         // This sets the starting state, so a blank form opens with Confirm already disabled.
         refresh();
-        return await Dialogs.ShowConfirmedAsync(dialog);
+        try { return await Dialogs.ShowConfirmedAsync(dialog); }
+        // The fields are let go, so the same form can be shown again after a mistake.
+        finally { stack.Children.Clear(); }
     }
 
     private void OnScheduleTab(object sender, RoutedEventArgs e) => ShowTab(schedule: true);
