@@ -96,20 +96,18 @@ public static class Dialogs
             field.HorizontalAlignment = HorizontalAlignment.Stretch;
             panel.Children.Add(field);
         }
-        try
+        var confirmed = await ShowConfirmedAsync(new ContentDialog
         {
-            return await ShowConfirmedAsync(new ContentDialog
-            {
-                XamlRoot = root,
-                Title = heading,
-                Content = panel,
-                PrimaryButtonText = "Confirm",
-                CloseButtonText = "Cancel",
-                DefaultButton = ContentDialogButton.Primary,
-            });
-        }
+            XamlRoot = root,
+            Title = heading,
+            Content = panel,
+            PrimaryButtonText = "Confirm",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+        });
         // The fields are let go, so the caller can show the same form again.
-        finally { panel.Children.Clear(); }
+        panel.Children.Clear();
+        return confirmed;
     }
 
     /// <summary>

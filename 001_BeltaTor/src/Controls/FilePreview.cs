@@ -135,13 +135,17 @@ public static class FilePreview
         return temp;
     }
 
-    /// <summary>Copies the generated document to a place the person chose.</summary>
-    public static async Task<bool> SaveAsAsync(string name, bool pdf, byte[] bytes)
+    /// <summary>Copies the generated document, or a stored file under its own
+    /// <paramref name="extension"/>, to a place the person chose.</summary>
+    public static async Task<bool> SaveAsAsync(string name, bool pdf, byte[] bytes, string? extension = null)
     {
         var picker = new FileSavePicker { SuggestedFileName = name };
         // A desktop WinUI 3 app must bind the picker to a window handle before showing it.
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.Window));
-        picker.FileTypeChoices.Add(pdf ? "PDF" : "Excel Workbook", new List<string> { pdf ? ".pdf" : ".xlsx" });
+        if (extension is { Length: > 1 })
+            picker.FileTypeChoices.Add(extension.TrimStart('.').ToUpperInvariant(), new List<string> { extension });
+        else
+            picker.FileTypeChoices.Add(pdf ? "PDF" : "Excel Workbook", new List<string> { pdf ? ".pdf" : ".xlsx" });
         var file = await picker.PickSaveFileAsync();
         // A null file means the person cancelled the picker, and nothing is written.
         if (file == null) return false;

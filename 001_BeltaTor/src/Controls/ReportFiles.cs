@@ -14,9 +14,10 @@ namespace BeltaTor.Controls;
 /// <summary>Export-as-file downloads for reports (transactions, receipt).</summary>
 public static class ReportFiles
 {
-    /// <summary>Downloads a report and saves it under a name the user chooses.</summary>
-    public static async Task<bool> SaveAsync(string name, bool pdf, Func<Task<byte[]>> fetch) =>
-        await FilePreview.SaveAsAsync(name, pdf, await fetch.Invoke());
+    /// <summary>Downloads a report, or a stored file with its own extension, and saves it under a
+    /// name the user chooses.</summary>
+    public static async Task<bool> SaveAsync(string name, bool pdf, Func<Task<byte[]>> fetch, string? extension = null) =>
+        await FilePreview.SaveAsAsync(name, pdf, await fetch.Invoke(), extension);
 
     /// <summary>Downloads a report and opens it in a preview window.</summary>
     public static async Task PreviewAsync(XamlRoot root, string name, bool pdf, Func<Task<byte[]>> fetch) =>

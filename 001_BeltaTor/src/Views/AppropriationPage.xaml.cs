@@ -121,8 +121,9 @@ public sealed partial class AppropriationPage : Page
 
     private void Build()
     {
-        // Build is also called again after posting. The field controls are reused, so the panel
-        // must be emptied before they are added again.
+        // Build is also called again after posting. The field controls are reused and an element
+        // has one parent only, so the previous build's rows let them go before the panel is emptied.
+        foreach (var row in body.Children.OfType<Grid>()) row.Children.Clear();
         body.Children.Clear();
 
         var bar = new Grid();

@@ -73,14 +73,16 @@ public sealed partial class BulkImportPage : Page
         kind.SelectionChanged += async (_, _) =>
         {
             Fields();
+            await Staff();
             await LoadRuns();
         };
-        office.SelectionChanged += async (_, _) =>
+        office.SelectionChanged += async (_, _) => await Staff();
+        async Task Staff()
         {
             staff.ItemsSource = null;
-            // Staff are fetched only for imports with at least two form fields; the list is
-            // cleared first so an office change never leaves the previous office's staff
-            // selectable.
+            // Staff are fetched, for the chosen office and import type, only for imports with at
+            // least two form fields; the list is cleared first so an office change never leaves
+            // the previous office's staff selectable.
             if (office.SelectedItem is Option o && Chosen?.FormFields >= 2)
             {
                 try
@@ -92,7 +94,7 @@ public sealed partial class BulkImportPage : Page
                     FormLayout.Show(problem, ex);
                 }
             }
-        };
+        }
 
         var scroll = new ScrollViewer();
         scroll.Content = new StackPanel
@@ -119,7 +121,7 @@ public sealed partial class BulkImportPage : Page
         try
         {
             // Offices load before the import type is selected, so the kind selection handler that
-            // refreshes runs and fields finds an office already set.
+            // refreshes staff, runs and fields finds an office already set.
             office.ItemsSource = await ClientsApi.OfficesAsync(App.Api);
             office.SelectedIndex = 0;
             // Setting the index raises SelectionChanged, which sets field visibility and loads

@@ -113,6 +113,9 @@ public sealed partial class CampaignPage : Page
 
     private void Build()
     {
+        // Build runs again after a command. The field controls are reused and an element has one
+        // parent only, so the previous build's grids let them go before the panel is emptied.
+        foreach (var grid in body.Children.Concat(schedule.Children).OfType<Grid>()) grid.Children.Clear();
         body.Children.Clear();
         var top = new Grid();
         var back = new Button { Content = "Back" };

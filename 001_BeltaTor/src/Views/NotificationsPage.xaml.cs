@@ -48,7 +48,7 @@ public sealed partial class NotificationsPage : Page
 
         unread.UseToolbar(() => new[]
         {
-            ("Mark All as Read", (Func<Task<bool>>)(async () => { await PersonalApi.MarkNotificationsReadAsync(App.Api); await read.ReloadAsync(); return true; }), false),
+            ("Mark All as Read", (Func<Task<bool>>)(async () => { await PersonalApi.MarkNotificationsReadAsync(App.Api); await ReloadAll(); return false; }), false),
             ("Clear All", (Func<Task<bool>>)ClearAll, true),
         });
 

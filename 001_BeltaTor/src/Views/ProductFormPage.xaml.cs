@@ -156,6 +156,7 @@ public sealed partial class ProductFormPage : Page
                     DisplayMemberPath = "Name",
                     SelectedIndex = optionCodes.ToList().IndexOf(current as string ?? ""),
                 };
+                codeBox.SelectionChanged += (_, _) => Refresh();
                 // Returns null when nothing is picked or the index falls outside the code list, so
                 // a stale or unmatched selection never sends a wrong code.
                 return (codeBox, () => codeBox.SelectedIndex < 0
@@ -172,7 +173,7 @@ public sealed partial class ProductFormPage : Page
                 var amount = new AmountBox
                 {
                     Header = f.Label, Width = 320,
-                    Text = current is decimal a ? a.ToString("N0") : "",
+                    Text = current is decimal a ? a.ToString("N0") : current is long whole ? whole.ToString("N0") : "",
                 };
                 return (amount, () => amount.Amount is { } a ? (decimal)a : null);
             case FieldKind.Integer:

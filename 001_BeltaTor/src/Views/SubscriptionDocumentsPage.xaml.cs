@@ -34,11 +34,11 @@ public sealed partial class SubscriptionDocumentsPage : Page
             onAdd: Upload,
             onEdit: async card =>
             {
-                // A stored file name, when present, names the download without its extension;
-                // otherwise the card title is used.
+                // A stored file name, when present, names the download and gives its extension;
+                // otherwise the card title is used and the file is saved as a PDF.
                 var kept = card.Fields.FirstOrDefault(f => f.Key == "File").Value;
                 await ReportFiles.SaveAsync(kept is { Length: > 0 } ? Path.GetFileNameWithoutExtension(kept) : card.Title,
-                    true, () => SubscriptionApi.DownloadInstitutionDocumentAsync(App.Api, card.Id));
+                    true, () => SubscriptionApi.DownloadInstitutionDocumentAsync(App.Api, card.Id), Path.GetExtension(kept));
                 // Returning false tells the list that a download changed nothing.
                 return false;
             },

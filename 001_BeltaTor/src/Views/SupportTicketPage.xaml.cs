@@ -24,6 +24,7 @@ public sealed partial class SupportTicketPage : Page
     private readonly StackPanel host = new() { Spacing = 14 };
     private readonly DispatcherTimer refresh = new() { Interval = TimeSpan.FromSeconds(30) };
     private readonly List<SupportUpload> files = [];
+    private string draft = "";
     private string number = "";
     private bool sending;
 
@@ -62,8 +63,8 @@ public sealed partial class SupportTicketPage : Page
     private void Show(SupportDetail d)
     {
         var t = d.Ticket;
-        // Every load rebuilds the whole page, so anything typed in the composer is replaced when
-        // the ticket is shown again.
+        // Every load rebuilds the whole page; the reply being typed lives on the page as the picked
+        // files do, so the new composer shows it again.
         host.Children.Clear();
 
         // headline
@@ -212,8 +213,10 @@ public sealed partial class SupportTicketPage : Page
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 100,
-            MaxLength = 20000
+            MaxLength = 20000,
+            Text = draft
         };
+        message.TextChanged += (_, _) => draft = message.Text;
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(message, "SupportReply");
 
         var picked = new StackPanel { Spacing = 4 };
@@ -252,7 +255,7 @@ public sealed partial class SupportTicketPage : Page
             send.IsEnabled = false;
             // Files are cleared only after the server accepts the reply; on failure they stay
             // attached for another try.
-            try { var detail = await SupportApi.ReplySupportAsync(App.Api, number, message.Text, files); files.Clear(); Show(detail); }
+            try { var detail = await SupportApi.ReplySupportAsync(App.Api, number, message.Text, files); files.Clear(); draft = ""; Show(detail); }
             catch (Exception err) when (err is ApiException or HttpRequestException or TaskCanceledException)
             { FormLayout.Show(problem, err); send.IsEnabled = true; }
             finally { sending = false; }

@@ -74,8 +74,9 @@ public sealed partial class SurveyPage : Page
     void Build()
     {
         // Build can run more than once, for example after activate or deactivate, so it rebuilds
-        // the whole page from scratch. That is why the error bar is re-added below and the editor
-        // lists are cleared.
+        // the whole page. That is why the error bar is re-added below and the editor lists are
+        // cleared. An element has one parent only, so the previous grid lets the reused boxes go.
+        foreach (var grid in body.Children.OfType<Grid>()) grid.Children.Clear();
         body.Children.Clear();
         Grid top = new();
         Button back = new() { Content = "Back" };
