@@ -268,14 +268,21 @@ public sealed class RecordList : UserControl
             border.Tapped += async (_, e) =>
             {
                 // Tapped bubbles up from the edit and delete buttons inside the card; a tap whose
-                // source is a Button is left to that button's Click, so one action does not run
+                // source is inside a Button is left to that button's Click, so one action does not run
                 // twice.
-                if (e.OriginalSource is Button) return;
+                if (InsideButton(e.OriginalSource as DependencyObject, border)) return;
                 await Run(() => edit(card));
             };
             border.PointerEntered += (_, _) => border.BorderBrush = (Brush)Application.Current.Resources["BrandBrush"];
             border.PointerExited += (_, _) => border.BorderBrush = (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"];
         }
         return border;
+    }
+
+    private static bool InsideButton(DependencyObject node, DependencyObject stop)
+    {
+        for (; node != null && node != stop; node = VisualTreeHelper.GetParent(node))
+            if (node is Button) return true;
+        return false;
     }
 }
