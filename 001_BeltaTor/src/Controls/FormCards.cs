@@ -483,10 +483,16 @@ public sealed partial class FormCards
         if (result == ContentDialogResult.Secondary)
         {
             await cards.Guard(() => cards.Render(form, false, false));
+            if (cards.problem.IsOpen)
+                await Dialogs.DoneAsync(root(), "Could Not Complete", cards.problem.Message);
             result = await dialog.ShowAsync();
         }
         if (result == ContentDialogResult.Primary)
+        {
             await cards.Guard(() => cards.AttachAsync(form, null));
+            if (cards.problem.IsOpen)
+                await Dialogs.DoneAsync(root(), "Could Not Complete", cards.problem.Message);
+        }
     }
 
     // The signed copies held for a record just saved, sent now to the saved record. A copy that
