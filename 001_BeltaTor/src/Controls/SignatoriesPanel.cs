@@ -181,22 +181,29 @@ public sealed class SignatoriesPanel : StackPanel
         add.Click += async (_, _) =>
         {
             if (find.Text.Trim().Length == 0) return;
-            var rows = (await ClientsApi.SearchAsync(App.Api,
-                new ClientFilters(-1, 300, find.Text.Trim(), "", ""), 0, 20)).Rows;
-            // The first search hit not already chosen is taken, so repeated Add with the same text
-            // steps through matches and never adds a duplicate.
-            var row = rows.FirstOrDefault(r => people.All(p => p.Id != r.ClientId));
-            if (row == null)
+            try
             {
-                status.Text = "No other active customer matches.";
-                return;
+                var rows = (await ClientsApi.SearchAsync(App.Api,
+                    new ClientFilters(-1, 300, find.Text.Trim(), "", ""), 0, 20)).Rows;
+                // The first search hit not already chosen is taken, so repeated Add with the same text
+                // steps through matches and never adds a duplicate.
+                var row = rows.FirstOrDefault(r => people.All(p => p.Id != r.ClientId));
+                if (row == null)
+                {
+                    status.Text = "No other active customer matches.";
+                    return;
+                }
+                people.Add(new Option(row.ClientId, row.Name + " (" + row.CustomerNo + ")"));
+                // A fresh copy is assigned so the list view sees the change; mutating the bound list
+                // alone would not refresh it.
+                chosen.ItemsSource = people.ToList();
+                status.Text = $"{people.Count} chosen";
+                find.Text = "";
             }
-            people.Add(new Option(row.ClientId, row.Name + " (" + row.CustomerNo + ")"));
-            // A fresh copy is assigned so the list view sees the change; mutating the bound list
-            // alone would not refresh it.
-            chosen.ItemsSource = people.ToList();
-            status.Text = $"{people.Count} chosen";
-            find.Text = "";
+            catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException)
+            {
+                status.Text = e.Message;
+            }
         };
         remove.Click += (_, _) =>
         {
