@@ -105,6 +105,8 @@ public sealed partial class RuleFormPage : Page
         {
             // On a failed load the form is replaced by just the message and Cancel, so Submit can
             // never run with debit and credit still unset.
+            (problem.Parent as Panel)?.Children.Remove(problem);
+            (cancel.Parent as Panel)?.Children.Remove(cancel);
             Content = new StackPanel { Padding = new Thickness(24), Children = { problem, cancel } };
             Show(ex);
         }
