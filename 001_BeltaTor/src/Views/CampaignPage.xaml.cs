@@ -60,6 +60,7 @@ public sealed partial class CampaignPage : Page
     private readonly StackPanel schedule = new() { Spacing = 12 };
     private readonly TextBlock preview = new() { TextWrapping = TextWrapping.Wrap };
     private readonly Dictionary<string, (ReportParam Param, FrameworkElement Input)> paramInputs = [];
+    private int paramLoad;
     private CampaignRef target = null!;
     private Campaign? campaign;
     private IReadOnlyList<CampaignRule> rules = Array.Empty<CampaignRule>();
@@ -344,6 +345,7 @@ public sealed partial class CampaignPage : Page
 
     private async Task LoadParameters(bool readOnly)
     {
+        var load = ++paramLoad;
         parameters.Children.Clear();
         paramInputs.Clear();
         // Placeholders are cleared first so that buttons from a previously selected rule don't
@@ -374,6 +376,7 @@ public sealed partial class CampaignPage : Page
         {
             foreach (var p in (await ReportsApi.ReportParamsAsync(App.Api, r.ReportName)).Where(p => p.DisplayType != "none"))
             {
+                if (load != paramLoad) return;
                 FrameworkElement input = p.DisplayType switch
                 {
                     "select" => new ComboBox { Header = p.Label, HorizontalAlignment = HorizontalAlignment.Stretch, IsEnabled = !readOnly, DisplayMemberPath = nameof(Option.Name) },
@@ -399,20 +402,27 @@ public sealed partial class CampaignPage : Page
             // above must finish first so that these selections exist.
             foreach (var (parent, input) in paramInputs.Values.Where(x => x.Input is ComboBox).ToList())
             {
+                if (load != paramLoad) return;
                 var children = paramInputs.Values.Where(c => c.Param.Parent == parent.Name && c.Input is ComboBox).ToList();
                 if (children.Count == 0) continue;
                 var box = (ComboBox)input;
                 box.SelectionChanged += async (_, _) =>
                 {
                     if (box.SelectedItem is not Option o) return;
-                    foreach (var (child, childInput) in children)
-                        await FillOptions(child, (ComboBox)childInput, saved.GetValueOrDefault(child.Variable), (parent.Input, o.Id.ToString()));
+                    try
+                    {
+                        foreach (var (child, childInput) in children)
+                            await FillOptions(child, (ComboBox)childInput, saved.GetValueOrDefault(child.Variable), (parent.Input, o.Id.ToString()));
+                    }
+                    catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException) { FormLayout.Show(problem, ex); }
                 };
                 if (box.SelectedItem is Option first)
                     foreach (var (child, childInput) in children)
                         await FillOptions(child, (ComboBox)childInput, saved.GetValueOrDefault(child.Variable), (parent.Input, first.Id.ToString()));
             }
+            if (load != paramLoad) return;
             await LoadSmsPlaceholders(r);
+            if (load != paramLoad) return;
             foreach (var (_, input) in paramInputs.Values)
             {
                 // Every change to a select or date refreshes the placeholder list. Those columns
