@@ -803,7 +803,14 @@ public sealed partial class ClientViewPage : Page
         {
             if (product.SelectedItem is Option chosen)
             {
-                principal.Amount = await LoansApi.DefaultPrincipalAsync(App.Api, id, chosen.Id);
+                try
+                {
+                    principal.Amount = await LoansApi.DefaultPrincipalAsync(App.Api, id, chosen.Id);
+                }
+                catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+                {
+                    Show(ex);
+                }
             }
         };
         // Confirm needs a product and a principal above 0.
