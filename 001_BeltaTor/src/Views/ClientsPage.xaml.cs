@@ -56,7 +56,7 @@ public sealed partial class ClientsPage : Page
             OfficeBox.ItemsSource = new List<Option> { new(-1, "All offices") }
                 .Concat(offices).ToList();
         }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {
             Show(ex);
         }
