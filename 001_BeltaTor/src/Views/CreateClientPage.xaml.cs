@@ -66,7 +66,14 @@ public sealed partial class CreateClientPage : Page
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        await LoadAdministrativeUnits();
+        try
+        {
+            await LoadAdministrativeUnits();
+        }
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            Show(Message(ex));
+        }
     }
 
     private async Task LoadAdministrativeUnits()
