@@ -87,6 +87,7 @@ public sealed partial class EntityChecksPage : Page
             // Every entity that is not a loan gets savings products here; the picker is only shown
             // for loans and savings accounts.
             product.ItemsSource = code == "m_loan" ? template.LoanProducts : template.SavingsProducts;
+            product.SelectedIndex = -1;
             product.Visibility = (code == "m_loan" || code == "m_savings_account") ? Visibility.Visible : Visibility.Collapsed;
         };
         // Selecting the first entity fires the handler above, so the other pickers are filled
