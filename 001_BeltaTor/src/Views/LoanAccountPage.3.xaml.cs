@@ -55,7 +55,18 @@ public sealed partial class LoanAccountPage
             {
                 return;
             }
-            savings = await LoanPayInApi.PayFromAccountsAsync(App.Api, s.ClientId);
+            try
+            {
+                savings = await LoanPayInApi.PayFromAccountsAsync(App.Api, s.ClientId);
+            }
+            // The form's own dialog is open, so a failure is told in the account box; the list
+            // stays empty and is asked for again on the next refresh.
+            catch(Exception ex) when (ex is ApiException or System.Net.Http.HttpRequestException or TaskCanceledException)
+            {
+                from.PlaceholderText = ex is ApiException ? ex.Message
+                    : "Landedex could not be reached. Check your connection and try again.";
+                return;
+            }
             from.ItemsSource = savings;
             // An empty placeholder when accounts exist hides the message from an earlier empty
             // load.
