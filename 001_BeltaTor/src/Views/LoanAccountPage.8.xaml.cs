@@ -108,13 +108,15 @@ public sealed partial class LoanAccountPage : Page
         // Calling it once here sets the fields for the first choice, Mobile Money, before any
         // selection change fires.
         Sync();
-        // The check runs only for choices listed in PayOutBy.Values. Any other choice is accepted
-        // as it is, and its messages go to a "Not Saved" dialog.
+        // The payout check runs only for choices listed in PayOutBy.Values. Any other choice is
+        // accepted as it is, every choice but Mobile Money needs a date, and the messages go to a
+        // "Not Saved" dialog.
         if (!await Form($"Disburse: {this.Product.Text}",
                 new FrameworkElement[] { how, date, amount, type, narration, receipt, note },
-                () => !PayOutBy.Values.Contains(how.SelectedItem as string)
+                () => (how.SelectedItem as string == "Mobile Money" || date.Date is not null)
+                      && (!PayOutBy.Values.Contains(how.SelectedItem as string)
                       || PayOutBy.Valid(how.SelectedItem as string, amount, type,
-                            m => Dialogs.DoneAsync(this.XamlRoot, "Not Saved", m))))
+                            m => Dialogs.DoneAsync(this.XamlRoot, "Not Saved", m)))))
             return false;
         switch (how.SelectedItem as string)
         {
