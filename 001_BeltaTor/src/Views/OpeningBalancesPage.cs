@@ -43,6 +43,8 @@ public sealed partial class OpeningBalancesPage : Page
 
     private readonly List<(long Id, AmountBox Debit, AmountBox Credit)> lines = [];
 
+    private int load;
+
     public OpeningBalancesPage()
     {
         InitializeComponent();
@@ -109,6 +111,7 @@ public sealed partial class OpeningBalancesPage : Page
         // Both collections are cleared before the office check, so deselecting an office leaves no
         // rows or amounts from the previous office. The rows on screen and the entries in lines
         // must stay in step.
+        var current = ++load;
         accounts.Children.Clear();
         lines.Clear();
 
@@ -120,6 +123,11 @@ public sealed partial class OpeningBalancesPage : Page
         try
         {
             var balances = await AccountingSetupApi.OpeningBalancesAsync(App.Api, option.Id);
+
+            if (current != load)
+            {
+                return;
+            }
 
             // This is reset on every load, so an office without a contra account clears the
             // previous message.
