@@ -13,6 +13,7 @@ public sealed partial class PrudentialPage : Page
 {
     readonly InfoBar problem = new() { Severity = InfoBarSeverity.Error, IsClosable = true };
     readonly CalendarDatePicker asOn = new() { Header = "As On", Date = DateTimeOffset.Now, MaxDate = DateTimeOffset.Now };
+    int loadVersion;
 
     readonly VariableSizedWrapGrid tiles = new()
     {
@@ -26,8 +27,8 @@ public sealed partial class PrudentialPage : Page
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         AutomationProperties.SetAutomationId(tiles, "PrudentialTiles");
-        // Every date change reloads the tiles; a slow earlier load can still finish after a later
-        // one and overwrite its tiles.
+        // Every date change reloads the tiles; a slow earlier load that finishes after a later
+        // one is discarded.
         asOn.DateChanged += async (_, _) => await Load();
 
         var indicators = new ScrollViewer
@@ -65,10 +66,13 @@ public sealed partial class PrudentialPage : Page
         // The error bar is hidden first so an earlier failure does not linger after a successful
         // reload.
         problem.IsOpen = false;
+        var version = ++loadVersion;
         try
         {
             // A cleared date falls back to today.
             var items = await PrudentialApi.PrudentialIndicatorsAsync(App.Api, asOn.Date?.Date ?? DateTime.Today);
+            if (version != loadVersion)
+                return;
             // Old tiles are cleared only after the fetch succeeds, so a failed load leaves the
             // previous date's tiles on screen beneath the error.
             tiles.Children.Clear();
@@ -80,7 +84,8 @@ public sealed partial class PrudentialPage : Page
         }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {
-            FormLayout.Show(problem, ex);
+            if (version == loadVersion)
+                FormLayout.Show(problem, ex);
         }
     }
 
