@@ -26,6 +26,7 @@ public sealed partial class TogglesPage : Page
     private readonly Dictionary<string, CheckBox> boxes = [];
     private IReadOnlyList<ToggleItem> items = System.Array.Empty<ToggleItem>();
     private ToggleSpec spec = TogglesApi.ExternalEvents;
+    private Option? loadedFor;
 
     public TogglesPage()
     {
@@ -85,7 +86,8 @@ public sealed partial class TogglesPage : Page
     {
         // A scoped switchboard with no role selected loads nothing; until a role is picked the
         // page stays empty.
-        var scopedId = spec.Scoped ? (scope.SelectedItem as Option)?.Id : null;
+        var option = spec.Scoped ? scope.SelectedItem as Option : null;
+        var scopedId = option?.Id;
         if (spec.Scoped && scopedId is null)
         {
             return;
@@ -96,6 +98,7 @@ public sealed partial class TogglesPage : Page
             // Items are replaced before the old boxes are cleared, so a failed load leaves the
             // previous switches and their baseline in place.
             items = await spec.Load(App.Api, scopedId);
+            loadedFor = option;
             boxes.Clear();
             groups.Children.Clear();
             foreach (var group in items.GroupBy(i => i.Group).OrderBy(g => g.Key))
@@ -171,9 +174,9 @@ public sealed partial class TogglesPage : Page
 
         try
         {
-            // The role is read again at save time; it is the same role the boxes were loaded for,
-            // because changing it reloads them.
-            await spec.Save(App.Api, spec.Scoped ? (scope.SelectedItem as Option)?.Id : null, changes);
+            // Changes are saved to the role the boxes were last successfully loaded for, which may
+            // differ from the selected role if its reload failed.
+            await spec.Save(App.Api, spec.Scoped ? loadedFor?.Id : null, changes);
             await Dialogs.DoneAsync(XamlRoot, "Saved", $"{changes.Count} change(s) saved.");
             // Reloading after a save makes the saved state the new baseline, so saving again
             // reports nothing changed.
