@@ -17,6 +17,7 @@ public sealed partial class TransferPage : Page
     private TransferRef? source;
     private TransferTemplate? template;
     private bool loading;
+    private int round;
 
     private static ComboBox Box(string header, string id)
     {
@@ -94,10 +95,11 @@ public sealed partial class TransferPage : Page
     /// </summary>
     private async Task Narrow(ComboBox clearFrom)
     {
-        // Selection changes raised while lists are being refilled, or while the first template
-        // loads, are ignored here, so clearing a list cannot start another round of requests.
+        // Selection changes raised while lists are being cleared or refilled are ignored here,
+        // so clearing a list cannot start another round of requests.
         if (loading)
             return;
+        var mine = ++round;
         loading = true;
         try
         {
@@ -105,10 +107,14 @@ public sealed partial class TransferPage : Page
             // keep their picks, and those picks are sent as the filter below.
             foreach (var box in new[] { client, accountType, account }.SkipWhile(b => b != clearFrom))
                 box.ItemsSource = null;
+            loading = false;
             // Each request sends every current pick, with null where nothing is chosen yet. The
             // answer fills only the list being refreshed.
             var t = await TransfersApi.TransferTemplateAsync(
                 App.Api, source!.AccountId, source.AccountType, Id(office), Id(client), Id(accountType));
+            if (mine != round)
+                return;
+            loading = true;
             if (clearFrom == client)
                 client.ItemsSource = t.Clients;
             if (clearFrom == accountType)
