@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core
@@ -59,13 +60,13 @@ namespace Landedex.Core
         }
 
         /// <summary>
-        /// Dates are formatted as yyyy-MM-dd in the current culture's calendar, matching the
+        /// Dates are formatted as yyyy-MM-dd in the invariant (Gregorian) calendar, matching the
         /// dateFormat sent alongside.
         /// </summary>
         public static Task AddCashierAsync(this LedgerApi api, long tellerId, long staffId, DateTime from, DateTime to, bool fullDay, string description)
             => api.PostAsync($"tellers/{tellerId}/cashiers", new Dictionary<string, object?>
             {
-                ["staffId"] = staffId, ["startDate"] = from.ToString("yyyy-MM-dd"), ["endDate"] = to.ToString("yyyy-MM-dd"),
+                ["staffId"] = staffId, ["startDate"] = from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["endDate"] = to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 ["isFullDay"] = fullDay, ["description"] = description.Trim(), ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en"
             });
 
@@ -78,7 +79,7 @@ namespace Landedex.Core
         public static Task MoveCashAsync(this LedgerApi api, long tellerId, long cashierId, bool allocate, long amount, DateTime date, string note, string currency = "UGX")
             => api.PostAsync($"tellers/{tellerId}/cashiers/{cashierId}/{(allocate ? "allocate" : "settle")}", new Dictionary<string, object?>
             {
-                ["txnAmount"] = amount, ["txnDate"] = date.ToString("yyyy-MM-dd"), ["txnNote"] = note.Trim(),
+                ["txnAmount"] = amount, ["txnDate"] = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["txnNote"] = note.Trim(),
                 ["currencyCode"] = currency, ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en"
             });
     }
