@@ -142,9 +142,9 @@ public static class ClientOps
                 {
                     // Formats with no decimals and comma thousands, independent of the current
                     // culture: a loanBalance of 1250000.5 shows as "UGX 1,250,000" (N0 rounds
-                    // rather than truncates). Only numeric balances are shown; a missing or string
-                    // balance leaves just the account number.
-                    fields.Add(new(balanceLabel, "UGX " + b.GetDecimal().ToString("N0", System.Globalization.CultureInfo.InvariantCulture)));
+                    // rather than truncates). A share count takes no currency. Only numeric balances
+                    // are shown; a missing or string balance leaves just the account number.
+                    fields.Add(new(balanceLabel, (kind == "Shares" ? "" : "UGX ") + b.GetDecimal().ToString("N0", System.Globalization.CultureInfo.InvariantCulture)));
                 }
 
                 // the generic API calls every time deposit "Savings" - name the kind from the account itself.
