@@ -48,7 +48,8 @@ public static class ClientRecords
                 ("Age", Raw(m, "age")),
                 ("Marital Status", Named(m, "maritalStatus") ?? Text(m, "maritalStatus")),
                 ("Profession", Named(m, "profession") ?? Text(m, "profession")),
-                ("Educational Qualification", Text(m, "qualification")))))
+                ("Educational Qualification", Text(m, "qualification"))),
+            Id: RecordId(m)))
         .ToList();
 
     internal static IReadOnlyList<RecordCard> Documents(JsonElement list) => Items(list).Select(d =>

@@ -244,7 +244,7 @@ public class ClientJobsTests
             "Date Of Birth: 7 Apr 1990", "Mobile No: +256 772000007", "Marital Status: Other (Cohabiting)",
             "Source of Income: Business", "Address Line: Plot 4, Gulu Road");
         AssertCard(addresses.Single(), "Home", [], 0, "Address Line: Plot 4", "City: Gulu", "Country: Uganda");
-        AssertCard(kin.Single(), "Mary Akello", ["Sister", "Dependent"], 0,
+        AssertCard(kin.Single(), "Mary Akello", ["Sister", "Dependent"], 1,
             "Mobile Number: +256 772000008", "Gender: Female", "Age: 30");
         AssertCard(member.Single(), "Membership", ["Pending Approval"], 0,
             "Member No.: M-007", "Applied On: 5 Jan 2024", "Shares Held / Required: 12 / 20", "Entrance Fee (UGX): 20,000");
