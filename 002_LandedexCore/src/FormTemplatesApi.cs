@@ -266,7 +266,9 @@ public static partial class FormTemplatesApi
 	/// </summary>
 	public static string SafeBody(string html)
 	{
-		var cleaned = BlockTags().Replace(html ?? "", "");
+		var cleaned = html ?? "";
+		string previous;
+		do { previous = cleaned; cleaned = BlockTags().Replace(cleaned, ""); } while (cleaned != previous);
 		cleaned = EventAttributes().Replace(cleaned, "");
 		return ScriptUrls().Replace(cleaned, "$1#");
 	}
@@ -318,7 +320,7 @@ public static partial class FormTemplatesApi
 	[GeneratedRegex(@"<\s*(script|iframe|object|embed|style|link|meta)\b[^>]*>.*?<\s*/\s*\1\s*>|<\s*(script|iframe|object|embed|style|link|meta)\b[^>]*/?>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
 	private static partial Regex BlockTags();
 
-	[GeneratedRegex(@"\s+on[a-z]+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
+	[GeneratedRegex(@"[\s/]+on[a-z]+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
 	private static partial Regex EventAttributes();
 
 	[GeneratedRegex(@"((?:href|src)\s*=\s*[""']?)\s*javascript:[^""'\s>]*", RegexOptions.IgnoreCase)]
