@@ -192,6 +192,9 @@ public sealed class LedgerApi(HttpClient http, string baseUrl = LedgerApi.Produc
             }
             using var refreshed = System.Text.Json.JsonDocument.Parse(body);
             var r = refreshed.RootElement;
+            // A sign-out or another sign-in while the renewal was in flight keeps its own standing.
+            if (!ReferenceEquals(Session, latest))
+                throw new ApiException(401, "Sign in to continue.");
             // The refresh token is kept when the answer carries no new one; the rest of the
             // session is copied unchanged from the latest one.
             return Session = latest with
