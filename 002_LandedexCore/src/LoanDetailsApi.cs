@@ -252,7 +252,8 @@ public static class LoanDetailsApi
                     v.TryGetProperty("termType", out var t) ? S(t, "value") : "Term Variation",
                     Array.Empty<string>(),
                     Fields(("Applies From", Date(v, "termVariationApplicableFrom")),
-                          ("Value", Money(v, "decimalValue")),
+                          ("Value", v.TryGetProperty("decimalValue", out var dv) && dv.ValueKind == JsonValueKind.Number
+                              ? dv.GetDecimal().ToString("#,##0.##########") : null),
                           ("Date Value", Date(v, "dateValue"))),
                     Id(v),
                     "")).ToList()
@@ -268,6 +269,7 @@ public static class LoanDetailsApi
         var root = await api.GetAsync($"loans/{loanId}?associations=originalSchedule");
         // A reply without an original schedule, e.g. a never-restructured loan, yields no cards.
         if (!root.TryGetProperty("originalSchedule", out var os)
+            || os.ValueKind != JsonValueKind.Object
             || !os.TryGetProperty("periods", out var periods))
             return Array.Empty<RecordCard>();
         return periods.EnumerateArray()
