@@ -41,7 +41,8 @@ public static class SavingsModifyApi
     /// <summary>
     /// One modify body. The submitted date is always sent, with the owner's
     /// <see cref="SavingsTerms.ClientId"/> or, failing that, its <see cref="SavingsTerms.GroupId"/>;
-    /// the external id goes only when it changed, the rate and minimum opening balance when given.
+    /// the external id goes only when it changed, the rate when given, and the minimum opening
+    /// balance when given and different from the saved one.
     /// </summary>
     public static Dictionary<string, object?> Body(SavingsTerms saved, DateTime submittedOn,
         string externalId, decimal? rate, long? minOpening)
@@ -55,7 +56,8 @@ public static class SavingsModifyApi
         // are not sent.
         if (externalId.Trim() != saved.ExternalId) body["externalId"] = externalId.Trim();
         if (rate is decimal r) body["nominalAnnualInterestRate"] = r;
-        if (minOpening is long m) body["minRequiredOpeningBalance"] = m;
+        // The saved minimum opening balance is a truncated copy, so it is sent back only when it changed.
+        if (minOpening is long m && m != saved.MinOpeningBalance) body["minRequiredOpeningBalance"] = m;
         return body;
     }
 
