@@ -172,9 +172,9 @@ public static class StandingInstructionsApi
         // The pattern here must match the "dd MMMM" monthDayFormat above, and invariant culture
         // keeps the month name English to fit the "en" locale.
         Put("recurrenceOnMonthDay", f.RecurrenceOnMonthDay?.ToString("dd MMMM", CultureInfo.InvariantCulture));
-        // Formatted with the current culture; DateFormat uses only digits and dashes.
-        Put("validFrom", f.ValidFrom?.ToString(DateFormat));
-        Put("validTill", f.ValidTill?.ToString(DateFormat));
+        // Formatted with invariant culture so the year is Gregorian; DateFormat uses only digits and dashes.
+        Put("validFrom", f.ValidFrom?.ToString(DateFormat, CultureInfo.InvariantCulture));
+        Put("validTill", f.ValidTill?.ToString(DateFormat, CultureInfo.InvariantCulture));
         return body;
     }
 
