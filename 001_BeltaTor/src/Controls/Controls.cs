@@ -279,7 +279,7 @@ public sealed class RecordList : UserControl
         return border;
     }
 
-    private static bool InsideButton(DependencyObject node, DependencyObject stop)
+    private static bool InsideButton(DependencyObject? node, DependencyObject stop)
     {
         for (; node != null && node != stop; node = VisualTreeHelper.GetParent(node))
             if (node is Button) return true;
