@@ -1,5 +1,6 @@
 namespace Landedex.Core;
 
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -154,7 +155,7 @@ public static class AccountingApi
         var body = new Dictionary<string, object>
         {
             ["officeId"] = j.OfficeId!.Value, ["currencyCode"] = j.Currency,
-            ["transactionDate"] = j.Date.ToString("yyyy-MM-dd"),
+            ["transactionDate"] = j.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             // The date format is always ISO, sent with a locale.
             ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en",
             ["debits"] = Lines(j.Debits), ["credits"] = Lines(j.Credits),

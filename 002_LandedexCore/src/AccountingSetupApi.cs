@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -44,7 +45,7 @@ public static class AccountingSetupApi
     public static Task CreateClosureAsync(this LedgerApi api, long officeId, DateTime closingDate, string comments) =>
         api.PostAsync("glclosures", new Dictionary<string, object?>
         {
-            ["officeId"] = officeId, ["closingDate"] = closingDate.ToString(DateFormat),
+            ["officeId"] = officeId, ["closingDate"] = closingDate.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["comments"] = comments.Trim(), ["dateFormat"] = DateFormat, ["locale"] = "en",
         });
     public static Task UpdateClosureAsync(this LedgerApi api, long id, string comments) =>
@@ -101,7 +102,7 @@ public static class AccountingSetupApi
     public static Task RunAccrualsAsync(this LedgerApi api, DateTime tillDate) =>
         api.PostAsync("runaccruals", new Dictionary<string, object?>
         {
-            ["tillDate"] = tillDate.ToString(DateFormat), ["dateFormat"] = DateFormat, ["locale"] = "en",
+            ["tillDate"] = tillDate.ToString(DateFormat, CultureInfo.InvariantCulture), ["dateFormat"] = DateFormat, ["locale"] = "en",
         });
 
     // ── Provisioning Entries (outline: Provisioning Entries) ──────────────────
@@ -119,7 +120,7 @@ public static class AccountingSetupApi
     public static Task CreateProvisioningAsync(this LedgerApi api, DateTime date, bool postJournalEntries) =>
         api.PostAsync("provisioningentries", new Dictionary<string, object?>
         {
-            ["date"] = date.ToString(DateFormat), ["createjournalentries"] = postJournalEntries,
+            ["date"] = date.ToString(DateFormat, CultureInfo.InvariantCulture), ["createjournalentries"] = postJournalEntries,
             ["dateFormat"] = DateFormat, ["locale"] = "en",
         });
     public static async Task<IReadOnlyList<ProvisioningLine>> ProvisioningLinesAsync(this LedgerApi api, long id)
@@ -186,7 +187,7 @@ public static class AccountingSetupApi
     {
         var body = new Dictionary<string, object?>
         {
-            ["officeId"] = officeId, ["currencyCode"] = currency, ["transactionDate"] = date.ToString(DateFormat),
+            ["officeId"] = officeId, ["currencyCode"] = currency, ["transactionDate"] = date.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["dateFormat"] = DateFormat, ["locale"] = "en",
             ["debits"] = lines.Where(l => l.Debit > 0).Select(l => (object)new { glAccountId = l.Gl, amount = l.Debit!.Value }).ToArray(),
             ["credits"] = lines.Where(l => l.Credit > 0).Select(l => (object)new { glAccountId = l.Gl, amount = l.Credit!.Value }).ToArray(),

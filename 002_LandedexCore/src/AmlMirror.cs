@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -71,7 +72,7 @@ public static class AmlApi
     }
 
     public static Task<byte[]> CtrAsync(this LedgerApi api, DateTime from, DateTime to) =>
-        api.DownloadAsync($"sacco/aml/ctr?fromDate={from:yyyy-MM-dd}&toDate={to:yyyy-MM-dd}");
+        api.DownloadAsync($"sacco/aml/ctr?fromDate={from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}&toDate={to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}");
 
     public static Task<byte[]> StrAsync(this LedgerApi api, long reportId) =>
         api.DownloadAsync($"sacco/aml/suspicious-reports/{reportId}/goaml");

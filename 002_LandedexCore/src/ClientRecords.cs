@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -67,7 +68,7 @@ public static class ClientRecords
                 ("Created By", Text(n, "createdByUsername")),
                 ("Created On", n.TryGetProperty("createdOn", out var c)
                     ? Display.Date(c.ValueKind == JsonValueKind.Number
-                        ? DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(c.GetInt64()).UtcDateTime).ToString("yyyy-MM-dd")
+                        ? DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(c.GetInt64()).UtcDateTime).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                         : c.ValueKind == JsonValueKind.String ? c.GetString() : null)
                     : null)),
             Id: RecordId(n))).ToList();

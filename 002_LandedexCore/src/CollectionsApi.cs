@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -40,11 +41,11 @@ public static partial class CollectionsApi
     public static async Task<IReadOnlyList<CollectionLine>> CollectionSheetAsync(
         this LedgerApi api, long officeId, DateTime date, long? staffId)
     {
-        // The date is formatted with the current culture's calendar but a fixed numeric pattern.
+        // The date is formatted in the invariant (Gregorian) calendar with a fixed numeric pattern.
         var body = new Dictionary<string, object?>
         {
             ["officeId"] = officeId,
-            ["transactionDate"] = date.ToString(DateFormat),
+            ["transactionDate"] = date.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["dateFormat"] = DateFormat,
             ["locale"] = "en"
         };
@@ -141,8 +142,8 @@ public static partial class CollectionsApi
         {
             ["dateFormat"] = DateFormat,
             ["locale"] = "en",
-            ["transactionDate"] = date.ToString(DateFormat),
-            ["actualDisbursementDate"] = date.ToString(DateFormat),
+            ["transactionDate"] = date.ToString(DateFormat, CultureInfo.InvariantCulture),
+            ["actualDisbursementDate"] = date.ToString(DateFormat, CultureInfo.InvariantCulture),
                 ["bulkRepaymentTransactions"] = chosen.Where(l => l.IsLoan)
                     .Select(l => T(new Dictionary<string, object?>
                     {

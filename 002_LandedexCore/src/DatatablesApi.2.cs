@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -125,7 +126,7 @@ public static class DatatablesApi
             // Nulls and empty strings are skipped, so a cleared field is not sent at all.
             if (v is null || v is string s && s.Length == 0) continue;
             // A key named "locale" or "dateFormat" in values replaces the default above.
-            body[k] = v is DateTime d ? d.ToString("yyyy-MM-dd") : v;
+            body[k] = v is DateTime d ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : v;
         }
         return body;
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -448,7 +449,7 @@ public static class DepositsApi
         {
             ["clientId"] = d.ClientId,
             ["productId"] = d.ProductId!.Value,
-            ["submittedOnDate"] = d.SubmittedOn.ToString(DateFormat),
+            ["submittedOnDate"] = d.SubmittedOn.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["depositPeriod"] = d.Period!.Value,
             ["depositPeriodFrequencyId"] = d.PeriodFrequency ?? 2L,
             ["locale"] = "en",
@@ -461,7 +462,7 @@ public static class DepositsApi
             t["recurringFrequency"] = d.RecurEvery;
             t["recurringFrequencyType"] = d.RecurFrequency ?? 2L;
             t["isCalendarInherited"] = false;
-            t["expectedFirstDepositOnDate"] = d.FirstDepositOn!.Value.ToString(DateFormat);
+            t["expectedFirstDepositOnDate"] = d.FirstDepositOn!.Value.ToString(DateFormat, CultureInfo.InvariantCulture);
         }
         else
         {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 
@@ -111,7 +112,7 @@ public static class EntityRecordsApi
         };
         // With no due date the key is omitted, so the server decides the date; when present it
         // uses the yyyy-MM-dd pattern declared in dateFormat.
-        if (dueDate is not null) body["dueDate"] = dueDate.Value.ToString("yyyy-MM-dd");
+        if (dueDate is not null) body["dueDate"] = dueDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         return api.PostAsync($"loans/{loanId}/charges", body);
     }
 
@@ -123,7 +124,7 @@ public static class EntityRecordsApi
         // `pay` -- the date is sent as a formatted string.
         api.PostAsync($"loans/{loanId}/charges/{chargeId}?command=pay", new Dictionary<string, object?>
         {
-            ["transactionDate"] = date.ToString("yyyy-MM-dd"),
+            ["transactionDate"] = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["locale"] = "en",
             ["dateFormat"] = "yyyy-MM-dd",
         });
@@ -141,7 +142,7 @@ public static class EntityRecordsApi
             ["dateFormat"] = "yyyy-MM-dd",
         };
         // As on add, a null due date leaves dueDate out of the update body.
-        if (dueDate is not null) body["dueDate"] = dueDate.Value.ToString("yyyy-MM-dd");
+        if (dueDate is not null) body["dueDate"] = dueDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         return api.PutAsync($"loans/{loanId}/charges/{chargeId}", body);
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -62,7 +63,7 @@ public static class GroupAccountsApi
                 ["groupId"] = groupId,
                 ["isGSIM"] = true,
                 ["isParentAccount"] = i == 0,
-                ["submittedOnDate"] = submittedOn.ToString(DateFormat),
+                ["submittedOnDate"] = submittedOn.ToString(DateFormat, CultureInfo.InvariantCulture),
                 ["dateFormat"] = DateFormat,
                 ["monthDayFormat"] = "dd MMMM",
                 ["locale"] = "en",
@@ -98,7 +99,7 @@ public static class GroupAccountsApi
         {
             var body = LoansApi.ApplicationBody(
                 productTemplate, m.ClientId, productId, m.Principal,
-                submittedOn.ToString(DateFormat), expectedDisbursement.ToString(DateFormat));
+                submittedOn.ToString(DateFormat, CultureInfo.InvariantCulture), expectedDisbursement.ToString(DateFormat, CultureInfo.InvariantCulture));
             body["loanType"] = "glim";
             body["groupId"] = groupId;
             body["totalLoan"] = total;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -44,7 +45,7 @@ public static class GroupGovernanceApi
                 return new DateTime(e[0].GetInt32(), e[1].GetInt32(), e[2].GetInt32());
             return g.TryGetProperty(n, out var v)
                 && v.ValueKind == JsonValueKind.String
-                && DateTime.TryParse(v.GetString(), out var dt) ? dt : null;
+                && DateTime.TryParse(v.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt : null;
         }
         // Empty type or capacity falls back to the seeded VSLA and UNREGISTERED, so a group with
         // nothing recorded still shows a valid code.
@@ -85,8 +86,8 @@ public static class GroupGovernanceApi
         ["legalCapacity"] = g.LegalCapacity,
         ["registeringAuthority"] = g.RegisteringAuthority.Trim(),
         ["registrationReference"] = g.RegistrationReference.Trim(),
-        ["registrationDate"] = g.RegistrationDate?.ToString("yyyy-MM-dd"),
-        ["renewalDate"] = g.RenewalDate?.ToString("yyyy-MM-dd"),
+        ["registrationDate"] = g.RegistrationDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        ["renewalDate"] = g.RenewalDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         ["constitutionReference"] = g.ConstitutionReference.Trim(),
         ["resolutionReference"] = g.ResolutionReference.Trim(),
         ["dateFormat"] = "yyyy-MM-dd",

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -64,7 +65,7 @@ public static class GroupOps
         {
             ["name"] = g.Name.Trim(),
             ["officeId"] = g.OfficeId!.Value,
-            ["submittedOnDate"] = g.SubmittedOn.ToString(DateFormat),
+            ["submittedOnDate"] = g.SubmittedOn.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["active"] = g.Active,
             ["dateFormat"] = DateFormat,
             ["locale"] = "en",
@@ -74,7 +75,7 @@ public static class GroupOps
         if (g.StaffId is { } staff) p["staffId"] = staff;
         // activationDate goes only with active=true, matching the rule that only an active group
         // needs one.
-        if (g.Active) p["activationDate"] = g.ActivationDate.ToString(DateFormat);
+        if (g.Active) p["activationDate"] = g.ActivationDate.ToString(DateFormat, CultureInfo.InvariantCulture);
         return p;
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -18,7 +19,7 @@ public static class InvestorsApi
         // Each date goes out as yyyy-MM-dd. A null date leaves its key out, so the server gets no
         // bound on that side.
         var request = new Dictionary<string, object?>();
-        void Date(string k, DateTime? d) { if (d is { } v) request[k] = v.ToString("yyyy-MM-dd"); }
+        void Date(string k, DateTime? d) { if (d is { } v) request[k] = v.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
         // A blank or whitespace-only text adds no filter. Other text is sent trimmed.
         if (text.Trim().Length > 0) request["text"] = text.Trim();
         Date("effectiveFromDate", effectiveFrom);

@@ -1,5 +1,6 @@
 namespace Landedex.Core;
 
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -16,7 +17,7 @@ public static class LoanPayInApi
         var loan = await api.GetAsync($"loans/{loanId}");
         var template = await api.GetAsync(
             $"loans/{loanId}/transactions/template?command={(prepay ? "prepayLoan" : "repayment")}"
-          + $"&transactionDate={DateTime.Today:yyyy-MM-dd}&dateFormat=yyyy-MM-dd&locale=en");
+          + $"&transactionDate={DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}&dateFormat=yyyy-MM-dd&locale=en");
         return Summary(loan, template);
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -53,7 +54,7 @@ public static class LoanTabsApi
             $"rescheduleloans/{rescheduleId}?command={(approve ? "approve" : "reject")}",
             new Dictionary<string, object?>
             {
-                [approve ? "approvedOnDate" : "rejectedOnDate"] = today.ToString("yyyy-MM-dd"),
+                [approve ? "approvedOnDate" : "rejectedOnDate"] = today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 ["dateFormat"] = "yyyy-MM-dd",
                 ["locale"] = "en",
             });

@@ -2,6 +2,7 @@ namespace Landedex.Core;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -105,7 +106,7 @@ public static class LoanTransactionsApi
             return api.PostAsync($"loans/{loanId}?command=undoContractTermination", body); }
         // When Date is null, today's date is sent, and the amount is always 0 for both undo
         // commands.
-        var body2 = new Dictionary<string, object?> { ["transactionDate"]=(t.Date ?? DateTime.Today).ToString("yyyy-MM-dd"), ["transactionAmount"]=0, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
+        var body2 = new Dictionary<string, object?> { ["transactionDate"]=(t.Date ?? DateTime.Today).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["transactionAmount"]=0, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
         return t.WriteOff
             ? api.PostAsync($"loans/{loanId}/transactions?command=undowriteoff", body2)
             : api.PostAsync($"loans/{loanId}/transactions/{t.Id}?command=undo", body2);
@@ -119,7 +120,7 @@ public static class LoanTransactionsApi
     public static Task ModifyLoanTransactionAsync(this LedgerApi api, long loanId, long transactionId,
         DateTime date, long amount, long? paymentTypeId)
     {
-        var body = new Dictionary<string, object?> { ["transactionDate"]=date.ToString("yyyy-MM-dd"), ["transactionAmount"]=amount, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
+        var body = new Dictionary<string, object?> { ["transactionDate"]=date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["transactionAmount"]=amount, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
         // The payment type is added only when given, so a null leaves that key out of the body.
         if (paymentTypeId is long pt) body["paymentTypeId"]=pt;
         return api.PostAsync($"loans/{loanId}/transactions/{transactionId}?command=modify", body);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -252,7 +253,7 @@ public static class LoansApi
     public static async Task<long?> ActionAmountAsync(this LedgerApi api, long loanId, string templateCommand)
     {
         JsonElement t = await api.GetAsync(
-            $"loans/{loanId}/transactions/template?command={templateCommand}&transactionDate={DateTime.Today:yyyy-MM-dd}&dateFormat=yyyy-MM-dd&locale=en");
+            $"loans/{loanId}/transactions/template?command={templateCommand}&transactionDate={DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}&dateFormat=yyyy-MM-dd&locale=en");
         // The proposed amount is rounded up, so 1500.2 becomes 1501; a missing or non-numeric
         // amount gives null.
         return t.TryGetProperty("amount", out var v) && v.ValueKind == JsonValueKind.Number
@@ -443,7 +444,7 @@ public static class LoansApi
         // carried over first and only the fields set below are overwritten.
         var body = ApplicationBody(loan, loan.GetProperty("clientId").GetInt64(),
             loan.GetProperty("loanProductId").GetInt64(), terms.Principal,
-            terms.SubmittedOn.ToString("yyyy-MM-dd"), terms.ExpectedDisbursement.ToString("yyyy-MM-dd"));
+            terms.SubmittedOn.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), terms.ExpectedDisbursement.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         body["numberOfRepayments"] = terms.Repayments;
         body["interestRatePerPeriod"] = terms.Rate;
         // The template's repaymentEvery is copied as a decimal by ApplicationBody, so it is read

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -58,8 +59,9 @@ public static class MobileMoneyApi
                 v.GetArrayLength() > 3 ? v[3].GetInt32() : 0, v.GetArrayLength() > 4 ? v[4].GetInt32() : 0, 0);
             return v.GetArrayLength() > 3 ? dt.ToString("d MMM yyyy HH:mm") : dt.ToString("d MMM yyyy");
         }
-        // Strings are parsed with the current culture; anything unparseable gives an empty string.
-        return v.ValueKind == JsonValueKind.String && DateTime.TryParse(v.GetString(), out var d) ?
+        // Strings are parsed in the invariant (Gregorian) calendar; anything unparseable gives an
+        // empty string.
+        return v.ValueKind == JsonValueKind.String && DateTime.TryParse(v.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ?
             d.ToString("d MMM yyyy HH:mm") : "";
     }
 

@@ -76,7 +76,7 @@ public static class OpenJointAccountApi
         {
             ["clientId"] = holderIds[0],
             ["productId"] = productId,
-            ["submittedOnDate"] = submittedOn.ToString("yyyy-MM-dd"),
+            ["submittedOnDate"] = submittedOn.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             ["dateFormat"] = "yyyy-MM-dd",
             ["locale"] = "en",
             ["jointAccount"] = joint,

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -101,7 +102,7 @@ public static class OrgOpsApi
         {
             ["fromLoanOfficerId"] = from,
             ["toLoanOfficerId"] = to,
-            ["assignmentDate"] = date.ToString("yyyy-MM-dd"),
+            ["assignmentDate"] = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["loans"] = loans.Select(l => l.ToString()).ToArray(),
             ["dateFormat"] = "yyyy-MM-dd",
             ["locale"] = "en",

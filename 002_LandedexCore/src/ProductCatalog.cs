@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -412,8 +413,8 @@ public static class ProductExtrasApi
         this LedgerApi api, long shareProductId, DateTime from, DateTime to, long amount) =>
         api.PostAsync($"shareproduct/{shareProductId}/dividend", new Dictionary<string, object>
         {
-            ["dividendPeriodStartDate"] = from.ToString("yyyy-MM-dd"),
-            ["dividendPeriodEndDate"] = to.ToString("yyyy-MM-dd"),
+            ["dividendPeriodStartDate"] = from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["dividendPeriodEndDate"] = to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["dividendAmount"] = amount,
             ["dateFormat"] = "yyyy-MM-dd",
             ["locale"] = "en",

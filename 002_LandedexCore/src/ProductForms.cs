@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -196,7 +197,7 @@ public static class ProductForms
                 case string s when s.Trim().Length == 0 && !f.Required: continue;
                 // Every date goes out as, for example, 2024-03-05, together with a matching
                 // dateFormat entry, so the server parses it the same way.
-                case DateTime d: body[f.Key] = d.ToString("yyyy-MM-dd"); body["dateFormat"] = "yyyy-MM-dd"; continue;
+                case DateTime d: body[f.Key] = d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); body["dateFormat"] = "yyyy-MM-dd"; continue;
                 case List<long> ids when f.Kind == FieldKind.Ids:
                     body[f.Key] = ids.ToArray(); continue;
                 case List<long> ids when f.Kind == FieldKind.Charges:

@@ -54,7 +54,7 @@ public static class PrudentialApi
         // genericResultSet flag is set to false in the query string alongside it.
         var rows = await api.GetAsync(
             "runreports/SACCO%20Prudential%20Indicators" +
-            "?R_asOn=" + asOn.ToString("yyyy-MM-dd") + "&genericResultSet=false");
+            "?R_asOn=" + asOn.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&genericResultSet=false");
         // The parsing is kept out of the network call so the same mapping can be run on a literal
         // result without fetching anything.
         return Indicators(rows);

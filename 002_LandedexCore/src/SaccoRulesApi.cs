@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -139,7 +140,7 @@ public static class SaccoRulesApi
     public static Dictionary<string, object?> TaxRateBody(DateTime effectiveFrom, decimal rate, string source) =>
         new()
         {
-            ["effectiveFrom"] = effectiveFrom.ToString("yyyy-MM-dd"),
+            ["effectiveFrom"] = effectiveFrom.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["ratePercent"] = rate,
             ["source"] = source.Trim(),
             ["dateFormat"] = "yyyy-MM-dd",

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -48,7 +49,7 @@ public static class SavingsModifyApi
         string externalId, decimal? rate, long? minOpening)
     {
         // The submitted date is always sent in the same format named alongside it.
-        var body = new Dictionary<string, object?> { ["submittedOnDate"] = submittedOn.ToString("yyyy-MM-dd"), ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en" };
+        var body = new Dictionary<string, object?> { ["submittedOnDate"] = submittedOn.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en" };
         // A client id wins over a group id; when neither is set, no owner is sent.
         if (saved.ClientId is { } cid) body["clientId"] = cid;
         else if (saved.GroupId is { } gid) body["groupId"] = gid;

@@ -91,7 +91,7 @@ public static class SavingsTransactionsApi
         // since the date is sent either way.
         return new Dictionary<string, object>
         {
-            ["transactionDate"] = (t.Date ?? System.DateTime.Today).ToString("yyyy-MM-dd"),
+            ["transactionDate"] = (t.Date ?? System.DateTime.Today).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             ["transactionAmount"] = 0,
             ["locale"] = "en",
             ["dateFormat"] = "yyyy-MM-dd",
@@ -122,7 +122,7 @@ public static class SavingsTransactionsApi
         => api.PostAsync($"savingsaccounts/{accountId}/transactions/{transactionId}?command=modify",
             new Dictionary<string, object>
             {
-                ["transactionDate"] = date.ToString("yyyy-MM-dd"),
+                ["transactionDate"] = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 ["transactionAmount"] = amount,
                 ["note"] = note.Trim(),
                 ["locale"] = "en",

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -196,8 +197,8 @@ public static class SharesApi
         {
             ["clientId"] = a.ClientId,
             ["productId"] = a.ProductId!.Value,
-            ["submittedDate"] = a.SubmittedOn.ToString(DateFormat),
-            ["applicationDate"] = a.SubmittedOn.ToString(DateFormat),
+            ["submittedDate"] = a.SubmittedOn.ToString(DateFormat, CultureInfo.InvariantCulture),
+            ["applicationDate"] = a.SubmittedOn.ToString(DateFormat, CultureInfo.InvariantCulture),
             ["requestedShares"] = a.Shares!.Value,
             ["savingsAccountId"] = a.SavingsAccountId!.Value,
             ["locale"] = "en",

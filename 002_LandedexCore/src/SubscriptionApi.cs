@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -283,7 +284,7 @@ public static class SubscriptionApi
             // without a category is labelled "Product".
             return new RecordCard(S(x, "title"), new[] { S(x, "category") is { Length: > 0 } cat ? char.ToUpperInvariant(cat[0]) + cat[1..] : "Product" },
                 new (string, string)[] {
-                    ("Published", DateTime.TryParse(when, out var w) ? w.ToString("d MMM yyyy") : ""),
+                    ("Published", DateTime.TryParse(when, CultureInfo.InvariantCulture, DateTimeStyles.None, out var w) ? w.ToString("d MMM yyyy") : ""),
                     ("Summary", S(x, "excerpt")),
                 }.Where(v => v.Item2.Length > 0).Select(v => KeyValuePair.Create(v.Item1, v.Item2)).ToList(),
                 i, "");

@@ -204,7 +204,7 @@ public static class SupportApi
     /// is read as UTC, and the result is shown in the machine's local time.
     /// </summary>
     private static DateTime? D(JsonElement e, string n) =>
-        DateTime.TryParse(S(e, n), null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var t)
+        DateTime.TryParse(S(e, n), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var t)
             ? DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime() : null;
 }
 

@@ -61,7 +61,7 @@ public static class TaxesApi
         // On edit, startDate is sent only when the day differs from the loaded one, so an
         // unchanged date never travels. On create it is always sent, and Validate must have passed
         // first, because a null StartDate throws here.
-        if (!editing || f.StartDate?.Date != f.OriginalStartDate?.Date) body["startDate"] = f.StartDate!.Value.ToString(DateFormat);
+        if (!editing || f.StartDate?.Date != f.OriginalStartDate?.Date) body["startDate"] = f.StartDate!.Value.ToString(DateFormat, CultureInfo.InvariantCulture);
         // Account types and ids are left out of the edit payload, which matches Validate skipping
         // the account checks when editing.
         if (editing) return body;
@@ -141,8 +141,8 @@ public static class TaxesApi
         ["dateFormat"] = DateFormat,
         ["locale"] = "en",
         ["taxComponents"] = lines.Where(l => l.AssociationId is not null || l.StartDate is not null).Select(l => l.AssociationId is { } aid
-            ? (object?)new Dictionary<string, object?> { ["id"] = aid, ["endDate"] = l.EndDate?.ToString(DateFormat) }
-            : new Dictionary<string, object?> { ["taxComponentId"] = l.ComponentId, ["startDate"] = l.StartDate!.Value.ToString(DateFormat) }).ToArray()
+            ? (object?)new Dictionary<string, object?> { ["id"] = aid, ["endDate"] = l.EndDate?.ToString(DateFormat, CultureInfo.InvariantCulture) }
+            : new Dictionary<string, object?> { ["taxComponentId"] = l.ComponentId, ["startDate"] = l.StartDate!.Value.ToString(DateFormat, CultureInfo.InvariantCulture) }).ToArray()
     };
 
     /// <summary>Creates the group; returns the new id.</summary>

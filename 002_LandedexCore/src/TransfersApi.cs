@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Landedex.Core;
@@ -78,7 +79,7 @@ public static class TransfersApi
         ["toOfficeId"] = t.ToOfficeId!.Value, ["toClientId"] = t.ToClientId!.Value,
         ["toAccountType"] = t.ToAccountType!.Value, ["toAccountId"] = t.ToAccountId!.Value,
         ["transferAmount"] = t.Amount!.Value,
-        ["transferDate"] = t.Date.ToString("yyyy-MM-dd"),
+        ["transferDate"] = t.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         ["transferDescription"] = t.Description.Trim(),
         ["dateFormat"] = "yyyy-MM-dd", ["locale"] = "en",
     };

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -147,7 +148,7 @@ public static class Dialogs
         if (!await ShowConfirmedAsync(dialog)) return null;
         // The date is formatted as "yyyy-MM-dd", e.g. "2024-03-05". The id is null only when no
         // option list was given.
-        return (date.Date!.Value.ToString("yyyy-MM-dd"), (choice?.SelectedItem as Option)?.Id);
+        return (date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), (choice?.SelectedItem as Option)?.Id);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -38,7 +39,7 @@ public static class KinDialog
             double.IsNaN(years) ? null : (int)years, dependent.IsChecked == true,
             (relationship.SelectedItem as Option)?.Id, (gender.SelectedItem as Option)?.Id,
             (profession.SelectedItem as Option)?.Id, (marital.SelectedItem as Option)?.Id,
-            mobile.Value, email.Text.Trim(), born.Date?.ToString("yyyy-MM-dd") ?? "");
+            mobile.Value, email.Text.Trim(), born.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
         var problems = CreateClientApi.ValidateKin(kin);
         if (problems.Count > 0)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Landedex.Core;
@@ -51,8 +52,8 @@ public static class ReportFiles
         var values = new Dictionary<string, string>
         {
             [idParam] = accountId.ToString(),
-            ["R_startDate"] = f.ToString("yyyy-MM-dd"),
-            ["R_endDate"] = t.ToString("yyyy-MM-dd"),
+            ["R_startDate"] = f.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["R_endDate"] = t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["R_showAccruals"] = accruals.IsChecked == true ? "true" : "false",
             ["R_showReversed"] = reversed.IsChecked == true ? "true" : "false",
         };

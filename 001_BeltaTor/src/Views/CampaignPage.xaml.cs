@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using Landedex.Core;
@@ -385,7 +386,7 @@ public sealed partial class CampaignPage : Page
                         Header = p.Label,
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         IsEnabled = !readOnly,
-                        Date = DateTime.TryParse(saved.GetValueOrDefault(p.Variable, ""), out var when) ? new DateTimeOffset(when) : DateTimeOffset.Now,
+                        Date = DateTime.TryParse(saved.GetValueOrDefault(p.Variable, ""), CultureInfo.InvariantCulture, DateTimeStyles.None, out var when) ? new DateTimeOffset(when) : DateTimeOffset.Now,
                     },
                     _ => new TextBox { Header = p.Label, Text = saved.GetValueOrDefault(p.Variable, p.Default), IsReadOnly = readOnly },
                 };
@@ -473,7 +474,7 @@ public sealed partial class CampaignPage : Page
     private static string ParamText(FrameworkElement input) => input switch
     {
         ComboBox box => (box.SelectedItem as Option)?.Id.ToString() ?? "",
-        CalendarDatePicker picker => picker.Date?.ToString("yyyy-MM-dd") ?? "",
+        CalendarDatePicker picker => picker.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
         TextBox text => text.Text.Trim(),
         _ => "",
     };
@@ -499,7 +500,7 @@ public sealed partial class CampaignPage : Page
             values[name] = input switch
             {
                 ComboBox box when box.SelectedItem is Option o => o.Id,
-                CalendarDatePicker picker when picker.Date is { } d => d.ToString("dd MMMM yyyy"),
+                CalendarDatePicker picker when picker.Date is { } d => d.ToString("dd MMMM yyyy", CultureInfo.InvariantCulture),
                 _ => ParamText(input),
             };
         return values;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -654,7 +655,7 @@ public sealed partial class ClientViewPage : Page
         }
         var picked = (ChargeOption)charge.SelectedItem;
         await ClientCharges.AddChargeAsync(App.Api, id, picked.Id, amount.Amount!.Value,
-            picked.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd") : null);
+            picked.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
         return true;
     }
 
@@ -676,7 +677,7 @@ public sealed partial class ClientViewPage : Page
             return false;
         }
         await ClientCharges.PayChargeAsync(App.Api, id, card.Id, amount.Amount!.Value,
-            date.Date!.Value.ToString("yyyy-MM-dd"), (type.SelectedItem as Option)?.Id);
+            date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), (type.SelectedItem as Option)?.Id);
         return true;
     }
 
@@ -765,7 +766,7 @@ public sealed partial class ClientViewPage : Page
             return;
         }
         var account = await SavingsOps.OpenSavingsAsync(App.Api, id,
-            ((Option)product.SelectedItem).Id, date.Date!.Value.ToString("yyyy-MM-dd"));
+            ((Option)product.SelectedItem).Id, date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         // The new account's page opens straight after creation.
         Frame.Navigate(typeof(SavingsAccountPage), account);
     }
@@ -826,8 +827,8 @@ public sealed partial class ClientViewPage : Page
         }
         var account = await LoansApi.ApplyForLoanAsync(App.Api, id,
             ((Option)product.SelectedItem).Id, principal.Amount!.Value,
-            submitted.Date!.Value.ToString("yyyy-MM-dd"),
-            disburse.Date!.Value.ToString("yyyy-MM-dd"));
+            submitted.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            disburse.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         Frame.Navigate(typeof(LoanAccountPage), account);
     }
 

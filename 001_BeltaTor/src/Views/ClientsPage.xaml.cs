@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
@@ -106,8 +107,8 @@ public sealed partial class ClientsPage : Page
         (OfficeBox.SelectedItem as Option)?.Id ?? -1,
         (int)((StatusBox.SelectedItem as Option)?.Id ?? -1),
         SearchBox.Text,
-        FromBox.Date?.ToString("yyyy-MM-dd") ?? "",
-        ToBox.Date?.ToString("yyyy-MM-dd") ?? "");
+        FromBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
+        ToBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
 
     private async void OnExportPdf(object sender, RoutedEventArgs e) => await Export(pdf: true);
 

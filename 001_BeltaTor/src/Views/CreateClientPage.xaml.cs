@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -258,7 +259,7 @@ public sealed partial class CreateClientPage : Page
     /// <summary>
     /// Dates go out as yyyy-MM-dd; an empty picker yields an empty string.
     /// </summary>
-    private static string Date(CalendarDatePicker picker) => picker.Date?.ToString("yyyy-MM-dd") ?? "";
+    private static string Date(CalendarDatePicker picker) => picker.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>
     /// Only API errors carry a message worth showing; network failures and timeouts get a generic

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -280,7 +281,7 @@ public sealed partial class DepositAccountPage : Page
         {
             var (amount2, loadedOptions, loadedAccounts) =
                 await DepositsApi.PrematureAmountAsync(App.Api, target.Kind, target.Id,
-                    DateTime.Today.ToString("yyyy-MM-dd"));
+                    DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             // The account's own closure options and savings accounts are kept when the
             // premature-close lookup returns empty lists.
             if (loadedOptions.Count > 0) closureOptions = loadedOptions;
@@ -298,7 +299,7 @@ public sealed partial class DepositAccountPage : Page
                 try
                 {
                     var (refreshed, _, _) = await DepositsApi.PrematureAmountAsync(App.Api,
-                        target.Kind, target.Id, day.ToString("yyyy-MM-dd"));
+                        target.Kind, target.Id, day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                     // Each date change asks again for the amount due on that day. An empty result
                     // clears the line.
                     payout.Text = refreshed is { } value ? $"Maturity Amount: UGX {value:N0}" : "";
@@ -359,7 +360,7 @@ public sealed partial class DepositAccountPage : Page
             return false;
         }
         await DepositsApi.RunDepositActionAsync(App.Api, target.Kind, target.Id, action,
-            date?.Date?.ToString("yyyy-MM-dd") ?? "", amount?.Amount,
+            date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", amount?.Amount,
             (paymentType?.SelectedItem as Option)?.Id, (closure?.SelectedItem as Option)?.Id,
             (transfer?.SelectedItem as Option)?.Id, note.Text);
         await Dialogs.DoneAsync(XamlRoot, action.Label, action.Label + " is done for " + a.AccountNo + ".");
@@ -463,7 +464,7 @@ public sealed partial class DepositAccountPage : Page
             return false;
         }
         await SavingsOps.AddSavingsChargeAsync(App.Api, target.Id, picked2.Id, amount.Amount.Value,
-            picked2.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd") : null);
+            picked2.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
         await Dialogs.DoneAsync(XamlRoot, "Charge Added", picked2.Name + " was added to " + account?.AccountNo + ".");
         // Set before returning true so that Dispatch's Load reopens on the Charges tab, where the
         // new charge shows.
@@ -574,7 +575,7 @@ public sealed partial class DepositAccountPage : Page
             amount.Amount is null or <= 0 || date.Date is null)
             return false;
         await SavingsOps.PaySavingsChargeAsync(App.Api, target.Id, card.Id,
-            amount.Amount.Value, date.Date.Value.ToString("yyyy-MM-dd"));
+            amount.Amount.Value, date.Date.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         await Load();
         // Load has already rebuilt the page, including this list, so false stops the list from
         // reloading a second time.

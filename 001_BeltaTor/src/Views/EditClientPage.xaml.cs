@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -66,7 +67,7 @@ namespace BeltaTor.Views
             OtherNames.Text = c.OtherNames;
             FullName.Text = c.FullName;
             // An unparseable or empty date leaves the picker unset rather than failing the load.
-            if (DateTimeOffset.TryParse(c.DateOfBirth, out var dob)) DateOfBirth.Date = dob;
+            if (DateTimeOffset.TryParse(c.DateOfBirth, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dob)) DateOfBirth.Date = dob;
 
             Set(Gender, t.Genders, c.GenderId);
             Set(Staff, t.Staff, c.StaffId);
@@ -81,7 +82,7 @@ namespace BeltaTor.Views
             Incorp.Text = c.IncorpNumber;
 
             Set(BusinessLine, t.BusinessLines, c.BusinessLineId);
-            if (DateTimeOffset.TryParse(c.SubmittedOn, out var submitted)) SubmittedOn.Date = submitted;
+            if (DateTimeOffset.TryParse(c.SubmittedOn, CultureInfo.InvariantCulture, DateTimeStyles.None, out var submitted)) SubmittedOn.Date = submitted;
         }
 
         private static void Set(ComboBox box, IReadOnlyList<Option> options, long? id)
@@ -120,7 +121,7 @@ namespace BeltaTor.Views
                 GivenName = GivenName.Text,
                 OtherNames = OtherNames.Text,
                 FullName = FullName.Text,
-                DateOfBirth = DateOfBirth.Date?.ToString("yyyy-MM-dd"),
+                DateOfBirth = DateOfBirth.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 GenderId = (Gender.SelectedItem as Option)?.Id,
                 StaffId = (Staff.SelectedItem as Option)?.Id,
                 MobileNo = Mobile.Value,
@@ -130,7 +131,7 @@ namespace BeltaTor.Views
                 MaritalStatusId = (Marital.SelectedItem as Option)?.Id,
                 MaritalOther = IsOther(Marital) ? MaritalOther.Text : "",
                 Address = Address.Text,
-                SubmittedOn = SubmittedOn.Date?.ToString("yyyy-MM-dd"),
+                SubmittedOn = SubmittedOn.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 IncorpNumber = Incorp.Text,
                 BusinessLineId = (BusinessLine.SelectedItem as Option)?.Id,
             };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using BeltaTor.Controls;
 using Landedex.Core;
@@ -124,7 +125,7 @@ public sealed partial class LoanAccountPage : Page
             // The repayment call takes the date as a "yyyy-MM-dd" string, while the savings call
             // takes a DateTime.
             await LoanPayInApi.RepayAsync(App.Api, id,
-                date.Date!.Value.ToString("yyyy-MM-dd"), amount.Amount!.Value,
+                date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), amount.Amount!.Value,
                 ((PaymentTypeChoice)type.SelectedItem!).Id,
                 narration.Text, receipt.Text, note.Text);
         }

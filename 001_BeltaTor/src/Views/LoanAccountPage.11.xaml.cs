@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace BeltaTor.Views
@@ -90,7 +91,7 @@ namespace BeltaTor.Views
             // The date goes out as yyyy-MM-dd, and every input that was not shown is passed as
             // null.
             await LoansApi.RunLoanActionAsync(App.Api, id, action,
-                date?.Date?.ToString("yyyy-MM-dd"), amount?.Amount,
+                date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), amount?.Amount,
                 (paymentType?.SelectedItem as Option)?.Id, noteBox.Text,
                 (choice?.SelectedItem as Option)?.Id);
             // This runs only once the action call has returned; if that call throws, no done

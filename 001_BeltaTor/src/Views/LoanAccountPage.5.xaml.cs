@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
@@ -73,9 +74,9 @@ public sealed partial class LoanAccountPage : Page
         // The dates go out as "yyyy-MM-dd" strings, so an approval on 5 March 2025 is sent as
         // "2025-03-05". The time of day and the offset are dropped.
         await LoanApprovalApi.ApproveAsync(App.Api, id,
-            date.Date!.Value.ToString("yyyy-MM-dd"),
+            date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             amount.Amount!.Value,
-            disbursement.Date?.ToString("yyyy-MM-dd"),
+            disbursement.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             (decidedBy.SelectedItem as ApprovalDecider)?.Code,
             reference.Text,
             note.Text);

@@ -1,4 +1,5 @@
 using Microsoft.UI.Text;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.UI.Input;
@@ -118,9 +119,9 @@ public sealed partial class LoanAccountPage
             {
                 var d = await Dialogs.AskDateAsync(XamlRoot, $"Pay {card.Title}", "Payment Date");
                 if (d is null) return false;
-                // The date dialog returns a string in the first tuple item; parsing uses the
-                // current culture.
-                await EntityRecordsApi.PayLoanChargeAsync(App.Api, id, card.Id, DateTime.Parse(d.Value.Item1));
+                // The date dialog returns a string in the first tuple item, written and read in the
+                // invariant (Gregorian) calendar.
+                await EntityRecordsApi.PayLoanChargeAsync(App.Api, id, card.Id, DateTime.Parse(d.Value.Item1, CultureInfo.InvariantCulture));
                 await Dialogs.DoneAsync(XamlRoot, "Charge Paid", $"{card.Title} was paid.");
                 return true;
             }

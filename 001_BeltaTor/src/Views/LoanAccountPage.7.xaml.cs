@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -76,8 +77,8 @@ public sealed partial class LoanAccountPage : Page
             bool land = LoanCollateralApi.IsLand(((Option)type.SelectedItem).Name);
             CollateralInput input = new(((Option)type.SelectedItem).Id, value.Amount.Value, forced.Amount, description.Text,
                 land ? (tenure.SelectedItem as CodeOption)?.Code : null, reference.Text, location.Text, owner.Text,
-                land ? spouse.IsChecked == true : null, valued.Date?.ToString("yyyy-MM-dd"), valuer.Text,
-                (kind.SelectedItem as CodeOption)?.Code, registration.Text, registered.Date?.ToString("yyyy-MM-dd"));
+                land ? spouse.IsChecked == true : null, valued.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), valuer.Text,
+                (kind.SelectedItem as CodeOption)?.Code, registration.Text, registered.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             // A missing record means the add path, matching the dialog title chosen above.
             if (record == null) await LoanCollateralApi.AddCollateralAsync(App.Api, id, input);
             else await LoanCollateralApi.UpdateCollateralAsync(App.Api, id, record.Id, input);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using BeltaTor.Controls;
@@ -130,11 +131,11 @@ public sealed partial class LoanAccountPage : Page
             case "Customer's Savings":
                 // The date is sent as yyyy-MM-dd, and the calls below expect both the date and the
                 // amount to be set.
-                await LoanApprovalApi.DisburseToSavingsAsync(App.Api, this.id, date.Date!.Value.ToString("yyyy-MM-dd"),
+                await LoanApprovalApi.DisburseToSavingsAsync(App.Api, this.id, date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     amount.Amount!.Value, note.Text);
                 break;
             default:
-                await LoanApprovalApi.DisburseAsync(App.Api, this.id, date.Date!.Value.ToString("yyyy-MM-dd"),
+                await LoanApprovalApi.DisburseAsync(App.Api, this.id, date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     amount.Amount!.Value, ((PaymentTypeChoice)type.SelectedItem).Id, narration.Text, receipt.Text, note.Text);
                 break;
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml.Controls;
@@ -34,8 +35,8 @@ public sealed partial class LoansPage : Page {
         AccountBox.Text,
         ClientCharges.ParseAmount(MinBox.Text) ?? -1,
         ClientCharges.ParseAmount(MaxBox.Text) ?? -1,
-        FromBox.Date?.ToString("yyyy-MM-dd") ?? "",
-        ToBox.Date?.ToString("yyyy-MM-dd") ?? "");
+        FromBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
+        ToBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
 
     private async void OnSearch(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) =>
         await Search(true);

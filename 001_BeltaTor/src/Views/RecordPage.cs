@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -425,7 +426,7 @@ public sealed partial class RecordPage : Page
                             $"{action.Label} for share account {s.AccountNo}?");
                         // With no fields, the call sends an empty date, no share count, no payment
                         // type and an empty note.
-                        return yes && await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd") ?? "", count == null ? null : (int)BeltaTor.Controls.Numbers.Read(count), s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
+                        return yes && await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", count == null ? null : (int)BeltaTor.Controls.Numbers.Read(count), s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
                     }
                     bool ok = await Dialogs.FormAsync(XamlRoot, action.Label, fields.ToArray());
                     if (!ok)
@@ -441,7 +442,7 @@ public sealed partial class RecordPage : Page
                         await Dialogs.DoneAsync(XamlRoot, "Shares Required", "Enter the number of shares.");
                         return false;
                     }
-                    return await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd") ?? "", count2, s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
+                    return await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", count2, s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
                 },
                 accent: action.Label is "Approve" or "Activate",
                 danger: action.Danger);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Landedex.Core;
 using BeltaTor.Controls;
 using Microsoft.UI.Xaml;
@@ -283,7 +284,7 @@ public sealed partial class ReportsPage : Page
                 Date = ReportsApi.DefaultDate(p, DateTime.Today, fyMonth)
             };
             // The date is sent as yyyy-MM-dd. A cleared picker sends an empty string.
-            readers[p.Variable] = () => date.Date?.ToString("yyyy-MM-dd") ?? "";
+            readers[p.Variable] = () => date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
             return date;
         }
         if (p.DisplayType == "select")

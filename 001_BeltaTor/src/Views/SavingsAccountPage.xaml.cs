@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -195,7 +196,7 @@ public sealed partial class SavingsAccountPage : Microsoft.UI.Xaml.Controls.Page
     /// Callers must have checked that a date is chosen, since the null-forgiving Value throws
     /// otherwise.
     /// </summary>
-    private static string Day(CalendarDatePicker picker) => picker.Date!.Value.ToString("yyyy-MM-dd");
+    private static string Day(CalendarDatePicker picker) => picker.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Asks what this action needs — a date, a payment type, a note — and runs it.
@@ -352,7 +353,7 @@ public sealed partial class SavingsAccountPage : Microsoft.UI.Xaml.Controls.Page
 
         var option = (ChargeOption)charge.SelectedItem;
         await SavingsOps.AddSavingsChargeAsync(App.Api, id, option.Id, amount.Amount!.Value,
-            option.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd") : null);
+            option.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
         return true;
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -45,8 +46,8 @@ public sealed partial class SavingsPage : Page
             AccountBox.Text,
             ClientCharges.ParseAmount(MinBox.Text) ?? -1,
             ClientCharges.ParseAmount(MaxBox.Text) ?? -1,
-            FromBox.Date?.ToString("yyyy-MM-dd") ?? "",
-            ToBox.Date?.ToString("yyyy-MM-dd") ?? "");
+            FromBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
+            ToBox.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
     }
 
     private async void OnSearch(object sender, RoutedEventArgs e) => await Search(true);

@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -164,7 +165,7 @@ public sealed partial class SearchPage : Page
                 var date = new CalendarDatePicker { Header = f.Label, Width = 215 };
                 if (f.DaysAgo is { } days) date.Date = DateTimeOffset.Now.AddDays(-days);
                 // An unset date is sent as an empty string, not as an omitted parameter.
-                readers[f.Param] = () => date.Date?.ToString("yyyy-MM-dd") ?? "";
+                readers[f.Param] = () => date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
                 return date;
             case FilterKind.Amount:
                 var amount = new AmountBox { Header = f.Label, Width = 215 };
