@@ -87,7 +87,17 @@ public sealed partial class BrandingPage : Page
                     // document for download and delete, and Item2 is the file name that is shown.
                     var bytes = f;
                     var dl = new Button { Content = "Download" };
-                    dl.Click += async (_, _) => await ReportFiles.SaveAsync(System.IO.Path.GetFileNameWithoutExtension(bytes.Item2), false, () => SubscriptionApi.DownloadInstitutionDocumentAsync(App.Api, bytes.Item1), System.IO.Path.GetExtension(bytes.Item2));
+                    dl.Click += async (_, _) =>
+                    {
+                        try
+                        {
+                            await ReportFiles.SaveAsync(System.IO.Path.GetFileNameWithoutExtension(bytes.Item2), false, () => SubscriptionApi.DownloadInstitutionDocumentAsync(App.Api, bytes.Item1), System.IO.Path.GetExtension(bytes.Item2));
+                        }
+                        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
+                        {
+                            FormLayout.Show(problem, ex);
+                        }
+                    };
                     row.Children.Add(dl);
                     if (ServicesLayout.Can("UPDATE_SUBSCRIPTION"))
                     {

@@ -18,7 +18,12 @@ public sealed partial class LoansPage : Page {
 
     private async void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) {
         List<Option> offices = [new(-1, "All offices")];
-        offices.AddRange(await ClientsApi.OfficesAsync(App.Api));
+        // A failed office list leaves only "All offices", and the first search still runs.
+        try {
+            offices.AddRange(await ClientsApi.OfficesAsync(App.Api));
+        } catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException) {
+            Show(ex);
+        }
         OfficeBox.ItemsSource = offices;
         OfficeBox.SelectedIndex = 0;
         await Search(true);
