@@ -756,7 +756,8 @@ public sealed partial class ClientViewPage : Page
             DefaultButton = ContentDialogButton.Primary,
             IsPrimaryButtonEnabled = false,
         };
-        // Confirm unlocks only after a product is picked; the date keeps its default of today.
+        // Confirm unlocks only after a product is picked; the date keeps its default of today,
+        // also when it is cleared.
         product.SelectionChanged += (_, _) =>
         {
             dialog.IsPrimaryButtonEnabled = product.SelectedItem is not null;
@@ -766,7 +767,7 @@ public sealed partial class ClientViewPage : Page
             return;
         }
         var account = await SavingsOps.OpenSavingsAsync(App.Api, id,
-            ((Option)product.SelectedItem).Id, date.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            ((Option)product.SelectedItem).Id, (date.Date ?? DateTimeOffset.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         // The new account's page opens straight after creation.
         Frame.Navigate(typeof(SavingsAccountPage), account);
     }
@@ -825,10 +826,11 @@ public sealed partial class ClientViewPage : Page
         {
             return;
         }
+        // Both dates start at today, and a cleared one goes as today.
         var account = await LoansApi.ApplyForLoanAsync(App.Api, id,
             ((Option)product.SelectedItem).Id, principal.Amount!.Value,
-            submitted.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            disburse.Date!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            (submitted.Date ?? DateTimeOffset.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            (disburse.Date ?? DateTimeOffset.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         Frame.Navigate(typeof(LoanAccountPage), account);
     }
 
