@@ -1195,6 +1195,8 @@ public class ClientJobsTests
         AssertCard(cards[1], "Savings: Wallet", ["Active"], 55, "Account Number: 000000055", "Balance: UGX 50,000");
         AssertCard(cards[2], "Fixed Deposit: Fixed 12 Months", ["Submitted and pending approval"], 44, "Account Number: 000000044");
         Assert.Equal(["Recurring Deposit: Monthly Saver", "Shares: Ordinary Shares"], cards.Skip(3).Select(c => c.Title));
+        // A share count is no money.
+        AssertCard(cards[4], "Shares: Ordinary Shares", ["Approved"], 66, "Account Number: 000000066", "Approved Shares: 10");
         // A client with no accounts answers without the lists.
         ledger.On("GET", "clients/7/accounts", """{"clientId":7}""");
         Assert.Empty(await ClientOps.AccountsAsync(api, 7));

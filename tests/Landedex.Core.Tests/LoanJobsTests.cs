@@ -966,6 +966,8 @@ public class LoanJobsTests
         Assert.Empty(await api.LoanChargesAsync(9));
         Assert.Empty(await api.GuarantorsAsync(9));
         Assert.Empty(await api.OriginalScheduleAsync(9));
+        ledger.On("GET", "loans/9?associations=originalSchedule", """{"id":9,"originalSchedule":null}""");
+        Assert.Empty(await api.OriginalScheduleAsync(9));
         Assert.Empty(await api.MobileMoneyAsync("loans", 9));
         Assert.Empty(await api.ReschedulesAsync(9));
         Assert.Empty(await api.LoanChoicesAsync(9, "loanOfficerOptions"));

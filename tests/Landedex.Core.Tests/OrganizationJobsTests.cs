@@ -566,6 +566,12 @@ public class OrganizationJobsTests
         Assert.Equal(1, found.Total);
         Assert.Equal(["5 Mar 2025", "Allocate Cash", "500,000"],
             new[] { 0, 1, 4 }.Select(i => ReportSearch.Cell(found.Rows[0], spec.Columns[i])));
+        // Under a culture whose calendar is not Gregorian the date still goes as the ledger reads it.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { await api.MoveCashAsync(3, cashier.Id, true, 500_000, new DateTime(2025, 3, 5), " Float "); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Contains("\"txnDate\":\"2025-03-05\"", ledger.Sent.Last().Body);
     }
 
     // M19 SMS and email campaigns: create, edit, preview, activate, deactivate, reactivate, delete

@@ -235,6 +235,9 @@ public class SavingsJobsTests
             {"submittedOnDate":"2025-03-02","dateFormat":"yyyy-MM-dd","locale":"en","clientId":5,"nominalAnnualInterestRate":6}
             """, ledger.Request("PUT", "savingsaccounts/4"));
         Assert.Single(ledger.Calls, c => c.Method == "DELETE" && c.Path == "savingsaccounts/4");
+        // The prefilled, whole-number copy of a fractional minimum goes back unchanged, so it is not sent.
+        Assert.False(SavingsModifyApi.Body(saved, new DateTime(2025, 3, 2), "EXT-4", 6m, saved.MinOpeningBalance)
+            .ContainsKey("minRequiredOpeningBalance"));
     }
 
     // F10 Savings charges: add, pay, waive
