@@ -3,7 +3,6 @@ using System.Text.Json;
 namespace Landedex.Core;
 
 /// <summary>
-/// A named form whose fields each either carry the value from the record (<c>true</c>)
-/// or ask the user (<c>false</c>).
+/// A named form whose fields are each optional (<c>true</c>) or required (<c>false</c>).
 /// </summary>
-public sealed record HookTemplate(string Name, IReadOnlyList<(string Key, bool FromRecord)> Fields);
+public sealed record HookTemplate(string Name, IReadOnlyList<(string Key, bool Optional)> Fields);

@@ -172,11 +172,11 @@ public sealed partial class HookPage : Page
         fields.Clear();
         // When no template is selected, fields stays empty, so Save collects no config values.
         if (template.SelectedItem is not HookTemplate t) return;
-        foreach (var (name, required) in t.Fields)
+        foreach (var (name, optional) in t.Fields)
         {
             TextBox box = new()
             {
-                Header = required ? name : name + " *",
+                Header = optional ? name : name + " *",
                 IsReadOnly = Viewing,
                 Text = hook?.Name == t.Name ? hook!.Config.GetValueOrDefault(name, "") : "",
             };
