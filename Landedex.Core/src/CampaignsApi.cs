@@ -61,16 +61,16 @@ public static class CampaignsApi
     {
         // Basic GSM-7 set; each character found here counts once. Order matters: a char in both
         // sets would be charged 1.
-        const string gsm0 = "@£$¥èéùìòÇ\nØø\rÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ !\"#¤%&'()*+,-./0123456789:;<=>?¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ§¿abcdefghijklmnopqrstuvwxyzäöñüà";
+        const string gsmBasic = "@£$¥èéùìòÇ\nØø\rÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ !\"#¤%&'()*+,-./0123456789:;<=>?¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ§¿abcdefghijklmnopqrstuvwxyzäöñüà";
         // Extension chars need an escape, so each counts 2 toward the limit.
-        const string gsm1 = "\f^{}\\[~]|€";
+        const string gsmExtension = "\f^{}\\[~]|€";
         int chars = 0;
         foreach (var c in text)
         {
             // The first character in neither set returns at once with the whole text counted as
             // Unicode: 70 for one part, else 67 per part, so 100 chars gives ceil(100/67) = 2.
-            if (gsm0.Contains(c)) chars++;
-            else if (gsm1.Contains(c)) chars += 2;
+            if (gsmBasic.Contains(c)) chars++;
+            else if (gsmExtension.Contains(c)) chars += 2;
             else return new("Unicode", text.Length, 70, text.Length <= 70 ? 1 : (int)Math.Ceiling(text.Length / 67d));
         }
         // GSM-7 single part is capped at 158 here, not 160. Concatenated parts carry 153 each, so

@@ -59,10 +59,10 @@ public static partial class LoanApprovalApi
             ? Els(c)
             : Array.Empty<JsonElement>();
         // Only the first completed credit check is reported; pending or failed checks are ignored.
-        var cb = checks.FirstOrDefault(x => Str(x, "status") == "COMPLETED");
-        var crb = cb.ValueKind == JsonValueKind.Object
-            ? "Score " + (Str(cb, "creditScore") ?? "–") +
-              (Str(cb, "creditGrade") is { } g ? ", Grade " + g : "")
+        var completedCheck = checks.FirstOrDefault(x => Str(x, "status") == "COMPLETED");
+        var crb = completedCheck.ValueKind == JsonValueKind.Object
+            ? "Score " + (Str(completedCheck, "creditScore") ?? "–") +
+              (Str(completedCheck, "creditGrade") is { } g ? ", Grade " + g : "")
             : Str(qualifications, "crbCheck") == "OFF" ? "Off" : "Not Run";
 
         // True only when "crbSatisfied" is JSON false; a missing flag or a failed call does not
@@ -71,7 +71,7 @@ public static partial class LoanApprovalApi
                         qualifications.TryGetProperty("crbSatisfied", out var cs) &&
                         cs.ValueKind == JsonValueKind.False;
 
-        static string? Label2(string d) => d switch
+        static string? DecisionLabel(string d) => d switch
         {
             "PREQUALIFIED" => "Qualified",
             "REVIEW" => "Review",
@@ -79,37 +79,37 @@ public static partial class LoanApprovalApi
             _ => d,
         };
 
-        var ga = Els(ai).FirstOrDefault(x => Str(x, "status") == "COMPLETED");
+        var assessment = Els(ai).FirstOrDefault(x => Str(x, "status") == "COMPLETED");
         string? aiLine = null;
-        if (ga.ValueKind == JsonValueKind.Object)
+        if (assessment.ValueKind == JsonValueKind.Object)
         {
-            var d = Label2(Str(ga, "decision") ?? "") ?? "";
+            var d = DecisionLabel(Str(assessment, "decision") ?? "") ?? "";
             // Example: score 72 and decision REVIEW give "72 / 100, Review"; a missing score shows
             // "–".
-            aiLine = (Str(ga, "score") ?? "–") + " / 100, " + d;
+            aiLine = (Str(assessment, "score") ?? "–") + " / 100, " + d;
         }
 
-        var act = Els(guarantors)
+        var activeGuarantors = Els(guarantors)
             .Where(x => !(x.TryGetProperty("status", out var s) && s.ValueKind == JsonValueKind.False))
             .ToList();
-        var gTotal = act.SelectMany(x =>
+        var guaranteedTotal = activeGuarantors.SelectMany(x =>
                 x.TryGetProperty("guarantorFundingDetails", out var f)
                     ? Els(f)
                     : Array.Empty<JsonElement>())
             .Sum(f => Dec(f, "amount"));
         // The count is shown alone when no funding amount was found, so "2" means two guarantors
         // without a sum, while "None" means none at all.
-        var gAmt = act.Count == 0 ? "None"
-            : gTotal > 0 ? $"{act.Count} · UGX {gTotal.ToString("N0", Ug)}" : $"{act.Count}";
+        var guarantorSummary = activeGuarantors.Count == 0 ? "None"
+            : guaranteedTotal > 0 ? $"{activeGuarantors.Count} · UGX {guaranteedTotal.ToString("N0", Invariant)}" : $"{activeGuarantors.Count}";
 
         var coll = Els(collaterals).ToList();
         // Each collateral counts its "value" when positive, else its "total". Example: value 0 and
         // total 500000 adds 500000; value 300000 and total 900000 adds 300000.
-        var cAmt = coll.Sum(x => { var v = Dec(x, "value"); return v > 0 ? v : Dec(x, "total"); });
-        var cAmtS = coll.Count == 0 ? "None"
-            : cAmt > 0 ? $"{coll.Count} · UGX {cAmt.ToString("N0", Ug)}" : $"{coll.Count}";
+        var collateralTotal = coll.Sum(x => { var v = Dec(x, "value"); return v > 0 ? v : Dec(x, "total"); });
+        var collateralSummary = coll.Count == 0 ? "None"
+            : collateralTotal > 0 ? $"{coll.Count} · UGX {collateralTotal.ToString("N0", Invariant)}" : $"{coll.Count}";
 
-        return new ApprovalSummary(crb, crbNeeded, aiLine, gAmt, cAmtS);
+        return new ApprovalSummary(crb, crbNeeded, aiLine, guarantorSummary, collateralSummary);
     }
 
     /// <summary>Writes Approved on the server's own scale.</summary>
@@ -240,7 +240,7 @@ public static partial class LoanApprovalApi
     /// <summary>
     /// Amounts are grouped with invariant commas, e.g. 1500000 shows as "1,500,000".
     /// </summary>
-    private static readonly System.Globalization.CultureInfo Ug =
+    private static readonly System.Globalization.CultureInfo Invariant =
         System.Globalization.CultureInfo.InvariantCulture;
 }
 

@@ -163,19 +163,19 @@ public static class LoanDetailsApi
             : new List<JsonElement>();
         // Counts only loans whose inArrears is literally true; absent or false entries are not
         // counted.
-        int infectedLoanCount = accounts.TryGetProperty("loanAccounts", out var infectedLoans)
-                                && infectedLoans.ValueKind == JsonValueKind.Array
-            ? infectedLoans.EnumerateArray().Count(l => l.TryGetProperty("inArrears", out var ia)
+        int loansInArrears = accounts.TryGetProperty("loanAccounts", out var loanAccounts)
+                                && loanAccounts.ValueKind == JsonValueKind.Array
+            ? loanAccounts.EnumerateArray().Count(l => l.TryGetProperty("inArrears", out var ia)
                                                     && ia.ValueKind == JsonValueKind.True)
             : 0;
         // Records whether the template carried a linking-options array at all, separating "no
         // accounts offered" from "template lacked the section".
-        bool set = template.TryGetProperty("accountLinkingOptions", out var oc)
+        bool pledgeHeld = template.TryGetProperty("accountLinkingOptions", out var oc)
                    && oc.ValueKind == JsonValueKind.Array;
         // Outstanding per guarantee is guaranteeAmount minus amountReleased; e.g. 500000 pledged
         // with 200000 released contributes 300000. Fully released ones were filtered out above, so
         // each term is positive.
-        return new GuarantorPledge(opts, owing.Count, owing.Sum(g => Amount(g, "guaranteeAmount") - Amount(g, "amountReleased")), infectedLoanCount, liveTotal, set);
+        return new GuarantorPledge(opts, owing.Count, owing.Sum(g => Amount(g, "guaranteeAmount") - Amount(g, "amountReleased")), loansInArrears, liveTotal, pledgeHeld);
     }
 
     /// <summary>

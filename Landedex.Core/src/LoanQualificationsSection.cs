@@ -108,7 +108,7 @@ public static class LoanQualifications
         // on the server listing checks newest first.
         var latest = q.TryGetProperty("crbChecks", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray().FirstOrDefault(c => S(c, "status") == "COMPLETED") : default;
-        var satisfied = q.TryGetProperty("crbSatisfied", out var s1) && s1.ValueKind == JsonValueKind.True;
+        var satisfied = q.TryGetProperty("crbSatisfied", out var crbSatisfied) && crbSatisfied.ValueKind == JsonValueKind.True;
         var summary = new RecordCard("CRB Check", [satisfied ? "Ready for Approval" : "Needs a Check"],
             new[]
             {

@@ -106,10 +106,10 @@ public static class LoanTransactionsApi
             return api.PostAsync($"loans/{loanId}?command=undoContractTermination", body); }
         // When Date is null, today's date is sent, and the amount is always 0 for both undo
         // commands.
-        var body2 = new Dictionary<string, object?> { ["transactionDate"]=(t.Date ?? DateTime.Today).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["transactionAmount"]=0, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
+        var undoBody = new Dictionary<string, object?> { ["transactionDate"]=(t.Date ?? DateTime.Today).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["transactionAmount"]=0, ["locale"]="en", ["dateFormat"]="yyyy-MM-dd" };
         return t.WriteOff
-            ? api.PostAsync($"loans/{loanId}/transactions?command=undowriteoff", body2)
-            : api.PostAsync($"loans/{loanId}/transactions/{t.Id}?command=undo", body2);
+            ? api.PostAsync($"loans/{loanId}/transactions?command=undowriteoff", undoBody)
+            : api.PostAsync($"loans/{loanId}/transactions/{t.Id}?command=undo", undoBody);
     }
 
     public static Task ChargebackAsync(this LedgerApi api, long loanId, long transactionId, long amount, long paymentTypeId)

@@ -7,7 +7,7 @@ namespace Landedex.Core;
 /// </summary>
 public sealed record Profile(
     string Name, string Email, string Office,
-    IReadOnlyList<(string Name, string ReportUri)> Roles);
+    IReadOnlyList<(string Name, string Description)> Roles);
 
 /// <summary>
 /// Entity and ObjectId default to empty and 0 when a notification does not point at a record.

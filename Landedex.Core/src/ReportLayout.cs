@@ -286,7 +286,7 @@ public static class ReportLayouts
     /// <summary>Where a report row points the user next — a loan account, a client's savings
     /// or share account, a client, or a group — worked out from the ids the row fills in.</summary>
     /// <param name="id">Reads one of a row's cells as a whole number; zero when it isn't one.</param>
-    public static (string Type, long Key) Link(Func<string, long> id)
+    public static (string Type, long Id) Link(Func<string, long> id)
     {
         // A row can carry several of these id columns, so which one reads first decides whether
         // it opens the account or the person — the account first.

@@ -24,8 +24,8 @@ public static class SavingsTransactionDialog
     public static async Task<bool> ShowAsync(XamlRoot root, long accountId,
         long transactionId, string accountNo)
     {
-        SavingsTransactionDetail access;
-        try { access = await SavingsTransactionsApi.SavingsTransactionAsync(App.Api, accountId, transactionId); }
+        SavingsTransactionDetail transaction;
+        try { transaction = await SavingsTransactionsApi.SavingsTransactionAsync(App.Api, accountId, transactionId); }
         catch (Exception ex)
         {
             await Dialogs.ErrorAsync(root, "Could not load transaction", ex);
@@ -39,7 +39,7 @@ public static class SavingsTransactionDialog
             ItemHeight = 56,
             MaxWidth = 420,
         };
-        foreach (var field in access.Fields)
+        foreach (var field in transaction.Fields)
             panel.Children.Add(new StackPanel
             {
                 Children =
@@ -53,7 +53,7 @@ public static class SavingsTransactionDialog
         var dialog = new ContentDialog
         {
             XamlRoot = root,
-            Title = $"{access.Type} {access.Id}",
+            Title = $"{transaction.Type} {transaction.Id}",
             Content = new ScrollViewer
             {
                 Content = new StackPanel
@@ -61,18 +61,18 @@ public static class SavingsTransactionDialog
                     Children =
                     {
                         panel,
-                        ReportFiles.ReceiptButton("Savings Transaction Receipt", access.Id),
+                        ReportFiles.ReceiptButton("Savings Transaction Receipt", transaction.Id),
                     },
                 },
             },
             CloseButtonText = "Back",
         };
         // The server's flag and the officer's permission must both hold before Undo is offered.
-        if (access.CanUndo && Can("UNDOTRANSACTION_SAVINGSACCOUNT")) dialog.PrimaryButtonText = "Undo";
+        if (transaction.CanUndo && Can("UNDOTRANSACTION_SAVINGSACCOUNT")) dialog.PrimaryButtonText = "Undo";
         // Release Amount wins over Edit when both apply, since only one secondary button exists;
         // the branch below tells them apart by this text.
-        var act = access.CanRelease && Can("RELEASEAMOUNT_SAVINGSACCOUNT") ? "Release Amount"
-            : access.CanEdit && Can("ADJUSTTRANSACTION_SAVINGSACCOUNT") ? "Edit"
+        var act = transaction.CanRelease && Can("RELEASEAMOUNT_SAVINGSACCOUNT") ? "Release Amount"
+            : transaction.CanEdit && Can("ADJUSTTRANSACTION_SAVINGSACCOUNT") ? "Edit"
             : null;
         if (act != null) dialog.SecondaryButtonText = act;
 
@@ -82,12 +82,12 @@ public static class SavingsTransactionDialog
             // Declining the confirmation ends the whole flow without showing the transaction
             // again.
             if (!await Dialogs.ConfirmAsync(root, "Undo Transaction",
-                $"Undo the {access.Type.ToLowerInvariant()} of UGX {access.Amount:N0} on account {accountNo}?"))
+                $"Undo the {transaction.Type.ToLowerInvariant()} of UGX {transaction.Amount:N0} on account {accountNo}?"))
                 return false;
             try
             {
-                await SavingsTransactionsApi.UndoSavingsTransactionAsync(App.Api, accountId, access);
-                await Dialogs.DoneAsync(root, "Transaction Undone", $"The {access.Type.ToLowerInvariant()} was undone.");
+                await SavingsTransactionsApi.UndoSavingsTransactionAsync(App.Api, accountId, transaction);
+                await Dialogs.DoneAsync(root, "Transaction Undone", $"The {transaction.Type.ToLowerInvariant()} was undone.");
             }
             catch (Exception ex)
             {
@@ -99,12 +99,12 @@ public static class SavingsTransactionDialog
         if (result == ContentDialogResult.Secondary && act == "Release Amount")
         {
             if (!await Dialogs.ConfirmAsync(root, "Release Amount",
-                $"Release the UGX {access.Amount:N0} held on account {accountNo}?"))
+                $"Release the UGX {transaction.Amount:N0} held on account {accountNo}?"))
                 return false;
             try
             {
-                await SavingsTransactionsApi.ReleaseAmountAsync(App.Api, accountId, access.Id);
-                await Dialogs.DoneAsync(root, "Amount Released", $"UGX {access.Amount:N0} was released.");
+                await SavingsTransactionsApi.ReleaseAmountAsync(App.Api, accountId, transaction.Id);
+                await Dialogs.DoneAsync(root, "Amount Released", $"UGX {transaction.Amount:N0} was released.");
             }
             catch (Exception ex)
             {
@@ -117,12 +117,12 @@ public static class SavingsTransactionDialog
         if (result != ContentDialogResult.Secondary) return false;
 
         // Edit: revising the date, the amount and the note.
-        var date = new CalendarDatePicker { Header = "Transaction Date", Date = access.Date ?? DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var amount = new AmountBox { Header = "Transaction Amount (UGX)", Amount = access.Amount };
+        var date = new CalendarDatePicker { Header = "Transaction Date", Date = transaction.Date ?? DateTimeOffset.Now, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var amount = new AmountBox { Header = "Transaction Amount (UGX)", Amount = transaction.Amount };
         // The note starts empty rather than showing an existing note, so whatever is typed is what
         // gets sent.
         var note = new TextBox { Header = "Note" };
-        if (!await Dialogs.FormAsync(root, $"Edit {access.Type}", date, amount, note)) return false;
+        if (!await Dialogs.FormAsync(root, $"Edit {transaction.Type}", date, amount, note)) return false;
         // A null amount fails the pattern as well as zero or negative ones, so Value is safe
         // below.
         if (amount.Amount is not > 0 || date.Date == null)
@@ -134,9 +134,9 @@ public static class SavingsTransactionDialog
         {
             // Only the calendar day is sent; the time of day and offset from the picker are
             // dropped.
-            await SavingsTransactionsApi.ModifySavingsTransactionAsync(App.Api, accountId, access.Id,
+            await SavingsTransactionsApi.ModifySavingsTransactionAsync(App.Api, accountId, transaction.Id,
                 date.Date.Value.Date, amount.Amount.Value, note.Text);
-            await Dialogs.DoneAsync(root, "Transaction Saved", $"The {access.Type.ToLowerInvariant()} was saved.");
+            await Dialogs.DoneAsync(root, "Transaction Saved", $"The {transaction.Type.ToLowerInvariant()} was saved.");
         }
         catch (Exception ex)
         {

@@ -337,9 +337,9 @@ public sealed partial class CampaignPage : Page
     private void OnMessage(object sender, TextChangedEventArgs e)
     {
         if (target.Email) return;
-        var e2 = CampaignsApi.EstimateMessage(message.Text);
-        estimate.Text = $"{e2.Encoding} · One SMS: {e2.Limit} units · {e2.Remaining} units remaining";
-        estimate.Foreground = e2.Fits ? (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] : Danger;
+        var sms = CampaignsApi.EstimateMessage(message.Text);
+        estimate.Text = $"{sms.Encoding} · One SMS: {sms.Limit} units · {sms.Remaining} units remaining";
+        estimate.Foreground = sms.Fits ? (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] : Danger;
         // Any edit makes an earlier preview stale, so it is cleared.
         preview.Text = "";
     }

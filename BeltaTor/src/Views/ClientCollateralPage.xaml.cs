@@ -106,9 +106,9 @@ public sealed partial class ClientCollateralPage : Page {
             // An empty NumberBox reports NaN, so the preview counts it as zero rather than
             // throwing on the decimal cast.
             var count = double.IsNaN(quantity.Value) ? 0m : (decimal)quantity.Value;
-            var (unit, total) = chosen.Values(count);
+            var (value, collateralValue) = chosen.Values(count);
             // Trim drops the leading space when Quality is empty.
-            values.Text = $"{chosen.Quality} {chosen.UnitType}, UGX {chosen.BasePrice:N0} each, {chosen.PctToBase:0.##}% counted. Total Value UGX {unit:N0}, Total Collateral Value UGX {total:N0}.".Trim();
+            values.Text = $"{chosen.Quality} {chosen.UnitType}, UGX {chosen.BasePrice:N0} each, {chosen.PctToBase:0.##}% counted. Total Value UGX {value:N0}, Total Collateral Value UGX {collateralValue:N0}.".Trim();
         }
         type.SelectionChanged += (_, _) => Refresh();
         quantity.ValueChanged += (_, _) => Refresh();

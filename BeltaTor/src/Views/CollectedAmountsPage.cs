@@ -84,10 +84,10 @@ public sealed partial class CollectedAmountsPage : Page
             var rep = await CollectionsApi.CollectedAmountsAsync(App.Api, o.Id, date.Date?.Date ?? DateTime.Today,
                 (staff.SelectedItem as Option)?.Id);
             TextBlock head = Amount(0, "Staff");
-            TextBlock head1 = Amount(1, "Collected amount");
+            TextBlock amountHeading = Amount(1, "Collected amount");
             head.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
-            head1.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
-            rows.Children.Add(new Grid { Children = { head, head1 } });
+            amountHeading.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
+            rows.Children.Add(new Grid { Children = { head, amountHeading } });
             foreach (CollectionStaff s in rep.Staff)
             {
                 TextBlock name = Amount(0, s.Name);

@@ -279,7 +279,7 @@ public sealed partial class DepositAccountPage : Page
         TextBlock payout = null;
         if (action.Command == "prematureClose")
         {
-            var (amount2, loadedOptions, loadedAccounts) =
+            var (maturityAmount, loadedOptions, loadedAccounts) =
                 await DepositsApi.PrematureAmountAsync(App.Api, target.Kind, target.Id,
                     DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             // The account's own closure options and savings accounts are kept when the
@@ -288,7 +288,7 @@ public sealed partial class DepositAccountPage : Page
             if (loadedAccounts.Count > 0) accounts = loadedAccounts;
             payout = new TextBlock
             {
-                Text = amount2 is { } due ? $"Maturity Amount: UGX {due:N0}" : "",
+                Text = maturityAmount is { } due ? $"Maturity Amount: UGX {due:N0}" : "",
                 FontWeight = FontWeights.SemiBold,
             };
             AutomationProperties.SetAutomationId(payout, "DepositPayout");
@@ -458,14 +458,14 @@ public sealed partial class DepositAccountPage : Page
             due.Visibility = picked.DueDateRequired ? Visibility.Visible : Visibility.Collapsed;
         };
         if (!await Dialogs.FormAsync(XamlRoot, "Add Charge", charge, amount, due)) return false;
-        if (charge.SelectedItem is not ChargeOption picked2 || amount.Amount is null or <= 0)
+        if (charge.SelectedItem is not ChargeOption chosenCharge || amount.Amount is null or <= 0)
         {
             await Dialogs.DoneAsync(XamlRoot, "Not Saved", "Choose a charge and enter its amount.");
             return false;
         }
-        await SavingsOps.AddSavingsChargeAsync(App.Api, target.Id, picked2.Id, amount.Amount.Value,
-            picked2.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
-        await Dialogs.DoneAsync(XamlRoot, "Charge Added", picked2.Name + " was added to " + account?.AccountNo + ".");
+        await SavingsOps.AddSavingsChargeAsync(App.Api, target.Id, chosenCharge.Id, amount.Amount.Value,
+            chosenCharge.DueDateRequired ? due.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
+        await Dialogs.DoneAsync(XamlRoot, "Charge Added", chosenCharge.Name + " was added to " + account?.AccountNo + ".");
         // Set before returning true so that Dispatch's Load reopens on the Charges tab, where the
         // new charge shows.
         tab = "Charges";

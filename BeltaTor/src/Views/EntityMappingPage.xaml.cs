@@ -127,19 +127,19 @@ public sealed partial class EntityMappingPage : Page
         // Edit is reachable only from the table or its Add button, and the table is shown only
         // after Show has found a type, so Type is set here.
         var t = Type!;
-        var f = new ComboBox { Header = t.FromLabel, ItemsSource = fromOptions, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch,
+        var fromBox = new ComboBox { Header = t.FromLabel, ItemsSource = fromOptions, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch,
             SelectedItem = fromOptions.FirstOrDefault(o => o.Id == (m?.FromId ?? (from.SelectedItem as Option)?.Id)) };
-        var value = new ComboBox { Header = t.ToLabel, ItemsSource = toOptions, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch,
+        var toBox = new ComboBox { Header = t.ToLabel, ItemsSource = toOptions, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch,
             SelectedItem = toOptions.FirstOrDefault(o => o.Id == (m?.ToId ?? (to.SelectedItem as Option)?.Id)) };
         var start = new CalendarDatePicker { Header = "Start Date", Date = m?.StartDate, HorizontalAlignment = HorizontalAlignment.Stretch };
         var end = new CalendarDatePicker { Header = "End Date", Date = m?.EndDate, HorizontalAlignment = HorizontalAlignment.Stretch };
-        AutomationProperties.SetAutomationId(f, "MappingFormFrom");
-        AutomationProperties.SetAutomationId(value, "MappingFormTo");
+        AutomationProperties.SetAutomationId(fromBox, "MappingFormFrom");
+        AutomationProperties.SetAutomationId(toBox, "MappingFormTo");
 
-        if (!await Dialogs.FormAsync(XamlRoot, m is null ? "Add Entity to Entity Mapping" : "Edit Entity to Entity Mapping", f, value, start, end))
+        if (!await Dialogs.FormAsync(XamlRoot, m is null ? "Add Entity to Entity Mapping" : "Edit Entity to Entity Mapping", fromBox, toBox, start, end))
             return false;
 
-        long? fromId = (f.SelectedItem as Option)?.Id, toId = (value.SelectedItem as Option)?.Id;
+        long? fromId = (fromBox.SelectedItem as Option)?.Id, toId = (toBox.SelectedItem as Option)?.Id;
         // Only the date part is sent, so a time of day from the picker never reaches the checks or
         // the saved record.
         var problems = EntityMappingsApi.Validate(fromId, toId, start.Date?.Date, end.Date?.Date, t.FromLabel, t.ToLabel);
@@ -151,7 +151,7 @@ public sealed partial class EntityMappingPage : Page
 
         // The casts only run after Validate returned no problems, which is taken to mean both
         // sides are chosen.
-        var names = ((Option)f.SelectedItem).Name + " → " + ((Option)value.SelectedItem).Name;
+        var names = ((Option)fromBox.SelectedItem).Name + " → " + ((Option)toBox.SelectedItem).Name;
         if (m is null)
             await EntityMappingsApi.CreateEntityMappingAsync(App.Api, t.Id, fromId!.Value, toId!.Value, start.Date?.Date, end.Date?.Date);
         else

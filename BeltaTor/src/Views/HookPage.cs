@@ -50,8 +50,8 @@ public sealed partial class HookPage : Page
         Content = new ScrollViewer { Content = body };
         try
         {
-            var (templates, gs) = await HooksApi.HookTemplateAsync(App.Api);
-            groupings = gs;
+            var (templates, loadedGroupings) = await HooksApi.HookTemplateAsync(App.Api);
+            groupings = loadedGroupings;
             template.ItemsSource = templates;
             // The hook is fetched only when the target carries an id. Every later null check on
             // hook therefore means "creating".

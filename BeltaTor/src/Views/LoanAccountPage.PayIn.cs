@@ -105,10 +105,10 @@ public sealed partial class LoanAccountPage : Page
             // The amount due and the account holder's mobile number are filled in.
             var xamlRoot = XamlRoot;
             var accountId = id;
-            var via = loan?.Product + " " + loan?.AccountNo;
-            var initiatedBy = await MobileMoneyStartApi.AccountHolderMobileAsync(App.Api, "loans", id);
+            var accountLabel = loan?.Product + " " + loan?.AccountNo;
+            var holderMsisdn = await MobileMoneyStartApi.AccountHolderMobileAsync(App.Api, "loans", id);
             var paid = await MobileMoneyStart.RunAsync(
-                xamlRoot, MobileMoneyStart.LoanRepayment, accountId, via, initiatedBy,
+                xamlRoot, MobileMoneyStart.LoanRepayment, accountId, accountLabel, holderMsisdn,
                 s.Due > 0 ? s.Due : null);
             return paid;
         }

@@ -89,7 +89,7 @@ public sealed partial class LoanReassignmentPage : Page
         {
             // When the office changes, the officer id is passed as null so loans are fetched
             // without the old officer, whose list is about to be replaced.
-            var (officers, loansoffice) = await OrgOpsApi.ReassignmentTemplateAsync(App.Api,
+            var (officers, officeLoans) = await OrgOpsApi.ReassignmentTemplateAsync(App.Api,
                 officeItem.Id, selectionOnly ? null : (from.SelectedItem as Option)?.Id);
             if (selectionOnly)
             {
@@ -102,9 +102,9 @@ public sealed partial class LoanReassignmentPage : Page
             loans.Children.Clear();
             // The empty message is shown only after choosing an officer; an office change with no
             // loans leaves the panel blank.
-            if (!selectionOnly && loansoffice.Count == 0)
+            if (!selectionOnly && officeLoans.Count == 0)
                 loans.Children.Add(new TextBlock { Text = "This officer has no loans to move.", Opacity = 0.8 });
-            foreach (var loan in loansoffice)
+            foreach (var loan in officeLoans)
             {
                 var row = new CheckBox { Content = $"{loan.Client} · {loan.Product} {loan.AccountNo}" };
                 // Each row adds and removes its own loan id; picked is a set, so repeated checks

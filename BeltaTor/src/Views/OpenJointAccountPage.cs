@@ -211,10 +211,10 @@ public sealed partial class OpenJointAccountPage : Page
                 p!.Id, chosen.Select(c => c.Holder.Id).ToList(),
                 code, need, MandatesApi.Survivorships[Math.Max(0, survivorship.SelectedIndex)].Item1, evidence.Text,
                 submitted.Date?.Date ?? DateTime.Today);
-            var box = await OpenJointAccountApi.OpenJointAccountAsync(App.Api, body);
+            var accountId = await OpenJointAccountApi.OpenJointAccountAsync(App.Api, body);
             await Dialogs.DoneAsync(XamlRoot, "Joint Account Opened", $"\"{name}\" was opened and waits for approval.");
             // Open the account it created, and have Back return here.
-            Frame.Navigate(typeof(SavingsAccountPage), box);
+            Frame.Navigate(typeof(SavingsAccountPage), accountId);
             if (Frame.BackStack.Count > 0)
             {
                 // Navigate has just pushed this form onto the back stack, so removing the newest

@@ -147,12 +147,12 @@ public sealed partial class ProductFormPage : Page
                 return (list, () => list.SelectedItems
                     .OfType<Option>().Select(o => o.Id).ToList());
             case FieldKind.Code:
-                var options2 = ProductForms.Choices(template, f);
+                var choices = ProductForms.Choices(template, f);
                 var optionCodes = ProductForms.Codes(template, f);
                 var codeBox = new ComboBox
                 {
                     Header = f.Label, Width = 320,
-                    ItemsSource = options2,
+                    ItemsSource = choices,
                     DisplayMemberPath = "Name",
                     SelectedIndex = optionCodes.ToList().IndexOf(current as string ?? ""),
                 };

@@ -56,11 +56,11 @@ public sealed partial class ProfilePage : Page
             body.Children.Add(facts);
 
             body.Children.Add(new TextBlock { Text = "Roles", Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
-            foreach (var (module, permissions) in profile.Roles)
+            foreach (var (role, description) in profile.Roles)
                 body.Children.Add(new StackPanel { Children =
                 {
-                    new TextBlock { Text = module, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold },
-                    new TextBlock { Text = permissions, Opacity = 0.8, TextWrapping = TextWrapping.Wrap },
+                    new TextBlock { Text = role, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold },
+                    new TextBlock { Text = description, Opacity = 0.8, TextWrapping = TextWrapping.Wrap },
                 } });
         }
         catch (Exception error) when (error is ApiException or HttpRequestException or TaskCanceledException)

@@ -435,14 +435,14 @@ public sealed partial class RecordPage : Page
                     }
                     // An empty NumberBox reads as NaN, which becomes null here; the check below
                     // then rejects it for actions that ask for shares.
-                    int? count2 = count is not null && !double.IsNaN(BeltaTor.Controls.Numbers.Read(count)) ? (int)BeltaTor.Controls.Numbers.Read(count) : null;
+                    int? shares = count is not null && !double.IsNaN(BeltaTor.Controls.Numbers.Read(count)) ? (int)BeltaTor.Controls.Numbers.Read(count) : null;
                     // An action that asks for shares needs a positive number of them.
-                    if (action.AsksShares && !(count2 > 0))
+                    if (action.AsksShares && !(shares > 0))
                     {
                         await Dialogs.DoneAsync(XamlRoot, "Shares Required", "Enter the number of shares.");
                         return false;
                     }
-                    return await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", count2, s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
+                    return await Run(() => SharesApi.RunShareActionAsync(App.Api, Id, action, date?.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", shares, s.UnitPrice, (payment?.SelectedItem as Option)?.Id, note.Text));
                 },
                 accent: action.Label is "Approve" or "Activate",
                 danger: action.Danger);

@@ -137,18 +137,18 @@ public sealed partial class SaccoRulesPage : Page
             return false;
 
         // An empty box becomes null, which the header presents as no savings limit.
-        var interest = double.IsNaN(Numbers.Read(savings)) ? (decimal?)null
+        var savingsMultiplier = double.IsNaN(Numbers.Read(savings)) ? (decimal?)null
             : (decimal)Numbers.Read(savings);
         // Validation runs only while the rule is applied. Switching it off saves whatever values
         // the hidden fields still hold without checking them.
         var problems = enabled.IsChecked == true
-            ? SaccoRulesApi.ValidateRule(Int(months), interest, Int(open), limit.Amount)
+            ? SaccoRulesApi.ValidateRule(Int(months), savingsMultiplier, Int(open), limit.Amount)
             : [];
         if (problems.Count > 0)
         { await Dialogs.DoneAsync(XamlRoot, "Not Saved", string.Join(" ", problems)); return false; }
 
         await SaccoRulesApi.UpdateSaccoLoanRuleAsync(App.Api, r.ProductId, SaccoRulesApi.RuleBody(
-            enabled.IsChecked == true, member.IsChecked == true, Int(months), interest,
+            enabled.IsChecked == true, member.IsChecked == true, Int(months), savingsMultiplier,
             Int(open), arrears.IsChecked == true, limit.Amount));
         await Dialogs.DoneAsync(XamlRoot, "Lending Rule Updated", $"The lending rule for {r.ProductName} was saved.");
         return true;

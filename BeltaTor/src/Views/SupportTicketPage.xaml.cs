@@ -234,8 +234,8 @@ public sealed partial class SupportTicketPage : Page
         {
             // The picker is given the remaining room, so with 3 files already attached at most 2
             // more can be added.
-            var (picked2, problems) = await SupportUi.PickFilesAsync(5 - files.Count);
-            files.AddRange(picked2);
+            var (added, problems) = await SupportUi.PickFilesAsync(5 - files.Count);
+            files.AddRange(added);
             fileProblems.Text = string.Join(" ", problems);
             SupportUi.ShowPicked(picked, files);
         };

@@ -128,10 +128,10 @@ public sealed partial class TaxComponentFormPage : Page
             CreditAccountType = (creditType.SelectedItem as Option)?.Id, CreditAccountId = (creditAccount.SelectedItem as Option)?.Id,
         };
         // Validation runs before any request, as on the tax group form.
-        var input = TaxesApi.Validate(body, editId is not null);
-        if (input.Count > 0)
+        var problems = TaxesApi.Validate(body, editId is not null);
+        if (problems.Count > 0)
         {
-            FormLayout.Show(problem, string.Join(" ", input));
+            FormLayout.Show(problem, string.Join(" ", problems));
             return;
         }
         // The button is disabled while the request runs, so a second click cannot send a

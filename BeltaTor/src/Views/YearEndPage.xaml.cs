@@ -31,21 +31,21 @@ public sealed partial class YearEndPage : Page
     {
         AutomationProperties.SetAutomationId(list, "YearEndList");
 
-        var find = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var report in new[] { "Appropriation of Surplus", "Dividend Schedule" })
         {
             var b = new Button { Content = report };
             b.Click += (_, _) => Frame.Navigate(typeof(ReportsPage), report);
-            find.Children.Add(b);
+            toolbar.Children.Add(b);
         }
         // The propose button appears only for users holding this permission. The report buttons
         // are always shown.
         if (Can("CREATE_SACCOAPPROPRIATION"))
         {
-            var how = new Button { Content = "Propose Appropriation", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
-            AutomationProperties.SetAutomationId(how, "YearEndPropose");
-            how.Click += (_, _) => Frame.Navigate(typeof(AppropriationPage), null);
-            find.Children.Add(how);
+            var propose = new Button { Content = "Propose Appropriation", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
+            AutomationProperties.SetAutomationId(propose, "YearEndPropose");
+            propose.Click += (_, _) => Frame.Navigate(typeof(AppropriationPage), null);
+            toolbar.Children.Add(propose);
         }
 
         // The loader keeps the fetched rows in a field as well as turning them into cards, one
@@ -80,7 +80,7 @@ public sealed partial class YearEndPage : Page
                 Children =
                 {
                     new TextBlock { Text = "SACCO Year End", Style = (Style)Application.Current.Resources["TitleTextBlockStyle"] },
-                    find, problem, list,
+                    toolbar, problem, list,
                 }
             }
         };
