@@ -5,7 +5,6 @@ namespace Landedex.Core;
 
 /// <summary>A SACCO membership-to-loan rule for one loan product.
 /// <see cref="HasRule" /> false means nothing is applied.</summary>
-/// <remarks>CP-C122.</remarks>
 public sealed record SaccoLoanRule(
     long ProductId, string ProductName, bool HasRule, bool RequiresMembership,
     int? MinimumMembershipMonths,
@@ -28,7 +27,7 @@ public sealed record SaccoLoanRule(
 /// <summary>One band of the dividend tax-rate history.</summary>
 public sealed record DividendTaxRate(string EffectiveFrom, decimal Rate, string Source, string RecordedBy);
 
-/// <summary>A SACCO API (CP-C122).</summary>
+/// <summary>A SACCO API.</summary>
 public static class SaccoRulesApi
 {
     // ─────────────── loan rules ───────────────

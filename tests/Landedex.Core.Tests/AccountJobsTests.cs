@@ -20,7 +20,7 @@ public class AccountJobsTests
 
     const string Resources = "&resource=clients,clientIdentifiers,groups,loans,savings,shares&exactMatch=false";
 
-    // A4 Reset password
+    // Reset password
     [Fact]
     public async Task AResetPostsTheTrimmedEmailWithoutASessionAndShowsTheLedgersMessage()
     {
@@ -55,7 +55,7 @@ public class AccountJobsTests
         Assert.Equal("Too many reset requests. Try again in an hour.", error.Message);
     }
 
-    // A6 Sign out
+    // Sign out
     [Fact]
     public async Task SignOutDropsTheSessionAtOnceAndTellsTheLedgerItsRefreshToken()
     {
@@ -102,7 +102,7 @@ public class AccountJobsTests
         throw new Xunit.Sdk.XunitException($"{method} {path} was never sent.");
     }
 
-    // B1 Live search of records
+    // Live search of records
     [Fact]
     public async Task LiveSearchAsksTheDirectoryAndBothSpellingsAndBandsTheHitsBySection()
     {
@@ -149,7 +149,7 @@ public class AccountJobsTests
         ], hits);
     }
 
-    // B2 All results page
+    // All results page
     [Fact]
     public async Task TheAllResultsPageAsksForTwentyFiveAndKeepsThemAll()
     {
@@ -190,7 +190,7 @@ public class AccountJobsTests
         Assert.Equal([new SearchHit("Loans", "loan", 31, "Boda Loan 000000031", "Jane Akello")], hits);
     }
 
-    // C1 View KPIs by period and office
+    // View KPIs by period and office
     [Fact]
     public async Task TheDashboardAsksForThePeriodAndOfficeAndReadsEachTileAgainstThePeriodBefore()
     {
@@ -255,7 +255,7 @@ public class AccountJobsTests
         Assert.Equal("The dashboard is not set up.", error.Message);
     }
 
-    // Q1 Read notifications
+    // Read notifications
     [Fact]
     public async Task NotificationsListNewAndEarlierThenMarkReadAndClear()
     {
@@ -309,7 +309,7 @@ public class AccountJobsTests
         Assert.Equal("", PersonalApi.NotificationTypeLabel(note.Entity));
     }
 
-    // R1 View my profile
+    // View my profile
     [Fact]
     public async Task TheProfileReadsTheSignedInUsersRecord()
     {
@@ -327,7 +327,7 @@ public class AccountJobsTests
         Assert.Equal([("Admin", "All functions"), ("Teller", "")], profile.Roles);
     }
 
-    // R2 Change my password
+    // Change my password
     [Fact]
     public async Task ChangingThePasswordPutsBothEntriesOnTheUser()
     {

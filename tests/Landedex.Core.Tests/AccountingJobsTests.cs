@@ -21,7 +21,7 @@ public class AccountingJobsTests
           "disabled":true,"description":"Output VAT"}]
         """;
 
-    // K1 Search and export journal entries
+    // Search and export journal entries
     [Fact]
     public async Task JournalEntrySearchOffersTheChartAsALookupAndOpensRowsByTransactionId()
     {
@@ -58,7 +58,7 @@ public class AccountingJobsTests
         Assert.Equal("PK"u8.ToArray(), excel);
     }
 
-    // K2 View or reverse a journal entry
+    // View or reverse a journal entry
     [Fact]
     public async Task AJournalTransactionIsReadWithItsLinesAndReversedWithAComment()
     {
@@ -87,7 +87,7 @@ public class AccountingJobsTests
         AssertBody("""{"comments":"Posted twice"}""", ledger.Request("POST", "journalentries/L12?command=reverse"));
     }
 
-    // K3 Post a journal entry, or a "frequent posting" from accounting rules
+    // Post a journal entry, or a "frequent posting" from accounting rules
     [Fact]
     public async Task AManualJournalEntryLoadsItsPickersThenPostsBalancedLines()
     {
@@ -125,7 +125,7 @@ public class AccountingJobsTests
             """, ledger.Request("POST", "journalentries"));
     }
 
-    // K4 Browse the chart of accounts and view a GL account
+    // Browse the chart of accounts and view a GL account
     [Fact]
     public async Task TheChartIsOrderedByTypeThenCodeAndAnAccountReadsItsDetail()
     {
@@ -147,7 +147,7 @@ public class AccountingJobsTests
         Assert.Equal("Current Assets", chart.First(c => c.Id == a.ParentId).Name);
     }
 
-    // K5 Create or edit a GL account or sub-account
+    // Create or edit a GL account or sub-account
     [Fact]
     public async Task ASubAccountIsCreatedUnderItsHeaderAndAnAccountEditedFromItsDetail()
     {
@@ -194,7 +194,7 @@ public class AccountingJobsTests
             """, ledger.Request("PUT", "glaccounts/12"));
     }
 
-    // K6 Disable/enable or delete a GL account
+    // Disable/enable or delete a GL account
     [Fact]
     public async Task AGlAccountIsDisabledByAOneFieldPutAndDeleted()
     {
@@ -210,7 +210,7 @@ public class AccountingJobsTests
         Assert.Equal(["PUT glaccounts/51", "DELETE glaccounts/51"], Calls(ledger));
     }
 
-    // K7 Accounting rules: list, create, edit, delete
+    // Accounting rules: list, create, edit, delete
     [Fact]
     public async Task AccountingRulesAreListedEditedCreatedAndDeleted()
     {
@@ -260,7 +260,7 @@ public class AccountingJobsTests
         Assert.Equal("DELETE accountingrules/5", Calls(ledger).Last());
     }
 
-    // K8 Closing entries (GL closures): create, edit comment, delete
+    // Closing entries (GL closures): create, edit comment, delete
     [Fact]
     public async Task ClosuresAreListedNewestFirstCreatedCommentedAndDeleted()
     {
@@ -291,7 +291,7 @@ public class AccountingJobsTests
         Assert.Equal("DELETE glclosures/1", Calls(ledger).Last());
     }
 
-    // K9 Financial-activity → GL mappings
+    // Financial-activity → GL mappings
     [Fact]
     public async Task ActivityMappingsOfferAccountsOfTheActivitysTypeAndAreSaved()
     {
@@ -327,7 +327,7 @@ public class AccountingJobsTests
         Assert.Equal("DELETE financialactivityaccounts/1", Calls(ledger).Last());
     }
 
-    // K10 Run periodic accruals
+    // Run periodic accruals
     [Fact]
     public async Task PeriodicAccrualsRunUpToTheChosenDay()
     {
@@ -339,7 +339,7 @@ public class AccountingJobsTests
         AssertBody("""{"tillDate":"2025-03-02","dateFormat":"yyyy-MM-dd","locale":"en"}""", ledger.Request("POST", "runaccruals"));
     }
 
-    // K11 Provisioning entries: list, create, view lines, post journal, recreate, view journal
+    // Provisioning entries: list, create, view lines, post journal, recreate, view journal
     [Fact]
     public async Task ProvisioningRunsAreCreatedShownPostedRecreatedAndTheirJournalRead()
     {
@@ -382,7 +382,7 @@ public class AccountingJobsTests
         AssertBody("{}", ledger.Request("POST", "provisioningentries/4?command=recreateprovisioningentry"));
     }
 
-    // K12 View or define opening balances per office
+    // View or define opening balances per office
     [Fact]
     public async Task OpeningBalancesListTheOfficesAccountsByTypeAndPostOnlyEnteredAmounts()
     {
@@ -418,7 +418,7 @@ public class AccountingJobsTests
             """, ledger.Request("POST", "journalentries?command=defineOpeningBalance"));
     }
 
-    // L1 Browse product catalogues
+    // Browse product catalogues
     [Fact]
     public async Task CataloguesReadBareOrPagedListsAndARecordReadsAsLabelledPairs()
     {
@@ -457,7 +457,7 @@ public class AccountingJobsTests
         ], pairs);
     }
 
-    // L2 Create or edit a loan, savings, FD, RD or share product … (the share product: literal
+    // Create or edit a loan, savings, FD, RD or share product … (the share product: literal
     // accounting choices, accounts only under cash, no companion save)
     [Fact]
     public async Task CreatingAShareProductOffersLiteralAccountingChoicesAndPostsOnlyTheProduct()
@@ -497,7 +497,7 @@ public class AccountingJobsTests
             """, ledger.Request("POST", "products/share"));
     }
 
-    // L3 Create, edit or delete a charge
+    // Create, edit or delete a charge
     [Fact]
     public async Task AChargeIsCreatedFromItsTemplateReadBackEditedAndDeleted()
     {
@@ -553,7 +553,7 @@ public class AccountingJobsTests
         Assert.Equal("DELETE charges/5", Calls(ledger).Last());
     }
 
-    // L4 Create or edit a tax component
+    // Create or edit a tax component
     [Fact]
     public async Task ATaxComponentIsCreatedWithItsAccountsAndEditedWithoutThem()
     {
@@ -597,7 +597,7 @@ public class AccountingJobsTests
             ledger.Request("PUT", "taxes/component/3"));
     }
 
-    // L5 Create or edit a tax group
+    // Create or edit a tax group
     [Fact]
     public async Task ATaxGroupIsCreatedAndEditedEndingOneComponentAndAddingAnother()
     {
@@ -637,7 +637,7 @@ public class AccountingJobsTests
             """, ledger.Request("PUT", "taxes/group/6"));
     }
 
-    // L6 Product mix (which loan products can be combined)
+    // Product mix (which loan products can be combined)
     [Fact]
     public async Task AProductMixIsReadWithItsChoicesAndReplaced()
     {
@@ -660,7 +660,7 @@ public class AccountingJobsTests
         AssertBody("""{"restrictedProducts":[8,9]}""", ledger.Request("PUT", "loanproducts/7/productmix"));
     }
 
-    // L7 Share dividends: declare, approve, delete
+    // Share dividends: declare, approve, delete
     [Fact]
     public async Task DividendsAreListedPerShareProductDeclaredApprovedAndDeleted()
     {
@@ -692,7 +692,7 @@ public class AccountingJobsTests
         Assert.Equal("DELETE shareproduct/2/dividend/4", Calls(ledger).Last());
     }
 
-    // L8 Joint-account policy per savings product
+    // Joint-account policy per savings product
     [Fact]
     public async Task AJointAccountPolicyIsReadAndSaved()
     {
@@ -711,7 +711,7 @@ public class AccountingJobsTests
         AssertBody("""{"jointMode":"JOINT_ONLY","maximumHolders":4}""", ledger.Request("PUT", "savingsproducts/3/joint-account-policy"));
     }
 
-    // L9 Loan product CRB rule
+    // Loan product CRB rule
     [Fact]
     public async Task ALoanProductsCrbRuleIsReadWithDefaultsAndSaved()
     {

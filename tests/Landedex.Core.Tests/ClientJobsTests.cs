@@ -36,7 +36,7 @@ public class ClientJobsTests
 
     static readonly byte[] Pdf = Encoding.Latin1.GetBytes("%PDF-1.4\n1 0 obj << /Type /Page >> endobj\n%%EOF\n");
 
-    // D1 Search, filter and page clients
+    // Search, filter and page clients
     [Fact]
     public async Task TheClientListOffersTheOfficesAndPagesTheFilteredReportWithItsCount()
     {
@@ -79,7 +79,7 @@ public class ClientJobsTests
         Assert.Equal((403, "Report Clients Search Count is not allowed."), (error.Status, error.Message));
     }
 
-    // D2 Export the client list to PDF/Excel
+    // Export the client list to PDF/Excel
     [Fact]
     public async Task ExportingTheListDownloadsTheSameFilteredReportAsAFile()
     {
@@ -96,7 +96,7 @@ public class ClientJobsTests
         Assert.Equal(2, ledger.Calls.Count());
     }
 
-    // D3 Create a client
+    // Create a client
     [Fact]
     public async Task CreatingAClientLoadsTheTemplateAndAdminUnitsThenPostsTheClientWithItsKin()
     {
@@ -202,7 +202,7 @@ public class ClientJobsTests
             """, ledger.Request("POST", "clients"));
     }
 
-    // D4 View a client (header and tabs)
+    // View a client (header and tabs)
     [Fact]
     public async Task ViewingAClientReadsTheHeaderPhotoSaccoFlagAndItsTabs()
     {
@@ -302,7 +302,7 @@ public class ClientJobsTests
             ledger.Request("POST", "datatables/client_business/7?genericResultSet=true"));
     }
 
-    // D5 Edit client details
+    // Edit client details
     [Fact]
     public async Task EditingAClientLoadsTemplateAndRecordTogetherThenPutsTheChanges()
     {
@@ -369,7 +369,7 @@ public class ClientJobsTests
             """, ledger.Request("PUT", "clients/9"));
     }
 
-    // D6 Activate, withdraw or reject a pending client; close an active one
+    // Activate, withdraw or reject a pending client; close an active one
     [Fact]
     public async Task ClosingAClientOffersTheReasonsThenPostsTheCommandAndReloadsTheHeader()
     {
@@ -415,7 +415,7 @@ public class ClientJobsTests
         Assert.Equal(4, ledger.Calls.Count());
     }
 
-    // D7 Assign or unassign the field officer
+    // Assign or unassign the field officer
     [Fact]
     public async Task AssigningOffersTheOfficesStaffAndUnassigningNamesTheOfficer()
     {
@@ -435,7 +435,7 @@ public class ClientJobsTests
         AssertBody("""{"staffId":5}""", ledger.Request("POST", "clients/7?command=unassignStaff"));
     }
 
-    // D8 Upload, capture or delete the photo; upload a signature
+    // Upload, capture or delete the photo; upload a signature
     [Fact]
     public async Task APhotoIsUploadedAsAPictureDeletedAndASignatureFiledAsADocument()
     {
@@ -462,7 +462,7 @@ public class ClientJobsTests
         Assert.Contains("filename=sign.png", signature);
     }
 
-    // D9 Add, download or delete client documents
+    // Add, download or delete client documents
     [Fact]
     public async Task DocumentsAreListedUploadedDownloadedAndDeleted()
     {
@@ -488,7 +488,7 @@ public class ClientJobsTests
             "DELETE clients/7/documents/3"], Calls(ledger));
     }
 
-    // D10 Add or delete an identity document
+    // Add or delete an identity document
     [Fact]
     public async Task AnIdentityIsAddedFromTheTemplatesTypesListedAndDeleted()
     {
@@ -513,7 +513,7 @@ public class ClientJobsTests
         Assert.Equal("DELETE clients/7/identifiers/2", Calls(ledger).Last());
     }
 
-    // D11 Add, edit or delete client notes
+    // Add, edit or delete client notes
     [Fact]
     public async Task NotesAreAddedEditedListedAndDeleted()
     {
@@ -539,7 +539,7 @@ public class ClientJobsTests
         Assert.Equal("DELETE clients/7/notes/9", Calls(ledger).Last());
     }
 
-    // D12 Edit the address (line + admin units)
+    // Edit the address (line + admin units)
     [Fact]
     public async Task EditingTheAddressReadsTheLineOffersTheUnitsAndPutsTheDeepestChoice()
     {
@@ -563,7 +563,7 @@ public class ClientJobsTests
         Assert.Equal(["addressFreeText"], ClientOps.AddressBody("Plot 9", null).Keys);
     }
 
-    // D13 Add, pay or waive client charges
+    // Add, pay or waive client charges
     [Fact]
     public async Task AChargeIsAddedFromTheTemplatePaidByAPaymentTypeAndWaived()
     {
@@ -622,7 +622,7 @@ public class ClientJobsTests
         Assert.Equal([125050L, null, null], new[] { "1,250.50", "UGX", "1234567890123456" }.Select(ClientCharges.ParseAmount));
     }
 
-    // D14 Run a CRB credit check
+    // Run a CRB credit check
     [Fact]
     public async Task ACrbCheckIsRunWithConsentItsFormIsOfferedAndTheChecksReload()
     {
@@ -652,7 +652,7 @@ public class ClientJobsTests
         Assert.Equal("crb", checks[0].Kind);
     }
 
-    // D15 USSD banking: register, new PIN, edit daily limit, disable
+    // USSD banking: register, new PIN, edit daily limit, disable
     [Fact]
     public async Task UssdIsRegisteredItsLimitChangedItsPinResentAndItIsDisabled()
     {
@@ -684,7 +684,7 @@ public class ClientJobsTests
         Assert.Equal("POST clients/7/ussd?command=disable", Calls(ledger).Last());
     }
 
-    // D16 Landedex Mobile app: link/invite or remove access
+    // Landedex Mobile app: link/invite or remove access
     [Fact]
     public async Task TheMobileAppIsLinkedReinvitedAndUnlinked()
     {
@@ -730,7 +730,7 @@ public class ClientJobsTests
         Assert.Equal((false, false, 0), (none.Registered, none.Disabled, none.Cards.Count));
     }
 
-    // D17 Open a savings account
+    // Open a savings account
     [Fact]
     public async Task OpeningSavingsOffersTheClientsProductsAndPostsTheApplication()
     {
@@ -749,7 +749,7 @@ public class ClientJobsTests
             """, ledger.Request("POST", "savingsaccounts"));
     }
 
-    // D18 Apply for a loan
+    // Apply for a loan
     [Fact]
     public async Task ApplyingForALoanProposesThePrincipalAndPostsOnTheProductsTerms()
     {
@@ -785,7 +785,7 @@ public class ClientJobsTests
             """, ledger.Request("POST", "loans"));
     }
 
-    // D19 Apply for shares
+    // Apply for shares
     [Fact]
     public async Task ApplyingForSharesReadsTheProductTemplateAndPostsTheApplication()
     {
@@ -831,7 +831,7 @@ public class ClientJobsTests
         Assert.DoesNotContain("Payment Type is required.", SharesApi.Validate(empty, today, create: false));
     }
 
-    // D20 Apply for a fixed or recurring deposit
+    // Apply for a fixed or recurring deposit
     [Fact]
     public async Task ApplyingForAFixedDepositOffersItsProductsAndPostsTheTerm()
     {
@@ -883,7 +883,7 @@ public class ClientJobsTests
             """, ledger.Request("POST", "recurringdepositaccounts"));
     }
 
-    // D21 Open a joint account
+    // Open a joint account
     [Fact]
     public async Task AJointAccountIsOpenedOnAJointProductForTheChosenHolders()
     {
@@ -929,7 +929,7 @@ public class ClientJobsTests
             is Dictionary<string, object?> joint && joint.ContainsKey("requiredApprovals"));
     }
 
-    // D22 Client collateral register
+    // Client collateral register
     [Fact]
     public async Task CollateralIsListedAddedFromItsTypesCorrectedAndDeleted()
     {
@@ -965,7 +965,7 @@ public class ClientJobsTests
         Assert.Equal(["Quantity must be more than zero."], ClientCollateralApi.Validate(null, null, false));
     }
 
-    // D23 Create, view, edit or delete standing instructions
+    // Create, view, edit or delete standing instructions
     [Fact]
     public async Task CreatingAStandingInstructionNarrowsTheTemplateByTheChoicesThenPostsIt()
     {
@@ -1066,7 +1066,7 @@ public class ClientJobsTests
                 create: false));
     }
 
-    // D24 Forms & policies: print, view, attach, replace or delete a signed copy
+    // Forms & policies: print, view, attach, replace or delete a signed copy
     [Fact]
     public async Task TheClientsFormsPrintPrefilledAndTheirSignedCopiesAreAttachedReplacedViewedAndDeleted()
     {
@@ -1132,7 +1132,7 @@ public class ClientJobsTests
         Assert.Null(FormTemplatesApi.SignedFormTypeOf("Scan", "Signed copy (loan_contract)", [form]));
     }
 
-    // D25 Report suspicious activity (AML STR)
+    // Report suspicious activity (AML STR)
     [Fact]
     public async Task ASuspiciousActivityReportNamesTheChosenTransactionAndTheReason()
     {
@@ -1170,7 +1170,7 @@ public class ClientJobsTests
         Assert.Equal((null, (object?)402L), (loan["savingsTransactionId"], loan["loanTransactionId"]));
     }
 
-    // D26 Open a client account card
+    // Open a client account card
     [Fact]
     public async Task TheGeneralTabsAccountCardsCarryTheKindAndIdTheAccountPageOpensBy()
     {

@@ -15,7 +15,7 @@ public class GroupJobsTests
 
     static string Today => DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    // G1 Search groups / centres / share accounts / share transactions, with export
+    // Search groups / centres / share accounts / share transactions, with export
     [Fact]
     public async Task GroupSearchRunsTheReportWithItsCountAndExportsTheSameFilters()
     {
@@ -51,7 +51,7 @@ public class GroupJobsTests
         Assert.Equal(3, ledger.Calls.Count());
     }
 
-    // G2 Create a group or centre (with members)
+    // Create a group or centre (with members)
     [Fact]
     public async Task CreatingAGroupLoadsOfficesStaffAndCustomersThenPostsTheGroup()
     {
@@ -89,7 +89,7 @@ public class GroupJobsTests
             """, ledger.Request("POST", "groups"));
     }
 
-    // G3 View a group or centre
+    // View a group or centre
     [Fact]
     public async Task AGroupReadsItsHeaderAndItsClientMembers()
     {
@@ -115,7 +115,7 @@ public class GroupJobsTests
         Assert.Empty(g.Members[1].Fields);
     }
 
-    // G4 Add or remove members
+    // Add or remove members
     [Fact]
     public async Task MembersAreAssociatedAndDisassociatedByKind()
     {
@@ -134,7 +134,7 @@ public class GroupJobsTests
         AssertBody("""{"groupMembers":[9]}""", ledger.Request("POST", "centers/4?command=associateGroups"));
     }
 
-    // G5 Activate, assign/unassign staff, close, delete a group
+    // Activate, assign/unassign staff, close, delete a group
     [Fact]
     public async Task AGroupIsActivatedStaffedClosedAndDeletedThroughItsCommands()
     {
@@ -168,7 +168,7 @@ public class GroupJobsTests
         Assert.Equal("DELETE groups/9", Calls(ledger).Last());
     }
 
-    // G6 Edit a group or centre
+    // Edit a group or centre
     [Fact]
     public async Task EditingACentreReadsItsRecordWithStaffOptionsAndPutsTheForm()
     {
@@ -194,7 +194,7 @@ public class GroupJobsTests
         AssertBody("""{"name":"Mengo Centre B","staffId":8}""", ledger.Request("PUT", "centers/4"));
     }
 
-    // G7 Group notes
+    // Group notes
     [Fact]
     public async Task GroupNotesAreListedAddedEditedAndDeletedUnderTheGroup()
     {
@@ -220,7 +220,7 @@ public class GroupJobsTests
         Assert.Equal("DELETE groups/9/notes/3", Calls(ledger).Last());
     }
 
-    // G8 Group accounts (own, GSIM, GLIM)
+    // Group accounts (own, GSIM, GLIM)
     [Fact]
     public async Task GroupAccountsJoinTheGroupsOwnGsimAndGlimAccounts()
     {
@@ -261,7 +261,7 @@ public class GroupJobsTests
         Assert.Contains(F("Principal (UGX)", "500,000"), loan.Fields);
     }
 
-    // G9 Group governance and committee roles
+    // Group governance and committee roles
     [Fact]
     public async Task GovernanceIsReadAndAmendedAndCommitteeRolesAssignedAndUnassigned()
     {
@@ -305,7 +305,7 @@ public class GroupJobsTests
         AssertBody("{}", ledger.Request("POST", "groups/9?command=unassignRole&roleId=2"));
     }
 
-    // G10 GLIM (group loan) application
+    // GLIM (group loan) application
     [Fact]
     public async Task AGlimApplicationPostsOneLoanPerChosenMemberInOneBatch()
     {
@@ -346,7 +346,7 @@ public class GroupJobsTests
             """), JsonNode.Parse((string)batch[1]!["body"]!)), (string?)batch[1]!["body"]);
     }
 
-    // G11 GSIM (group savings) application
+    // GSIM (group savings) application
     [Fact]
     public async Task AGsimApplicationPostsEveryChosenMemberWithTheFirstAsParent()
     {
@@ -373,7 +373,7 @@ public class GroupJobsTests
             """, ledger.Request("POST", "savingsaccounts/gsim"));
     }
 
-    // G12 View a share account and act on it
+    // View a share account and act on it
     [Fact]
     public async Task AnActiveShareAccountOffersItsActionsAndBuysMoreSharesAtTheMarketPrice()
     {
@@ -411,7 +411,7 @@ public class GroupJobsTests
             """, ledger.Request("POST", "accounts/share/12?command=applyadditionalshares"));
     }
 
-    // G13 Modify a share application
+    // Modify a share application
     [Fact]
     public async Task ModifyingAShareApplicationRestoresItAndPutsTheChangedCount()
     {
@@ -449,7 +449,7 @@ public class GroupJobsTests
             """, ledger.Request("PUT", "accounts/share/12"));
     }
 
-    // G14 Share mobile money and forms
+    // Share mobile money and forms
     [Fact]
     public async Task AShareAccountsMobileMoneyIsListedAndAStuckPaymentResolved()
     {
@@ -475,7 +475,7 @@ public class GroupJobsTests
         Assert.Equal("clients/21", FormTemplatesApi.SignedTarget(new FormRecord(21, null, null, 12))?.Prefix);
     }
 
-    // H1 Teller's own till: cash position and today's movements
+    // Teller's own till: cash position and today's movements
     [Fact]
     public async Task MyTillShowsTheCashiersTotalsAndTodaysMovements()
     {
@@ -503,7 +503,7 @@ public class GroupJobsTests
         Assert.Empty(till.Transactions[1].Fields);
     }
 
-    // I1 Generate a collection sheet (office, field officer, date)
+    // Generate a collection sheet (office, field officer, date)
     [Fact]
     public async Task ACollectionSheetListsEachCustomersLoanThenSavingsDues()
     {
@@ -537,7 +537,7 @@ public class GroupJobsTests
         Assert.All(lines, l => Assert.True(l.Include && l.Collect == l.Due));
     }
 
-    // I2 Post collections
+    // Post collections
     [Fact]
     public async Task PostingTheSheetSendsTickedLinesAsRepaymentsAndSavingsDues()
     {
@@ -561,7 +561,7 @@ public class GroupJobsTests
             """, ledger.Request("POST", "collectionsheet?command=saveCollectionSheet"));
     }
 
-    // J1 Checker inbox: approve or reject maker-checker items
+    // Checker inbox: approve or reject maker-checker items
     [Fact]
     public async Task TheCheckerInboxListsPendingItemsAndApprovesOrRejectsThem()
     {
@@ -588,7 +588,7 @@ public class GroupJobsTests
         AssertBody("{}", ledger.Request("POST", "makercheckers/31?command=reject"));
     }
 
-    // J2 Client approval (activate pending clients)
+    // Client approval (activate pending clients)
     [Fact]
     public async Task PendingCustomersAreListedAndActivatedAsOfToday()
     {
@@ -611,7 +611,7 @@ public class GroupJobsTests
             ledger.Request("POST", "clients/21?command=activate"));
     }
 
-    // J3 Loan approval queue
+    // Loan approval queue
     [Fact]
     public async Task LoansAwaitingApprovalAreListedAndApprovedAsOfToday()
     {
@@ -634,7 +634,7 @@ public class GroupJobsTests
             ledger.Request("POST", "loans/40?command=approve"));
     }
 
-    // J4 Loan disbursal queue
+    // Loan disbursal queue
     [Fact]
     public async Task ApprovedLoansAreListedAndDisbursedAsOfToday()
     {
@@ -652,7 +652,7 @@ public class GroupJobsTests
             ledger.Request("POST", "loans/41?command=disburse"));
     }
 
-    // J5 Reschedule requests: approve or reject
+    // Reschedule requests: approve or reject
     [Fact]
     public async Task PendingReschedulesAreListedAndApprovedOrRejected()
     {

@@ -7,7 +7,7 @@ using static Landedex.Core.Tests.LedgerAsserts;
 namespace Landedex.Core.Tests;
 
 /// <summary>
-/// The loan jobs (E1–E20): the Core calls the loans list and the loan account page make, joined as
+/// The loan jobs: the Core calls the loans list and the loan account page make, joined as
 /// the pages join them, then the rules, branches and error paths those jobs rest on.
 /// </summary>
 public class LoanJobsTests
@@ -19,7 +19,7 @@ public class LoanJobsTests
          {"id":3,"name":"MTN Mobile Money"},{"id":4,"name":"Accrual","isSystemDefined":true}]
         """;
 
-    // E1 Search and page loan accounts
+    // Search and page loan accounts
     [Fact]
     public async Task SearchingLoansSendsEveryFilterAndReadsThePageAndItsTotal()
     {
@@ -45,7 +45,7 @@ public class LoanJobsTests
         Assert.Equal(120, page.Total);
     }
 
-    // E2 Export loans to PDF/Excel
+    // Export loans to PDF/Excel
     [Fact]
     public async Task ExportingLoansDownloadsTheServersFileWithTheSameFilters()
     {
@@ -59,7 +59,7 @@ public class LoanJobsTests
         Assert.Equal("PK-sheet", Encoding.UTF8.GetString(bytes));
     }
 
-    // E3 Search loan transactions
+    // Search loan transactions
     [Fact]
     public async Task SearchingLoanTransactionsSendsEveryFilterWithItsBlankAndOpensTheLoan()
     {
@@ -89,7 +89,7 @@ public class LoanJobsTests
         Assert.Equal("loan", spec.Open);
     }
 
-    // E4 View a loan (summary, schedule, transactions)
+    // View a loan (summary, schedule, transactions)
     [Fact]
     public async Task ViewingALoanReadsItsFiguresScheduleAndTheTransactionsStillInEffect()
     {
@@ -121,7 +121,7 @@ public class LoanJobsTests
             "Close as Rescheduled", "Close", "Undo Disbursal"], actions.Select(x => x.Label));
     }
 
-    // E5 Approve a loan (pre-approval facts, decider, minute ref)
+    // Approve a loan (pre-approval facts, decider, minute ref)
     [Fact]
     public async Task ApprovingALoanReadsThePreApprovalFactsAndDecidersThenPostsTheApproval()
     {
@@ -152,7 +152,7 @@ public class LoanJobsTests
             """, ledger.Request("POST", "loans/9?command=approve"));
     }
 
-    // E6 Disburse a loan (cash, bank, or to savings)
+    // Disburse a loan (cash, bank, or to savings)
     [Fact]
     public async Task DisbursingALoanPostsThePaymentTypeOrPaysIntoSavings()
     {
@@ -178,7 +178,7 @@ public class LoanJobsTests
             """, ledger.Request("POST", "loans/9?command=disbursetosavings"));
     }
 
-    // E6 Disburse a loan: the mobile-money branch (MobileMoneyStart.RunAsync with LoanDisbursement)
+    // Disburse a loan: the mobile-money branch (MobileMoneyStart.RunAsync with LoanDisbursement)
     [Fact]
     public async Task DisbursingByMobileMoneyStartsThePayoutWaitsForItAndPrintsTheDisbursementReceipt()
     {
@@ -222,7 +222,7 @@ public class LoanJobsTests
         Assert.Equal("%PDF-1.7", Encoding.UTF8.GetString(receipt));
     }
 
-    // E7 Make a repayment or prepay (cash, bank, from savings)
+    // Make a repayment or prepay (cash, bank, from savings)
     [Fact]
     public async Task PrepayingReadsThePayoffThenPostsTheRepaymentOrTransfersFromSavings()
     {
@@ -268,7 +268,7 @@ public class LoanJobsTests
             """, ledger.Request("POST", "accounttransfers"));
     }
 
-    // E8 Other lifecycle commands (charge-off, undo disbursal, credit balance refund, …)
+    // Other lifecycle commands (charge-off, undo disbursal, credit balance refund, …)
     [Fact]
     public async Task OtherLoanCommandsPostOnlyTheFieldsTheirFormAsksFor()
     {
@@ -304,7 +304,7 @@ public class LoanJobsTests
             """, ledger.Request("POST", "loans/9/transactions?command=creditBalanceRefund"));
     }
 
-    // E9 Modify a loan application
+    // Modify a loan application
     [Fact]
     public async Task ModifyingAnApplicationRewritesItsTermsAndCarriesItsChargesAcross()
     {
@@ -341,7 +341,7 @@ public class LoanJobsTests
             """, ledger.Request("PUT", "loans/9"));
     }
 
-    // E10 Transfer funds from a loan (overpayment)
+    // Transfer funds from a loan (overpayment)
     [Fact]
     public async Task TransferringFromALoanReadsItsTemplateThenPostsTheLoanAsTheSource()
     {
@@ -374,7 +374,7 @@ public class LoanJobsTests
             """, ledger.Request("POST", "accounttransfers"));
     }
 
-    // E11 Export the loan statement
+    // Export the loan statement
     [Fact]
     public async Task ExportingTheLoanStatementDownloadsTheClientLoanTransactionsReport()
     {
@@ -391,7 +391,7 @@ public class LoanJobsTests
         Assert.Equal("%PDF-statement", Encoding.UTF8.GetString(bytes));
     }
 
-    // E12 View a loan transaction; undo, chargeback or edit it; download the receipt
+    // View a loan transaction; undo, chargeback or edit it; download the receipt
     [Fact]
     public async Task ALoanTransactionShowsItsFieldsAndIsUndoneChargedBackOrEdited()
     {
@@ -430,7 +430,7 @@ public class LoanJobsTests
             ledger.Request("POST", "loans/9/transactions/32?command=modify"));
     }
 
-    // E13 Loan charges: add, waive, collect
+    // Loan charges: add, waive, collect
     [Fact]
     public async Task LoanChargesAreListedAddedWaivedAndPaid()
     {
@@ -463,7 +463,7 @@ public class LoanJobsTests
             ledger.Request("POST", "loans/9/charges/22?command=pay"));
     }
 
-    // E14 Loan details: guarantors, terms, collateral, tranches, delinquency, original schedule (DetailsSections)
+    // Loan details: guarantors, terms, collateral, tranches, delinquency, original schedule (DetailsSections)
     [Fact]
     public async Task LoanDetailsReadEverySectionFromItsOwnCall()
     {
@@ -523,7 +523,7 @@ public class LoanJobsTests
             "Total (UGX): 162,500"], Assert.Single(original));
     }
 
-    // E14 Loan details: add a guarantor pledging savings, then remove one (DetailsSections.AddGuarantorAsync, RemoveGuarantor)
+    // Loan details: add a guarantor pledging savings, then remove one (DetailsSections.AddGuarantorAsync, RemoveGuarantor)
     [Fact]
     public async Task AddingAGuarantorFindsTheCustomerReadsTheirStandingAndPostsThePledge()
     {
@@ -569,7 +569,7 @@ public class LoanJobsTests
         Assert.Single(ledger.Calls, c => c.Method == "DELETE" && c.Path == "loans/9/guarantors/61");
     }
 
-    // E14 Loan details: add, edit and delete collateral (Collateral(long?), DeleteCollateral)
+    // Loan details: add, edit and delete collateral (Collateral(long?), DeleteCollateral)
     [Fact]
     public async Task CollateralIsAddedWithoutBlanksEditedWithBlanksClearedAndDeleted()
     {
@@ -616,7 +616,7 @@ public class LoanJobsTests
         Assert.Single(ledger.Calls, c => c.Method == "DELETE" && c.Path == "loans/9/collaterals/71");
     }
 
-    // E15 Qualifications: run a CRB check, view the bureau report, run an AI pre-qualification (QualificationTab, CrbReport)
+    // Qualifications: run a CRB check, view the bureau report, run an AI pre-qualification (QualificationTab, CrbReport)
     [Fact]
     public async Task QualificationsShowTheCrbSummaryRunACheckReadTheReportAndAskForAnAssessment()
     {
@@ -655,7 +655,7 @@ public class LoanJobsTests
         AssertBody("{}", ledger.Request("POST", "loans/9/ai-prequalification"));
     }
 
-    // E16 Loan reschedule requests: approve or reject
+    // Loan reschedule requests: approve or reject
     [Fact]
     public async Task RescheduleRequestsAreListedAndOnlyAPendingOneIsDecided()
     {
@@ -682,7 +682,7 @@ public class LoanJobsTests
             ledger.Request("POST", "rescheduleloans/3?command=reject"));
     }
 
-    // E17 Read-only loan tabs: overdue charges, floating rates, deferred income, buy-down fees, external asset owner
+    // Read-only loan tabs: overdue charges, floating rates, deferred income, buy-down fees, external asset owner
     [Fact]
     public async Task TheReadOnlyTabsReadTheirListsAsCards()
     {
@@ -717,7 +717,7 @@ public class LoanJobsTests
             "Total Outstanding (UGX): 1,200,000"], Assert.Single(owners));
     }
 
-    // E18 Loan notes and documents (EntityTabs on "loans/{id}")
+    // Loan notes and documents (EntityTabs on "loans/{id}")
     [Fact]
     public async Task LoanNotesAndDocumentsAreKeptOnTheLoan()
     {
@@ -755,7 +755,7 @@ public class LoanJobsTests
             ledger.Calls.Where(c => c.Method == "DELETE").Select(c => $"{c.Method} {c.Path}"));
     }
 
-    // E19 Loan data tables (DatatablesPanel("m_loan"))
+    // Loan data tables (DatatablesPanel("m_loan"))
     [Fact]
     public async Task LoanDataTablesListTheLoansTablesTheirEntryAndAddOne()
     {
@@ -787,7 +787,7 @@ public class LoanJobsTests
             ledger.Request("POST", "datatables/loan_purpose/9?genericResultSet=true"));
     }
 
-    // E20 Loan mobile-money payments (list; resolve one that needs attention)
+    // Loan mobile-money payments (list; resolve one that needs attention)
     [Fact]
     public async Task LoanMobileMoneyPaymentsAreListedAndOneNeedingAttentionIsResolved()
     {

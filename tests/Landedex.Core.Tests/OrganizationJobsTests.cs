@@ -8,13 +8,13 @@ namespace Landedex.Core.Tests;
 
 /// <summary>
 /// The Organization module's jobs, each through the Core calls its page makes, then the rules
-/// and branches those jobs rest on. M11 (year end) and M15 (fund mapping) have tests of their own.
+/// and branches those jobs rest on. Year end and fund mapping have tests of their own.
 /// </summary>
 public class OrganizationJobsTests
 {
     static FieldSpec Field(FormSpec spec, string key) => spec.Fields.Single(f => f.Key == key);
 
-    // M1 Browse organisation lists
+    // Browse organisation lists
     [Fact]
     public async Task OrganisationListsReadEachListsRowsWhateverShapeTheyCome()
     {
@@ -55,7 +55,7 @@ public class OrganizationJobsTests
         Assert.Equal(["Rent", "000000011", "000000012", "150,000", "success", "5 Mar 2025"], history[0].Cells);
     }
 
-    // M2: a teller's status comes back as text and is edited as the id the ledger takes.
+    // A teller's status comes back as text and is edited as the id the ledger takes.
     [Fact]
     public async Task EditingATellerKeepsItsStatus()
     {
@@ -72,7 +72,7 @@ public class OrganizationJobsTests
         Assert.Contains("\"status\":400", ledger.Request("PUT", "tellers/4").Body);
     }
 
-    // M2 Create, edit or delete an office, employee, payment type, fund, teller, holiday, ad-hoc query or SACCO official
+    // Create, edit or delete an office, employee, payment type, fund, teller, holiday, ad-hoc query or SACCO official
     [Fact]
     public async Task CreatingAnEmployeeOffersTheOfficesAndPostsTheStaffMemberThenAHolidayIsDeleted()
     {
@@ -103,7 +103,7 @@ public class OrganizationJobsTests
             """, ledger.Request("POST", "staff"));
     }
 
-    // M3 Working days
+    // Working days
     [Fact]
     public async Task WorkingDaysReadTheWeekFromTheRecurrenceAndPutItBackWithTheRescheduleRule()
     {
@@ -138,7 +138,7 @@ public class OrganizationJobsTests
             """, ledger.Request("PUT", "workingdays"));
     }
 
-    // M4 Password preferences
+    // Password preferences
     [Fact]
     public async Task PasswordPreferencesOfferThePoliciesAndPutTheChosenOne()
     {
@@ -165,7 +165,7 @@ public class OrganizationJobsTests
         AssertBody("""{"validationPolicyId":2}""", ledger.Request("PUT", "passwordpreferences"));
     }
 
-    // M5 SACCO policy
+    // SACCO policy
     [Fact]
     public async Task TheSaccoPolicyIsReadWithTheSavingsProductsAndPutAsEdited()
     {
@@ -203,7 +203,7 @@ public class OrganizationJobsTests
             """, ledger.Request("PUT", "sacco/policy"));
     }
 
-    // M6 Mobile app settings
+    // Mobile app settings
     [Fact]
     public async Task MobileAppSettingsAskForTheThresholdOnlyAboveAnAmountAndZeroItOtherwise()
     {
@@ -230,7 +230,7 @@ public class OrganizationJobsTests
             ledger.Request("PUT", "mobile-app/settings"));
     }
 
-    // M7 Currencies in use
+    // Currencies in use
     [Fact]
     public async Task CurrenciesInUseAreListedBesideTheChoicesAndPutAsCodes()
     {
@@ -250,7 +250,7 @@ public class OrganizationJobsTests
         AssertBody("""{"currencies":["UGX","USD"]}""", ledger.Request("PUT", "currencies"));
     }
 
-    // M8 Forms and policies: view, edit wording, reset, preview PDF
+    // Forms and policies: view, edit wording, reset, preview PDF
     [Fact]
     public async Task AFormIsListedOpenedWithItsFieldsEditedResetAndPreviewed()
     {
@@ -288,7 +288,7 @@ public class OrganizationJobsTests
         Assert.Equal("%PDF-1.4 contract", Encoding.UTF8.GetString(pdf));
     }
 
-    // M9 Reassign loans to another loan officer
+    // Reassign loans to another loan officer
     [Fact]
     public async Task LoansAreListedForTheOfficerTheyLeaveAndReassignedOnTheChosenDate()
     {
@@ -323,7 +323,7 @@ public class OrganizationJobsTests
             """, ledger.Request("POST", "loans/loanreassignment"));
     }
 
-    // M10 SACCO lending rules per product; dividend tax rates
+    // SACCO lending rules per product; dividend tax rates
     [Fact]
     public async Task LendingRulesAreSummarisedAndSavedPerProductAndTaxRatesAdded()
     {
@@ -357,7 +357,7 @@ public class OrganizationJobsTests
             """, ledger.Request("POST", "sacco/policy/dividend-tax-rates"));
     }
 
-    // M12 Prudential indicators dashboard
+    // Prudential indicators dashboard
     [Fact]
     public async Task PrudentialIndicatorsAreReadForTheDayWithTheirBenchmarksAndTones()
     {
@@ -377,7 +377,7 @@ public class OrganizationJobsTests
         Assert.Equal("Tier 4", items[1].Note);
     }
 
-    // M13 AML: list STRs, download STR/CTR goAML XML, export history
+    // AML: list STRs, download STR/CTR goAML XML, export history
     [Fact]
     public async Task AmlListsReportsAndExportsAndDownloadsLastMonthsCtrAndOneStr()
     {
@@ -407,7 +407,7 @@ public class OrganizationJobsTests
         Assert.Equal("<report>str</report>", Encoding.UTF8.GetString(str));
     }
 
-    // M14 Entity data-table checks
+    // Entity data-table checks
     [Fact]
     public async Task EntityChecksAreListedBuiltFromTheTemplateCreatedAndDeleted()
     {
@@ -445,7 +445,7 @@ public class OrganizationJobsTests
         Assert.Equal("DELETE entityDatatableChecks/3", Calls(ledger).Last());
     }
 
-    // M16 Bulk import: download a template, upload a filled template, view import runs and download results
+    // Bulk import: download a template, upload a filled template, view import runs and download results
     [Fact]
     public async Task BulkImportDownloadsTheFilteredTemplateUploadsItAndListsItsRuns()
     {
@@ -484,7 +484,7 @@ public class OrganizationJobsTests
         Assert.Equal("results", Encoding.UTF8.GetString(result));
     }
 
-    // M17 Investors (external asset owner transfers): search, cancel pending
+    // Investors (external asset owner transfers): search, cancel pending
     [Fact]
     public async Task InvestorTransfersAreSearchedAndAPendingOneCancelled()
     {
@@ -518,7 +518,7 @@ public class OrganizationJobsTests
         AssertBody("""{"transferExternalId":"TR-9"}""", ledger.Request("POST", "external-asset-owners/transfers/9?command=cancel"));
     }
 
-    // M18 Tellers → cashiers: add a cashier, allocate or settle cash, cashier transactions and summary
+    // Tellers → cashiers: add a cashier, allocate or settle cash, cashier transactions and summary
     [Fact]
     public async Task ATellersCashierIsAddedGivenCashAndTheirSummaryAndTransactionsRead()
     {
@@ -574,7 +574,7 @@ public class OrganizationJobsTests
         Assert.Contains("\"txnDate\":\"2025-03-05\"", ledger.Sent.Last().Body);
     }
 
-    // M19 SMS and email campaigns: create, edit, preview, activate, deactivate, reactivate, delete
+    // SMS and email campaigns: create, edit, preview, activate, deactivate, reactivate, delete
     [Fact]
     public async Task AnSmsCampaignIsCreatedOnARuleReadBackActivatedAndDeleted()
     {
@@ -627,7 +627,7 @@ public class OrganizationJobsTests
         Assert.Equal("DELETE smscampaigns/9", Calls(ledger).Last());
     }
 
-    // M20 E-statement dispatches: list, export, re-send
+    // E-statement dispatches: list, export, re-send
     [Fact]
     public async Task StatementDispatchesArePagedWithTheirCountExportedAndAFailedOneRequeued()
     {
@@ -827,7 +827,7 @@ public class OrganizationJobsTests
 /// </summary>
 public class SystemJobsTests
 {
-    // N1 Browse users, roles, maker-checker tasks, audit trails, codes, configurations, scheduler jobs, hooks, surveys, reports, account-number preferences
+    // Browse users, roles, maker-checker tasks, audit trails, codes, configurations, scheduler jobs, hooks, surveys, reports, account-number preferences
     [Fact]
     public async Task SystemListsReadTheirRowsUnderTheirOwnKeys()
     {
@@ -861,7 +861,7 @@ public class SystemJobsTests
         Assert.Equal(["CLIENT", "OFFICE_NAME"], formats[0].Cells);
     }
 
-    // N2 Create or edit a user, role, code, configuration, job, report or account-number format; delete a role, code, report or format
+    // Create or edit a user, role, code, configuration, job, report or account-number format; delete a role, code, report or format
     [Fact]
     public async Task AChartReportIsCreatedAConfigurationEditedAndARoleDeleted()
     {
@@ -897,7 +897,7 @@ public class SystemJobsTests
         AssertBody("""{"enabled":true,"value":0}""", ledger.Request("PUT", "configurations/4"));
     }
 
-    // N3 Scheduler job run history
+    // Scheduler job run history
     [Fact]
     public async Task AJobsRunHistoryIsSearchedForThatJobWithItsCount()
     {
@@ -920,7 +920,7 @@ public class SystemJobsTests
         Assert.Equal(["12", "2025-03-05 00:00:01", "", "Failed", "", "Timeout"], spec.Columns.Select(c => ReportSearch.Cell(found.Rows[0], c)));
     }
 
-    // N4 Hooks: create, edit, delete (events)
+    // Hooks: create, edit, delete (events)
     [Fact]
     public async Task AHookIsOpenedOnItsTemplateSavedWithItsEventsAndDeleted()
     {
@@ -962,7 +962,7 @@ public class SystemJobsTests
         Assert.Equal("DELETE hooks/2", Calls(ledger).Last());
     }
 
-    // N5 Surveys: create, edit, activate/deactivate
+    // Surveys: create, edit, activate/deactivate
     [Fact]
     public async Task ASurveyIsReadInSequenceSavedRenumberedAndDeactivated()
     {
@@ -999,7 +999,7 @@ public class SystemJobsTests
         AssertBody("{}", ledger.Request("POST", "surveys/4?command=deactivate"));
     }
 
-    // N6 Data tables: create, edit (add/drop columns), delete
+    // Data tables: create, edit (add/drop columns), delete
     [Fact]
     public async Task DataTablesAreListedCreatedChangedColumnByColumnAndDeleted()
     {
@@ -1044,7 +1044,7 @@ public class SystemJobsTests
         Assert.Equal("DELETE datatables/client_kyc", Calls(ledger).Last());
     }
 
-    // N7 Role permissions, maker-checker setup, external events toggles
+    // Role permissions, maker-checker setup, external events toggles
     [Fact]
     public async Task ARolesPermissionsAndTheMakerCheckerSwitchesSendOnlyWhatChanged()
     {
@@ -1078,7 +1078,7 @@ public class SystemJobsTests
         AssertBody("""{"permissions":{"APPROVE_LOAN":true}}""", ledger.Request("PUT", "permissions?makerCheckerable=true"));
     }
 
-    // N8 External services settings (SMTP email, SMS gateway, Amazon S3, push notifications)
+    // External services settings (SMTP email, SMS gateway, Amazon S3, push notifications)
     [Fact]
     public async Task AnExternalServicesSettingsAreReadAsTextMaskedWhenSecretAndPutBack()
     {
@@ -1102,7 +1102,7 @@ public class SystemJobsTests
             ledger.Request("PUT", "externalservice/SMTP"));
     }
 
-    // N9 Message templates: create, edit, delete
+    // Message templates: create, edit, delete
     [Fact]
     public async Task MessageTemplatesAreListedEditedWithTheirMappersCreatedAndDeleted()
     {
@@ -1138,7 +1138,7 @@ public class SystemJobsTests
         Assert.Equal("DELETE templates/2", Calls(ledger).Last());
     }
 
-    // N10 Entity-to-entity mapping (e.g. office↔loan product)
+    // Entity-to-entity mapping (e.g. office↔loan product)
     [Fact]
     public async Task EntityMappingsOfAKnownTypeAreListedAddedChangedAndDeleted()
     {

@@ -7,7 +7,7 @@ using static Landedex.Core.Tests.LedgerAsserts;
 namespace Landedex.Core.Tests;
 
 /// <summary>
-/// The savings and deposit jobs (F1–F20): the Core calls the savings list, the savings and deposit
+/// The savings and deposit jobs: the Core calls the savings list, the savings and deposit
 /// account pages, the transfer page and the panels they host make, joined as the pages join them,
 /// then the rules, branches and error paths those jobs rest on.
 /// </summary>
@@ -18,7 +18,7 @@ public class SavingsJobsTests
          {"id":4,"name":"Accrual","isSystemDefined":true}]
         """;
 
-    // F1 Search and page savings accounts
+    // Search and page savings accounts
     [Fact]
     public async Task SearchingSavingsSendsEveryFilterAndReadsThePageAndItsTotal()
     {
@@ -44,7 +44,7 @@ public class SavingsJobsTests
         Assert.Equal(101, page.Total);
     }
 
-    // F2 Export savings accounts to PDF/Excel
+    // Export savings accounts to PDF/Excel
     [Fact]
     public async Task ExportingSavingsDownloadsTheServersFileWithTheSameFilters()
     {
@@ -58,7 +58,7 @@ public class SavingsJobsTests
         Assert.Equal("%PDF-savings", Encoding.UTF8.GetString(bytes));
     }
 
-    // F3 Search savings transactions
+    // Search savings transactions
     [Fact]
     public async Task SearchingSavingsTransactionsSendsEveryFilterAndOpensTheAccount()
     {
@@ -86,7 +86,7 @@ public class SavingsJobsTests
         Assert.Equal((4L, "savings"), (ReportSearch.RowId(row, spec.RowId), spec.Open));
     }
 
-    // F4 View a savings account
+    // View a savings account
     [Fact]
     public async Task ViewingASavingsAccountReadsItsBalancesTransactionsAndStage()
     {
@@ -112,7 +112,7 @@ public class SavingsJobsTests
             SavingsOps.ActionsFor(a.Stage, p => !p.StartsWith("BLOCK") || p == "BLOCK_SAVINGSACCOUNT").Select(x => x.Label));
     }
 
-    // F5 Deposit or withdraw (cash/bank)
+    // Deposit or withdraw (cash/bank)
     [Fact]
     public async Task DepositsAndWithdrawalsPostTheirCommandWithTheChosenPaymentType()
     {
@@ -136,7 +136,7 @@ public class SavingsJobsTests
             ledger.Request("POST", "savingsaccounts/4/transactions?command=withdrawal"));
     }
 
-    // F6 Deposit or withdraw by mobile money (MobileMoneyStart.RunAsync with SavingsDeposit)
+    // Deposit or withdraw by mobile money (MobileMoneyStart.RunAsync with SavingsDeposit)
     [Fact]
     public async Task DepositingByMobileMoneyPromptsTheHandsetWaitsAndPrintsTheReceipt()
     {
@@ -170,7 +170,7 @@ public class SavingsJobsTests
         Assert.Equal("%PDF-receipt", Encoding.UTF8.GetString(receipt));
     }
 
-    // F7 Savings lifecycle: approve, activate, block, …
+    // Savings lifecycle: approve, activate, block, …
     [Fact]
     public async Task LifecycleCommandsPostOnlyWhatEachActionAsksFor()
     {
@@ -196,7 +196,7 @@ public class SavingsJobsTests
         AssertBody("{}", ledger.Request("POST", "savingsaccounts/4?command=block"));
     }
 
-    // F8 Close a savings account
+    // Close a savings account
     [Fact]
     public async Task ClosingAnAccountSendsTheDateAndWhetherToWithdrawTheBalance()
     {
@@ -210,7 +210,7 @@ public class SavingsJobsTests
             """, ledger.Request("POST", "savingsaccounts/4?command=close"));
     }
 
-    // F9 Modify or delete a pending savings application
+    // Modify or delete a pending savings application
     [Fact]
     public async Task ModifyingAnApplicationSendsBackItsOwnerAndWhatChangedAndDeletingRemovesIt()
     {
@@ -240,7 +240,7 @@ public class SavingsJobsTests
             .ContainsKey("minRequiredOpeningBalance"));
     }
 
-    // F10 Savings charges: add, pay, waive
+    // Savings charges: add, pay, waive
     [Fact]
     public async Task SavingsChargesAreAddedFromTheCatalogueListedPaidAndWaived()
     {
@@ -276,7 +276,7 @@ public class SavingsJobsTests
         AssertBody("{}", ledger.Request("POST", "savingsaccounts/4/charges/31?command=waive"));
     }
 
-    // F11 Transfer between accounts (TransferPage, narrowing each pick list)
+    // Transfer between accounts (TransferPage, narrowing each pick list)
     [Fact]
     public async Task TransferringNarrowsEachPickListByThePicksSoFarThenPostsTheTransfer()
     {
@@ -320,7 +320,7 @@ public class SavingsJobsTests
             """, ledger.Request("POST", "accounttransfers"));
     }
 
-    // F12 Export the account statement
+    // Export the account statement
     [Fact]
     public async Task ExportingTheStatementDownloadsTheClientSavingsTransactionsReport()
     {
@@ -337,7 +337,7 @@ public class SavingsJobsTests
         Assert.Equal("PK-statement", Encoding.UTF8.GetString(bytes));
     }
 
-    // F13 View, undo, release a hold on, or modify a savings transaction (SavingsTransactionDialog)
+    // View, undo, release a hold on, or modify a savings transaction (SavingsTransactionDialog)
     [Fact]
     public async Task ASavingsTransactionShowsItsFieldsAndIsUndoneReleasedOrEdited()
     {
@@ -376,7 +376,7 @@ public class SavingsJobsTests
             """, ledger.Request("POST", "savingsaccounts/4/transactions/91?command=modify"));
     }
 
-    // F14 Signatories and mandates: change, consent, instruct, sign, execute, cancel (SignatoriesPanel)
+    // Signatories and mandates: change, consent, instruct, sign, execute, cancel (SignatoriesPanel)
     [Fact]
     public async Task TheMandateIsReadAndItsInstructionsCreatedSignedExecutedAndCancelled()
     {
@@ -429,7 +429,7 @@ public class SavingsJobsTests
         AssertBody("""{"reason":"duplicate"}""", ledger.Request("POST", "savingsaccounts/4/mandate/instructions/12?command=cancel"));
     }
 
-    // F15 Savings notes, documents, data tables and mobile money tabs
+    // Savings notes, documents, data tables and mobile money tabs
     [Fact]
     public async Task TheSavingsTabsReadTheAccountsNotesDocumentsTablesAndMobileMoney()
     {
@@ -459,7 +459,7 @@ public class SavingsJobsTests
             (p.Created, p.Purpose, p.Amount, p.StatusLabel, p.NeedsAttention, p.InFlight, p.ResolutionText));
     }
 
-    // F16 Savings forms (RecordFormsPage scope "savings": FormCards)
+    // Savings forms (RecordFormsPage scope "savings": FormCards)
     [Fact]
     public async Task SavingsFormsFindTheirSignedCopiesAmongTheAccountsDocuments()
     {
@@ -486,7 +486,7 @@ public class SavingsJobsTests
         Assert.Equal((7L, "mandate.pdf", true), (copy.Id, copy.Label, copy.IsPdf));
     }
 
-    // F17 List and search fixed/recurring deposit accounts
+    // List and search fixed/recurring deposit accounts
     [Fact]
     public async Task DepositAccountSearchesRunTheirReportAndOpenTheirKindOfAccount()
     {
@@ -512,7 +512,7 @@ public class SavingsJobsTests
             DepositsApi.RecurringAccounts.Columns[6].Column, DepositsApi.RecurringAccounts.Open));
     }
 
-    // F18 Search FD/RD transactions
+    // Search FD/RD transactions
     [Fact]
     public async Task DepositTransactionSearchesRunTheirReportAndOpenTheAccount()
     {
@@ -537,7 +537,7 @@ public class SavingsJobsTests
         Assert.Equal((22L, "recurring"), (ReportSearch.RowId(row, spec.RowId), spec.Open));
     }
 
-    // F19 View a deposit account and act on it (DepositAccountPage: facts, tabs, premature close)
+    // View a deposit account and act on it (DepositAccountPage: facts, tabs, premature close)
     [Fact]
     public async Task ADepositAccountShowsItsFactsTabsAndActionsAndClosesEarlyAtTheQuotedAmount()
     {
@@ -591,7 +591,7 @@ public class SavingsJobsTests
             """, ledger.Request("POST", "fixeddepositaccounts/21?command=prematureClose"));
     }
 
-    // F19 View a deposit account and act on it: each action kind goes where it belongs
+    // View a deposit account and act on it: each action kind goes where it belongs
     [Fact]
     public async Task RecurringDepositActionsGoToTheirOwnEndpointsWithTheirOwnBodies()
     {
@@ -633,7 +633,7 @@ public class SavingsJobsTests
         Assert.Single(ledger.Calls, c => c.Method == "DELETE" && c.Path == "recurringdepositaccounts/22");
     }
 
-    // F20 Standing-instruction list and run history (module tabs → catalogue lists)
+    // Standing-instruction list and run history (module tabs → catalogue lists)
     [Fact]
     public async Task StandingInstructionsAndTheirRunHistoryReadAsCatalogueRows()
     {

@@ -14,7 +14,7 @@ public class ReportJobsTests
 {
     const string LoanBookRun = "runreports/Loan Book?genericResultSet=true&R_officeId=2&R_loanOfficerId=-1&R_startDate=2024-07-01";
 
-    // O1 Browse the report catalogue (search, category; filtered by CanRunReport)
+    // Browse the report catalogue (search, category; filtered by CanRunReport)
     [Fact]
     public async Task TheCatalogueKeepsUsedTableReportsByCategoryAndTheOnesThisUserMayRun()
     {
@@ -37,7 +37,7 @@ public class ReportJobsTests
         Assert.Equal(["Trial Balance", "Loan Book"], mine.Select(r => r.Name));
     }
 
-    // O2 Run a report with parameters
+    // Run a report with parameters
     [Fact]
     public async Task AReportsParametersAreReadTheirChoicesFilledByParentAndTheRunLaidOut()
     {
@@ -95,7 +95,7 @@ public class ReportJobsTests
         Assert.Equal(("client", 18L), (client.OpenKind, client.OpenId));
     }
 
-    // O3 Export a report to PDF/Excel
+    // Export a report to PDF/Excel
     [Fact]
     public async Task AReportIsExportedWithTheSameValuesAsTheRun()
     {
@@ -187,7 +187,7 @@ public class ServicesJobsTests
          "hexColorCode":"#1976D2","smsSenderName":"TUSUBIRA","customerPhone":"256772000111","website":null}
         """;
 
-    // P1 Institution account profile: view and edit address/email
+    // Institution account profile: view and edit address/email
     [Fact]
     public async Task TheAccountProfileIsShownAndOnlyAChangedAddressIsPut()
     {
@@ -209,7 +209,7 @@ public class ServicesJobsTests
         AssertBody("""{"physicalAddress":"Plot 9, Gulu"}""", ledger.Request("PUT", "subscription/profile"));
     }
 
-    // P2 Institution documents: list, upload, download, delete
+    // Institution documents: list, upload, download, delete
     [Fact]
     public async Task InstitutionDocumentsAreListedUploadedDownloadedAndDeleted()
     {
@@ -240,7 +240,7 @@ public class ServicesJobsTests
         Assert.Equal("DELETE subscription/profile/documents/6", Calls(ledger).Last());
     }
 
-    // P3 Service wallet: balance, top-up (mobile money or bank with receipt), liquidation, wallet reports
+    // Service wallet: balance, top-up (mobile money or bank with receipt), liquidation, wallet reports
     [Fact]
     public async Task TheWalletIsShownToppedUpByBankWithItsReceiptAndLiquidatedToMobileMoney()
     {
@@ -270,7 +270,7 @@ public class ServicesJobsTests
             ledger.Request("POST", "subscription/wallet-liquidations"));
     }
 
-    // P4 Billing: invoices (PDF), change plan, service prices
+    // Billing: invoices (PDF), change plan, service prices
     [Fact]
     public async Task InvoicesAndPlansAreShownTheCurrentPlanMarkedAndAnotherChosen()
     {
@@ -307,7 +307,7 @@ public class ServicesJobsTests
         AssertBody("""{"pricingTierId":3}""", ledger.Request("PUT", "subscription/profile"));
     }
 
-    // P5 Integrations: SMS, USSD and AI-assessment credit balances; buy bundles; usage logs
+    // Integrations: SMS, USSD and AI-assessment credit balances; buy bundles; usage logs
     [Fact]
     public async Task ServiceBalancesAndBundlesAreReadAndABundleBoughtUnderItsPurchaseId()
     {
@@ -329,7 +329,7 @@ public class ServicesJobsTests
         AssertBody("""{"bundleId":3,"correlationId":"purchase-1"}""", ledger.Request("POST", "subscription/sms/bundle-purchases"));
     }
 
-    // P6 Insurance premiums report
+    // Insurance premiums report
     [Fact]
     public async Task InsurancePremiumsAreTheWalletsInsuranceFeesForThePeriod()
     {
@@ -350,7 +350,7 @@ public class ServicesJobsTests
             spec.Columns.Select(c => ReportSearch.Cell(found.Rows[0], c)));
     }
 
-    // P7 Support tickets: list, filter, new ticket with attachments, view, reply, resolve/reopen, download attachment
+    // Support tickets: list, filter, new ticket with attachments, view, reply, resolve/reopen, download attachment
     [Fact]
     public async Task ATicketIsOpenedWithAFileRepliedToResolvedAndItsFileDownloaded()
     {
@@ -402,7 +402,7 @@ public class ServicesJobsTests
         Assert.Equal("png", Encoding.UTF8.GetString(bytes));
     }
 
-    // P9 Announcements
+    // Announcements
     [Fact]
     public async Task AnnouncementsAreReadFromTheirEnvelopeAndAttributes()
     {
@@ -421,7 +421,7 @@ public class ServicesJobsTests
         Assert.Empty(cards[1].Fields);
     }
 
-    // P10 Brand & communications: logos, stamp, signature files, colours, customer care, communications settings
+    // Brand & communications: logos, stamp, signature files, colours, customer care, communications settings
     [Fact]
     public async Task TheBrandIsReadWithItsFilesAndOnlyChangedSettingsArePut()
     {
