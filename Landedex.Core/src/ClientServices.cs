@@ -184,7 +184,7 @@ public static class ClientServices
             // Check, " with nothing after it.
             return new RecordCard(
                 "CRB Check, " + Moment(c, "createdDate"),
-                caption is null ? (IReadOnlyList<string>)Array.Empty<string>() : new[] { caption },
+                caption is null ? Array.Empty<string>() : new[] { caption },
                 Fields(
                     ("ID", S(c, "externalId")),
                     ("Bureau", S(c, "providerName")),

@@ -72,7 +72,7 @@ public static class EntityRecordsApi
         return page.EnumerateArray().Select(c => new RecordCard(
             S(c, "name"),
             c.TryGetProperty("paid", out var paid) && paid.ValueKind == JsonValueKind.True ? new[] { "Paid" }
-                : c.TryGetProperty("waived", out var waived) && waived.ValueKind == JsonValueKind.True ? new[] { "Waived" } : (IReadOnlyList<string>)new string[0],
+                : c.TryGetProperty("waived", out var waived) && waived.ValueKind == JsonValueKind.True ? new[] { "Waived" } : new string[0],
             new[]
             {
                 ("Amount (UGX)", Amount("amount", ref c)),

@@ -24,18 +24,18 @@ public static class HooksApi
     {
         IReadOnlyList<HookTemplate> templates = t.TryGetProperty("templates", out var ts) && ts.ValueKind == JsonValueKind.Array
             ? ts.EnumerateArray().Select(x => new HookTemplate(S(x, "name"),
-                (IReadOnlyList<(string, bool)>)(x.TryGetProperty("schema", out var sc) && sc.ValueKind == JsonValueKind.Array
+                x.TryGetProperty("schema", out var sc) && sc.ValueKind == JsonValueKind.Array
                     ? sc.EnumerateArray().Select(f => (S(f, "fieldName"), f.TryGetProperty("optional", out var o) && o.ValueKind == JsonValueKind.True)).ToList()
-                    : new List<(string, bool)>()))).ToList()
+                    : new List<(string, bool)>())).ToList()
             : new List<HookTemplate>();
 
         IReadOnlyList<HookGrouping> groupings = t.TryGetProperty("groupings", out var gs) && gs.ValueKind == JsonValueKind.Array
             ? gs.EnumerateArray().Select(g => new HookGrouping(S(g, "name"),
-                (IReadOnlyList<(string, IReadOnlyList<string>)>)(g.TryGetProperty("entities", out var es) && es.ValueKind == JsonValueKind.Array
+                g.TryGetProperty("entities", out var es) && es.ValueKind == JsonValueKind.Array
                     ? es.EnumerateArray().Select(e => (S(e, "name"),
                         (IReadOnlyList<string>)(e.TryGetProperty("actions", out var acs) && acs.ValueKind == JsonValueKind.Array
                             ? acs.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new List<string>()))).ToList()
-                    : new List<(string, IReadOnlyList<string>)>()))).ToList()
+                    : new List<(string, IReadOnlyList<string>)>())).ToList()
             : new List<HookGrouping>();
 
         return (templates, groupings);

@@ -305,8 +305,7 @@ public sealed partial class FormCards
             FrameworkElement image;
             if (preview != null)
             {
-                var scroll = new ScrollViewer { Content = new Image { Source = preview, Stretch = Stretch.Uniform } };
-                image = scroll;
+                image = new ScrollViewer { Content = new Image { Source = preview, Stretch = Stretch.Uniform } };
                 // The preview leaves room for the dialog chrome but never goes below 320 by 480;
                 // width is also capped at 980.
                 image.Height = Math.Max(320, xamlRoot.Size.Height - 320);

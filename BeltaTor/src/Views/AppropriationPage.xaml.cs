@@ -356,8 +356,7 @@ public sealed partial class AppropriationPage : Page
                     // Re-fetch after posting so the status, poster and journal entry shown come
                     // from the server. Build then redraws with the posted record's reduced action
                     // set.
-                    var refreshed = await AppropriationsApi.AppropriationAsync(App.Api, a.Id);
-                    saved = refreshed;
+                    saved = await AppropriationsApi.AppropriationAsync(App.Api, a.Id);
                     Build();
                 }
                 catch (Exception x) when (x is ApiException or HttpRequestException or TaskCanceledException)

@@ -54,7 +54,7 @@ public sealed partial class LoanAccountPage
         // A single permitted action runs directly without a choice dialog, so cancelling is only
         // possible inside that action's own form.
         var action = actions.Count == 1
-            ? (long?)actions[0].Id
+            ? actions[0].Id
             : await Dialogs.AskChoiceAsync(XamlRoot, card.Title, actions, "Action");
 
         // The amount is read before the null check so both Edit and Adjust can prefill it; a row

@@ -169,8 +169,7 @@ public sealed partial class RecordPage : Page
             {
                 bool yes = await Dialogs.ConfirmAsync(XamlRoot, "Remove Member", $"Remove {card.Title} from {g.Name}?");
                 // A declined confirmation returns false without calling the server.
-                bool ok = yes && await Run(() => GroupOps.MembersAsync(App.Api, k, Id, card.Id, false));
-                return ok;
+                return yes && await Run(() => GroupOps.MembersAsync(App.Api, k, Id, card.Id, false));
             },
             "Open",
             "Remove");
@@ -237,8 +236,7 @@ public sealed partial class RecordPage : Page
                 (string, long?)? value = await Dialogs.AskDateAsync(XamlRoot, $"Activate {k.Noun}", "Activation Date", null, "");
                 // A null result means the dialog was cancelled and nothing is sent; Item1 is the
                 // chosen date.
-                bool ok = value is not null && await Run(() => GroupOps.ActivateGroupAsync(App.Api, k, Id, value.Value.Item1));
-                return ok;
+                return value is not null && await Run(() => GroupOps.ActivateGroupAsync(App.Api, k, Id, value.Value.Item1));
             }, accent: true);
         }
         // A group with staff gets Unassign; one without gets Assign, so the two buttons never show
@@ -248,8 +246,7 @@ public sealed partial class RecordPage : Page
             Action("Unassign Staff", "GroupUnassign", async () =>
             {
                 bool yes = await Dialogs.ConfirmAsync(XamlRoot, "Unassign Staff", $"Unassign {g.Staff} from {g.Name}?");
-                bool ok = yes && await Run(() => GroupOps.UnassignGroupStaffAsync(App.Api, k, Id, staff));
-                return ok;
+                return yes && await Run(() => GroupOps.UnassignGroupStaffAsync(App.Api, k, Id, staff));
             });
         }
         else
@@ -258,8 +255,7 @@ public sealed partial class RecordPage : Page
             {
                 IReadOnlyList<Option> staffs = await GroupOps.GroupStaffAsync(App.Api, g.OfficeId, k);
                 long? chosen = await Dialogs.AskChoiceAsync(XamlRoot, "Assign Staff", staffs, "Staff");
-                bool ok = chosen is long s && await Run(() => GroupOps.AssignGroupStaffAsync(App.Api, k, Id, s));
-                return ok;
+                return chosen is long s && await Run(() => GroupOps.AssignGroupStaffAsync(App.Api, k, Id, s));
             });
         }
         Action("Close", "GroupClose", async () =>
@@ -409,8 +405,7 @@ public sealed partial class RecordPage : Page
                     if (action.AsksPaymentType)
                     {
                         payment = new ComboBox { Header = "Payment Type", DisplayMemberPath = "Name" };
-                        IReadOnlyList<Option> types = await Landedex.Core.ClientCharges.PaymentTypesAsync(App.Api);
-                        payment.ItemsSource = types;
+                        payment.ItemsSource = await Landedex.Core.ClientCharges.PaymentTypesAsync(App.Api);
                         fields.Add(payment);
                     }
                     // The note box always exists; it shows only when the action asks for one.
@@ -493,8 +488,7 @@ public sealed partial class RecordPage : Page
             id = picked;
         }
         // Adding and removing go through the same call; true adds the member.
-        bool ok = await Run(() => GroupOps.MembersAsync(App.Api, k, Id, id, true));
-        return ok;
+        return await Run(() => GroupOps.MembersAsync(App.Api, k, Id, id, true));
     }
 
     /// One button; a failure shows where it is instead of being lost.

@@ -71,8 +71,7 @@ public sealed partial class ShareApplicationPage : Page
         try
         {
             IReadOnlyList<Option> products = await SharesApi.ShareProductsAsync(App.Api);
-            IReadOnlyList<Option> kinds = await ClientCharges.PaymentTypesAsync(App.Api);
-            payment.ItemsSource = kinds;
+            payment.ItemsSource = await ClientCharges.PaymentTypesAsync(App.Api);
             // Edit mode must restore the product before the savings list exists, since that list
             // comes from the product's template.
             if (accountId is { } id)
