@@ -298,12 +298,12 @@ public sealed partial class CampaignPage : Page
         // E-statement campaigns may only be of type 2, the scheduled type, since they run on a
         // monthly schedule.
         IReadOnlyList<Option> choices = EStatement
-            ? CampaignsApi.Types.Where(t => t.Id == 2).ToList()
+            ? CampaignsApi.Types.Where(t => t.Id == CampaignsApi.Scheduled).ToList()
             : CampaignsApi.TypesFor(Rule);
         type.ItemsSource = choices;
         // The current type is kept if the new rule still offers it. Otherwise the default is type
         // 3 for triggered rules and type 2 for the rest.
-        type.SelectedItem = choices.FirstOrDefault(o => o.Id == current) ?? choices.FirstOrDefault(o => o.Id == (Rule?.Triggered == true ? 3 : 2));
+        type.SelectedItem = choices.FirstOrDefault(o => o.Id == current) ?? choices.FirstOrDefault(o => o.Id == (Rule?.Triggered == true ? CampaignsApi.TriggeredType : CampaignsApi.Scheduled));
     }
 
     private void OnRule(object sender, SelectionChangedEventArgs e)
@@ -332,7 +332,7 @@ public sealed partial class CampaignPage : Page
     /// when nothing is selected.
     /// </summary>
     private void OnType(object sender, SelectionChangedEventArgs e) =>
-        schedule.Visibility = (type.SelectedItem as Option)?.Id == 2 ? Visibility.Visible : Visibility.Collapsed;
+        schedule.Visibility = (type.SelectedItem as Option)?.Id == CampaignsApi.Scheduled ? Visibility.Visible : Visibility.Collapsed;
 
     private void OnMessage(object sender, TextChangedEventArgs e)
     {
@@ -356,7 +356,7 @@ public sealed partial class CampaignPage : Page
         if (Rule is not { } r) return;
         // Saved values are only reused when the selected rule is the one the campaign was saved
         // with. After a rule change every input starts from its default.
-        var saved = campaign?.RuleId == r.ReportId ? campaign.Params : (IReadOnlyDictionary<string, string>)new Dictionary<string, string>();
+        var saved = campaign?.RuleId == r.ReportId ? campaign.Params : new Dictionary<string, string>();
         if (target.Email)
         {
             placeholders.Set(CampaignsApi.PlaceholdersFor(r), Insert, Viewing);

@@ -188,8 +188,8 @@ public sealed partial class ChargeFormPage : Page
         calculation.ItemsSource = null;
         // For applies-to id 4 the penalty box is locked off. It is also unchecked so a stale tick
         // is not submitted.
-        penalty.IsEnabled = owner != 4;
-        if (owner == 4) penalty.IsChecked = false;
+        penalty.IsEnabled = owner != ChargesApi.Shares;
+        if (owner == ChargesApi.Shares) penalty.IsChecked = false;
         Refresh();
     }
 
@@ -202,7 +202,7 @@ public sealed partial class ChargeFormPage : Page
         calculation.ItemsSource = ChargesApi.CalculationsFor(t, owner, Id(timeType));
         Pick(calculation, was);
         // Time type 9 forces Penalty on. Choosing another time type later does not clear it.
-        if (Id(timeType) == 9) penalty.IsChecked = true;
+        if (Id(timeType) == ChargesApi.OverdueFee) penalty.IsChecked = true;
         Refresh();
     }
 
@@ -211,20 +211,20 @@ public sealed partial class ChargeFormPage : Page
         static Visibility V(bool show) => show ? Visibility.Visible : Visibility.Collapsed;
         var owner = Id(appliesTo);
         var time = Id(timeType);
-        paymentMode.Visibility = V(owner == 1);
-        incomeAccount.Visibility = V(owner == 3);
+        paymentMode.Visibility = V(owner == ChargesApi.Loan);
+        incomeAccount.Visibility = V(owner == ChargesApi.Client);
         var caps = ChargesApi.ShowsCaps(owner, time, Id(calculation));
         minCap.Visibility = maxCap.Visibility = V(caps);
-        monthDay.Visibility = V(time is 6 or 7);
-        addFrequency.Visibility = V(time == 9);
+        monthDay.Visibility = V(time is ChargesApi.AnnualFee or ChargesApi.MonthlyFee);
+        addFrequency.Visibility = V(time == ChargesApi.OverdueFee);
         // The repeat interval is shown for time types 7 and 11, and for 9 only when a fee
         // frequency is added. The header below names the unit for 7 and 11.
-        var series = time is 7 or 11
-                     || (time == 9 && addFrequency.IsChecked == true);
+        var series = time is ChargesApi.MonthlyFee or ChargesApi.WeeklyFee
+                     || (time == ChargesApi.OverdueFee && addFrequency.IsChecked == true);
         interval.Visibility = V(series);
-        interval.Header = time == 7 ? "Repeat Every (Months)"
-            : time == 11 ? "Repeat Every (Weeks)" : "Repeat Every";
-        frequency.Visibility = V(time == 9
+        interval.Header = time == ChargesApi.MonthlyFee ? "Repeat Every (Months)"
+            : time == ChargesApi.WeeklyFee ? "Repeat Every (Weeks)" : "Repeat Every";
+        frequency.Visibility = V(time == ChargesApi.OverdueFee
                                   && addFrequency.IsChecked == true);
     }
 

@@ -92,7 +92,7 @@ public sealed partial class SupportPage : Page
         attach.Click += async (_, _) =>
         {
             // Passes the remaining slots so the total across repeated picks stays at five.
-            var (added, problems) = await SupportUi.PickFilesAsync(5 - files.Count);
+            var (added, problems) = await SupportUi.PickFilesAsync(SupportApi.MaxFiles - files.Count);
             files.AddRange(added);
             fileProblems.Text = string.Join(" ", problems);
             SupportUi.ShowPicked(picked, files);

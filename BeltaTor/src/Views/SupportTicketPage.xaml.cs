@@ -234,7 +234,7 @@ public sealed partial class SupportTicketPage : Page
         {
             // The picker is given the remaining room, so with 3 files already attached at most 2
             // more can be added.
-            var (added, problems) = await SupportUi.PickFilesAsync(5 - files.Count);
+            var (added, problems) = await SupportUi.PickFilesAsync(SupportApi.MaxFiles - files.Count);
             files.AddRange(added);
             fileProblems.Text = string.Join(" ", problems);
             SupportUi.ShowPicked(picked, files);
