@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Landedex.Core;
 
 /// <summary>
-/// Phase 16 §16.26 — the organisation operations still to 100 %.
+/// The organisation operations: the currencies in use and loan reassignment.
 /// </summary>
 public static class OrgOpsApi
 {
@@ -33,7 +33,7 @@ public static class OrgOpsApi
     public static Task SaveCurrenciesAsync(this LedgerApi api, IEnumerable<string> codes) =>
         api.PutAsync("currencies", new { currencies = codes.Distinct().ToArray() });
 
-    // ── §16.26.2 Loan reassignment ────────────────────────────────────
+    // ── Loan reassignment ─────────────────────────────────────────────
 
     /// <summary>Pick the two loan officers and the loans that move between them;
     /// empty when the move can run.</summary>

@@ -13,7 +13,7 @@ using Microsoft.UI.Xaml.Navigation;
 
 namespace BeltaTor.Views;
 
-/// <summary>One standing instruction: view, create, edit or delete (§29.21–§29.26).</summary>
+/// <summary>One standing instruction: view, create, edit or delete.</summary>
 public sealed partial class StandingInstructionPage : Page
 {
     private InstructionRef target;
@@ -49,7 +49,7 @@ public sealed partial class StandingInstructionPage : Page
         InitializeComponent();
     }
 
-    /// <summary>A permission predicate (§28.5.11): denied until the session is known.</summary>
+    /// <summary>A permission predicate: denied until the session is known.</summary>
     private static bool Can(string permission) => App.Api.Session?.Can(permission) ?? false;
 
     /// <summary>
@@ -105,7 +105,7 @@ public sealed partial class StandingInstructionPage : Page
             InstructionOptions o;
             if (target.Id is long id)
             {
-                // §28.5.10 #27: the detail call returns the options and the full record
+                // the detail call returns the options and the full record
                 instruction = await StandingInstructionsApi.InstructionAsync(App.Api, id);
                 o = instruction.Options;
                 clientId = instruction.FromClientId;
@@ -129,7 +129,7 @@ public sealed partial class StandingInstructionPage : Page
             }
             else
             {
-                // §29.25: a new one starts Active
+                // a new one starts Active
                 Pick(fromAccountType, target.FromAccountType);
                 Pick(status, 1);
                 // Defaults are valid from today until the same date one year later, for example 5
@@ -212,7 +212,7 @@ public sealed partial class StandingInstructionPage : Page
             : null;
 
     /// <summary>
-    /// dependsOn re-fetch (§29.20.2, §29.23): the option lists are reloaded from the server whenever a
+    /// dependsOn re-fetch: the option lists are reloaded from the server whenever a
     /// choice they depend on changes. Choosing the own-account destination fills the beneficiary and the
     /// office with the applicant and their office and locks them.
     /// </summary>
@@ -247,7 +247,7 @@ public sealed partial class StandingInstructionPage : Page
             if (own)
             {
                 // own account: the beneficiary is the applicant and the office is their own — fixed,
-                // not chosen (§29.23)
+                // not chosen
                 toOffice.ItemsSource = new List<Option> { new(officeId, "") };
                 toClient.ItemsSource = new List<Option> { new(clientId, "") };
                 Pick(toOffice, officeId);
@@ -325,7 +325,7 @@ public sealed partial class StandingInstructionPage : Page
         interval.Value = i.RecurrenceInterval ?? double.NaN;
     }
 
-    /// <summary>A fixed text box: the applicant, transfer type, the accounts and the beneficiary are not editable (§29.23).</summary>
+    /// <summary>A fixed text box: the applicant, transfer type, the accounts and the beneficiary are not editable.</summary>
     private static TextBox Fixed(string header, string value) => new()
     {
         Header = header,
@@ -361,7 +361,7 @@ public sealed partial class StandingInstructionPage : Page
 
         if (Viewing)
         {
-            // view mode (§29.20): transfers, edit, delete — the actions live on the page, not the toolbar
+            // view mode: transfers, edit, delete — the actions live on the page, not the toolbar
             top.Children.Add(ViewActions());
         }
 
@@ -396,9 +396,9 @@ public sealed partial class StandingInstructionPage : Page
         }
         else
         {
-            // view mode (§29.20) and edit mode (§29.23): the beneficiary, transfer type and the accounts
+            // view mode and edit mode: the beneficiary, transfer type and the accounts
             // are fixed facts about how the instruction pays out; only the rest can be changed, and the
-            // server re-checks both the fields (§29.25.4) and the permission (§29.24.4)
+            // server re-checks both the fields and the permission
             name.IsReadOnly = true;
             Add(name);
             Add(Fixed("Applicant", instruction.FromClient));
@@ -450,7 +450,7 @@ public sealed partial class StandingInstructionPage : Page
     }
 
     /// <summary>
-    /// §29.20 view mode: the View Action links — List Account Transactions (§29.27), then Edit and
+    /// View mode: the View Action links — List Account Transactions, then Edit and
     /// Delete, each shown only with its permission.
     /// </summary>
     private StackPanel ViewActions()
@@ -498,7 +498,7 @@ public sealed partial class StandingInstructionPage : Page
 
                 try
                 {
-                    // every question answered — only now is the destructive call made (§19)
+                    // every question answered — only now is the destructive call made
                     await StandingInstructionsApi.DeleteInstructionAsync(App.Api, record.Id);
                     await Dialogs.DoneAsync(XamlRoot, "Standing Instruction Deleted", $"\"{record.Name}\" was deleted.");
                     // Navigation back happens only after the success dialog is dismissed.
@@ -506,7 +506,7 @@ public sealed partial class StandingInstructionPage : Page
                 }
                 catch (System.Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
                 {
-                    // a rule refusal keeps the user on the page (§28.5.5)
+                    // a rule refusal keeps the user on the page
                     FormLayout.Show(problem, ex);
                 }
             };
@@ -553,10 +553,10 @@ public sealed partial class StandingInstructionPage : Page
                 // With no id returned there is nothing to open, so the page just goes back.
                 if (created is long c)
                 {
-                    // the detail call needs the new id the create call returns (§28.5.10 #4, §29.27)
+                    // the detail call needs the new id the create call returns
                     Frame.Navigate(typeof(StandingInstructionPage),
                         new InstructionRef(c, 0, "", false, 2));
-                    // lands in view mode, not on a blank create form (§28.5.10 #4, §29.20): the left
+                    // lands in view mode, not on a blank create form: the left
                     // arrow returns to the client, not through the form just submitted
                     Frame.BackStack.RemoveAt(Frame.BackStack.Count - 1);
                 }
