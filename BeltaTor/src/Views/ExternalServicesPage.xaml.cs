@@ -22,6 +22,8 @@ public sealed partial class ExternalServicesPage : Page
     /// current box contents.
     /// </summary>
     private readonly Dictionary<string, Func<string>> readers = new();
+    /// <summary>Counts the loads started, so only the latest selection's answer fills the form.</summary>
+    private int loads;
 
     public ExternalServicesPage()
     {
@@ -66,13 +68,16 @@ public sealed partial class ExternalServicesPage : Page
     private async Task Load()
     {
         // Clearing both before the fetch keeps readers matched to the visible boxes; on a failed
-        // load, both stay empty.
+        // load, both stay empty. An answer that comes back after a later selection is dropped.
+        var load = ++loads;
         fields.Children.Clear();
         readers.Clear();
         try
         {
-            foreach (var (key, value) in await ProductExtrasApi.ExternalServiceAsync(App.Api,
-                         ProductExtrasApi.Services[service.SelectedIndex].Service))
+            var settings = await ProductExtrasApi.ExternalServiceAsync(App.Api,
+                ProductExtrasApi.Services[service.SelectedIndex].Service);
+            if (load != loads) return;
+            foreach (var (key, value) in settings)
             {
                 if (ProductExtrasApi.IsSecret(key))
                 {
